@@ -1,0 +1,13 @@
+using System;
+using System.IO;
+
+namespace CydaZo.Testes
+{
+    // Each self-check of the program writes its report to a path: this gives it one and reads it back.
+    internal static class Relatorios
+    {
+        public static string Novo() => Path.Combine(Path.GetTempPath(), "cydazo-" + Guid.NewGuid().ToString("N") + ".txt");
+
+        public static string Ler(string caminho) => File.Exists(caminho) ? File.ReadAllText(caminho) : "";
+    }
+}
