@@ -73,17 +73,4 @@ namespace CydaZo
         Indisponivel
     }
 
-    // Estado da licença.
-    public enum EstadoLicenca
-    {
-        SemChave,
-        Ativa,
-        Teste,
-        Vencida,
-        Bloqueada,
-        ChaveInvalida,
-        PcDiferente,
-        SemInternet,
-        TesteJaUsado
-    }
 }

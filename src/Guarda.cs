@@ -1,0 +1,5 @@
+// Shell: no file of the first commit holds Guarda; issue 3 writes it from its callers.
+namespace CydaZo
+{
+    public class Guarda { }
+}
