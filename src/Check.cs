@@ -1,5 +1,13 @@
-// Shell: no file of the first commit holds Check; issue 3 writes it from its callers.
+using System;
+
 namespace CydaZo
 {
-    public class Check { }
+    // Uma falha que a tela engoliu para seguir em frente fica anotada no histórico, com o lugar.
+    public static class Check
+    {
+        public static void Falha(Exception erro, string onde)
+        {
+            Sistema.Historico("Falha em " + onde + ": " + (erro == null ? "?" : erro.GetType().Name + ": " + erro.Message));
+        }
+    }
 }

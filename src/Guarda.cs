@@ -1,5 +1,15 @@
-// Shell: no file of the first commit holds Guarda; issue 3 writes it from its callers.
+using System.IO;
+using System.Linq;
+
 namespace CydaZo
 {
-    public class Guarda { }
+    // A pasta de um ajuste dentro da pasta de dados (nela fica o origem.txt do ajuste).
+    public static class Guarda
+    {
+        public static string PastaAjuste(string chave)
+        {
+            string nome = new string(chave.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch).ToArray());
+            return Path.Combine(Sistema.PastaDados, "ajustes", nome);
+        }
+    }
 }
