@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Xunit;
+
+// The jobs share process-wide settings (MAGO_PASTA_DADOS and the other MAGO_* variables, the registry): one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CydaZo.Testes
 {
