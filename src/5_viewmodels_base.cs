@@ -46,6 +46,21 @@ namespace CydaZo
         }
     }
 
+    public partial class DesinstVM
+    {
+        string estado = "", nomeExibido, chaveRastro;
+        // O que está acontecendo com o programa agora ("desinstalando...", vazio quando nada).
+        public string Estado { get { return estado; } set { estado = value; Avisar("Estado"); } }
+        // Nome guardado depois que o programa saiu, junto com a chave dos rastros que ficaram.
+        public string NomeExibido { get { return nomeExibido; } set { nomeExibido = value; Avisar("NomeExibido"); } }
+        public string ChaveRastro { get { return chaveRastro; } set { chaveRastro = value; Avisar("ChaveRastro"); } }
+    }
+
+    public partial class SobraVM
+    {
+        public Sobra Item { get { return Sobra; } }
+    }
+
     public class PastaVM
     {
         public ICommand ComandoEntrar { get; private set; }

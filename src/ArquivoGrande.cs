@@ -1,5 +1,15 @@
-// Shell: no file of the first commit holds ArquivoGrande; issue 5 writes it from its callers.
+using System;
+
 namespace CydaZo
 {
-    public class ArquivoGrande { }
+    /// <summary>Um dos maiores arquivos achados pelo Analisador.</summary>
+    public class ArquivoGrande
+    {
+        public string Nome, Caminho;
+        public long Tamanho;
+        // A tela do celular e a Tela.5 leem o tamanho por este nome.
+        public long Bytes { get { return Tamanho; } }
+        // DateTime.MinValue quando não deu para ler a data.
+        public DateTime Modificado = DateTime.MinValue;
+    }
 }

@@ -313,7 +313,7 @@ namespace CydaZo
     // =======================================================================
     /// <summary>Uma linha da tela de desinstalar. O ícone preenche depois.
     /// O comando de desinstalar mora aqui e chama quem dispara a execução; a tela só desenha.</summary>
-    public class DesinstVM : Observavel
+    public partial class DesinstVM : Observavel
     {
         public readonly ProgramaInstalado Programa;
 
@@ -361,7 +361,7 @@ namespace CydaZo
 
     /// <summary>Uma sobra na tela de desinstalar. A entrada de registro não tem como abrir nada: o caminho dela é texto
     /// (Registro: HKLM\...), não uma pasta. Abrir só aparece numa pasta de verdade.</summary>
-    public class SobraVM : Observavel
+    public partial class SobraVM : Observavel
     {
         public readonly Sobra Sobra;
         bool marcado;

@@ -361,6 +361,18 @@ namespace CydaZo {
             if (b >= 1024L) return (b / 1024.0).ToString("0") + " KB";
             return b + " B";
         }
+
+        /// <summary>Espaço livre da unidade ("C" ou "C:") em bytes; 0 quando não deu para ler.</summary>
+        public static long PEspacoLivre(string letra)
+        {
+            try { return new DriveInfo(letra.TrimEnd(':', '\\') + ":\\").AvailableFreeSpace; } catch { return 0; }
+        }
+
+        /// <summary>Junta mais um parágrafo ao texto (linha em branco entre os dois).</summary>
+        public static string Anexar(string texto, string mais)
+        {
+            return string.IsNullOrEmpty(texto) ? mais : texto + "\n\n" + mais;
+        }
     }
 
     #endregion

@@ -1,5 +1,19 @@
-// Shell: no file of the first commit holds NoPasta; issue 5 writes it from its callers.
+using System.Collections.Generic;
+
 namespace CydaZo
 {
-    public class NoPasta { }
+    /// <summary>Uma pasta da árvore do Analisador: o tamanho já soma as subpastas.</summary>
+    public class NoPasta
+    {
+        public string Nome, Caminho;
+        public NoPasta Mae;
+        // Em ordem de tamanho, a maior primeiro.
+        public List<NoPasta> Filhas = new List<NoPasta>();
+        // Arquivos e Tamanho contam tudo que está dentro, subpastas inclusive.
+        public int Arquivos;
+        public long Tamanho;
+        // Só os arquivos soltos nesta pasta, sem as subpastas.
+        public long TamanhoSoltos;
+        public bool SemAcesso;
+    }
 }

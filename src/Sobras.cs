@@ -231,7 +231,7 @@ namespace CydaZo
         //  - pastasEmUso: onde há processo rodando; null = pega os processos de agora.
         //  - removidos: programas que acabaram de ser desinstalados; os nomes deles ligam as
         //    pastas que ficaram para trás.
-        public static List<Sobra> Listar(IEnumerable<string> pastasEmUso, IEnumerable<ProgramaInstalado> removidos = null)
+        public static List<Sobra> Listar(IEnumerable<string> pastasEmUso = null, IEnumerable<ProgramaInstalado> removidos = null)
         {
             var lista = new List<Sobra>();
             var progs = Desinstalador.Listar();

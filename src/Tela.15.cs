@@ -137,10 +137,10 @@ namespace CydaZo
             }, null, 500);
             sobrasCarregadas = true;
             if (achadas == null) return;
-            sobrasVm = achadas.Select(s => new SobraVM(s)).ToList();
+            sobrasVm = achadas.Select(s => NovaSobraVM(s)).ToList();
             sobrasQuarentena = itens;
             AtualizarChaveSobrasAviso();
-            E<ItemsControl>("ListaQuarentena").ItemsSource = itens.Select(q => new QuarentenaVM(q)).ToList();
+            E<ItemsControl>("ListaQuarentena").ItemsSource = itens.Select(q => NovaQuarentenaVM(q)).ToList();
             E<FrameworkElement>("QuarentenaVazia").Visibility = itens.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             MostrarListaSobras();
         }
