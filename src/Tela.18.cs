@@ -26,7 +26,7 @@ namespace CydaZo
                 // on, this loop ends on its next check, so only the newest loop keeps drawing.
                 while (monitorLigado && minha == geracaoMonitor)
                 {
-                    Func<Amostra> pegar = s.Coletar;
+                    Func<Amostra> pegar = s.Amostrar;
                     Amostra a = await Task.Run(pegar);
                     // The sample took time to collect; if the monitor was switched off or
                     // restarted meanwhile, it is dropped instead of overwriting the newer display.
