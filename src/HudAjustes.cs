@@ -178,7 +178,7 @@ public class HudAjustes
         return (SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString(hex);
     }
 
-    public HudAjustes(HudConfig cfg, System.Action aplicar, System.Func<string> estadoFps, ControleVentoinha ventoinha, LuzesNaTela luzes = null, System.Func<bool> pago = null, System.Action ativar = null, System.Func<bool> conferirAgora = null, ControleVentoinha ventoinhaCpu = null, System.Func<string> situacaoCpu = null)
+    public HudAjustes(HudConfig cfg, System.Action aplicar, System.Func<string> estadoFps, ControleVentoinha ventoinha = null, LuzesNaTela luzes = null, System.Func<bool> pago = null, System.Action ativar = null, System.Func<bool> conferirAgora = null, ControleVentoinha ventoinhaCpu = null, System.Func<string> situacaoCpu = null)
     {
         this.ventoinhaCpu = ventoinhaCpu;
         this.situacaoCpu = situacaoCpu;

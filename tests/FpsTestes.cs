@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace CydaZo.Testes
+{
+    public class FpsTestes
+    {
+        // Carimbos de um FPS constante, com um tranco de trancoMs a cada cadaTranco quadros.
+        static long[] Quadros(double fps, double seg, long freq, int cadaTranco = 0, double trancoMs = 0)
+        {
+            var l = new List<long>();
+            double t = 1000.0;
+            for (int i = 0; i <= (int)(fps * seg); i++)
+            {
+                l.Add((long)(t * freq));
+                t += cadaTranco > 0 && i % cadaTranco == cadaTranco - 1 ? trancoMs / 1000.0 : 1.0 / fps;
+            }
+            return l.ToArray();
+        }
+
+        // O FPS de cada segundo vem de fpsEm, com 3% de tremida por quadro.
+        static long[] Variando(Func<int, double> fpsEm, int semente)
+        {
+            var rnd = new Random(semente);
+            var l = new List<long>();
+            double t = 1000.0;
+            while (t - 1000.0 < 20)
+            {
+                l.Add((long)(t * 10000000));
+                t += 1.0 / fpsEm((int)(t - 1000.0)) * (1.0 + (rnd.NextDouble() - 0.5) * 0.06);
+            }
+            return l.ToArray();
+        }
+
+        static MedidaFps Med(double fps, double low) => new MedidaFps { Fps = fps, Low1 = low };
+
+        [Fact]
+        public void CalcularDaMediaE1PorCentoLowDeQuadrosEmQualquerOrdem()
+        {
+            var reto = CalculoFps.Calcular(Quadros(100, 20, 10000000), 10000000);
+            Assert.Equal(100, reto.Fps, 1);
+            Assert.Equal(100, reto.Low1, 1);
+            Assert.Equal(2001, reto.Quadros);
+            // 2% dos intervalos sao trancos de 50 ms: o 1% mais lento e so tranco (20 fps).
+            var tranco = CalculoFps.Calcular(Quadros(100, 20, 10000000, 50, 50), 10000000);
+            Assert.InRange(tranco.Low1, 19.5, 20.5);
+            Assert.InRange(tranco.Fps, 92, 93);
+            // Trancos raros (menos de 1%) nao podem levar o 1% low acima da media.
+            var raro = CalculoFps.Calcular(Quadros(100, 20, 10000000, 150, 120), 10000000);
+            Assert.True(raro.Low1 <= raro.Fps);
+            var limpo = Quadros(144, 10, 3579545);
+            var bagunca = limpo.Reverse().ToArray();
+            var copia = (long[])bagunca.Clone();
+            Assert.Equal(CalculoFps.Calcular(limpo, 3579545).Fps, CalculoFps.Calcular(bagunca, 3579545).Fps, 9);
+            Assert.Equal(copia, bagunca);
+            Assert.Null(CalculoFps.Calcular(Quadros(100, 0.2, 10000000), 10000000));
+            Assert.Null(CalculoFps.Calcular(new long[40], 10000000));
+            Assert.Null(CalculoFps.Calcular(Quadros(60, 5, 10000000), 0));
+        }
+
+        [Fact]
+        public void CenaMudandoERecusadaEParadaEAceita()
+        {
+            Assert.False(CalculoFps.Calcular(Variando(s => 120.0 + 3 * s, 1), 10000000).Estavel);
+            Assert.False(CalculoFps.Calcular(Variando(s => s % 4 < 2 ? 130.0 : 160.0, 3), 10000000).Estavel);
+            var parado = CalculoFps.Calcular(Variando(s => 144.0, 2), 10000000);
+            Assert.True(parado.Estavel && parado.Amostras >= 19);
+            Assert.True(CalculoFps.Calcular(Variando(s => 100.0 + (s % 2 == 0 ? 6 : -6), 4), 10000000).Estavel);
+        }
+
+        [Fact]
+        public void CompararSoDaGanhoAlemDaVariacaoNormalEDoRuido()
+        {
+            var c = CalculoFps.Comparar(Med(87, 52), Med(124, 78));
+            Assert.True(c.Melhorou && !c.PeloLow);
+            Assert.Equal(43, Math.Round(c.GanhoFps));
+            Assert.True(CalculoFps.Comparar(Med(100, 50), Med(101, 60)).PeloLow);
+            Assert.False(CalculoFps.Comparar(Med(100, 50), Med(102, 51)).Melhorou);
+            Assert.False(CalculoFps.Comparar(Med(100, 50), Med(80, 40)).Melhorou);
+            Assert.False(CalculoFps.Comparar(null, Med(1, 1)).Melhorou);
+            Assert.False(CalculoFps.Comparar(Med(0, 0), Med(100, 50)).Melhorou);
+            // +4% com o FPS balancando 6 para cada lado fica dentro do ruido; +10% parado passa.
+            var a = CalculoFps.Calcular(Variando(s => 100.0 + (s % 2 == 0 ? 6 : -6), 4), 10000000);
+            var b = CalculoFps.Calcular(Variando(s => 104.0 + (s % 2 == 0 ? 6 : -6), 5), 10000000);
+            var cmp = CalculoFps.Comparar(a, b);
+            Assert.True(cmp.GanhoFps >= 3 && !cmp.AlemDoRuido && !cmp.Melhorou);
+            var p1 = CalculoFps.Calcular(Variando(s => 100.0 + (s % 2 == 0 ? 1 : -1), 6), 10000000);
+            Assert.True(CalculoFps.Comparar(p1, CalculoFps.Calcular(Variando(s => 110.0 + (s % 2 == 0 ? 1 : -1), 7), 10000000)).Melhorou);
+            var andando = CalculoFps.Calcular(Variando(s => 120.0 + 3 * s, 1), 10000000);
+            Assert.False(CalculoFps.Comparar(andando, CalculoFps.Calcular(Variando(s => 200.0, 9), 10000000)).Melhorou);
+        }
+
+        [Fact]
+        public void LimiteDaTelaOuDoJogoEOTextoDoGanho()
+        {
+            Assert.Equal(60, CalculoFps.Limite(60.1, 60, 0));
+            Assert.Equal(144, CalculoFps.Limite(143.5, 144, 0));
+            Assert.Equal(60, CalculoFps.Limite(59.8, 100, 0));
+            Assert.Equal(0, CalculoFps.Limite(87, 144, 0));
+            Assert.Equal(0, CalculoFps.Limite(0, 60, 0));
+            Assert.Equal(0, CalculoFps.Limite(165.1, 100, 6.2));
+            Assert.Equal(165, CalculoFps.Limite(165.1, 100, 0.8));
+            Assert.Equal("+43%", CalculoFps.Porcento(42.6));
+            Assert.Equal("-3%", CalculoFps.Porcento(-3.2));
+            Assert.Equal("0%", CalculoFps.Porcento(-0.2));
+        }
+    }
+}
