@@ -83,7 +83,17 @@ namespace CydaZo {
             return m;
         }
 
+        // Todos os alvos ao mesmo tempo, na ordem da lista.
+        public static List<MedidaRede> MedirAlvos(List<AlvoRede> alvos) {
+            return alvos.AsParallel().AsOrdered().Select(a => Medir(a, 20, 150, null)).ToList();
+        }
+
         // ---------- nota: matemática pura, sem rede ----------
+
+        // A nota só pelo ping e pela perda, sem a oscilação.
+        public static int Gravidade(double media, double perda) {
+            return Nota(media, 0, perda, out _);
+        }
 
         public static int Nota(double media, double oscilacao, double perda, out string texto) {
             // A negative average means nothing answered. Grade 4 is kept apart from the 0–3
@@ -133,6 +143,8 @@ namespace CydaZo {
             public long Mbps;
             public List<IPAddress> Dns = new List<IPAddress>();
         }
+
+        public static Conexao LerConexao() { return ConexaoAtual(); }
 
         public static Conexao ConexaoAtual() {
             // The adapter chosen is the fastest one that is up, is not loopback or a tunnel, and
@@ -188,6 +200,9 @@ namespace CydaZo {
             return o;
         }
 
+        // As opções de DNS para a conexão de agora.
+        public static List<OpcaoDns> OpcoesDedicadas() { return OpcoesDns(ConexaoAtual()); }
+
         static readonly string[] Dominios = { "www.google.com", "store.steampowered.com", "www.epicgames.com", "playvalorant.com", "www.youtube.com" };
 
         // Pergunta no formato DNS (tipo A, classe IN), montada à mão.
@@ -231,7 +246,13 @@ namespace CydaZo {
             return -1;
         }
 
-        public static void MedirDns(OpcaoDns o, int rodadas) {
+        // Todas as opções ao mesmo tempo; a lista volta com os tempos de cada uma.
+        public static List<OpcaoDns> MedirDns(List<OpcaoDns> opcoes) {
+            System.Threading.Tasks.Parallel.ForEach(opcoes, o => MedirDns(o));
+            return opcoes;
+        }
+
+        public static void MedirDns(OpcaoDns o, int rodadas = 2) {
             for (int r = 0; r < rodadas; r++) {
                 foreach (string d in Dominios) {
                     // Only the first IP of each option is queried. Every failure increments
