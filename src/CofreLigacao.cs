@@ -1,5 +1,11 @@
-// Shell: no file of the first commit holds CofreLigacao; issue 8 writes it from its callers.
+using System.IO;
+
 namespace CydaZo
 {
-    public class CofreLigacao { }
+    // O arquivo da ligação com o celular que o painel grava para a bandeja (ex.: "encerrar=TICKS" ao
+    // desconectar com o app aberto), na pasta de dados ao lado do estado do celular.
+    public static class CofreLigacao
+    {
+        public static string Caminho { get { return Path.Combine(Sistema.PastaDados, "celular-ligacao.txt"); } }
+    }
 }
