@@ -207,6 +207,43 @@ namespace CydaZo
             try { File.Delete(ArqAtendimento); } catch { }
         }
 
+        // Mede o PC agora e guarda o atendimento aberto para este cliente.
+        public static Atendimento IniciarAtendimento(string cliente, string telefone, string observacoes)
+        {
+            var a = new Atendimento { Cliente = (cliente ?? "").Trim(), Telefone = (telefone ?? "").Trim(), Observacoes = (observacoes ?? "").Trim(), Antes = Fotografar(null) };
+            SalvarAtendimento(a);
+            return a;
+        }
+
+        // Gera o relatório do atendimento e fecha ele; sem arquivo, o atendimento continua aberto.
+        public static string FinalizarAtendimento(Atendimento a)
+        {
+            string arq = SalvarEIndexar(a, null);
+            if (arq == null) throw new IOException("o relatório não foi gravado em " + PastaRelatorios);
+            EncerrarAtendimento();
+            return arq;
+        }
+
+        // Mede o "depois", junta o que o histórico registrou desde o "antes" e grava o HTML na
+        // pasta dos relatórios (é dela que sai a lista dos relatórios gerados). Null quando falha.
+        public static string SalvarEIndexar(Atendimento a, Contexto c)
+        {
+            try
+            {
+                SalvarAtendimento(a);
+                FotoPC depois = Fotografar(null);
+                List<string> acoes = AcoesDoHistorico(a.Antes.Quando, depois.Quando);
+                string arq = GerarHtml(a, depois, acoes, PastaRelatorios);
+                if (c != null) c.Log("Relatório gerado: " + arq);
+                return arq;
+            }
+            catch (Exception e)
+            {
+                if (c != null) c.Log("Relatório não gerado: " + e.Message);
+                return null;
+            }
+        }
+
         // Texto vai escapado, para que "=", "|" e quebras de linha não confundam a leitura.
         static string E(object v) { return Uri.EscapeDataString(Convert.ToString(v, CultureInfo.InvariantCulture) ?? ""); }
 

@@ -416,7 +416,7 @@ namespace CydaZo
                     // The end-of-session notice is written only if the app is open right now. A
                     // write failure does not stop the helper from being asked to forget the phone.
                     if (sit.Online) try { Escrever(CofreLigacao.Caminho, "encerrar=" + DateTime.UtcNow.Ticks + "\n"); } catch { }
-                    PedirABandeja(Bandeja.SinalEsquecer);
+                    PedirABandeja(Bandeja.SinalDesconectarCelular);
                     ultimaSituacaoCelular = null;
                 }));
             }
