@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -78,8 +77,6 @@ namespace CydaZo {
       n.Sha256 = (Texto(dados, "sha256") ?? "").ToLowerInvariant();
       n.Notas = (Texto(dados, "notas") ?? "").Trim();
       n.Rotulo = (Texto(dados, "rotulo") ?? "").Trim();
-      n.Vitrine = (Texto(dados, "vitrine") ?? "").Trim();
-      n.DesdeProGris = (int)Math.Min(int.MaxValue, Inteiro(dados, "desde_pro_gris"));
       // sem inventar nada no que vai aparecer na tela — uma tag esquisita vira nada, não "versão X"
       if (!Regex.IsMatch(n.Rotulo, @"^(\d{1,4}(\.\d{1,3})?)?$")) n.Rotulo = "";
       if (n.Versao <= 0) { motivo = "versao invalida"; return null; }
@@ -258,38 +255,6 @@ namespace CydaZo {
           }
         }
       } catch { /* limpeza não pode travar o programa */ }
-    }
-
-    // O aviso de versão nova aparece na tela; desligado, o Mago só procura e não avisa
-    public static bool Automatica = true;
-
-    // As versões publicadas mais novas que "desde" (o aviso do site traz uma só: a mais nova)
-    public static Task<List<Novidade>> NovidadesDesdeAsync(int desde) {
-      return Task.Run(() => {
-        List<Novidade> todas = new List<Novidade>();
-        string motivo;
-        Novidade n = Procurar(out motivo);
-        if (n != null && n.Versao > desde) todas.Add(n);
-        return todas;
-      });
-    }
-
-    // Um download que ficou pela metade (o .baixando de um processo que fechou) ou uma versão
-    // baixada e ainda não aberta: procura o aviso de novo e termina de baixar e conferir
-    public static Task RetomarPendenteAsync() {
-      return Task.Run(() => {
-        if (!Directory.Exists(Pasta)) return;
-        bool pendente = false;
-        foreach (string f in Directory.GetFiles(Pasta)) {
-          Match m = Regex.Match(Path.GetFileName(f), @"^CydaZoer-(\d+)\.exe(\.\d+\.baixando)?$");
-          int v;
-          if (m.Success && int.TryParse(m.Groups[1].Value, out v) && v > VersaoAtual) pendente = true;
-        }
-        if (!pendente) return;
-        string motivo;
-        Novidade n = Procurar(out motivo);
-        if (n != null) BaixarExe(n, null);
-      });
     }
 
     // a versão que PrepararInstaladorAsync baixou e conferiu (só o aviso dela diz o tamanho e o SHA-256)

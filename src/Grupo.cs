@@ -15,7 +15,7 @@ namespace CydaZo
     // ---------------------------------------------------------------------
     public static class Grupo
     {
-        public const string LinkPadrao = "https://chat.whatsapp.com/CodigoDoGrupo00";
+        public const string LinkPadrao = "https://chat.whatsapp.com/ExemploDeConviteGrupo1";
         public const string UrlPadrao = "https://links.example/grupo.txt";
 
         static string ArqLink { get { return Path.Combine(Sistema.PastaDados, "grupo.txt"); } }

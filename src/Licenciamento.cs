@@ -431,18 +431,12 @@ namespace CydaZo
             return Verificar(atual.Chave);
         }
 
-        // o executável deste programa (a tela abre outra cópia dele para mexer na chave)
-        public static string CaminhoApp { get { return Programa.Exe; } }
-
         // a chave guardada neste PC, como está no arquivo ("" sem arquivo)
         public static string ChaveDoPc()
         {
             Guardado g = Ler();
             return g == null ? "" : g.chave;
         }
-
-        // a chave que a tela mostra: só a de um arquivo com assinatura que confere
-        public static string ChaveExibida() { return Atual().Chave; }
 
         public static bool PodePagar(Estado e) { return e != null && e.PodePagar; }
 
@@ -451,16 +445,6 @@ namespace CydaZo
         {
             return System.Threading.Tasks.Task.Run(() => ReconfirmarSePreciso());
         }
-
-        // licença do próprio fabricante: o servidor marca "dono" nos dados assinados
-        public static bool EhDono()
-        {
-            Guardado g = Ler();
-            return g != null && g.dados != null && Assinatura.Confere(g.dados, g.assinatura) && Campo(g.dados, "dono") == "true";
-        }
-
-        // apagar um relatório de atendimento é da chave paga
-        public static bool PodeApagarRelatorio() { return PodePagar(); }
 
         // a conferência da chave em segundo plano
         public static class Vigia

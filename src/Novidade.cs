@@ -20,9 +20,6 @@ namespace CydaZo
         public string Url;
         public string Sha256;
         public string Notas;
-        // o que aparece no selo da comunidade e desde qual versão vale a recompensa do Pro (vêm no aviso assinado)
-        public string Vitrine = "";
-        public int DesdeProGris;
 
         /// <summary>
         /// Falls back to the number when the label is empty. Rotulo starts as "" so this never

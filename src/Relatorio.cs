@@ -207,14 +207,6 @@ namespace CydaZo
             try { File.Delete(ArqAtendimento); } catch { }
         }
 
-        // Mede o PC agora e guarda o atendimento aberto para este cliente.
-        public static Atendimento IniciarAtendimento(string cliente, string telefone, string observacoes)
-        {
-            var a = new Atendimento { Cliente = (cliente ?? "").Trim(), Telefone = (telefone ?? "").Trim(), Observacoes = (observacoes ?? "").Trim(), Antes = Fotografar(null) };
-            SalvarAtendimento(a);
-            return a;
-        }
-
         // Gera o relatório do atendimento e fecha ele; sem arquivo, o atendimento continua aberto.
         public static string FinalizarAtendimento(Atendimento a)
         {

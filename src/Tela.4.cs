@@ -107,10 +107,10 @@ namespace CydaZo
                 // shown.
                 if (!AutoAtualizacao.Automatica) return;
 
-                string sobre = n.Notas == "" ? "" : "✨  " + n.Notas + "\n";
-                AvisoMago.Mostrar("Novidade no Mago Booster — v" + n.Versao,
+                string sobre = n.Sobre == "" ? "" : "✨  " + n.Sobre + "\n";
+                Avisos.Mostrar("Novidade no Mago Booster — v" + n.Versao,
                     "Já estou atualizando pra ficar maneiro pra você!\n\n" + sobre +
-                    "Você não precisa fazer nada: o MAgo baixa e troca sozinho quando fechar e abrir o aplicativo.\n\nNão precisa mandar ele fechar.", null, null);
+                    "Você não precisa fazer nada: o MAgo baixa e troca sozinho quando fechar e abrir o aplicativo.\n\nNão precisa mandar ele fechar.");
             }
             catch (Exception erro) { Check.Falha(erro, "Tela.cs:v1_3"); }
             // This is a separate try, so a failure in the update stage still lets this run. In
@@ -120,7 +120,7 @@ namespace CydaZo
                 var m = await Torpedos.Conferir(todas, Memoria.ConferirLimpeza);
                 // Both null and an empty string mean there is nothing to show.
                 if (m != null && m != "")
-                    AvisoMago.Mostrar("Novidade no Mago Booster", m, null, null);
+                    Avisos.Mostrar("Novidade no Mago Booster", m);
             }
             catch (Exception erro) { Check.Falha(erro, "Tela.cs:v1_4"); }
         }
@@ -280,6 +280,7 @@ namespace CydaZo
             var fim = DateTime.Now.AddSeconds(12);
             while (DateTime.Now < fim)
             {
+                Estado.Sync();
                 // The key is compared ignoring case, so a key that only differs in case counts as
                 // the same key and is not taken as removed.
                 if (!string.Equals(Licenciamento.ChaveExibida(), minha, StringComparison.OrdinalIgnoreCase)) break;
@@ -568,7 +569,7 @@ namespace CydaZo
             // Passing null first shows the waiting header while the analysis runs off the UI
             // thread.
             MontarLento(null);
-            var causas = await Task.Run(() => Diagnostico.Decidir(Diagnostico.Coletar(null)));
+            var causas = await Task.Run(() => Diagnostico.PiçosDoLento());
             MontarLento(causas);
         }
 
@@ -727,7 +728,7 @@ namespace CydaZo
             // Only the owner, or someone allowed to delete reports, can cancel. Everyone else
             // keeps the open visit.
             if (!Licenciamento.EhDono() && !Licenciamento.PodeApagarRelatorio()) { Avisar("Relatório", "O Mago Grátis deixa a medição tirar o PC de novo, mas o relatório não apaga depois: a medição antiga é que comprova o que você entregou. O fabricante e quem tem a chave paga apagam.", false); return; }
-            Relatorio.EncerrarAtendimento();
+            Relatorio.CancelarAtendimentoAtual();
             AtualizarRelatorioUi(preencherCampos: false);
             Log("Atendimento cancelado.");
         }
