@@ -17,6 +17,9 @@ namespace CydaZo
             Action<bool, string> ok = (c, t) => { sb.AppendLine((c ? "ok     " : "FALHA  ") + t); if (!c) falhas++; };
             string pasta = Path.Combine(Path.GetTempPath(), "mago-instalacao-teste-" + Guid.NewGuid().ToString("N"));
             int anotada = Instalacao.VersaoInstalada();
+            // a pasta da cópia fixa que não existia antes do teste sai junto com ele
+            string pastaFixa = Path.GetDirectoryName(Instalacao.CaminhoFixo);
+            bool havia = Directory.Exists(pastaFixa);
             try
             {
                 int v = AutoAtualizacao.VersaoAtual;
@@ -46,7 +49,7 @@ namespace CydaZo
             catch (Exception e) { falhas++; sb.AppendLine("ERRO: " + e); }
             finally
             {
-                try { Instalacao.AnotarVersaoInstalada(anotada); } catch { }
+                try { if (havia) Instalacao.AnotarVersaoInstalada(anotada); else Directory.Delete(pastaFixa, true); } catch { }
                 try { Directory.Delete(pasta, true); } catch { }
             }
             sb.AppendLine("falhas: " + falhas);
