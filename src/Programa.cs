@@ -1073,7 +1073,7 @@ namespace CydaZo
                 {
                     ok(amostra[0].Id == "Blizzard.BattleNet" && amostra[0].VersaoDesconhecida && amostra[0].Disponivel == "1.19.3.3219", "versao desconhecida reconhecida: " + amostra[0].Id + " " + amostra[0].Versao);
                     ok(amostra[1].Nome == "Notepad++ (64-bit x64)" && amostra[1].Id == "Notepad++.Notepad++" && amostra[1].Versao == "8.6.9" && amostra[1].Disponivel == "8.7.1", "nome com espaco e parenteses: '" + amostra[1].Nome + "' " + amostra[1].Versao + " -> " + amostra[1].Disponivel);
-                    ok(amostra[2].Protegido && amostra[2].Motivo == "impressora TrendFood", "TrendFood protegido: " + amostra[2].Motivo);
+                    ok(amostra[2].Protegido && amostra[2].Motivo == "impressora LanteRix", "LanteRix protegido: " + amostra[2].Motivo);
                     ok(!amostra[3].Protegido && !amostra[3].VersaoDesconhecida && amostra[3].Origem == "winget", "pacote comum: " + amostra[3].Id + " " + amostra[3].Versao + " -> " + amostra[3].Disponivel);
                 }
 
