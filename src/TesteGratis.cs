@@ -230,7 +230,7 @@ namespace CydaZo
         // Chamado pelo acompanhamento a cada rodada. Quando o teste (ou a chave paga) vence,
         // volta o que o Mago tinha mudado e anotado no backup, sem depender de clicar em nada.
         // Devolve true se começou a desfazer (aí quem chamou pode avisar).
-        public static bool ConferirEDesfazer(Licenciamento.Estado e, Action<string> avisar)
+        public static bool ConferirEDesfazer(Licenciamento.Estado e, Action<string> avisar = null)
         {
             if (e == null) { return false; }
             // Retries a pending panel notice on every round, before any early return below.
