@@ -1,5 +1,10 @@
-// Shell: no file of the first commit holds FaixaCor; issue 6 writes it from its callers.
 namespace CydaZo
 {
-    public class FaixaCor { }
+    // Uma faixa de LEDs seguidos numa cor só: do LED Primeiro, Quantos LEDs.
+    public class FaixaCor
+    {
+        public int Primeiro;
+        public int Quantos;
+        public byte R, G, B;
+    }
 }
