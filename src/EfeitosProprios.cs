@@ -38,7 +38,7 @@ namespace CydaZo
         private const double FundoDaAgua = 0.2;
         // Quanto o tom da Onda anda para cada lado, e quanto o brilho dela cai
         private const double AmplitudeDaOnda = 0.16;
-        private const double BrilhoDaOnda = 0.36;
+        private const double BrilhoDaOnda = 0.34;
 
         public static bool ENosso(string modo) { return Array.IndexOf(Nomes, modo) >= 0; }
 

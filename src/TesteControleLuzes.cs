@@ -253,7 +253,7 @@ namespace CydaZo
             using (var c = new ControleLuzes(drv, new LuzesConfig { Modo = "Fixa", Cor = "#FF0000", VarreduraFeita = true },
                 Path.Combine(pasta, "cfg.txt"), Path.Combine(pasta, "original.txt")))
             {
-                if (!c.Iniciar(0)) { ok(false, "não achei luzes: " + c.Estado + (drv.Erro != "" ? " (" + drv.Erro + ")" : "")); return; }
+                if (!c.Iniciar(0)) { ok(false, "não achei luzes: " + c.Estado); return; }
                 ok(true, "achei: " + c.Encontrados);
                 foreach (var a in c.Avisos) sb.AppendLine("       aviso: " + a);
                 var vermelho = new EfeitoLuz { Modo = "Fixa", R = 255 };

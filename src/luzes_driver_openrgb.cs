@@ -598,7 +598,7 @@ namespace CydaZo
             int n = 0;
             // The trailing separator stops a sibling folder whose name only starts like the
             // destination from passing the check below.
-            string fora = Path.GetFullPath(destino).TrimEnd('\\') + "\\";
+            string fora = Path.GetFullPath(destino).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (MemoryStream m = new MemoryStream(zip))
             using (System.IO.Compression.ZipArchive z = new System.IO.Compression.ZipArchive(m, System.IO.Compression.ZipArchiveMode.Read))
             {
