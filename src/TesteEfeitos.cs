@@ -48,7 +48,7 @@ namespace CydaZo
                 t(Meia[0] == 40 && Meia[1] == 167 && Meia[2] == 181, "47,5 °C é a mistura do azul com o verde (" + Hex(Meia) + ")");
                 Func<double, double> Mat = gr => {
                     var c = EfeitosProprios.CorDaTemperatura(gr);
-                    double m = HudAjustes.MatizDe(Hex(c));
+                    double m, sat, bri; EfeitosProprios.ParaMatiz(c, out m, out sat, out bri); m *= 360;
                     // Hues above 300 are moved below zero so that red near 360 compares as close
                     // to 0. For example, a hue of 350 becomes -10, and the walk from blue down to
                     // red then never appears to jump upward.
