@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace CydaZo {
   // Como o Mago Booster troca a si mesmo: lê o aviso publicado no site, que vem ASSINADO, confere a
@@ -39,15 +40,6 @@ namespace CydaZo {
     }
 
     static readonly object trava = new object();
-
-    public sealed class Novidade {
-      public int Versao;
-      public long Tamanho;
-      public string Url;
-      public string Sha256;         // minúsculo
-      public string Notas;          // a nota curta que aparece do lado do aviso na tela
-      public string Rotulo;         // a tag da versão (às vezes com ponto, ex.: "8.62"); só para mostrar — o que vale para decidir é sempre o Versao
-    }
 
     public static int VersaoAtual {
       get {
@@ -263,6 +255,24 @@ namespace CydaZo {
           }
         }
       } catch { /* limpeza não pode travar o programa */ }
+    }
+
+    // a versão que PrepararInstaladorAsync baixou e conferiu (só o aviso dela diz o tamanho e o SHA-256)
+    static Novidade preparada;
+
+    // Baixa e confere a versão nova fora da tela; avanco recebe o percentual e fim é chamado no final
+    public static Task PrepararInstaladorAsync(Novidade n, Action<int> avanco, Action fim) {
+      return Task.Run(() => {
+        try { BaixarExe(n, avanco); preparada = n; }
+        finally { if (fim != null) try { fim(); } catch { } }
+      });
+    }
+
+    // Abre a versão já baixada (conferida de novo por Abrir); sem ela, não fecha nada
+    public static void AplicarBaixada(int versao) {
+      Novidade n = preparada;
+      if (n == null || n.Versao != versao || !Abrir(ArquivoDa(versao), n, null))
+        throw new InvalidOperationException("a versao " + versao + " nao esta baixada e conferida");
     }
 
     static string Hex(byte[] b) { return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
