@@ -1037,7 +1037,7 @@ namespace CydaZo
             Contexto ctx = NovoContexto();
             ctx.Log("Remoção forçada pedida pelo celular (" + quem + ")");
             Progresso("Forçando a remoção de " + prog.Nome, 0, 1);
-            bool ok = Desinstalador.ForcarRemocao(prog, ctx);
+            bool ok = Desinstalador.Forcar(prog, ctx).Sucesso;
             Progresso("Concluído", 1, 1);
             if (Simular)
             {
