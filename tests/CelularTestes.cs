@@ -5,7 +5,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Drawing;
+using System.Text;
 using Xunit;
+using ZXing;
 
 namespace CydaZo.Testes
 {
@@ -33,6 +36,37 @@ namespace CydaZo.Testes
             finally { File.Delete(rel); }
         }
     
+        // O QR do pareamento (--teste-qr e o painel do celular): cada código gerado, em cada máscara, volta
+        // igual quando lido da imagem; o texto que não cabe na versão 10 é recusado, não cortado.
+        [Fact]
+        public void QrSeLeDeVoltaEmCadaMascaraERecusaOQueNaoCabe()
+        {
+            var leitor = new BarcodeReader { AutoRotate = false, Options = { PossibleFormats = new[] { BarcodeFormat.QR_CODE }, TryHarder = true } };
+            string[] casos = { "https://qrteste.example/app/#p=0123456789abcdef0123456789abcdef&c=AB12CD34&n=PC-DO-JO%C3%83O", "Olá, ação, coração: acentos em UTF-8", "1", new string('x', 200) };
+            foreach (string caso in casos)
+                for (int mascara = -1; mascara < 8; mascara++)
+                {
+                    QrCodigo q = QrCodigo.Gerar(caso, mascara);
+                    Assert.True(mascara < 0 || q.Mascara == mascara);
+                    Assert.Equal(17 + 4 * q.Versao, q.Tamanho);
+                    using (var img = new Bitmap((q.Tamanho + 8) * 4, (q.Tamanho + 8) * 4))
+                    {
+                        using (Graphics g = Graphics.FromImage(img))
+                        {
+                            g.Clear(Color.White);
+                            for (int y = 0; y < q.Tamanho; y++)
+                                for (int x = 0; x < q.Tamanho; x++)
+                                    if (q.Escuro(x, y)) g.FillRectangle(Brushes.Black, (x + 4) * 4, (y + 4) * 4, 4, 4);
+                        }
+                        Result lido = leitor.Decode(img);
+                        Assert.True(lido != null && lido.Text == caso, "não leu de volta: " + caso + " máscara " + mascara);
+                        Assert.Equal(q.Mascara, (int)lido.ResultMetadata[ResultMetadataType.QR_MASK_PATTERN]);
+                    }
+                }
+            Assert.Equal(10, QrCodigo.Gerar(new string('x', 200)).Versao);
+            Assert.Throws<ArgumentException>(() => QrCodigo.Gerar(new string('x', 300)));
+        }
+
         [DllImport("libc", SetLastError = true)] static extern int unshare(int flags);
         [DllImport("libc", SetLastError = true)] static extern int socket(int dominio, int tipo, int protocolo);
         [DllImport("libc", SetLastError = true)] static extern int ioctl(int fd, ulong pedido, byte[] ifreq);
