@@ -1,13 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -89,6 +86,23 @@ namespace CydaZo.Testes
             }
         }
 
+        // a self-check run as Main runs it, that must end with no failure
+        static void PassaNoProprioTeste(Func<string, int> teste)
+        {
+            string r;
+            Assert.True(Rodar(teste, out r) == 0, r);
+        }
+
+        // runs a self-check on a fresh report path; gives its failures and its report
+        static int Rodar(Func<string, int> teste, out string relatorio)
+        {
+            string rel = Relatorios.Novo();
+            int falhas = teste(rel);
+            relatorio = Relatorios.Ler(rel);
+            File.Delete(rel);
+            return falhas;
+        }
+
         // --teste-grupo: the program's group-link self-check. Its "site that never answers" is a
         // fixed 10.x address: a proxy on 127.0.0.1 that never answers takes its place.
         [Fact]
@@ -100,10 +114,7 @@ namespace CydaZo.Testes
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)mudo.LocalEndpoint).Port);
             try
             {
-                string rel = Relatorios.Novo();
-                int r = TesteGrupo.Rodar(rel);
-                Assert.True(r == 0, Relatorios.Ler(rel));
-                File.Delete(rel);
+                PassaNoProprioTeste(TesteGrupo.Rodar);
                 // the 10.x request went to the silent proxy here, not out
                 Assert.True(mudo.Pending());
             }

@@ -1,14 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace CydaZo.Testes
@@ -52,10 +45,8 @@ namespace CydaZo.Testes
         {
             using (var s = Servidor.Licencas())
             {
-                string rel = Relatorios.Novo();
-                int falhas = (int)Programa("TesteLicenca", rel, s.Url("api/chaves"), "MAGO-AAAA-BBBB-CCCC", "MAGO-OUTR-OPCX-XXXX", "MAGO-BLOQ-XXXX-XXXX");
-                string r = Relatorios.Ler(rel);
-                File.Delete(rel);
+                string r;
+                int falhas = Rodar(rl => (int)Programa("TesteLicenca", rl, s.Url("api/chaves"), "MAGO-AAAA-BBBB-CCCC", "MAGO-OUTR-OPCX-XXXX", "MAGO-BLOQ-XXXX-XXXX"), out r);
                 Assert.True(falhas > 0, r);
                 Assert.Contains("ok     sem arquivo = sem chave", r);
                 Assert.Contains("FALHA  ativar chave livre = Ativa, pode pagar (SemInternet)", r);
@@ -82,15 +73,23 @@ namespace CydaZo.Testes
             return n;
         }
 
+        // the update site on 127.0.0.1, publishing the version after this one
+        Servidor SiteComVersaoNova(out Novidade n)
+        {
+            string site = Path.Combine(dados, "site");
+            Directory.CreateDirectory(site);
+            var s = Servidor.Arquivos(site);
+            n = Publicar(site, s, AutoAtualizacao.VersaoAtual + 1);
+            return s;
+        }
+
         // --atualizacao-op: the local versao.json is read, and refused because it is not signed by the maker
         [Fact]
         public void AtualizacaoOpLeOAvisoLocalERecusaSemAssinatura()
         {
-            string site = Path.Combine(dados, "site");
-            Directory.CreateDirectory(site);
-            using (var s = Servidor.Arquivos(site))
+            Novidade n;
+            using (var s = SiteComVersaoNova(out n))
             {
-                Publicar(site, s, AutoAtualizacao.VersaoAtual + 1);
                 string rel = Relatorios.Novo();
                 Assert.Equal(0, (int)Programa("AtualizacaoOp", rel, "procurar", new string[0]));
                 Assert.Equal(0, (int)Programa("AtualizacaoOp", rel, "baixar", new string[0]));
@@ -114,11 +113,9 @@ namespace CydaZo.Testes
         [Fact]
         public async System.Threading.Tasks.Task PacoteDoAvisoEBaixadoConferidoEGuardado()
         {
-            string site = Path.Combine(dados, "site");
-            Directory.CreateDirectory(site);
-            using (var s = Servidor.Arquivos(site))
+            Novidade n;
+            using (var s = SiteComVersaoNova(out n))
             {
-                Novidade n = Publicar(site, s, AutoAtualizacao.VersaoAtual + 1);
                 int avanco = -1;
                 await AutoAtualizacao.PrepararInstaladorAsync(n, p => avanco = p, null);
                 string arquivo = AutoAtualizacao.ArquivoDa(n.Versao);
@@ -142,10 +139,7 @@ namespace CydaZo.Testes
         [Fact]
         public void TesteInstalacaoPassaNoProprioTeste()
         {
-            string rel = Relatorios.Novo();
-            int falhas = TesteInstalacao.Rodar(rel);
-            Assert.True(falhas == 0, Relatorios.Ler(rel));
-            File.Delete(rel);
+            PassaNoProprioTeste(TesteInstalacao.Rodar);
         }
 
         // Jobs whose whole work is a WPF window: here they stop where WPF is loaded, before doing anything.
@@ -196,10 +190,8 @@ namespace CydaZo.Testes
         [Fact]
         public void TesteAtualizacaoPassaNoProprioTeste()
         {
-            string rel = Relatorios.Novo();
-            int falhas = (int)Programa("TesteAtualizacao", rel, false);
-            string r = Relatorios.Ler(rel);
-            File.Delete(rel);
+            string r;
+            int falhas = Rodar(rl => (int)Programa("TesteAtualizacao", rl, false), out r);
             Assert.True(falhas == 0, r);
             Assert.Contains("ok     LanteRix protegido: impressora LanteRix", r);
         }
@@ -209,11 +201,9 @@ namespace CydaZo.Testes
         [Fact]
         public void AvisosParamNaJanelaDoAviso()
         {
-            string site = Path.Combine(dados, "site");
-            Directory.CreateDirectory(site);
-            using (var s = Servidor.Arquivos(site))
+            Novidade n;
+            using (var s = SiteComVersaoNova(out n))
             {
-                Publicar(site, s, AutoAtualizacao.VersaoAtual + 1);
                 SoComWpf(() => Avisos.RodarVigia());
             }
         }
@@ -222,30 +212,22 @@ namespace CydaZo.Testes
         [Fact]
         public void TestePagosPassaNoProprioTeste()
         {
-            string rel = Relatorios.Novo();
-            int falhas = TesteRecursosPagos.Rodar(rel);
-            Assert.True(falhas == 0, Relatorios.Ler(rel));
-            File.Delete(rel);
+            PassaNoProprioTeste(TesteRecursosPagos.Rodar);
         }
 
         // --teste-status
         [Fact]
         public void TesteStatusPassaNoProprioTeste()
         {
-            string rel = Relatorios.Novo();
-            int falhas = StatusMago.Testar(rel);
-            Assert.True(falhas == 0, Relatorios.Ler(rel));
-            File.Delete(rel);
+            PassaNoProprioTeste(StatusMago.Testar);
         }
 
         // --teste-manutencao: every rule passes; reading this PC's disks is WMI, which is Windows-only
         [Fact]
         public void TesteManutencaoSoFalhaNaLeituraDosDiscosPeloWmi()
         {
-            string rel = Relatorios.Novo();
-            int falhas = TesteManutencaoSemanal.Rodar(rel, "todos");
-            string r = Relatorios.Ler(rel);
-            File.Delete(rel);
+            string r;
+            int falhas = Rodar(rl => TesteManutencaoSemanal.Rodar(rl, "todos"), out r);
             Assert.True(falhas == 1 && r.Contains("FALHA leitura real dos discos: The method or operation is not implemented."), r);
         }
 
@@ -254,10 +236,8 @@ namespace CydaZo.Testes
         [Fact]
         public void TesteDiagnosticoPassaNasRegrasEParaNaMedicaoDoWindows()
         {
-            string rel = Relatorios.Novo();
-            int falhas = Diagnostico.Testar(rel, false);
-            string r = Relatorios.Ler(rel);
-            File.Delete(rel);
+            string r;
+            int falhas = Rodar(rl => Diagnostico.Testar(rl, false), out r);
             Assert.True(falhas == 1 && !r.Contains("FALHA") && r.Contains("ok     da pior para a mais leve")
                 && r.Contains("ERRO: System.EntryPointNotFoundException: GlobalMemoryStatusEx"), r);
         }
@@ -267,10 +247,8 @@ namespace CydaZo.Testes
         [Fact]
         public void TesteRelatorioParaNaMedicaoDoWindows()
         {
-            string rel = Relatorios.Novo();
-            int falhas = (int)Programa("TesteRelatorio", rel, dados);
-            string r = Relatorios.Ler(rel);
-            File.Delete(rel);
+            string r;
+            int falhas = Rodar(rl => (int)Programa("TesteRelatorio", rl, dados), out r);
             Assert.True(falhas == 1 && r.StartsWith("ERRO: System.EntryPointNotFoundException: GlobalMemoryStatusEx"), r);
         }
     }
