@@ -142,25 +142,41 @@ namespace CydaZo.Testes
             PassaNoProprioTeste(TesteInstalacao.Rodar);
         }
 
-        // Jobs whose whole work is a WPF window: here they stop where WPF is loaded, before doing anything.
-        static void SoComWpf(Action trabalho)
+        // Jobs whose whole work is a WPF window stop where WPF is loaded, before doing anything.
+        // Each runs in a fresh AppDomain: it meets that load itself, not what an earlier test
+        // left of it (Mono fails a type once per domain).
+        static void SoComWpf(CrossAppDomainDelegate trabalho)
         {
-            var e = Assert.ThrowsAny<Exception>(trabalho);
-            Assert.True((e is FileNotFoundException || e is TypeLoadException) && e.Message.Contains("Presentation"), e.ToString());
+            AppDomain dominio = AppDomain.CreateDomain("wpf", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var e = Assert.ThrowsAny<Exception>(() => dominio.DoCallBack(trabalho));
+                Assert.True((e is FileNotFoundException || e is TypeLoadException) && e.Message.Contains("Presentation"), e.ToString());
+            }
+            finally { AppDomain.Unload(dominio); }
         }
+
+        static void RenovarPix() { TesteRenovarPix.Rodar(Relatorios.Novo(), Path.GetTempPath()); }
+        static void Suporte() { TesteSuporte.Rodar(Relatorios.Novo()); }
+        static void AvisoNaTela() { AvisoMago.Testar(Relatorios.Novo(), false); }
+        static void Canto() { CantoDaTela.Testar(Relatorios.Novo()); }
+        static void FaixaJogo() { FaixaDeJogo.Testar(Relatorios.Novo()); }
+        static void JanelaTeste() { Diagnostico.JanelaTeste(); }
+        static void Tray() { Bandeja.Rodar(new[] { "--bandeja" }); }
+        static void VigiaDeAvisos() { Avisos.RodarVigia(); }
 
         // --teste-renovar-pix (Pix window), --teste-suporte (support window), --teste-aviso-mago,
         // --teste-canto, --teste-faixa-de-jogo (corner notices), --janela-teste, --bandeja
         [Fact]
         public void TrabalhosDeJanelaParamNoWpf()
         {
-            SoComWpf(() => TesteRenovarPix.Rodar(Relatorios.Novo(), dados));
-            SoComWpf(() => TesteSuporte.Rodar(Relatorios.Novo()));
-            SoComWpf(() => AvisoMago.Testar(Relatorios.Novo(), false));
-            SoComWpf(() => CantoDaTela.Testar(Relatorios.Novo()));
-            SoComWpf(() => FaixaDeJogo.Testar(Relatorios.Novo()));
-            SoComWpf(() => Diagnostico.JanelaTeste());
-            SoComWpf(() => Bandeja.Rodar(new[] { "--bandeja" }));
+            SoComWpf(RenovarPix);
+            SoComWpf(Suporte);
+            SoComWpf(AvisoNaTela);
+            SoComWpf(Canto);
+            SoComWpf(FaixaJogo);
+            SoComWpf(JanelaTeste);
+            SoComWpf(Tray);
         }
 
         // Renewing by Pix asks the licence server: refused there, there is no plan and no Pix,
@@ -204,7 +220,7 @@ namespace CydaZo.Testes
             Novidade n;
             using (var s = SiteComVersaoNova(out n))
             {
-                SoComWpf(() => Avisos.RodarVigia());
+                SoComWpf(VigiaDeAvisos);
             }
         }
 
