@@ -40,7 +40,6 @@ namespace CydaZo
             public string Tipo = "", Titulo = "", Detalhe = "", Botao = "";
             // Só os achados de Hz têm tela (e o botão que troca a taxa dela).
             public Tela Tela;
-            public int Peso;
         }
 
         // Folga para arredondamento: 2666 a 2667 não é rodar acima nem abaixo.
