@@ -77,6 +77,9 @@ namespace CydaZo
         public AjusteVM(Ajuste a) { Ajuste = a; }
 
         public string Nome { get { return Ajuste.Nome; } }
+        public string Titulo { get { return Ajuste.Nome; } }
+        public string Chave { get { return Ajuste.Id; } }
+        public bool Arriscado { get { return Ajuste.Risco == Risco.Arriscado; } }
         public string Explicacao { get { return Ajuste.Explicacao; } }
         public Visibility ReinicioVisivel { get { return Ajuste.PedeReinicio ? Visibility.Visible : Visibility.Collapsed; } }
         public string RiscoTexto { get { return Ajuste.Risco == Risco.Seguro ? "SEGURO" : (Ajuste.Risco == Risco.Moderado ? "MODERADO" : "ARRISCADO"); } }

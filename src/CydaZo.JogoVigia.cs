@@ -163,7 +163,7 @@ namespace CydaZo
 
         // Os jogos que o Magômetro conhece sem ninguém pedir. O que a pessoa acrescentar
         // na configuração vale junto com estes.
-        private static readonly string[] Padrao = new[] {
+        internal static readonly string[] Padrao = new[] {
             "gta5.exe", "gta5_enhanced.exe", "gtavlauncher.exe",
             "fivem.exe", "fivem_gtaprocess.exe", "fivem_b2802_gtaprocess.exe", "fivem_b3095_gtaprocess.exe",
             "redm.exe", "rdr2.exe",

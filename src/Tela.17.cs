@@ -38,10 +38,10 @@ namespace CydaZo
             if (!admin) { await PedirAdmin(); return; }
             string texto = "Vou instalar pelo Windows Update:\n\n" + string.Join("\n", sel.Select(v => "•  " + v.Nome + "   " + v.Datas)) + "\n\nAntes eu crio um ponto de restauração do Windows. A tela pode piscar enquanto o driver troca. Alguns drivers pedem para reiniciar o PC.";
             if (!await Perguntar("Atualizar drivers", texto, "INSTALAR", "Cancelar")) return;
-            DriversResultado res = null; string erro = null;
+            Drivers.ResultadoInstalacao res = null; string erro = null;
             // The install runs on a worker with a limit of 1800. When Trabalhar returns false, the
             // run was aborted and no result is shown.
-            if (!await Trabalhar("INSTALANDO DRIVERS", c => res = SensoresIA.InstalarDrivers(c, sel.Select(v => v.UpdateID).ToList(), out erro), null, 1800)) return;
+            if (!await Trabalhar("INSTALANDO DRIVERS", c => res = Drivers.Instalar(sel.Select(v => v.Oferta).ToList(), c.Log), null, 1800)) return;
             // A cancellation comes back through the out error as "cancelado" and ends without a
             // message.
             if (erro == "cancelado") return;

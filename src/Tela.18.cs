@@ -115,7 +115,7 @@ namespace CydaZo
             bool simulacao = ChkSimulacao.IsChecked == true;
             if (ModoJogo.Ativo())
             {
-                if (!await Trabalhar("DESATIVANDO MODO JOGO", c => ModoJogo.Revert(c, Passo), null, 1000)) return;
+                if (!await Trabalhar("DESATIVANDO MODO JOGO", c => ModoJogo.Desativar(c, Passo), null, 1000)) return;
                 AtualizarModoJogoUi();
                 await Avisar(simulacao ? "Simulação concluída" : "Modo Jogo desligado",
                     simulacao ? "Nada foi mudado. O terminal mostra cada passo."

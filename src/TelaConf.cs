@@ -136,7 +136,7 @@ namespace CydaZo
                 Passo("Concluído", 1, 1);
             }, null, 800);
             if (erro != null) Popup("Não deu para instalar", erro, ("OK", null, "", null));
-            else if (res != null) Popup("Drivers instalados", "Instalei " + res.Instalados + " driver(es)." + (res.Bloqueados.Count > 0 ? "\nFicaram de fora: " + string.Join(", ", res.Bloqueados) + (res.PrecisaReiniciar ? " — vai ser preciso reiniciar o PC." : "") : ""), ("OK", null, "", null));
+            else if (res != null) Popup("Drivers instalados", "Instalei " + res.Ok + " driver(es)." + (res.Erros.Count > 0 ? "\nFicaram de fora: " + string.Join(", ", res.Erros) + (res.Reiniciar ? " — vai ser preciso reiniciar o PC." : "") : ""), ("OK", null, "", null));
             // Searches again so installed drivers drop out of the list.
             await ProcurarDrivers();
         }

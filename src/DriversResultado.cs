@@ -1,5 +1,0 @@
-// Shell: no file of the first commit holds DriversResultado; issue 4 writes it from its callers.
-namespace CydaZo
-{
-    public class DriversResultado { }
-}
