@@ -1,5 +1,12 @@
-// Shell: no file of the first commit holds AlertaDrivers; issue 4 writes it from its callers.
+using System.IO;
+
 namespace CydaZo
 {
-    public class AlertaDrivers { }
+    /// <summary>O aviso de driver antigo: ligado enquanto a marca existe na pasta de dados.</summary>
+    public static class AlertaDrivers
+    {
+        static string Arq { get { return Path.Combine(Sistema.PastaDados, "alerta-drivers.txt"); } }
+
+        public static bool Ligado() { return File.Exists(Arq); }
+    }
 }

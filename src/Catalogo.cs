@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.Win32;
 
 namespace CydaZo
 {
@@ -43,7 +44,8 @@ namespace CydaZo
             l.Add(A("v.animacoes", "Visual", "Desligar animações e efeitos visuais",
                 "Janelas abrem e fecham na hora, sem animação. O Windows fica com cara mais simples.", Risco.Seguro, false,
                 RegPasso.Dword(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Explorer\VisualEffects", "VisualFXSetting", 2),
-                RegPasso.Dword(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "TaskbarAnimations", 0)));
+                RegPasso.Dword(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "TaskbarAnimations", 0),
+                new RegPasso { Caminho = @"HKCU\Control Panel\Desktop\WindowMetrics", Nome = "MinAnimate", Valor = "0", Tipo = RegistryValueKind.String }));
             l.Add(A("v.transparencia", "Visual", "Desligar a transparência",
                 "Barra de tarefas e menu Iniciar sem o efeito de vidro, que gasta a placa de vídeo.", Risco.Seguro, false,
                 RegPasso.Dword(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize", "EnableTransparency", 0)));
