@@ -140,6 +140,8 @@ namespace CydaZo
                 case "DNS": Ferramentas.RestaurarDns(foto, c); break;
                 case "NETPM":
                 case "USBPM": RedeEnergiaPasso.Restaurar(foto, c); break;
+                case "BCD": BcdPasso.Restaurar(p[1], foto, c); break;
+                case "PLANO": PlanoEnergiaPasso.Restaurar(foto, c); break;
                 default: throw new InvalidOperationException("não sei desfazer a anotação " + chave);
             }
             if (!c.Simulacao) Remover(chave);

@@ -76,10 +76,8 @@ namespace CydaZo
 
         public void Reverter(Contexto c)
         {
-            string foto = Backup.Pegar(Chave);
-            if (foto == null) { c.Log("  nada a desfazer no boot " + nome + " (o programa não mudou isso)"); return; }
-            Restaurar(nome, foto, c);
-            if (!c.Simulacao) Backup.Remover(Chave);
+            if (!Backup.Tem(Chave)) { c.Log("  nada a desfazer no boot " + nome + " (o programa não mudou isso)"); return; }
+            Backup.Restaurar(Chave, c);
         }
 
         /// <summary>Volta a opção ao que a foto do backup diz: "ausente" apaga, outro valor grava.</summary>

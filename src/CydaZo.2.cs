@@ -292,9 +292,6 @@ namespace CydaZo
         /// </summary>
         public string Detalhe { get { return Oferta.ClasseLegivel + (string.IsNullOrEmpty(Oferta.Fabricante) ? "" : "  ·  " + Oferta.Fabricante) + (Oferta.TamanhoMb >= 0.1 ? "  ·  " + Oferta.TamanhoMb.ToString("0.0") + " MB" : ""); } }
         public string Datas { get { return Oferta.DataAtual.ToString("dd/MM/yyyy") + "  →  " + Oferta.DataNova.ToString("dd/MM/yyyy"); } }
-        /// <summary>Dias desde o driver instalado; -1 quando a data não é conhecida.</summary>
-        public int Dias { get { return Oferta.DataAtual == DateTime.MinValue ? -1 : (int)(DateTime.Now - Oferta.DataAtual).TotalDays; } }
-        public string Idade { get { return Drivers.Idade(Dias); } }
         public string IdAutomacao { get { return "Driver:" + Oferta.Aparelho; } }
 
         public bool Marcado

@@ -14,36 +14,6 @@ namespace CydaZo
         /// <summary>Driver de vídeo de mais de um ano.</summary>
         public const int DiasVideoVelho = 365;
 
-        /// <summary>Driver sem atualizar há mais que isto entra no aviso de antigo.</summary>
-        public const int AntigoDias = DiasVideoVelho;
-
-        /// <summary>Há quanto tempo, em palavras: "2 anos", "5 meses", "12 dias".</summary>
-        public static string Idade(int dias)
-        {
-            if (dias < 0) return "tempo desconhecido";
-            if (dias >= 365) { int anos = dias / 365; return anos + (anos == 1 ? " ano" : " anos"); }
-            if (dias >= 30) { int meses = dias / 30; return meses + (meses == 1 ? " mês" : " meses"); }
-            return dias + (dias == 1 ? " dia" : " dias");
-        }
-
-        /// <summary>A busca no Windows Update sem registro: a lista, ou null e o motivo.</summary>
-        public static (List<DriverOferta>, string) Consultar()
-        {
-            try { return (Procurar(null), ""); }
-            catch (Exception e) { return (null, e.Message); }
-        }
-
-        /// <summary>O nome da placa de vídeo deste PC; vazio quando não dá para ler.</summary>
-        public static string PlacaDeVideo()
-        {
-            try
-            {
-                List<VideoDriver> v = Videos();
-                return v.Count == 0 ? "" : v[0].Nome;
-            }
-            catch { return ""; }
-        }
-
         /// <summary>Cria um objeto COM tardiamente (late binding): sem nenhuma referência a DLL COM no projeto.</summary>
         private static object Criar(string progId)
         {

@@ -520,8 +520,8 @@ namespace CydaZo
                 E<Border>("MaisAntigo").Visibility = Visibility.Visible;
                 // Only the three oldest are named in the extra line, which appears only when more
                 // than three are old.
-                var certos = mais.Take(3).Select(v => v.Nome + " (" + v.Idade + ")");
-                E<TextBlock>("MaisAntigoTexto").Text = "Atenção: " + (mais.Count == 1 ? "1 driver não é atualizado" : mais.Count + " drivers não são atualizados") + " há mais de " + Drivers.AntigoDias + " dias. O mais antigo é o " + mais[0].Nome + ", sem atualizar há " + Drivers.Idade(mais[0].Dias) + "."
+                var certos = mais.Take(3).Select(v => v.Driver.Nome + " (" + v.Idade + ")");
+                E<TextBlock>("MaisAntigoTexto").Text = "Atenção: " + (mais.Count == 1 ? "1 driver não é atualizado" : mais.Count + " drivers não são atualizados") + " há mais de " + Drivers.AntigoDias + " dias. O mais antigo é o " + mais[0].Driver.Nome + ", sem atualizar há " + Drivers.Idade(mais[0].Dias) + "."
                     + (antigos.Count <= 3 ? "" : "\n\nÉ quem mais precisa de atualização quando o jogo começa a engasgar caso não dar.") + (antigos.Count <= 3 ? "" : "\nOutros da lista: " + string.Join("; ", certos) + "."
                     + "\n\nO der certo antigo trava o Windows, quando começa a engasgar verifique se algum dos antigos é recente.");
             }
