@@ -219,6 +219,7 @@ namespace CydaZo
                 string p = Environment.GetFolderPath(f);
                 if (!string.IsNullOrEmpty(p)) l.Add(p.TrimEnd('\\', '/'));
             }
+            l.Add(Path.GetTempPath().TrimEnd('\\', '/'));
             return l;
         }
 
