@@ -198,7 +198,6 @@ namespace CydaZo
         {
             try
             {
-                if (p.Protegido) return (false, p.Nome + " é protegido: " + p.Motivo + ".");
                 ResultadoDesinstalacao r = Desinstalar(p, new Contexto { Saida = l => { } });
                 return r.Sucesso ? (true, p.Nome + " foi desinstalado.")
                     : (false, p.Nome + " ainda aparece no Windows. Se o desinstalador foi cancelado ou pediu para reiniciar, confira depois.");
