@@ -57,26 +57,34 @@ namespace CydaZo
             barraCaixa = (FrameworkElement)nomear("BarraCaixa");
             rodape = (FrameworkElement)nomear("Rodape");
             barra = (Border)nomear("Barra");
-            Janela = new Window
+            Janela = JanelaPorCima("Mago Booster teste de FPS", raiz);
+            Janela.SizeChanged += (s, a) => Posicionar();
+            CantoDaTela.ManterPorCima(Janela);
+            fechar = new DispatcherTimer();
+            fechar.Tick += (s, a) => { fechar.Stop(); Esconder(); };
+        }
+
+        // Janela por cima de tudo que nao pega clique, nao rouba o foco e fica fora da barra de
+        // tarefas (o recado do Alt+B e o HUD).
+        internal static Window JanelaPorCima(string titulo, object conteudo)
+        {
+            Window janela = new Window
             {
-                Title = "Mago Booster teste de FPS", WindowStyle = WindowStyle.None, AllowsTransparency = true,
+                Title = titulo, WindowStyle = WindowStyle.None, AllowsTransparency = true,
                 Background = Brushes.Transparent, Topmost = true, ShowInTaskbar = false, ShowActivated = false,
                 ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.WidthAndHeight, Focusable = false,
                 IsHitTestVisible = false, WindowStartupLocation = WindowStartupLocation.Manual, Left = -10000, Top = -10000,
-                Content = raiz
+                Content = conteudo
             };
-            Janela.SourceInitialized += (s, a) =>
+            janela.SourceInitialized += (s, a) =>
             {
-                IntPtr h = new WindowInteropHelper(Janela).Handle;
+                IntPtr h = new WindowInteropHelper(janela).Handle;
                 // Extended window style index -20; adds click-through, layered, tool-window and
                 // no-activate flags so the overlay never takes focus, mouse input or a taskbar
                 // entry, and OR keeps the styles WPF already set.
                 SetWindowLong(h, -20, GetWindowLong(h, -20) | 0x20 | 0x80000 | 0x80 | 0x08000000);
             };
-            Janela.SizeChanged += (s, a) => Posicionar();
-            CantoDaTela.ManterPorCima(Janela);
-            fechar = new DispatcherTimer();
-            fechar.Tick += (s, a) => { fechar.Stop(); Esconder(); };
+            return janela;
         }
 
         public void Medindo(string t, string corpo, double fracao, string restante)

@@ -23,8 +23,6 @@ namespace CydaZo
 
         [DllImport("user32.dll", EntryPoint = "GetWindowLong")]
         private static extern int GetWindowLong(IntPtr h, int i);
-        [DllImport("user32.dll", EntryPoint = "SetWindowLong")]
-        private static extern int SetWindowLong(IntPtr h, int i, int v);
         [DllImport("user32.dll")]
         private static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll")]
@@ -55,20 +53,7 @@ namespace CydaZo
             faixaTexto = new TextBlock { Foreground = Brushes.White, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center };
             faixa = new Border { Background = new SolidColorBrush(Color.FromRgb(220, 38, 38)), Padding = new Thickness(8, 3, 8, 3), Margin = new Thickness(0, 6, 0, 0), CornerRadius = new CornerRadius(4), Child = faixaTexto, Visibility = Visibility.Collapsed };
             moldura = new Border { CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 6, 10, 6) };
-            Janela = new Window
-            {
-                Title = "Mago Booster HUD", WindowStyle = WindowStyle.None, AllowsTransparency = true,
-                Background = Brushes.Transparent, Topmost = true, ShowInTaskbar = false, ShowActivated = false,
-                ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.WidthAndHeight, Focusable = false,
-                IsHitTestVisible = false, WindowStartupLocation = WindowStartupLocation.Manual, Left = -10000, Top = -10000,
-                Content = moldura
-            };
-            Janela.SourceInitialized += (s, a) =>
-            {
-                // Clique atravessa (0x20), camada (0x80000), janela de ferramenta (0x80), sem ativar (0x08000000).
-                IntPtr h = new WindowInteropHelper(Janela).Handle;
-                SetWindowLong(h, -20, GetWindowLong(h, -20) | 0x20 | 0x80000 | 0x80 | 0x08000000);
-            };
+            Janela = AvisoNaTela.JanelaPorCima("Mago Booster HUD", moldura);
             Janela.SizeChanged += (s, a) => Posicionar();
             CantoDaTela.ManterPorCima(Janela);
             relogio = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
