@@ -44,7 +44,7 @@ public partial class Tela {
   /// Returns false only when nothing ran: another job is busy or undo notes cannot be written. An
   /// exception inside the work is logged and still returns true.
   /// </summary>
-  public async Task<bool> Trabalhar(string titulo, Action<Contexto> trabalho, Func<Task> depois, int minimoMs) {
+  public async Task<bool> Trabalhar(string titulo, Action<Contexto> trabalho, Func<Task> depois = null, int minimoMs = 800) {
     if (ocupado) return false;
     Contexto c = new Contexto();
     c.Simulacao = ChkSimulacao.IsChecked == true;

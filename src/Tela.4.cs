@@ -88,43 +88,6 @@ namespace CydaZo
             _ = ProcurarAtualizacao();
         }
 
-        async Task ProcurarAtualizacao()
-        {
-            List<Novidade> todas = null;
-            try
-            {
-                await AutoAtualizacao.RetomarPendenteAsync();
-                todas = await AutoAtualizacao.NovidadesDesdeAsync(Versao.Atual);
-                // Only the last item of the list is used. An empty list means there is no news and
-                // the method leaves early.
-                var n = todas.Count == 0 ? null : todas[todas.Count - 1];
-                if (n == null) return;
-                Comunidade.AtualizarSelo(n.Vitrine);
-                Recompensa.DesdeProGris = n.DesdeProGris;
-                await Recompensa.RecontarAsync();
-                AtualizarPilulaLicenca();
-                // With automatic updates off, the steps above still run but the notice is not
-                // shown.
-                if (!AutoAtualizacao.Automatica) return;
-
-                string sobre = n.Sobre == "" ? "" : "✨  " + n.Sobre + "\n";
-                Avisos.Mostrar("Novidade no Mago Booster — v" + n.Versao,
-                    "Já estou atualizando pra ficar maneiro pra você!\n\n" + sobre +
-                    "Você não precisa fazer nada: o MAgo baixa e troca sozinho quando fechar e abrir o aplicativo.\n\nNão precisa mandar ele fechar.");
-            }
-            catch (Exception erro) { Check.Falha(erro, "Tela.cs:v1_3"); }
-            // This is a separate try, so a failure in the update stage still lets this run. In
-            // that case todas may still be null.
-            try
-            {
-                var m = await Torpedos.Conferir(todas, Memoria.ConferirLimpeza);
-                // Both null and an empty string mean there is nothing to show.
-                if (m != null && m != "")
-                    Avisos.Mostrar("Novidade no Mago Booster", m);
-            }
-            catch (Exception erro) { Check.Falha(erro, "Tela.cs:v1_4"); }
-        }
-
         static string TextoDaAtualizacao(Novidade n)
         {
             string texto = "A versão " + n.Versao + " do Mago Booster está pronta.";
@@ -235,83 +198,6 @@ namespace CydaZo
                 AtualizarPilulaLicenca();
                 if (precisaFechar) Janela.Close();
             });
-        }
-
-        async Task RemoverChave()
-        {
-            CheckupJogos.Achado estrangeiro = null;
-            // The lookup runs off the UI thread. Only the first match is used in the warning.
-            await Task.Run(() => estrangeiro = Eventos.ChaveDeOutro().FirstOrDefault());
-            string aviso = estrangeiro == null ? "" :
-                "\n\nA otimização de detalhes gráficos deste PC veio da chave " + estrangeiro.Detalhe + "." +
-                " O aplicativo leva a sua; suas otimizações ficam aplicadas.";
-            if (!Confirmar("Remover a chave?", "O MAgo para de procurar atualização e readaptação sozinho deste PC, e a sua conta deixa de ser avisada na hora que ele aberta." + aviso)) return;
-
-            string minha = Licenciamento.ChaveExibida();
-            ProcessStartInfo info;
-            try
-            {
-                info = new ProcessStartInfo(Licenciamento.CaminhoApp, "--remover-licenca")
-                {
-                    UseShellExecute = true,
-                    WorkingDirectory = Sistema.PastaApp
-                };
-                // Asks for elevation only when this instance runs as admin. Otherwise the child
-                // starts at the same level.
-                if (admin) info.Verb = "runas";
-            }
-            catch (Exception erro)
-            {
-                Check.Falha(erro, "Tela.cs:v1_8");
-                Avisar("Remover chave", "Não consegui fechar o PC neste compilador. A desinstalação confirma-o na próxima abertura.", false);
-                return;
-            }
-            try { Process.Start(info); }
-            catch (System.ComponentModel.Win32Exception)
-            {
-                Avisar("Remover chave", "Precisamos da sua autorização para fechar o PC antes de apagar a chave. Tente de novo e clique em Sim.", false);
-                return;
-            }
-            catch (Exception erro) { Check.Falha(erro, "Tela.cs:v1_9"); Avisar("Remover chave", "Não consegui pedir para fechar o PC. Vamos mantê-la ativa.", false); return; }
-
-            // Waits up to 12 s, polling every 500 ms, for the other process to change the key on
-            // display. That is about 24 polls. Process.Start returns without waiting for that
-            // process to finish.
-            var fim = DateTime.Now.AddSeconds(12);
-            while (DateTime.Now < fim)
-            {
-                Estado.Sync();
-                // The key is compared ignoring case, so a key that only differs in case counts as
-                // the same key and is not taken as removed.
-                if (!string.Equals(Licenciamento.ChaveExibida(), minha, StringComparison.OrdinalIgnoreCase)) break;
-                await Task.Delay(500);
-            }
-            // Tested again after the loop because the loop also ends when time runs out. Only a
-            // key that really changed lets the cleanup below run.
-            if (string.Equals(Licenciamento.ChaveExibida(), minha, StringComparison.OrdinalIgnoreCase))
-            {
-                Avisar("Remover chave", "Não confirmei que o PC fechou. A sua chave continua ativa; tente de novo com o Mago aberto.", false);
-                return;
-            }
-            Licenciamento.Estado depois;
-            // If the online check throws, the local state is used, so licAtual is still set and
-            // the cleanup still runs.
-            try { depois = await Licenciamento.ConferirAsync(); }
-            catch (Exception erro) { Check.Falha(erro, "Tela.cs:v1_10"); depois = Licenciamento.Atual(); }
-            licAtual = depois.Tipo;
-            FecharAtivacao();
-            Set("Ligado o meu jeito");
-            E<TextBlock>("BlindagemEstado").Text = "";
-            Streamladding.AplicarBarra(null);
-            Streamladding.AplicarCartao(null);
-            Filtrando.AplicarBarra(null);
-            Filtrando.AplicarCartao(null, null);
-            Legendas.AplicarBarra(null);
-            Sombras.Escutar(false);
-            OCGames.AplicarBarra(null);
-            AtualizarPilulaLicenca();
-            AtualizarDesfoque();
-            Avisar("Remover chave", "A sua chave registrada neste PC foi removida pelo --remover-licenca, e as otimizações desse PC foram colocadas no ar.", false);
         }
 
         /// <summary>
@@ -564,21 +450,6 @@ namespace CydaZo
             }
         }
 
-        async Task DescobrirLento()
-        {
-            // Passing null first shows the waiting header while the analysis runs off the UI
-            // thread.
-            MontarLento(null);
-            var causas = await Task.Run(() => Diagnostico.PiçosDoLento());
-            MontarLento(causas);
-        }
-
-        async Task ResolverCausa(Causa c)
-        {
-            // Ajuste names that don't parse are ignored without any message.
-            if (Enum.TryParse(c.Ajuste, out Ajuste ajuste)) await AplicarUm(ajuste);
-        }
-
         void FecharAtivacao()
         {
             LicencaTela.Visibility = Visibility.Collapsed;
@@ -695,17 +566,6 @@ namespace CydaZo
             RelLista.ItemsSource = Relatorio.RelatoriosGerados().Select(c => new RelatorioVM(c)).ToList();
         }
 
-        async Task IniciarAtendimento()
-        {
-            try
-            {
-                Relatorio.IniciarAtendimento(RelCliente.Text, RelTelefone.Text, RelObs.Text);
-                AtualizarRelatorioUi(preencherCampos: true);
-                Log("Atendimento iniciado: " + Valor(RelCliente.Text, "sem nome"));
-            }
-            catch (Exception erro) { Check.Falha(erro, "Tela.cs:v1_25"); Avisar("Relatório", "Não consegui iniciar este atendimento.\nMotivo: " + erro.Message, false); }
-        }
-
         async Task FinalizarAtendimento()
         {
             Atendimento atendimento = Relatorio.AtendimentoAtual();
@@ -721,16 +581,5 @@ namespace CydaZo
             Log("Relatório gerado: " + caminho);
         }
 
-        async Task CancelarAtendimento()
-        {
-            if (Relatorio.AtendimentoAtual() == null) return;
-            if (!Confirmar("Cancelar o atendimento atual?", "O relatório não será gerado. As otimizações feitas neste PC continuam no sistema.")) return;
-            // Only the owner, or someone allowed to delete reports, can cancel. Everyone else
-            // keeps the open visit.
-            if (!Licenciamento.EhDono() && !Licenciamento.PodeApagarRelatorio()) { Avisar("Relatório", "O Mago Grátis deixa a medição tirar o PC de novo, mas o relatório não apaga depois: a medição antiga é que comprova o que você entregou. O fabricante e quem tem a chave paga apagam.", false); return; }
-            Relatorio.CancelarAtendimentoAtual();
-            AtualizarRelatorioUi(preencherCampos: false);
-            Log("Atendimento cancelado.");
-        }
     }
 }

@@ -19,9 +19,6 @@ namespace CydaZo
 {
     // ============================================================ TELA 3: TRATAR O DISCO
     public partial class Tela {
-        private async Task AnalisarDisco(){
-            AnalisarDiscoTela.RodarNaFerramenta(this, analise, (no) => MostrarPasta(no));
-        }
 
         private void MostrarPasta(NoPasta no){
             if (analise == null) return;
@@ -69,35 +66,6 @@ namespace CydaZo
         }
 
         // ----------------------------------------------------------------- TELA 4: PROGRAMAS
-        private async Task CarregarProgramas(){
-            // The icon cache is cleared first so a reload picks up icons that changed since the
-            // last listing.
-            Desinstalador.LimparCacheIcones();
-            ListaProgramas.ItemsSource = null;
-            ProgramasResumo.Text = "lendo os programas instalados e os tamanhos...";
-            var lista = await Task.Run(() => Desinstalador.Listar(true));
-            todosProgramas = lista.Select(p => new DesinstVM(p, this)).ToList();
-            FiltrarProgramas();
-            // Icons are loaded in the background after the list is already shown, so a slow icon
-            // never delays the list.
-            _ = Task.Run(() => {
-                var miniaturas = new Dictionary<string, ImageSource>(StringComparer.OrdinalIgnoreCase);
-                foreach (var p in lista) {
-                    var imagem = IconeDoPrograma(p);
-                    if (imagem != null) miniaturas[p.Chave] = imagem;
-                }
-                // Images are applied on the UI thread in one batch; they are keyed by program key,
-                // so a list reloaded in the meantime still gets matching icons, and nothing is
-                // dispatched when no icon was found.
-                if (miniaturas.Count > 0) Janela.Dispatcher.BeginInvoke(new Action(() => {
-                    // The list may have been cleared before this runs; then the icons are dropped.
-                    if (todosProgramas == null) return;
-                    foreach (var vm in todosProgramas)
-                        if (miniaturas.TryGetValue(vm.Programa.Chave, out var img)) { vm.Prog.Imagem = img; vm.Atualizar(); }
-                }));
-            });
-        }
-
         private static ImageSource IconeDoPrograma(ProgramaInstalado p){
             try {
                 using (var icone = Desinstalador.AbrirIcone(Desinstalador.CaminhoDoIcone(p))) {
@@ -183,22 +151,6 @@ namespace CydaZo
         }
 
         // ------------------------------------------------------ TELA 4b: SOBRA DAS DESINSTALAÇÕES
-        private async Task CarregarSobras(){
-            E<ItemsControl>("ListaSobras").ItemsSource = null;
-            E<FrameworkElement>("SobrasVazio").Visibility = Visibility.Collapsed;
-            E<TextBlock>("SobrasResumo").Text = "caçando os rastros dos programas que você desinstalou...";
-            AtualizarChaveSobrasAviso();
-            var nocivos = new List<string>();
-            var achados = await Task.Run(() => SobrasAutomaticas.ColetarSobrasDaFerramenta(nocivos));
-            // A null result leaves the screen in its loading state with no list.
-            if (achados == null) return;
-            sobrasVm = achados.Select(s => new SobraVM(s, this)).ToList();
-            sobrasQuarentena = QuarentenaSobras.Carregar();
-            RenderizarQuarentena();
-            MostrarListaSobras();
-            if (nocivos.Count > 0) Dialogo.Mostrar("Sobra ruim escondida", SobrasAutomaticas.MensagemNocivos());
-        }
-
         private void AtualizarChaveSobrasAviso(){
             E<Button>("BtSobrasAviso").Content = "Avisar ao desinstalar: " + (VigiaDesinstalacao.Ligado() ? "LIGADO" : "DESLIGADO");
         }
@@ -260,24 +212,6 @@ namespace CydaZo
             RenderizarQuarentena();
             await CarregarSobras();
             Dialogo.Mostrar("Restaurado", o);
-        }
-
-        private async Task CarregarAtualizacoes(){
-            var (pacotes, erro) = await Task.Run(() => Atualizador.PacotesComVersaoNova());
-            // "naoencontrado" means winget is missing; it is installed and the check is retried
-            // once in the callback instead of showing an error.
-            if (erro == "naoencontrado") {
-                await Winget.BaixarAgora(Janela, E<TextBlock>("AtualResumo"), null, async () => {
-                    var r = await Task.Run(() => Atualizador.PacotesComVersaoNova());
-                    // The retry shows the list only when it ran with no error; otherwise it shows
-                    // the error text.
-                    if (r.erro == "" && r.pacotes != null) MostrarAtualizacoes(r.pacotes);
-                    else AtualResumo.Text = "" + (r.erro == "naoencontrado" ? "o App Installer não foi instalado" : r.erro);
-                });
-                return;
-            }
-            if (erro != "") AtualResumo.Text = "não consegui olhar " + erro;
-            else MostrarAtualizacoes(pacotes);
         }
 
         private void MostrarAtualizacoes(List<PacoteAtualizacao> pacotes){

@@ -207,76 +207,6 @@ namespace CydaZo
                 c.Checked += h; c.Unchecked += h;
             }
         }
-        private async Task CarregarApps()
-        {
-            AppsGrupos.Children.Clear();
-            listaApps = new System.Collections.Generic.List<AppVM>();
-            var aberto = await Task.Run(() => ModoJogo.ProgramasAbertos());
-
-            string ultimoNome = null;
-            foreach (var a in aberto)
-            {
-                string nome = a.Nome;
-
-                // Agrupa os aplicativos com o mesmo nome sob um mesmo título
-                if (nome != ultimoNome)
-                {
-                    var tituloGrupo = new TextBlock
-                    {
-                        Text = nome.ToUpper(),
-                        FontSize = 11.5,
-                        FontWeight = FontWeights.SemiBold,
-                        Foreground = Cores.Ciano,
-                        Margin = new Thickness(0, 12, 0, 5),
-                        FontFamily = (FontFamily)Janela.FindResource("Corpo")
-                    };
-                    AppsGrupos.Children.Add(tituloGrupo);
-                    ultimoNome = nome;
-                }
-
-                var vm = new AppVM
-                {
-                    App = a,
-                    Marcado = cfgJogo.Apps.Contains(System.IO.Path.GetFileName(a.Exe))
-                };
-                listaApps.Add(vm);
-
-                var border = new Border
-                {
-                    Background = (Brush)Janela.FindResource("Card"),
-                    BorderBrush = (Brush)Janela.FindResource("Borda"),
-                    BorderThickness = new Thickness(1),
-                    CornerRadius = new CornerRadius(11),
-                    Padding = new Thickness(10, 7, 14, 7),
-                    Margin = new Thickness(0, 3, 0, 3)
-                };
-                var dock = new System.Windows.Controls.DockPanel();
-
-                var chk = new System.Windows.Controls.CheckBox
-                {
-                    IsChecked = vm.Marcado,
-                    VerticalAlignment = VerticalAlignment.Center,
-                    Margin = new Thickness(0, 0, 12, 0)
-                };
-                // The two-way binding keeps vm.Marcado in step with the box; AtualizarResumoApps
-                // and SalvarSelecaoApps read it from there.
-                chk.SetBinding(System.Windows.Controls.CheckBox.IsCheckedProperty, new Binding("Marcado") { Source = vm, Mode = BindingMode.TwoWay });
-                System.Windows.Controls.DockPanel.SetDock(chk, System.Windows.Controls.Dock.Left);
-
-                string detalhes = a.Titulo;
-                if (a.Count > 1) detalhes += "  ·  " + a.Count + " itens";
-
-                var col = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-                col.Children.Add(new TextBlock { Text = detalhes, Foreground = Cores.Cinza, FontSize = 12 });
-
-                dock.Children.Add(chk);
-                dock.Children.Add(col);
-
-                border.Child = dock;
-                AppsGrupos.Children.Add(border);
-            }
-            AtualizarResumoApps();
-        }
         private void SalvarSelecaoApps()
         {
             // Only apps currently listed are added or removed; names saved earlier for programs
@@ -416,30 +346,6 @@ namespace CydaZo
 
         // ---------- trabalho em segundo plano com barra de progresso ----------
 
-        /// <summary>
-        /// Mostra a barra de progresso, roda o trabalho em outra thread e só libera a tela quando ele termina.
-        /// É isso que impede dois botões de fazer a mesma coisa ao mesmo tempo e produzir um resultado metade de um, metade do outro.
-        /// </summary>
-        private async Task<bool> Trabalhar(string titulo, Action<Contexto> trabalho, Func<Task> depois = null, int minimoMs = 800)
-        {
-            MostrarCarregando(titulo);
-            TerminalUltima.Text = "";
-            var progresso = new Contexto(Passo, Log);
-            bool ok = true;
-            try
-            {
-                // Exceptions are caught inside the worker so they mark the run as failed and reach
-                // the log instead of ending the task faulted.
-                await Task.Run(() => { try { trabalho(progresso); } catch (Exception e) { ok = false; Log("  ** " + e.Message); } });
-                if (depois != null) await depois();
-            }
-            catch (Exception e) { ok = false; Log("  ** " + e.Message); }
-            // A failure keeps the overlay visible for 2400 ms so the error lines in the log can be
-            // read.
-            await EsconderCarregando(ok ? minimoMs : 2400);
-            return ok;
-        }
-
         private void MostrarCarregando(string titulo)
         {
             carregandoDesde = DateTime.Now;
@@ -472,20 +378,6 @@ namespace CydaZo
                 // The shown step number is one above atual, so atual counts steps already done.
                 CarregandoContagem.Text = atual >= total ? "concluído" : "etapa " + (atual + 1) + " de " + total;
             });
-        }
-
-        private async Task EsconderCarregando(int minimoMs)
-        {
-            // The overlay stays at least 580 ms after it appeared, so very fast jobs do not flash
-            // on and off.
-            int resta = 580 - (int)(DateTime.Now - carregandoDesde).TotalMilliseconds;
-            if (resta > 0) await Task.Delay(resta);
-            Carregando.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(250)));
-            // The fade lasts 250 ms, but the overlay is collapsed only after minimoMs, so it stays
-            // fully transparent but still visible for the rest of that time.
-            if (minimoMs > 0) await Task.Delay(minimoMs);
-            Carregando.Visibility = Visibility.Collapsed;
-            AtualizarDesfoque();
         }
 
         /// <summary>Mostra um aviso com pergunta e devolve true/false conforme o botão que o usuário tocar.</summary>
