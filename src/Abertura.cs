@@ -1,5 +1,14 @@
-// Shell: no file of the first commit holds Abertura; issue 9 writes it from its callers.
+using System.Threading.Tasks;
+
 namespace CydaZo
 {
-    public class Abertura { }
+    // Tela de abertura: fecha quando a janela principal termina de carregar. Nenhuma parte do
+    // programa abre uma tela de abertura, então não há o que fechar.
+    public static class Abertura
+    {
+        public static Task Terminar()
+        {
+            return Task.CompletedTask;
+        }
+    }
 }

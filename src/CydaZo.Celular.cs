@@ -133,7 +133,7 @@ namespace CydaZo {
                 await this.tela.Inicializar();
                 if (this.pastaCapturas != null)
                 {
-                    await this.tela.TirarCapturas();
+                    await this.tela.CapturarTelas();
                 }
             }
 

@@ -34,7 +34,7 @@ public partial class Tela {
     // at the end of the run.
     await Avisar(ChkSimulacao.IsChecked == true ? "Simulação concluída" : "Limpeza concluída", (ChkSimulacao.IsChecked == true ? "Liberaria " : "Liberado: ") + Maquina.Bytes(total) + ".", false);
     // Re-reads the system after cleaning so the figures shown reflect what was freed.
-    await Trabalhar("ANALISANDO", delegate(Contexto c) { new SistemaFoto(this).Ler(); }, null, 800);
+    await Trabalhar("ANALISANDO", delegate(Contexto c) { RemedirLimpeza(c); }, null, 800);
   }
 
   async System.Threading.Tasks.Task PedirAdmin() {

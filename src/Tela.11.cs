@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -21,7 +22,7 @@ namespace CydaZo
         /// Runs on the UI thread; the same routine applies or reverts the marked tweaks depending
         /// on the flag.
         /// </summary>
-        async void Aplicar(bool aplicar)
+        async Task Executar(bool aplicar)
         {
             if (ocupado) return;
             var sel = ajustes.Where(a => a.Marcado).ToList();
@@ -61,7 +62,7 @@ namespace CydaZo
             await MostrarResultado(res, simular, aplicar);
         }
 
-        async void Otimizar()
+        async Task OtimizacaoRecomendada()
         {
             if (ocupado) return;
             if (!await ExigirLicenca()) return;
@@ -99,7 +100,7 @@ namespace CydaZo
                 Passo("Concluído", total, total);
             });
             if (res.Cancelado) return;
-            await Trabalhar("CONFERINDO", VerificarSistema, async () => await AtualizarEstados());
+            await Trabalhar("CONFERINDO", NadaAFazer, async () => await AtualizarEstados());
             if (simular)
             {
                 await Avisar("Simulação concluída", "Nada foi mudado. Liberaria cerca de " + Maquina.Bytes(liberado) +
@@ -135,42 +136,26 @@ namespace CydaZo
             await Avisar(r.Errados > 0 ? "Concluído com avisos" : "Tudo certo", txt, r.Errados > 0);
         }
 
-        async void Desfazer()
+        void DesfazerChaves(Contexto ctx, List<string> chaves)
         {
-            if (ocupado) return;
-            // A tweak counts as undoable if either of the two saved files exists for its key.
-            var chaves = ajustes
-                .Where(a => File.Exists(Backup.ArqFile(a.Chave)) || File.Exists(Guarda.PastaAjuste(a.Chave) + "\\origem.txt"))
-                .Select(a => a.Chave).ToList();
-            if (chaves.Count == 0)
+            ctx.Log("DESFAZER TUDO" + (ctx.Simulacao ? " (simulação)" : ""));
+            for (int i = 0; i < chaves.Count; i++)
             {
-                await Avisar("Nada para desfazer", "Não há ajustes salvos para voltar ao padrão. " +
-                    "Esse botão desfaz só os ajustes CydaZo; restauração de sistema é outra coisa.", false);
-                return;
+                // The last '|' segment of the key is used as the step label. A key without '|'
+                // shows whole.
+                Passo(chaves[i].Split('|').Last(), i, chaves.Count);
+                // A failure on one key is logged, and the loop moves on to the remaining keys.
+                try { Backup.Restaurar(chaves[i], ctx); }
+                catch (Exception ex) { ctx.Log("  ERRO em " + chaves[i] + ": " + ex.Message); }
             }
-            bool v = await Perguntar("Desfazer tudo", "Vou voltar " + chaves.Count + " ajustes ao padrão que estava neste PC. " +
-                "Se você mudou o valor de algum depois de aplicar, ele é respeitado e não é voltado.", "DESFAZER TUDO", "Cancelar", false);
-            if (!v) return;
-            bool ok = await Trabalhar("DESFAZENDO AJUSTES", ctx =>
-            {
-                ctx.Log("DESFAZER TUDO" + (ctx.Simulacao ? " (simulação)" : ""));
-                for (int i = 0; i < chaves.Count; i++)
-                {
-                    // The last '|' segment of the key is used as the step label. A key without '|'
-                    // shows whole.
-                    Passo(chaves[i].Split('|').Last(), i, chaves.Count);
-                    // A failure on one key is logged, and the loop moves on to the remaining keys.
-                    try { Backup.Restaurar(chaves[i], ctx); }
-                    catch (Exception ex) { ctx.Log("  ERRO em " + chaves[i] + ": " + ex.Message); }
-                }
-                // The system change notice is sent once after all keys, and never in simulation.
-                if (!ctx.Simulacao) Sistema.AvisarMudanca();
-            });
-            // The marks are cleared and the states refreshed only when the work ran to completion.
-            if (!ok) return;
+            // The system change notice is sent once after all keys, and never in simulation.
+            if (!ctx.Simulacao) Sistema.AvisarMudanca();
+        }
+
+        async Task DepoisDeDesfazer()
+        {
             foreach (var a in ajustes) a.Marcado = false;
             await AtualizarEstados();
-            await Avisar("Pronto", "Ajustes revertidos ao estado anterior. Reinicie o PC se algum não voltar na hora.", false);
         }
     }
 }

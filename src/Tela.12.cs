@@ -42,13 +42,13 @@ namespace CydaZo
                 simulacao ? "Nada foi mudado." : "Reinicie o PC para tudo voltar por completo.", false);
         }
 
-        private async Task AtualizarDns()
+        private async Task LerDns()
         {
             string dns = await Task.Run(() => Ferramentas.DnsAtual());
             lblDns.Text = "DNS atual: " + dns;
         }
 
-        private async Task<bool> LiberadoParaMudar()
+        private async Task<bool> ExigirLicenca()
         {
             // Simulation changes nothing, so it needs no licence.
             if (ChkSimulacao.IsChecked == true)

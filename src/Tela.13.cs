@@ -20,7 +20,7 @@ public async void ConferirCheckup()
         // caller.
         try { lista = E<System.Windows.Controls.StackPanel>("CheckupLista"); }
         catch { return; }
-        Func<string, System.Windows.Style> estilo = cir;
+        Func<string, System.Windows.Style> estilo = Estilo;
         // Every call clears the list first, so the header is always the first child and calling it
         // again replaces the "checking..." text instead of stacking a second header.
         Action<string, string, System.Windows.Media.Brush> cabecalho = (titulo, sub, cor) => { lista.Children.Clear(); System.Windows.Controls.Grid g = new System.Windows.Controls.Grid(); g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto }); g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition()); System.Windows.Controls.Border bolha = new System.Windows.Controls.Border { Width = 46, Height = 46, CornerRadius = new System.Windows.CornerRadius(13), Background = Cores.Pincel("#1F22D3EE"), VerticalAlignment = System.Windows.VerticalAlignment.Center, Child = new System.Windows.Controls.TextBlock { Text = "\uE9D9", FontFamily = (System.Windows.Media.FontFamily)Janela.FindResource("Icones"), FontSize = 22, Foreground = Cores.Ciano, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center } }; System.Windows.Controls.StackPanel t = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(16, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center }; t.Children.Add(new System.Windows.Controls.TextBlock { Text = titulo, FontFamily = (System.Windows.Media.FontFamily)Janela.FindResource("Tecnica"), FontSize = 17, FontWeight = System.Windows.FontWeights.SemiBold }); t.Children.Add(new System.Windows.Controls.TextBlock { Text = sub, Foreground = cor, FontSize = 12.5, Margin = new System.Windows.Thickness(0, 3, 0, 0), TextWrapping = System.Windows.TextWrapping.Wrap }); System.Windows.Controls.Grid.SetColumn(t, 1); g.Children.Add(bolha); g.Children.Add(t); lista.Children.Add(g); };
@@ -32,7 +32,7 @@ public async void ConferirCheckup()
         {
             // The readings run off the UI thread; diagnosis and the limit check then run back on
             // it, using the same readings.
-            CheckupJogos.Entrada entrada = await Task.Run(new Func<CheckupJogos.Entrada>(cis));
+            CheckupJogos.Entrada entrada = await Task.Run(new Func<CheckupJogos.Entrada>(ColetarCheckup));
             achados = CheckupJogos.Diagnosticar(entrada);
             limite = CheckupJogos.Limite(entrada);
             pentes = entrada.Memorias;
@@ -41,11 +41,11 @@ public async void ConferirCheckup()
         // These are updated before anything is drawn, so they always match the cards shown below.
         CheckupAchados = achados.Count;
         CheckupLimite = limite == null ? "" : limite.Tipo;
-        AvisarOQueEsperar(achados, limite);
+        AvisarAntesDeOtimizar(achados, limite);
         // Header colour: green when nothing was found, red when at least one finding matches cit,
         // otherwise yellow.
         if (achados.Count == 0) { cabecalho("Check-up para jogos", "✓ Tudo certo: monitor na taxa máxima, cabo na placa de vídeo e memória na velocidade dela.", Cores.Verde); }
-        else if (achados.Any(cit)) { cabecalho("Check-up para jogos", achados.Count == 1 ? "Achamos 1 coisa para arrumar no seu PC:" : "Achamos " + achados.Count + " coisas para arrumar no seu PC:", Cores.Vermelho); }
+        else if (achados.Any(MemoriaAcima)) { cabecalho("Check-up para jogos", achados.Count == 1 ? "Achamos 1 coisa para arrumar no seu PC:" : "Achamos " + achados.Count + " coisas para arrumar no seu PC:", Cores.Vermelho); }
         else { cabecalho("Check-up para jogos", achados.Count == 1 ? "Achamos 1 coisa que está tirando FPS do seu PC:" : "Achamos " + achados.Count + " coisas que estão tirando FPS do seu PC:", Cores.Amarelo); }
         foreach (var ach in achados)
         {
@@ -88,7 +88,7 @@ public async void ConferirCheckup()
         MostrarPentes();
         System.Windows.Controls.Button de = new System.Windows.Controls.Button { Content = "Conferir de novo", Style = estilo("BotaoVidro"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 150, Margin = new System.Windows.Thickness(0, 14, 0, 0) };
         System.Windows.Automation.AutomationProperties.SetName(de, "Conferir o check-up de novo");
-        de.Click += ciu;
+        de.Click += ConferirCheckupClique;
         lista.Children.Add(de);
     }
 

@@ -161,7 +161,7 @@ namespace CydaZo
             // Marked as loaded even when reading failed, so the list is not read again by itself.
             programasCarregados = true;
             if (lista == null) return;
-            todosProgramas = lista.Select(p => new DesinstVM(p)).ToList();
+            todosProgramas = lista.Select(p => NovoDesinstVM(p)).ToList();
             FiltrarProgramas();
             // Os ícones são lidos fora da thread da tela e aplicados depois.
             var vms = todosProgramas.ToList();

@@ -137,12 +137,17 @@ namespace CydaZo
             }, null, 500);
             sobrasCarregadas = true;
             if (achadas == null) return;
-            sobrasVm = achadas.Select(s => new SobraVM(s)).ToList();
+            sobrasVm = achadas.Select(s => NovaSobraVM(s)).ToList();
             sobrasQuarentena = itens;
             AtualizarChaveSobrasAviso();
-            E<ItemsControl>("ListaQuarentena").ItemsSource = itens.Select(q => new QuarentenaVM(q)).ToList();
-            E<FrameworkElement>("QuarentenaVazia").Visibility = itens.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            RenderizarQuarentena();
             MostrarListaSobras();
+        }
+
+        void RenderizarQuarentena()
+        {
+            E<ItemsControl>("ListaQuarentena").ItemsSource = sobrasQuarentena.Select(q => NovaQuarentenaVM(q)).ToList();
+            E<FrameworkElement>("QuarentenaVazia").Visibility = sobrasQuarentena.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>Manda as sobras marcadas para a quarentena (nada é apagado de vez).</summary>

@@ -13,10 +13,10 @@ namespace CydaZo
         async Task Restaura(QuarentenaVM vm)
         {
             if (ocupado) return;
-            Resultado r = null;
+            ResultadoQ r = null;
             await Trabalhar("RESTAURANDO " + vm.Nome.ToUpperInvariant(), delegate (Contexto c)
             {
-                r = Quarentena.Restaurar(c, vm.Id);
+                r = Quarentena.Restaurar(vm.Id, c);
             }, null, 500);
             // r stays null if the worker never ran or threw. That case is reported as a failure
             // with a generic message.

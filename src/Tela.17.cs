@@ -23,7 +23,7 @@ namespace CydaZo
             if (ocupado) return;
             // The list is loaded on first use. If it is still null after loading, the load failed
             // and there is nothing to install.
-            if (listaDrivers == null) { await CarregarDrivers(); if (listaDrivers == null) return; }
+            if (listaDrivers == null) { await ProcurarDrivers(); if (listaDrivers == null) return; }
             List<DriverVM> sel = listaDrivers.Where(v => v.Marcado).ToList();
             if (sel.Count == 0)
             {
@@ -52,10 +52,10 @@ namespace CydaZo
             string m = res.Ok + " de " + sel.Count + " instalados.";
             if (res.Falhas > 0) m += "\n\nNão instalaram:\n" + string.Join("\n", res.Erros.Select(x => "•  " + x)) + "\n\nO detalhe está no terminal.";
             if (res.Reiniciar) m += "\n\nReinicie o PC para terminar.";
-            // The loaded flag is cleared so CarregarDrivers reads again. The installed drivers
+            // The loaded flag is cleared so ProcurarDrivers reads again. The installed drivers
             // then drop off the list before the summary is shown.
             driversCarregados = false;
-            await CarregarDrivers();
+            await ProcurarDrivers();
             await Avisar(res.Falhas == 0 ? "Drivers atualizados" : "Concluído com avisos", m, res.Falhas > 0);
         }
 

@@ -145,10 +145,10 @@ namespace CydaZo
             string t = "Vou fazer:\n" + string.Join("\n", passos);
             if (escolhidos.Count > 0)
             {
-                t += "\n\nE fechar " + escolhidos.Count + " programas (" + Maquina.Bytes(escolhidos.Sum(a => a.Memoria)) + "):\n"
+                t += "\n\nE fechar " + escolhidos.Count + " programas (" + Maquina.Bytes(escolhidos.Sum(RamDoApp)) + "):\n"
                    + string.Join("\n", escolhidos.Select(a => "•  " + a.Nome));
-                // The extra warning shows only when at least one chosen program has a nonzero ID.
-                if (escolhidos.Any(a => a.ID != 0))
+                // The extra warning shows only when at least one chosen program has a window.
+                if (escolhidos.Any(AppTemJanela))
                     t += "\n\nOs que têm janela recebem o pedido normal de fechar: se houver algo sem salvar, eles perguntam antes.";
             }
             if (simulacao) t += "\n\nModo simulação: nada será mudado.";
@@ -186,7 +186,7 @@ namespace CydaZo
             // A null list means the reading did not finish, so the startup list on screen stays as
             // it was.
             if (vms == null) return;
-            foreach (InicioVM vm in vms) vm.PedidoMudanca = AlternarInicio;
+            foreach (InicioVM vm in vms) vm.PedidoMudanca = SalvarInicioAsync;
             listaInicio = vms;
             ListaInicio.ItemsSource = vms;
             AtualizarResumoInicio();

@@ -273,9 +273,10 @@ namespace CydaZo
             }
 
             // Initialisation waits for Loaded so that the visual tree exists first. The splash
-            // screen is closed only after Inicializar finishes.
-            Janela.Loaded += async (s, e) => { await Inicializar(); await Abertura.Terminar(); };
-            Janela.Closing += Fechar;
+            // screen is closed only after Inicializar finishes; with a capture folder the capture
+            // tour runs next.
+            Janela.Loaded += async (s, e) => { await Inicializar(); await Abertura.Terminar(); if (pastaCapturas != null) await CapturarTelas(); };
+            Janela.Closing += new EventosJanela { tela = this, pastaCapturas = pastaCapturas }.Fechando;
         }
 
         /// <summary>
@@ -464,32 +465,11 @@ namespace CydaZo
                 "Exporta o registro inteiro para a pasta Documentos.", true,
                 c => Ferramentas.BackupDoRegistro(c)));
 
-            // This tool passes a null action and wires its own Click. The scan needs the loading
-            // overlay and an internet check first.
+            // This tool passes a null action and wires its own Click: the scan checks the licence
+            // and admin rights first, then runs under the loading overlay.
             var procurar = Ferramenta("\uEA18", "Procurar vírus",
                 "O antivírus do Windows atualiza a lista e varre o PC. De 5 a 15 minutos.", true, null);
-            procurar.Click += async (s, e) =>
-            {
-                var ctx = LogConsole();
-                // The awaited result is false when there is no connection. In that case the
-                // overlay is hidden and the log is closed with "false" before returning.
-                var liberado = CarregarNoLugar(Arquivos.VaciEm, "Procurando vírus...");
-                if (!await liberado)
-                {
-                    Carregando.Visibility = Visibility.Collapsed;
-                    ctx.Log("AVISO", "sem conexão com a internet");
-                    ctx.Fim("false", "sem internet");
-                    // Silencioso is reset on both paths, so later tools log normally again.
-                    ctx.Silencioso = false;
-                    return;
-                }
-
-                // The overlay is hidden and console output is turned back on only after the scan
-                // finishes.
-                await Arquivos.ProcurarVirus(ctx);
-                Carregando.Visibility = Visibility.Collapsed;
-                ctx.Silencioso = false;
-            };
+            procurar.Click += ProcurarVirusClique;
             grupo.Children.Add(procurar);
 
             titulo("MEMÓRIA E SISTEMA");

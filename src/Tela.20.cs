@@ -126,7 +126,7 @@ namespace CydaZo
             Mostrar("Internet para jogos");
             await Task.Delay(400);
             Capturar("11b-internet");
-            await TestarInternet();
+            await FazerTestarInternet();
             await Task.Delay(400);
             Capturar("11c-internet-testado");
             // Redraws the game mode UI, replacing the text and colour that were set by hand above.

@@ -110,7 +110,7 @@ namespace CydaZo
                     Aviso.RegistrarAviso(n.Versao);
                 }
 
-                AvisoDownload.Arrancar(Versao.Atual, "Baixando o Mago Booster");
+                AvisoDownload.Arrancar(VersaoApp.Nome, "Baixando o Mago Booster");
                 await AutoAtualizacao.PrepararInstaladorAsync(n, AvisoDownload.Avanco, AvisoDownload.Fim);
                 // The downloaded version is applied before the window is closed, so closing is
                 // only reached when download and apply did not throw.
@@ -333,31 +333,6 @@ namespace CydaZo
 
         static string ArqAvisoPc { get { return Path.Combine(Sistema.PastaDados, "aviso-pc.txt"); } }
 
-        async void AvisarOQueEsperar(List<CheckupJogos.Achado> achados, CheckupJogos.Achado limite)
-        {
-            try
-            {
-                // Takes the four heaviest findings, highest weight first. Fewer findings give a
-                // shorter list, and none gives an empty one.
-                var piores = achados.OrderByDescending(a => a.Peso).Take(4).Select(a => a.Detalhe).ToList();
-                string lista = "";
-                foreach (string p in piores) lista += "\n• " + p;
-                string cpuQuente = "Sua CPU está QUENTE (" + limite.Detalhe + ").";
-                string cpuAlta = "Sua CPU está realmente acima do normal, e o serviço que pesou não aparece na lista.";
-                string quente = lista.Contains("Video 'I/O'") ? cpuQuente : cpuAlta;
-                string msg = (limite.Peso >= 9
-                        ? "Vamos fazer o seu PC Gamer funcionar! 💪\n\n" + quente
-                        : "Vamos fazer o seu PC Gamer funcionar! 💪\n\n" + quente)
-                    + " Isso é normal: o Mago está readaptando as funções do Windows (serviços e instalações antigos) para o desempenho voltar e seu PC entregar tudo nos jogos. Já falta pouco!" +
-                    (lista.Length > 0 ? "\n\nO que mais pesa agora:" + lista : "") +
-                    "\n\nContinue jogando se quiser. Se travar de vez, fale no nosso grupo: wa.me/5500900000000";
-                // The value "1" is the answer that opens the group.
-                string resposta = Avisar("Seu PC Gamer está funcionando…", msg, true, "Continuar assim", 1500);
-                if (resposta == "1") AbrirGrupo();
-            }
-            catch (Exception erro) { Check.Falha(erro, "Tela.cs:v1_15"); }
-        }
-
         void MontarLento(List<Causa> causas, string erro = null)
         {
             StackPanel caixa;
@@ -523,7 +498,7 @@ namespace CydaZo
             }
         }
 
-        void AtualizarRelatorioUi(bool preencherCampos)
+        void AtualizarRelatorioUi(bool preencherCampos = false)
         {
             Atendimento ativo = Relatorio.AtendimentoAtual();
             bool ha = ativo != null;

@@ -48,8 +48,8 @@ namespace CydaZo
 
         private async Task ArquivoParaLixeira(ArquivoGrande a){
             if (a == null) return;
-            bool? c = await Dialogo.Confirmar("Mandar para a lixeira?", 320, 170,
-                a.Caminho + "\n" + Maquina.Bytes(a.Bytes) + "\n\nNo perigo: pode estar em uso. Se algo travar, é só restaurar da lixeira.");
+            bool? c = await Perguntar("Mandar para a lixeira?",
+                a.Caminho + "\n" + Maquina.Bytes(a.Bytes) + "\n\nNo perigo: pode estar em uso. Se algo travar, é só restaurar da lixeira.", "SIM", "Cancelar");
             if (c != true) return;
             try {
                 // The file goes to the recycle bin, not a permanent delete; only error dialogs
@@ -57,12 +57,12 @@ namespace CydaZo
                 Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(a.Caminho,
                     Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
                     Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
-                Dialogo.Mostrar("Na lixeira", a.Nome + " foi pra lixeira.\nDo jeito que tava.");
+                Avisar("Na lixeira", a.Nome + " foi pra lixeira.\nDo jeito que tava.");
                 // The entry is removed from the cached largest-files list and the folder is
                 // redrawn, so the list updates without a new scan; on failure nothing changes.
                 analise.Maiores.Remove(a);
                 if (pastaAtual != null) MostrarPasta(pastaAtual);
-            } catch (Exception ex) { Dialogo.Mostrar("Não foi", ex.Message); }
+            } catch (Exception ex) { Avisar("Não foi", ex.Message); }
         }
 
         // ----------------------------------------------------------------- TELA 4: PROGRAMAS
@@ -104,8 +104,8 @@ namespace CydaZo
         }
 
         private async Task DesinstalarPrograma(DesinstVM vm){
-            bool? quer = await Dialogo.Confirmar("Desinstalar o " + vm.Programa.Nome + "?", 340, 180,
-                "O desinstalador oficial do " + vm.Programa.Nome + " vai abrir, do jeito que ele usa no dia a dia.\n\nDepois o MAGO passa a caça aos rastros, pra liberar direito os " + Maquina.Bytes(vm.Programa.TamanhoKB * 1024) + " e apagar as pastas e o Registro que o desinstalador oficial deixa pra trás. E nada é apagado às escuras: só aparece como sobra, pra você ver e decidir.", "Desinstalar");
+            bool? quer = await Perguntar("Desinstalar o " + vm.Programa.Nome + "?",
+                "O desinstalador oficial do " + vm.Programa.Nome + " vai abrir, do jeito que ele usa no dia a dia.\n\nDepois o MAGO passa a caça aos rastros, pra liberar direito os " + Maquina.Bytes(vm.Programa.TamanhoKB * 1024) + " e apagar as pastas e o Registro que o desinstalador oficial deixa pra trás. E nada é apagado às escuras: só aparece como sobra, pra você ver e decidir.", "Desinstalar", "Cancelar");
             if (quer != true) return;
             vm.Estado = "desinstalando...";
             // Snapshot taken before the uninstaller runs, so the leftover search afterwards can
@@ -120,7 +120,7 @@ namespace CydaZo
             var (ok, msg) = await Task.Run(() => Desinstalador.Desinstalar(vm.Programa));
             if (!ok) {
                 vm.Estado = "";
-                Dialogo.Mostrar("Não foi desta vez", msg);
+                Avisar("Não foi desta vez", msg);
                 return;
             }
             vm.Estado = "limpando os rastros...";
@@ -147,7 +147,7 @@ namespace CydaZo
             // A negative or tiny gain is possible when other programs write to the disk meanwhile;
             // only gains above 2 MB (2097152 bytes) are shown, so 1.5 MB freed reports nothing.
             long ganho = Maquina.PEspacoLivre("C") - gratisAntes;
-            Dialogo.Mostrar("O " + vm.Programa.Nome + " foi embora.", cert + (ganho > 2097152 ? "\n\nLiberou " + Maquina.Bytes(ganho) + " agora." : ""));
+            Avisar("O " + vm.Programa.Nome + " foi embora.", cert + (ganho > 2097152 ? "\n\nLiberou " + Maquina.Bytes(ganho) + " agora." : ""));
         }
 
         // ------------------------------------------------------ TELA 4b: SOBRA DAS DESINSTALAÇÕES
@@ -182,8 +182,8 @@ namespace CydaZo
             // what was checked when the button was pressed.
             var marcados = sobrasVm.Where(v => v.Marcado).Select(v => v.Sobra).ToList();
             if (marcados.Count == 0) return;
-            bool? quer = await Dialogo.Confirmar("Quarentenar as sobras marcadas?", 380, 190,
-                "Vão pra uma pasta separada (a quarentena), não pra lixeira. Lá elas ficam 30 dias. Se faltar falta de algo, é só restaurar.\n\nNinguém é apagado aqui.\n\nGanhar espaço de verdade é com o botão Enxaguar a quarentena.");
+            bool? quer = await Perguntar("Quarentenar as sobras marcadas?",
+                "Vão pra uma pasta separada (a quarentena), não pra lixeira. Lá elas ficam 30 dias. Se faltar falta de algo, é só restaurar.\n\nNinguém é apagado aqui.\n\nGanhar espaço de verdade é com o botão Enxaguar a quarentena.", "SIM", "Cancelar");
             if (quer != true) return;
             // The button stays disabled while moving, so a second click cannot send the same items
             // twice.
@@ -200,7 +200,7 @@ namespace CydaZo
             string s = feitos + (feitos == 1 ? " rastro guardado." : " rastros guardados.");
             if (semEspaco > 0) s += "\n" + semEspaco + " não coube: falta de espaço na quarentena.";
             if (jaEstavam > 0) s += "\nJá estavam na quarentena.";
-            Dialogo.Mostrar("Quarentena", s);
+            Avisar("Quarentena", s);
         }
 
         private async Task RestaurarDaQuarentena(QuarentenaVM vm){
@@ -211,7 +211,7 @@ namespace CydaZo
             sobrasQuarentena = QuarentenaSobras.Carregar();
             RenderizarQuarentena();
             await CarregarSobras();
-            Dialogo.Mostrar("Restaurado", o);
+            Avisar("Restaurado", o);
         }
 
         private void MostrarAtualizacoes(List<PacoteAtualizacao> pacotes){
@@ -231,34 +231,6 @@ namespace CydaZo
             if (listaAtual == null) return;
             int marc = listaAtual.Count(v => v.Marcado);
             AtualResumo.Text = listaAtual.Count == 0 ? "tudo atualizado" : listaAtual.Count + (listaAtual.Count == 1 ? " atualização disponível" : " atualizações disponíveis") + "  ·  " + marc + (marc == 1 ? " marcada" : " marcadas");
-        }
-
-        private async Task AtualizarMarcados(){
-            var ids = listaAtual == null ? new List<string>() : listaAtual.Where(v => v.Marcado).Select(v => v.Pac.Id).ToList();
-            // With nothing checked the user is told to pick one and no dialog or update runs.
-            if (ids.Count == 0) { Dialogo.Mostrar("Agitou?", "Marca pelo menos um programa, aí sim eu saio atualizando."); return; }
-            bool? quer = await Dialogo.Confirmar("Atualizar " + ids.Count + (ids.Count == 1 ? " programa" : " programas") + "?", 340, 170,
-                "O winget baixa a versão nova e atualiza. Cada um instala sozinho, do jeito que ele instalou da primeira vez.\n\nPode levar alguns minutos. Pode aparecer janelinha do próprio programa, é normal.");
-            if (quer != true) return;
-            AtualResumo.Text = "atualizando " + ids.Count + (ids.Count == 1 ? " programa" : " programas") + "...";
-            var (ok, total, texto) = await Task.Run(() => {
-                int feitos = 0; var linhas = new List<string>();
-                // Packages update one after another with a 600 limit each, so a slow installer
-                // delays only its own turn; failures are collected per id and do not stop the
-                // rest.
-                foreach (string id in ids) {
-                    var (o, msg) = Atualizador.Atualizar(id, 600);
-                    if (o) feitos++; else linhas.Add("• " + id + ": " + msg);
-                }
-                return (feitos, ids.Count, linhas);
-            });
-            // The header is always "done of total"; failure lines follow only when any package
-            // failed.
-            string final = texto.Count == 0 ? ok + " de " + total + " atualizados." : ok + " de " + total + " atualizados.\n\n" + string.Join("\n", texto);
-            if (texto.Count >= 2 && Atualizador.ScanagemCaraOuCetea(texto)) final += "\n\nPra documentar: um programa pediu particular do winget pra atualizar, e o winget nunca trouxe esse particular inteiro pra nenhum amigo do MAGO. Atualiza no site do programa, uma vez só.";
-            Dialogo.Mostrar("Atualização", final);
-            // The list is reloaded afterwards so packages that updated drop out.
-            await CarregarAtualizacoes();
         }
 
         // ------------------------------------------------------ TELA 5: INTERNET PRA JOGO
@@ -367,105 +339,14 @@ namespace CydaZo
                     AutomationProperties.SetAutomationId(botaoDns, "UsarDns");
                     // The option is copied to a local so the click handler keeps the one shown.
                     var escolhido = opcRecomendada;
-                    botaoDns.Click += (s, e) => UsarDns(escolhido);
+                    botaoDns.Click += (s, e) => FazerDns(escolhido);
                     listagem.Children.Add(botaoDns);
                 }
             }
             painelDns.Children.Add(CartaoInternet(listagem, null));
         }
 
-        private async Task TestarInternet(){
-            // A second test while one runs is ignored; the flag also makes the cards show "..."
-            // meanwhile.
-            if (testandoInternet) return;
-            testandoInternet = true;
-            E<Button>("BtTestarInternet").IsEnabled = false;
-            E<TextBlock>("InternetResumo").Text = "medindo a conexão e os servidores...";
-            try {
-                var (con, medidas, dns) = await Task.Run(() => {
-                    var c = InternetJogos.LerConexao();
-                    var m = InternetJogos.MedirAlvos(InternetJogos.Alvos);
-                    var d = InternetJogos.MedirDns(InternetJogos.OpcoesDedicadas());
-                    return (c, m, d);
-                });
-                MontarInternet(con, medidas, dns);
-                // Targets with no reply are left out; grade 4 is sorted last, so "best" is the
-                // lowest grade among those that answered.
-                var melhor = medidas.Where(m => m.Media >= 0).Select(m => (m, InternetJogos.NotaDa(m, out _))).OrderBy(t => t.Item2 == 4 ? 99 : t.Item2).FirstOrDefault();
-                string resumo = melhor.m == null ? "não conseguiu falar com nenhum jogo" : "melhor trecho: " + melhor.m.Alvo.Nome;
-                var opc = InternetJogos.Recomendado(dns);
-                if (opc != null && !opc.Atual) resumo += "  ·  " + opc.Nome + " responde mais rápido";
-                E<TextBlock>("InternetResumo").Text = resumo;
-            }
-            catch (Exception ex) { E<TextBlock>("InternetResumo").Text = "a medição falhou: " + ex.Message; }
-            // The flag and button are reset after the try, so a failed measurement still leaves
-            // the button usable.
-            testandoInternet = false;
-            E<Button>("BtTestarInternet").IsEnabled = true;
-        }
-
-        private async Task UsarDns(InternetJogos.OpcaoDns o){
-            bool? quer = await Dialogo.Confirmar("Trocar o DNS pelo " + o.Nome + "?", 330, 160,
-                "Vai ficar " + o.Ips[0] + " (e " + o.Ips[1] + ") nas placas de rede que estão conectadas.\n\nÉ só trocar de endereço de internet, nada apaga. Quer voltar no automático depois? Coloca 'Obter automaticamente' na mesma janela onde a troca foi feita.");
-            if (quer != true) return;
-            var r = await Task.Run(() => InternetDns.Aplicar(o));
-            // The test reruns only after a successful change, so the numbers shown are measured
-            // with the new DNS.
-            if (r.Item1 == "") await TestarInternet();
-            // An empty first value means success and the second lists the adapters changed;
-            // otherwise the first value is the error text.
-            Dialogo.Mostrar("O DNS", r.Item1 != "" ? r.Item1 + "\n\nDepois da troca é bom rodar o Testar de novo pra conferir o ganho." : "Feito. São essas placas de rede que mandaram: " + r.Item2 + "\n\nPode ser que algum jogo ou programa ache o servidor meio diferente dentro de poucos minutos. A internet inteira é a mesma. Quer voltar o automático depois? Coloca 'Obter automaticamente' na mesma janelinha, que ela continua aberta.\n\nRodei o teste de novo depois da troca. Pode confiar no que foi medido agora, não no teste de antes.");
-        }
-
         // ------------------------------------------------------------------- TELA 9: DRIVERS
-        private async Task CarregarDrivers(){
-            E<Button>("BtConfiss").IsEnabled = false;
-            E<Border>("MaisAntigo").Visibility = Visibility.Collapsed;
-            E<ItemsControl>("ListaDrivers").ItemsSource = null;
-            E<FrameworkElement>("DriversVazio").Visibility = Visibility.Collapsed;
-            E<ItemsControl>("ListaEspelho").ItemsSource = null;
-            E<FrameworkElement>("EspelhoVazio").Visibility = Visibility.Collapsed;
-            E<TextBlock>("DriversResumo").Text = "lendo os drivers instalados...";
-            string gpu = Drivers.PlacaDeVideo();
-            if (gpu != "") { E<Border>("PlacaDeVideo").Visibility = Visibility.Visible; E<TextBlock>("TxtPlaca").Text = "Placa de vídeo: " + gpu; }
-            CarregarEspelho();
-            var (lista, erro) = await Task.Run(() => Drivers.Consultar());
-            if (erro == "naoencontrado") {
-                E<TextBlock>("DriversResumo").Text = "o PC esfriou o processador com o teste de internet (é protégeto), e o Windows desligou o App Installer"; E<Button>("BtReligarWinget").Visibility = Visibility.Visible;
-                if (MessageBox.Show("O PC esfriou o processador com o teste de internet e o Windows desligou o App Installer. Religar?\n\nSe não ligar de primeira, arraste o processador para o canto esquerdo e tenta de novo." , "Tem que religar o App Installer?", MessageBoxButton.OKCancel) == MessageBoxResult.OK) { AlcancarWnReligarWinget(null); }
-                return;
-            }
-            if (erro == "semwinget" || erro == "offline" || erro == "tempo" || erro == "ruim") {
-                E<TextBlock>("DriversResumo").Text = "o PC esfriou o processador com o teste de internet, e o programa do MAGO (winget) ficou de molho. Se não melhorar, arraste o processador para o canto esquerdo e tenta de novo.";
-                return;
-            }
-            if (erro != "") { E<TextBlock>("DriversResumo").Text = "o winget também falhou ao olhar os drivers agora: " + erro; return; }
-            // Handlers are detached while the toggle is set from saved state, so loading the
-            // screen does not fire a change of the alert setting.
-            var liga = E<ToggleButton>("ChaveAlerta"); liga.Checked -= AlternarAlerta; liga.Unchecked -= AlternarAlerta;
-            liga.IsChecked = AlertaDrivers.Ligado(); liga.Checked += AlternarAlerta; liga.Unchecked += AlternarAlerta;
-            RotuloAlerta(liga.IsChecked == true);
-            listaDrivers = lista.Select(a => new DriverVM(a)).ToList();
-            foreach (var vm in listaDrivers) vm.MarcadoMudou = ResumoDrivers;
-            // Drivers with a negative age have no known date and are never counted as old.
-            var antigos = listaDrivers.Where(v => v.Dias >= Drivers.AntigoDias && v.Dias >= 0).ToList();
-            if (antigos.Count > 0) {
-                var mais = antigos.OrderByDescending(v => v.Dias).ToList();
-                E<Border>("MaisAntigo").Visibility = Visibility.Visible;
-                // Only the three oldest are named in the extra line, which appears only when more
-                // than three are old.
-                var certos = mais.Take(3).Select(v => v.Driver.Nome + " (" + v.Idade + ")");
-                E<TextBlock>("MaisAntigoTexto").Text = "Atenção: " + (mais.Count == 1 ? "1 driver não é atualizado" : mais.Count + " drivers não são atualizados") + " há mais de " + Drivers.AntigoDias + " dias. O mais antigo é o " + mais[0].Driver.Nome + ", sem atualizar há " + Drivers.Idade(mais[0].Dias) + "."
-                    + (antigos.Count <= 3 ? "" : "\n\nÉ quem mais precisa de atualização quando o jogo começa a engasgar caso não dar.") + (antigos.Count <= 3 ? "" : "\nOutros da lista: " + string.Join("; ", certos) + "."
-                    + "\n\nO der certo antigo trava o Windows, quando começa a engasgar verifique se algum dos antigos é recente.");
-            }
-            ListaDrivers().ItemsSource = listaDrivers;
-            E<FrameworkElement>("DriversVazio").Visibility = listaDrivers.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-            E<FrameworkElement>("EspelhoVazio").Visibility = listaDrivers.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-            E<Button>("BtConfiss").IsEnabled = true;
-            ResumoDrivers();
-        }
-
         private ItemsControl ListaDrivers(){
             return E<ItemsControl>("ListaDrivers");
         }

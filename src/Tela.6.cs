@@ -302,7 +302,7 @@ namespace CydaZo
             if (monitorLigado) return;
             monitorLigado = true;
             histCpu.Clear(); histGpu.Clear(); histRam.Clear();
-            RodarMonitor(++geracaoMonitor);
+            LoopSensores(++geracaoMonitor);
         }
 
         private static void NoHistorico(List<double> h, double v)

@@ -165,15 +165,12 @@ namespace CydaZo
 
         private void LigarSemanal()
         {
-            // The flag is never set to true here, so every Checked or Unchecked event reaches
-            // ManutencaoSemanal.Ligar.
-            bool mexendo = false;
             // The initial state is set before the handlers are attached, so loading the screen
-            // does not write the setting back.
+            // does not write the setting back. SemanalChk_Click asks for the licence before
+            // switching it on.
             ChkSemanal.IsChecked = ManutencaoSemanal.Ligado();
             SemanalTexto.Text = ManutencaoSemanal.Resumo();
-            RoutedEventHandler h = (s, e) => { if (!mexendo) ManutencaoSemanal.Ligar(ChkSemanal.IsChecked == true); };
-            ChkSemanal.Checked += h; ChkSemanal.Unchecked += h;
+            ChkSemanal.Checked += SemanalChk_Click; ChkSemanal.Unchecked += SemanalChk_Click;
         }
         private void LigarConfigJogo()
         {
@@ -237,104 +234,6 @@ namespace CydaZo
             ModoJogoTexto.Text = ativo
                 ? "Ligado desde as " + ModoJogo.AtivoDesde().ToString("HH:mm") + ". Quando terminar de jogar, desative para voltar tudo como estava e reabrir o que foi fechado."
                 : "Clique antes de abrir o jogo. Desativar volta tudo como estava e reabre os programas que foram fechados.";
-        }
-
-        private async Task AlternarModoJogo()
-        {
-            var ativo = ModoJogo.Ativo();
-            // The overlay stays up until both the toggle and the system check finish, with 900 ms
-            // added on success.
-            var ok = await Trabalhar(
-                ativo
-                  ? "Voltando tudo como estava"
-                  : "Preparando para jogar",
-                ctx => ModoJogo.Alternar(ctx),
-                () => Task.Run(() => ModoJogo.VerificarSistema()),
-                900);
-
-            // Lists are reloaded after the toggle because closing or reopening programs and
-            // startup changes alter what they show.
-            AtualizarModoJogoUi();
-            await CarregarApps();
-            await CarregarInicializacao();
-            await CarregarVerificacao();
-
-            var resumo = ModoJogo.UltimoResumo();
-            if (!string.IsNullOrWhiteSpace(resumo))
-                await Avisar("Modo Jogo", resumo);
-        }
-
-        private async Task CarregarInicializacao()
-        {
-            InicioGrupos.Children.Clear();
-            listaInicio = new System.Collections.Generic.List<InicioVM>();
-            var itens = await Task.Run(() => Inicializacao.Listar());
-
-            foreach (var item in itens)
-            {
-                var vm = new InicioVM { Item = item, Badge = Cores.BadgeInicio(item.Origem, item.Ativo), Marcado = item.Ativo };
-                listaInicio.Add(vm);
-
-                var card = new Border
-                {
-                    Background = (Brush)Janela.FindResource("Card"),
-                    BorderBrush = (Brush)Janela.FindResource("Borda"),
-                    BorderThickness = new Thickness(1),
-                    CornerRadius = new CornerRadius(14),
-                    Padding = new Thickness(18, 15, 18, 15),
-                    Margin = new Thickness(0, 0, 0, 9)
-                };
-                var dock = new DockPanel();
-
-                var chk = new CheckBox
-                {
-                    IsChecked = vm.Marcado,
-                    VerticalAlignment = VerticalAlignment.Center,
-                    Margin = new Thickness(0, 0, 14, 0)
-                };
-                chk.SetBinding(CheckBox.IsCheckedProperty, new Binding("Marcado") { Source = vm, Mode = BindingMode.TwoWay });
-                // These handlers also fire when the box is reset in code after a failure, which
-                // calls AlternarInicio again with the old state.
-                chk.Checked += async (s, e) => await AlternarInicio(vm, true);
-                chk.Unchecked += async (s, e) => await AlternarInicio(vm, false);
-                DockPanel.SetDock(chk, Dock.Right);
-
-                var col = new StackPanel();
-                var titulo = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
-                titulo.Children.Add(new TextBlock { Text = item.Nome, Foreground = Brushes.White, FontSize = 13.5, FontWeight = FontWeights.Medium, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 480 });
-                titulo.Children.Add(new Border { Background = vm.Badge.BrushFundo, CornerRadius = new CornerRadius(6), Padding = new Thickness(11, 3, 11, 3), Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Child = new TextBlock { Text = vm.Badge.Texto, FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = vm.Badge.Brush } });
-
-                col.Children.Add(titulo);
-                col.Children.Add(new TextBlock { Text = item.Caminho, Foreground = Cores.Apagado, FontSize = 11.5, MaxWidth = 610, Margin = new Thickness(0, 0, 0, 6) });
-
-                dock.Children.Add(chk);
-                dock.Children.Add(col);
-                card.Child = dock;
-                InicioGrupos.Children.Add(card);
-            }
-            AtualizarResumoInicio();
-        }
-
-        private async Task AlternarInicio(InicioVM vm, bool ativo)
-        {
-            var item = vm.Item;
-            // The registry or folder change runs off the UI thread; the item is updated only after
-            // it reports success.
-            var r = await Task.Run(() => Inicializacao.Definir(item.Origem, item.Caminho, ativo));
-            if (r.Ok)
-            {
-                item.Ativo = ativo;
-                vm.Badge = Cores.BadgeInicio(item.Origem, ativo);
-                OnPropriedade("Badge");
-                AtualizarResumoInicio();
-            }
-            else
-            {
-                // Setting Marcado back through the binding restores the box to the last state
-                // known to be applied.
-                vm.Marcado = item.Ativo; // desfaz a marcação visualmente
-                await Avisar("Não deu para alterar", r.Erro, true);
-            }
         }
 
         private void AtualizarResumoInicio()
@@ -451,23 +350,6 @@ namespace CydaZo
             // they run later.
             if (Janela.Dispatcher.CheckAccess()) a();
             else Janela.Dispatcher.BeginInvoke(a);
-        }
-
-        private async Task TirarCapturas()
-        {
-            try
-            {
-                // The short delay lets the window finish rendering before the first capture.
-                await Task.Delay(500);
-                Capturar("geral");
-                MostrarAba("Visao"); Capturar("visao");
-                MostrarAba("Diagnostico"); Capturar("diagnostico");
-                MostrarAba("Controle"); Capturar("controle");
-                MostrarAba("Celular"); Capturar("celular");
-                MostrarAba("Visao");
-                await Avisar("Pronto", "As capturas de tela foram salvas em " + pastaCapturas);
-            }
-            catch (Exception e) { await Avisar("Nao deu", e.Message, true); }
         }
 
         private void Capturar(string nome)

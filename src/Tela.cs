@@ -72,7 +72,7 @@ namespace CydaZo
         /// <summary>
         /// Effect applied to Conteudo while the activation screen covers it.
         /// </summary>
-        private readonly System.Windows.Media.Effects.BlurEffect desfoque;
+        private readonly System.Windows.Media.Effects.BlurEffect desfoque = new System.Windows.Media.Effects.BlurEffect { Radius = 0 };
 
         // Inicialização
         private readonly FrameworkElement PgInicializacao;
@@ -91,7 +91,11 @@ namespace CydaZo
         private readonly FrameworkElement AcoesAjustes;
         private readonly CheckBox ChkJogoPlano, ChkJogoNotif, ChkJogoUpdate, ChkJogoFechar, ChkJogoMemoria, ChkJogoAntiTravada, ChkJogoAuto, ChkSemanal;
         private readonly TextBlock SemanalTexto;
-        private readonly ConfigModoJogo cfgJogo;
+        /// <summary>
+        /// Set while code unticks ChkSemanal, so its handler does not take the change as a click.
+        /// </summary>
+        private bool mexendo;
+        private readonly ConfigModoJogo cfgJogo = ModoJogo.LerConfig();
         private List<AppVM> listaApps = new List<AppVM>();
 
         // Monitor do PC

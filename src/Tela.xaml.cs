@@ -62,22 +62,22 @@ namespace CydaZo
         {
             // A click while ocupado is true is dropped, not queued.
             if (ocupado == false)
-                await Trabalhar("ANALISANDO", cgp, null, 800);
+                await Trabalhar("ANALISANDO", RemedirLimpeza, null, 800);
         }
 
         private async void dgProcessos_Drop(object sender, DragEventArgs e)
         {
-            await Limpar();
+            await RodarLimpeza();
         }
 
         private async void BB_DoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            await CarregarInicializacao();
+            await CarregarInicio();
         }
 
         private async void AlternarModoJogo(object sender, RoutedEventArgs e)
         {
-            await AlternarModoJogo();
+            await AtivarModoJogo();
         }
 
         private async void CarregarAppsEvent()
@@ -87,7 +87,7 @@ namespace CydaZo
 
         private async void CarregarDiscosEvent()
         {
-            await CarregarDiscos();
+            await DiscosPuxar();
         }
 
         private async void CarregarAtualizacoesEvent()

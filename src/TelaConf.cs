@@ -51,7 +51,7 @@ namespace CydaZo
                 var lista = opcoes;
                 // Each option is measured in place on a pool thread, so the list passed to
                 // MontarInternet below carries the results.
-                await Task.Run(() => Parallel.ForEach(lista, o => InternetJogos.MedirDns(o)));
+                await Task.Run(() => Parallel.ForEach(lista, o => InternetJogos.MedirDns(o, 2)));
 
                 // Cleared before the final redraw, presumably so MontarInternet draws the finished
                 // state; the finally clears it again.
@@ -79,7 +79,7 @@ namespace CydaZo
             // elevation and returns without changing anything.
             await Trabalhar("TROCANDO O DNS", c => Ferramentas.DefinirDns(o.Ips, o.Nome, c), null, 800);
             // Retests so the new DNS is measured.
-            await TestarInternet();
+            await FazerTestarInternet();
         }
 
         // ---------------- Drivers (Windows Update) ----------------

@@ -14,12 +14,12 @@ namespace CydaZo
             MostrarCarregando("INICIALIZANDO");
             Log("Mago Booster iniciado. " + (admin ? "Rodando como administrador." : "Modo leitura: dá para olhar e simular; para aplicar, abra como administrador."));
             Passo("Lendo o hardware", 0, 3);
-            var hardware = await Task.Run(() => cgs());
+            var hardware = await Task.Run(() => LerHardwareAgora());
             MostrarHardware(hardware);
             Passo("Verificando " + ajustes.Count + " ajustes do Windows", 1, 3);
             await AtualizarEstados();
             Passo("Medindo arquivos temporários", 2, 3);
-            await Task.Run(() => cgt());
+            await Task.Run(() => MedirLimpezaAgora());
             await AtualizarProtecao();
             Passo("Pronto", 3, 3);
             await EsconderCarregando(1600);
@@ -45,7 +45,7 @@ namespace CydaZo
             if (PedidoAoAbrir != null) { var pedido = PedidoAoAbrir; PedidoAoAbrir = null; ExecutarPedido(pedido); }
         }
 
-        async Task Abrir(string pedido)
+        async Task ExecutarPedido(string pedido)
         {
             if (Janela.WindowState == WindowState.Minimized) Janela.WindowState = WindowState.Normal;
             // Setting Topmost on and then off brings the window in front of other windows without
@@ -102,17 +102,17 @@ namespace CydaZo
 
         async void AoAtualizarMarcados()
         {
-            await AtualizarMarcados();
+            await AtualizarAgora();
         }
 
         async void AoCarregarDrivers()
         {
-            await CarregarDrivers();
+            await ProcurarDrivers();
         }
 
         async void AoTestarInternet()
         {
-            await TestarInternet();
+            await FazerTestarInternet();
         }
 
         async void AoInstalarDrivers()

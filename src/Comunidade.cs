@@ -1,5 +1,0 @@
-// Shell: no file of the first commit holds Comunidade; issue 9 writes it from its callers.
-namespace CydaZo
-{
-    public class Comunidade { }
-}
