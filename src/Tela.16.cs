@@ -16,7 +16,7 @@ namespace CydaZo
             ResultadoQ r = null;
             await Trabalhar("RESTAURANDO " + vm.Nome.ToUpperInvariant(), delegate (Contexto c)
             {
-                r = Quarentena.Restaurar(vm.Id, c);
+                r = Quarentena.Restaurar(vm.Item.Id, c);
             }, null, 500);
             // r stays null if the worker never ran or threw. That case is reported as a failure
             // with a generic message.
