@@ -136,6 +136,29 @@ namespace CydaZo
             await Avisar(r.Errados > 0 ? "Concluído com avisos" : "Tudo certo", txt, r.Errados > 0);
         }
 
+        async void Desfazer()
+        {
+            if (ocupado) return;
+            // A tweak counts as undoable if either of the two saved files exists for its key.
+            var chaves = ajustes
+                .Where(a => File.Exists(Backup.ArqFile(a.Chave)) || File.Exists(Guarda.PastaAjuste(a.Chave) + "\\origem.txt"))
+                .Select(a => a.Chave).ToList();
+            if (chaves.Count == 0)
+            {
+                await Avisar("Nada para desfazer", "Não há ajustes salvos para voltar ao padrão. " +
+                    "Esse botão desfaz só os ajustes CydaZo; restauração de sistema é outra coisa.", false);
+                return;
+            }
+            bool v = await Perguntar("Desfazer tudo", "Vou voltar " + chaves.Count + " ajustes ao padrão que estava neste PC. " +
+                "Se você mudou o valor de algum depois de aplicar, ele é respeitado e não é voltado.", "DESFAZER TUDO", "Cancelar", false);
+            if (!v) return;
+            bool ok = await Trabalhar("DESFAZENDO AJUSTES", ctx => DesfazerChaves(ctx, chaves));
+            // The marks are cleared and the states refreshed only when the work ran to completion.
+            if (!ok) return;
+            await DepoisDeDesfazer();
+            await Avisar("Pronto", "Ajustes revertidos ao estado anterior. Reinicie o PC se algum não voltar na hora.", false);
+        }
+
         void DesfazerChaves(Contexto ctx, List<string> chaves)
         {
             ctx.Log("DESFAZER TUDO" + (ctx.Simulacao ? " (simulação)" : ""));
