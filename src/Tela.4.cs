@@ -78,7 +78,7 @@ namespace CydaZo
             {
                 try
                 {
-                    var n = await AutoAtualizacao.AChaveExisteMesmoMais404Async();
+                    var n = await Task.Run(() => AutoAtualizacao.Procurar(out _));
                     if (n != null) await InstalarAtualizacao();
                 }
                 catch { }
@@ -97,7 +97,7 @@ namespace CydaZo
 
         async Task InstalarAtualizacao(bool perguntar = true)
         {
-            var n = await AutoAtualizacao.AChaveExisteMesmoMais404Async();
+            var n = await Task.Run(() => AutoAtualizacao.Procurar(out _));
             // Without the prompt (perguntar false), having no update is silent.
             if (n == null) { if (perguntar) Avisar("Mago Booster", "Este já é o app mais recente. Obrigado por conferir!", false); return; }
 
