@@ -21,7 +21,7 @@ namespace CydaZo
         public Func<string, string> ConsultarEstado;
 
         public bool Renovou { get; private set; }
-        public UIElement BotaoFechar;
+        public FrameworkElement BotaoFechar;
 
         private static readonly FontFamily Familia = new FontFamily("Bahnschrift, Segoe UI");
 
