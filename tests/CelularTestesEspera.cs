@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using CydaZo.Stubs;
 using Xunit;
 
@@ -11,7 +12,9 @@ namespace CydaZo.Testes
     public class CelularTestesEspera
     {
         // --teste-ponte REPORT NIVEL com a ponte local (stubs/PonteLocal) no 127.0.0.1 e uma pasta de dados
-        // de teste; as variáveis voltam como estavam.
+        // de teste; as variáveis voltam como estavam. No Mono o fim de cada envio da ponte espera uma thread
+        // do pool, que também roda os comandos: com o pool já cheio de outros testes, a rajada de 200
+        // comandos perde respostas. O pool começa largo, como no Windows (lá os envios têm threads próprias).
         static int RodarPonte(string nivel, out string relatorio)
         {
             relatorio = "";
@@ -20,6 +23,8 @@ namespace CydaZo.Testes
             string[] nomes = { "MAGO_PONTE_SIMULAR", "MAGO_PONTE_URL", "MAGO_PASTA_DADOS" };
             string[] antes = nomes.Select(Environment.GetEnvironmentVariable).ToArray();
             string rel = Relatorios.Novo();
+            ThreadPool.GetMinThreads(out int trabalho, out int es);
+            ThreadPool.SetMinThreads(Math.Max(trabalho, 256), Math.Max(es, 256));
             using (var ponte = new PonteLocal(0))
             {
                 ponte.Iniciar();
@@ -31,6 +36,7 @@ namespace CydaZo.Testes
                 {
                     relatorio = Relatorios.Ler(rel);
                     for (int i = 0; i < nomes.Length; i++) Environment.SetEnvironmentVariable(nomes[i], antes[i]);
+                    ThreadPool.SetMinThreads(trabalho, es);
                     File.Delete(rel);
                     try { Directory.Delete(pasta, true); } catch { }
                 }
