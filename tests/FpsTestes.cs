@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace CydaZo.Testes
@@ -105,6 +107,110 @@ namespace CydaZo.Testes
             Assert.Equal("+43%", CalculoFps.Porcento(42.6));
             Assert.Equal("-3%", CalculoFps.Porcento(-3.2));
             Assert.Equal("0%", CalculoFps.Porcento(-0.2));
+        }
+
+        static string Rodar(Func<string, int> job, out int falhas)
+        {
+            string rel = Relatorios.Novo();
+            try { falhas = job(rel); return Relatorios.Ler(rel); }
+            finally { File.Delete(rel); }
+        }
+
+        // --teste-fps-antes-depois: sem a pasta de dados de teste nao roda; com ela, aqui as contas
+        // nao chegam a rodar porque o mesmo metodo desenha a imagem em WPF, e a falha vira uma checagem.
+        [Fact]
+        public void TesteAntesEDepoisPedeAPastaDeTesteEContaAFalhaDoWpf()
+        {
+            string antes = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
+            string pasta = Path.Combine(Path.GetTempPath(), "cydazo-fps-" + Guid.NewGuid().ToString("N"));
+            int falhas;
+            try
+            {
+                Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", null);
+                string rel = Rodar(r => TesteTesteFps.Rodar(r, false), out falhas);
+                Assert.True(falhas == 1 && rel.StartsWith("FALTA MAGO_PASTA_DADOS"), rel);
+                Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", pasta);
+                rel = Rodar(r => TesteTesteFps.Rodar(r, false), out falhas);
+                Assert.True(falhas == 1 && rel.Contains("FALHA  excecao:") && rel.Contains("checagens: 1"), rel);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", antes);
+                if (Directory.Exists(pasta)) Directory.Delete(pasta, true);
+            }
+        }
+
+        // --teste-ventoinha-placa
+        [Fact]
+        public void VentoinhaDaPlacaPassaNoProprioTeste()
+        {
+            int falhas;
+            string rel = Rodar(TesteVentoinhaPlacaMae.Rodar, out falhas);
+            Assert.True(falhas == 0, rel);
+        }
+
+        // --ventoinha-placa-ler: aqui nao ha PawnIO nem chip; a abertura para no erro do proprio driver.
+        [Fact]
+        public void LerAPlacaSemChipContaOErroDaAbertura()
+        {
+            int falhas;
+            string rel = Rodar(TesteVentoinhaPlacaMae.Ler, out falhas);
+            Assert.True(falhas == 1 && rel.Contains("FALHA  abriu:") && (rel.Contains("PawnIO nao instalado") || rel.Contains("precisa de administrador")), rel);
+        }
+
+        // --ventoinha-placa-real
+        [Fact]
+        public void MudancaRealSemChipParaAntesDeMexer()
+        {
+            int falhas;
+            string rel = Rodar(TesteVentoinhaPlacaMae.Real, out falhas);
+            Assert.True(falhas == 1 && rel.Contains("FALHA  nao abriu:"), rel);
+        }
+
+        // --ventoinha-placa-pesado
+        [Fact]
+        public void PesadoSemChipParaAntesDeMexer()
+        {
+            int falhas;
+            string rel = Rodar(r => TesteVentoinhaPlacaMae.Pesado(r, Path.Combine(Path.GetTempPath(), "sem-queimador.exe")), out falhas);
+            Assert.True(falhas == 1 && rel.Contains("FALHA  nao abriu:"), rel);
+        }
+
+        // --ventoinha: sem placa NVIDIA a NVAPI nao abre e o teste para ali.
+        [Fact]
+        public void VentoinhaNvidiaSemPlacaParaNaAbertura()
+        {
+            int falhas;
+            string rel = Rodar(r => TesteVentoinha.Rodar(r, false), out falhas);
+            Assert.True(falhas == 1 && rel.Contains("FALHA  NVAPI abriu: sem nvapi64.dll"), rel);
+        }
+
+        // --teste-controle-ventoinha
+        [Fact]
+        public void ControleDaVentoinhaPassaNoProprioTeste()
+        {
+            int falhas;
+            string rel = Rodar(r => TesteControleVentoinha.Rodar(r, false), out falhas);
+            Assert.True(falhas == 0, rel);
+        }
+
+        // --teste-temp-cpu: as contas do Tctl passam; sem o nome do processador no registro a leitura nao abre.
+        [Fact]
+        public void TemperaturaDoProcessadorFazAsContasEParaNaAbertura()
+        {
+            int falhas;
+            string rel = Rodar(r => TempCpu.Testar(r, null), out falhas);
+            Assert.True(falhas == 1 && rel.Contains("FALHA  abriu a leitura") && rel.Contains("processador desconhecido"), rel);
+        }
+
+        // --teste-monitor: os sensores leem o Windows (kernel32) logo ao nascer; aqui isso nao existe.
+        [Fact]
+        public void MonitorParaNaLeituraDoWindows()
+        {
+            MethodInfo teste = typeof(Programa).GetMethod("TesteMonitor", BindingFlags.NonPublic | BindingFlags.Static);
+            string rel = Relatorios.Novo();
+            var e = Assert.Throws<TargetInvocationException>(() => teste.Invoke(null, new object[] { rel, null }));
+            Assert.True(e.InnerException is EntryPointNotFoundException || e.InnerException is DllNotFoundException, e.InnerException.ToString());
         }
     }
 }
