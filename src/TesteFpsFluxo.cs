@@ -78,12 +78,13 @@ namespace CydaZo
             return m.Success ? m.Value : null;
         }
 
-        // O plano que estava ligado antes do Modo Jogo fica no estado dele ("plano=GUID").
+        // O plano que estava ligado antes do Modo Jogo fica no estado dele ("plano|GUID"; o teste
+        // de FPS real grava "plano=GUID").
         static string PlanoAntesDoModoJogo()
         {
             string arq = Path.Combine(Sistema.PastaDados, "modo-jogo-estado.txt");
             if (!File.Exists(arq)) return null;
-            string linha = File.ReadAllLines(arq).FirstOrDefault(l => l.StartsWith("plano="));
+            string linha = File.ReadAllLines(arq).FirstOrDefault(l => l.StartsWith("plano|") || l.StartsWith("plano="));
             return linha == null ? null : linha.Substring(6).Trim();
         }
 
