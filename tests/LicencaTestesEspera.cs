@@ -145,7 +145,7 @@ namespace CydaZo.Testes
         // Jobs whose whole work is a WPF window stop where WPF is loaded, before doing anything.
         // Each runs in a fresh AppDomain: it meets that load itself, not what an earlier test
         // left of it (Mono fails a type once per domain).
-        static void SoComWpf(CrossAppDomainDelegate trabalho)
+        internal static void SoComWpf(CrossAppDomainDelegate trabalho)
         {
             AppDomain dominio = AppDomain.CreateDomain("wpf", null, AppDomain.CurrentDomain.SetupInformation);
             try

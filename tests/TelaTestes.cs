@@ -49,9 +49,11 @@ namespace CydaZo.Testes
             throw new DirectoryNotFoundException("src/ não encontrado acima de " + AppDomain.CurrentDomain.BaseDirectory);
         }
 
-        static string Codigo(string padrao = "*.cs")
+        // The window's code: the parts of the partial class Tela.
+        static string Codigo()
         {
-            return string.Join("\n", Directory.GetFiles(Fontes(), padrao).Select(File.ReadAllText));
+            return string.Join("\n", Directory.GetFiles(Fontes(), "*.cs").Select(File.ReadAllText)
+                .Where(t => Regex.IsMatch(t, @"partial class Tela\b")));
         }
 
         static XmlDocument Layout(string nome)
@@ -186,6 +188,23 @@ namespace CydaZo.Testes
             var visiveis = paginas.ChildNodes.OfType<XmlElement>().Where(p => !p.LocalName.Contains(".") && p.GetAttribute("Visibility") != "Collapsed").Select(p => p.GetAttribute("Name", Xaml)).ToList();
             Assert.Equal(new[] { "PgInicio" }, visiveis);
             Assert.True(faltas.Count == 0, string.Join("\n", faltas));
+        }
+
+        // The window's jobs as Programa.Main starts them: --teste-janela (TesteJanela.Rodar) and
+        // new Tela(capturas, foraDaTela, ativar, celular) for --capturas, --fora-da-tela and
+        // --ativar. Tela holds WPF fields, so here each stops where WPF is loaded.
+        static void TesteDaJanela() { TesteJanela.Rodar(Relatorios.Novo()); }
+        static void Capturas() { new Tela(Path.GetTempPath(), false, false, false); }
+        static void ForaDaTela() { new Tela(null, true, false, false); }
+        static void Ativar() { new Tela(null, false, true, false); }
+
+        [Fact]
+        public void TrabalhosDaJanelaParamNoWpf()
+        {
+            LicencaTestes.SoComWpf(TesteDaJanela);
+            LicencaTestes.SoComWpf(Capturas);
+            LicencaTestes.SoComWpf(ForaDaTela);
+            LicencaTestes.SoComWpf(Ativar);
         }
     }
 }
