@@ -51,7 +51,7 @@ namespace CydaZo
                 var lista = opcoes;
                 // Each option is measured in place on a pool thread, so the list passed to
                 // MontarInternet below carries the results.
-                await Task.Run(() => Parallel.ForEach(lista, o => InternetJogos.MedirDns(o, 2)));
+                await Task.Run(() => Parallel.ForEach(lista, o => InternetJogos.MedirDns(o)));
 
                 // Cleared before the final redraw, presumably so MontarInternet draws the finished
                 // state; the finally clears it again.
