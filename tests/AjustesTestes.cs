@@ -115,8 +115,10 @@ namespace CydaZo.Testes
         [Fact]
         public void EstadoVemDosPassos()
         {
-            string raiz = @"HKCU\Software\CydaZoTesteAjustes";
-            var faltavam = Faltam(new[] { raiz });
+            // chave só deste teste: apagada antes (sobra de uma volta que parou) e depois
+            const string raiz = @"HKCU\Software\CydaZoTesteAjustes";
+            Action apagar = () => { string sub; using (RegistryKey r = Reg.Raiz(raiz, out sub)) r.DeleteSubKeyTree(sub, false); };
+            apagar();
             var um = RegPasso.Dword(raiz, "Um", 1);
             var dois = RegPasso.Dword(raiz, "Dois", 2);
             var semLeitura = new ComandoPasso { Rotulo = "x", Checar = () => null, Exe = "nada.exe", ArgsAplicar = "" };
@@ -129,10 +131,13 @@ namespace CydaZo.Testes
                 dois.Aplicar(Ctx(false));
                 Assert.Equal(Estado.Aplicado, a.LerEstado());
                 Assert.Equal(Estado.Indisponivel, new Ajuste { Passos = new List<IPasso> { semLeitura } }.LerEstado());
+            }
+            finally
+            {
                 um.Reverter(Ctx(false));
                 dois.Reverter(Ctx(false));
+                apagar();
             }
-            finally { ApagarVazias(faltavam); }
         }
 
         // Os passos que rodam ferramentas do Windows: sem elas, ficam sem estado e não anotam nada.
@@ -187,6 +192,7 @@ namespace CydaZo.Testes
             }
             finally
             {
+                if (ModoJogo.Ativo()) ModoJogo.Desativar(Ctx(false), (t, n, total) => { });
                 ModoJogo.EsquecerEstado();
                 ApagarVazias(faltavam);
             }
