@@ -274,7 +274,6 @@ namespace CydaZo
             if (c.Simulacao) return;
             Directory.CreateDirectory(Sistema.PastaDados);
             File.WriteAllLines(ArqEstado, estado, Encoding.UTF8);
-            if (!c.SemHistorico) Sistema.Historico("Modo Jogo ligado");
         }
 
         public static void Desativar(Contexto c, Action<string, int, int> progresso)
@@ -321,7 +320,6 @@ namespace CydaZo
             progresso("Concluído", linhas.Count, linhas.Count);
             if (c.Simulacao) return;
             EsquecerEstado();
-            if (!c.SemHistorico) Sistema.Historico("Modo Jogo desligado");
         }
     }
 }
