@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CydaZo.Testes
 {
-    public class LimpezaTestes
+    public partial class LimpezaTestes
     {
         const string Lista = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\";
 
