@@ -163,6 +163,73 @@ namespace CydaZo.Testes
             Assert.True(falhas.All(l => l.Contains("registro:") || l.Contains("ping.exe")), texto);
         }
 
+        // --teste-vigia: o vigia de desinstalação com o registro e as pastas de verdade (no Mono, em arquivos)
+        [Fact]
+        public void VigiaDeDesinstalacaoPassaNoProprioTeste()
+        {
+            string rel = Relatorios.Novo();
+            int falhas = TesteVigia.Rodar(rel);
+            Assert.True(falhas == 0, Relatorios.Ler(rel));
+        }
+
+        // --teste-limpeza-rapida: a escolha dos itens passa; a limpeza de teste para logo porque
+        // aqui o TEMP do Windows não muda a pasta temporária, e ela não limpa nada.
+        [Fact]
+        public void LimpezaRapidaEscolheOsItensEParaSemOTempDeTeste()
+        {
+            string rel = Relatorios.Novo();
+            int falhas = LimpezaRapida.Testar(rel);
+            string texto = Relatorios.Ler(rel);
+            Assert.True(falhas == 1, texto);
+            Assert.Contains("ok     ficam de fora: lixeira, minidumps, cache de shaders e limpeza completa do Windows", texto);
+            Assert.Contains("ok     sao exatamente 5 fora da limpeza rapida (com o cache dos navegadores)", texto);
+            Assert.Contains("ERRO: System.Exception: o temporario nao virou a pasta de teste", texto);
+        }
+
+        // --teste-limpeza-completa: o item fica de fora de tudo que é automático; as categorias
+        // do cleanmgr são do registro do Windows e não existem aqui.
+        [Fact]
+        public void LimpezaCompletaSoNaMao()
+        {
+            string rel = Relatorios.Novo();
+            int falhas = LimpezaRapida.TestarCompleta(rel, false, false);
+            string texto = Relatorios.Ler(rel);
+            Assert.True(falhas == 2, texto);
+            Assert.Contains("ok     vem desmarcado e so na mao", texto);
+            Assert.Contains("ok     fica fora da limpeza rapida e do Otimizar agora", texto);
+            Assert.Contains("FALHA  entram: instalacoes anteriores", texto);
+        }
+
+        // --teste-navegadores: perfil, senhas e favoritos nunca saem e o navegador aberto fica de
+        // fora; o PC de mentira do teste é montado com caminhos do Windows (com \), que aqui não
+        // viram pastas, então as conferências de achar e limpar o cache falham.
+        [Fact]
+        public void NavegadoresNuncaApagamPerfilNemONavegadorAberto()
+        {
+            string rel = Relatorios.Novo();
+            LimpezaRapida.TestarNavegadores(rel);
+            string texto = Relatorios.Ler(rel);
+            Assert.Contains("ok     favoritos, senhas, cookies, histórico, armazenamento dos sites e o perfil do Firefox ficaram", texto);
+            Assert.Contains("ok     Edge aberto: nada dele foi apagado", texto);
+            Assert.Contains("ok     fica fora da limpeza rápida (Alt+L)", texto);
+        }
+
+        // --teste-icone-limpeza: o ícone é uma janela WPF e para onde o WPF carrega. Num domínio
+        // novo, para não depender do que outro teste já carregou.
+        static void Icone() { IconeCarregando.Testar(Relatorios.Novo()); }
+
+        [Fact]
+        public void IconeDaLimpezaParaNoWpf()
+        {
+            AppDomain dominio = AppDomain.CreateDomain("wpf", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var e = Assert.ThrowsAny<Exception>(() => dominio.DoCallBack(Icone));
+                Assert.True((e is FileNotFoundException || e is TypeLoadException) && e.Message.Contains("Presentation"), e.ToString());
+            }
+            finally { AppDomain.Unload(dominio); }
+        }
+
         // --teste-desinstalar: sem o PowerShell nem programas instalados na máquina, o autoteste
         // do Programa cai no próprio erro; o que ele confere das regras passa.
         [Fact]
