@@ -51,7 +51,7 @@ namespace CydaZo
                 var lista = opcoes;
                 // Each option is measured in place on a pool thread, so the list passed to
                 // MontarInternet below carries the results.
-                await Task.Run(() => Parallel.ForEach(lista, o => InternetJogos.MedirDns(o)));
+                await Task.Run(() => Parallel.ForEach(lista, o => InternetJogos.MedirDns(o, 2)));
 
                 // Cleared before the final redraw, presumably so MontarInternet draws the finished
                 // state; the finally clears it again.
@@ -79,7 +79,7 @@ namespace CydaZo
             // elevation and returns without changing anything.
             await Trabalhar("TROCANDO O DNS", c => Ferramentas.DefinirDns(o.Ips, o.Nome, c), null, 800);
             // Retests so the new DNS is measured.
-            await TestarInternet();
+            await FazerTestarInternet();
         }
 
         // ---------------- Drivers (Windows Update) ----------------
@@ -136,7 +136,7 @@ namespace CydaZo
                 Passo("Concluído", 1, 1);
             }, null, 800);
             if (erro != null) Popup("Não deu para instalar", erro, ("OK", null, "", null));
-            else if (res != null) Popup("Drivers instalados", "Instalei " + res.Instalados + " driver(es)." + (res.Bloqueados.Count > 0 ? "\nFicaram de fora: " + string.Join(", ", res.Bloqueados) + (res.PrecisaReiniciar ? " — vai ser preciso reiniciar o PC." : "") : ""), ("OK", null, "", null));
+            else if (res != null) Popup("Drivers instalados", "Instalei " + res.Ok + " driver(es)." + (res.Erros.Count > 0 ? "\nFicaram de fora: " + string.Join(", ", res.Erros) + (res.Reiniciar ? " — vai ser preciso reiniciar o PC." : "") : ""), ("OK", null, "", null));
             // Searches again so installed drivers drop out of the list.
             await ProcurarDrivers();
         }
