@@ -38,12 +38,28 @@ namespace CydaZo.Testes
                 foreach (var v in valores) k.SetValue(v.Key, v.Value);
         }
 
+        // Roda o autoteste de um trabalho e lê o relatório: só pode falhar o que tiver um dos
+        // trechos de podemFalhar (o que depende do Windows), e as linhas pedidas têm de estar lá.
+        static string Autoteste(Func<string, int> rodar, string[] podemFalhar, params string[] linhas)
+        {
+            string rel = Relatorios.Novo();
+            rodar(rel);
+            string texto = Relatorios.Ler(rel);
+            File.Delete(rel);
+            foreach (string l in texto.Split('\n').Where(l => l.StartsWith("FALHA") || l.StartsWith("ERRO")))
+                Assert.True(podemFalhar.Any(l.Contains), texto);
+            foreach (string l in linhas) Assert.Contains(l, texto);
+            return texto;
+        }
+
+        static readonly string[] Nada = new string[0];
+
         static Contexto Ctx(List<string> log, bool simulacao = false)
         {
             return new Contexto { Simulacao = simulacao, SemHistorico = true, Saida = l => log.Add(l) };
         }
 
-        // --teste-analisador (o teste do Programa monta esta mesma árvore, com junction no Windows)
+        // A árvore do --teste-analisador do Programa (lá com junction do Windows, aqui com link)
         [Fact]
         public void AnalisadorSomaAArvoreSemSeguirLinkEGuardaOsMaiores()
         {
@@ -137,15 +153,10 @@ namespace CydaZo.Testes
         [Fact]
         public void AntivirusPassaNoProprioTesteForaDaLeituraDoWindows()
         {
-            string rel = Relatorios.Novo();
-            Antivirus.Testar(rel, false);
-            string texto = Relatorios.Ler(rel);
-            string[] falhas = texto.Split('\n').Where(l => l.StartsWith("FALHA") || l.StartsWith("ERRO")).ToArray();
-            Assert.True(falhas.Length == 1 && falhas[0].Contains("leu o estado do antivírus"), texto);
-            Assert.Contains("ok     simulação não atualiza nem varre", texto);
+            Autoteste(r => Antivirus.Testar(r, false), new[] { "leu o estado do antivírus" }, "ok     simulação não atualiza nem varre", "ok     PC limpo");
         }
 
-        // --teste-disco (no Programa): a leitura pelo WMI cai no erro dela aqui; as regras não dependem dele.
+        // As regras do disco: a leitura pelo WMI cai no erro dela aqui; as regras não dependem dele.
         [Fact]
         public void DiscoDesgasteZeroSoValeNoNvmeEOtimizarSoAceitaLetra()
         {
@@ -169,7 +180,7 @@ namespace CydaZo.Testes
             catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
 
-        // --teste-desinstalar: a lista lida do registro (no Mono, o registro em arquivos)
+        // A lista do desinstalador, lida do registro (no Mono, o registro em arquivos)
         [Fact]
         public void DesinstaladorLeAListaDoRegistro()
         {
@@ -263,9 +274,7 @@ namespace CydaZo.Testes
         [Fact]
         public void RemocaoForcadaPassaNoProprioTeste()
         {
-            string rel = Relatorios.Novo();
-            int falhas = Desinstalador.TestarForcada(rel);
-            Assert.True(falhas == 0, Relatorios.Ler(rel));
+            Autoteste(Desinstalador.TestarForcada, Nada, "ok     a entrada saiu da lista do Windows", "ok     a pasta foi para a lixeira");
         }
 
         // --sobras: a entrada cujo desinstalador sumiu aparece no relatório
@@ -287,11 +296,7 @@ namespace CydaZo.Testes
         [Fact]
         public void SobrasPassaNoProprioTesteForaDoQueDependeDoWindows()
         {
-            string rel = Relatorios.Novo();
-            Sobras.Testar(rel, false);
-            string[] falhas = Relatorios.Ler(rel).Split('\n').Where(l => l.StartsWith("FALHA")).ToArray();
-            Assert.True(falhas.All(l => l.Contains("variável de ambiente") || l.Contains("dentro do Windows")), Relatorios.Ler(rel));
-            Assert.Contains("ok     entrada fantasma", Relatorios.Ler(rel));
+            Autoteste(r => Sobras.Testar(r, false), new[] { "variável de ambiente", "dentro do Windows" }, "ok     entrada fantasma");
         }
 
         // --teste-quarentena: a pasta vai e volta inteira; a parte das entradas usa o reg.exe e o
@@ -299,23 +304,17 @@ namespace CydaZo.Testes
         [Fact]
         public void QuarentenaLevaAPastaEDevolveInteira()
         {
-            string rel = Relatorios.Novo();
-            Quarentena.Testar(rel);
-            string texto = Relatorios.Ler(rel);
-            Assert.Contains("ok     mover: o conteúdo está inteiro na quarentena (hash igual)", texto);
-            Assert.Contains("ok     restaurar: voltou ao lugar, byte a byte (hash igual)", texto);
-            Assert.Contains("ok     a quarentena REAL do senhor ficou idêntica antes e depois do teste", texto);
-            string[] falhas = texto.Split('\n').Where(l => l.StartsWith("FALHA")).ToArray();
-            Assert.True(falhas.All(l => l.Contains("registro:") || l.Contains("ping.exe")), texto);
+            Autoteste(Quarentena.Testar, new[] { "registro:", "ping.exe" },
+                "ok     mover: o conteúdo está inteiro na quarentena (hash igual)",
+                "ok     restaurar: voltou ao lugar, byte a byte (hash igual)",
+                "ok     a quarentena REAL do senhor ficou idêntica antes e depois do teste");
         }
 
         // --teste-vigia: o vigia de desinstalação com o registro e as pastas de verdade (no Mono, em arquivos)
         [Fact]
         public void VigiaDeDesinstalacaoPassaNoProprioTeste()
         {
-            string rel = Relatorios.Novo();
-            int falhas = TesteVigia.Rodar(rel);
-            Assert.True(falhas == 0, Relatorios.Ler(rel));
+            Autoteste(TesteVigia.Rodar, Nada, "ok     registro real: apagou a chave, esperou, e o vigia achou a pasta dele");
         }
 
         // --teste-limpeza-rapida: a escolha dos itens passa; a limpeza de teste para logo porque
@@ -323,13 +322,9 @@ namespace CydaZo.Testes
         [Fact]
         public void LimpezaRapidaEscolheOsItensEParaSemOTempDeTeste()
         {
-            string rel = Relatorios.Novo();
-            int falhas = LimpezaRapida.Testar(rel);
-            string texto = Relatorios.Ler(rel);
-            Assert.True(falhas == 1, texto);
-            Assert.Contains("ok     ficam de fora: lixeira, minidumps, cache de shaders e limpeza completa do Windows", texto);
-            Assert.Contains("ok     sao exatamente 5 fora da limpeza rapida (com o cache dos navegadores)", texto);
-            Assert.Contains("ERRO: System.Exception: o temporario nao virou a pasta de teste", texto);
+            Autoteste(LimpezaRapida.Testar, new[] { "o temporario nao virou a pasta de teste" },
+                "ok     ficam de fora: lixeira, minidumps, cache de shaders e limpeza completa do Windows",
+                "ok     sao exatamente 5 fora da limpeza rapida (com o cache dos navegadores)");
         }
 
         // --teste-limpeza-completa: o item fica de fora de tudo que é automático; as categorias
@@ -337,13 +332,8 @@ namespace CydaZo.Testes
         [Fact]
         public void LimpezaCompletaSoNaMao()
         {
-            string rel = Relatorios.Novo();
-            int falhas = LimpezaRapida.TestarCompleta(rel, false, false);
-            string texto = Relatorios.Ler(rel);
-            Assert.True(falhas == 2, texto);
-            Assert.Contains("ok     vem desmarcado e so na mao", texto);
-            Assert.Contains("ok     fica fora da limpeza rapida e do Otimizar agora", texto);
-            Assert.Contains("FALHA  entram: instalacoes anteriores", texto);
+            Autoteste(r => LimpezaRapida.TestarCompleta(r, false, false), new[] { "entram: instalacoes anteriores", "not of a legal form" },
+                "ok     vem desmarcado e so na mao", "ok     fica fora da limpeza rapida e do Otimizar agora");
         }
 
         // --teste-navegadores: perfil, senhas e favoritos nunca saem e o navegador aberto fica de
@@ -352,12 +342,9 @@ namespace CydaZo.Testes
         [Fact]
         public void NavegadoresNuncaApagamPerfilNemONavegadorAberto()
         {
-            string rel = Relatorios.Novo();
-            LimpezaRapida.TestarNavegadores(rel);
-            string texto = Relatorios.Ler(rel);
-            Assert.Contains("ok     favoritos, senhas, cookies, histórico, armazenamento dos sites e o perfil do Firefox ficaram", texto);
-            Assert.Contains("ok     Edge aberto: nada dele foi apagado", texto);
-            Assert.Contains("ok     fica fora da limpeza rápida (Alt+L)", texto);
+            Autoteste(LimpezaRapida.TestarNavegadores, new[] { "achou as 7 pastas", "o cache saiu", "20 perfis limpos", "o terminal avisa o que ficou" },
+                "ok     favoritos, senhas, cookies, histórico, armazenamento dos sites e o perfil do Firefox ficaram",
+                "ok     Edge aberto: nada dele foi apagado", "ok     fica fora da limpeza rápida (Alt+L)");
         }
 
         // --teste-icone-limpeza: o ícone é uma janela WPF e para onde o WPF carrega. Num domínio
@@ -381,15 +368,11 @@ namespace CydaZo.Testes
         [Fact]
         public void TesteAnalisadorDoPrograma()
         {
-            string rel = Relatorios.Novo();
-            NoPrograma("TesteAnalisador", rel, false);
-            string texto = Relatorios.Ler(rel);
-            Assert.Contains("ok     total exato: 6301696 bytes", texto);
-            Assert.Contains("ok     13 arquivos, maior primeiro", texto);
-            Assert.Contains("ok     em outros discos também protege Program Files, ProgramData e Windows", texto);
-            Assert.Contains("ok     simulação não apaga", texto);
-            Assert.Contains("ok     arquivo foi para a lixeira", texto);
-            Assert.Contains("ok     pasta de teste apagada no fim", texto);
+            Autoteste(r => (int)NoPrograma("TesteAnalisador", r, false),
+                new[] { "junction de armadilha", "pasta A soma", "pastas em ordem", "lixeira protege Windows", "not of a legal form" },
+                "ok     total exato: 6301696 bytes", "ok     13 arquivos, maior primeiro", "ok     simulação não apaga",
+                "ok     em outros discos também protege Program Files, ProgramData e Windows",
+                "ok     arquivo foi para a lixeira", "ok     pasta de teste apagada no fim");
         }
 
         // --teste-desinstalar: sem o PowerShell nem programas instalados na máquina, o autoteste
@@ -397,23 +380,15 @@ namespace CydaZo.Testes
         [Fact]
         public void TesteDesinstalarDoPrograma()
         {
-            string rel = Relatorios.Novo();
-            int falhas = (int)NoPrograma("TesteDesinstalar", rel, null);
-            string texto = Relatorios.Ler(rel);
-            Assert.True(falhas > 0, texto);
-            Assert.Contains("programas listados: ", texto);
-            Assert.Contains("falhas: " + falhas, texto);
+            Autoteste(r => (int)NoPrograma("TesteDesinstalar", r, null), new[] { "programas listados: 0", "powershell.exe", "Sequence contains no matching element" },
+                "programas listados: ");
         }
 
         // --teste-disco: a leitura pelo WMI não existe aqui; o autoteste registra o erro e conta a falha.
         [Fact]
         public void TesteDiscoDoProgramaCaiNoErroDoWmi()
         {
-            string rel = Relatorios.Novo();
-            int falhas = (int)NoPrograma("TesteDisco", rel);
-            string texto = Relatorios.Ler(rel);
-            Assert.Equal(1, falhas);
-            Assert.Contains("ERRO: ", texto);
+            Autoteste(r => (int)NoPrograma("TesteDisco", r), new[] { "NotImplementedException" }, "administrador: ", "ERRO: ");
         }
     }
 }
