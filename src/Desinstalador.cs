@@ -116,7 +116,7 @@ namespace CydaZo
             string editor = p.Editor.ToLowerInvariant();
             if (nome.Contains("lanterix") || editor.Contains("lanterix")) return "impressora LanteRix";
             if (nome.StartsWith("claude") || editor.Contains("anthropic")) return "Claude";
-            if (nome.StartsWith("git") && editor.Contains("git") || nome.StartsWith("node.js")) return "usado pelo Claude";
+            if (nome == "git" || nome.StartsWith("git version") || nome.StartsWith("node.js")) return "usado pelo Claude";
             if (nome.Contains("windows terminal") || nome.StartsWith("powershell")) return "terminal";
             if (editor.StartsWith("nvidia")) return "driver de vídeo";
             return null;

@@ -222,6 +222,24 @@ namespace CydaZo.Testes
         }
 
         [Theory]
+        [InlineData("Git", "The Git Development Community", "usado pelo Claude")]
+        [InlineData("GitHub Desktop", "GitHub, Inc.", null)]
+        [InlineData("NVIDIA Graphics Driver 560.94", "NVIDIA Corporation", "driver de vídeo")]
+        [InlineData("Mago Booster Programa de Teste", "Mago Booster (teste)", null)]
+        public void ProtegidosNaListaDoDesinstalador(string nome, string editor, string motivo)
+        {
+            string n = "CydaZoTesteProtegido" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            try
+            {
+                Registrar(n, new Dictionary<string, object> { { "DisplayName", nome }, { "Publisher", editor }, { "UninstallString", "x.exe" } });
+                ProgramaInstalado p = Desinstalador.Listar().First(x => x.Chave.EndsWith(n, StringComparison.OrdinalIgnoreCase));
+                Assert.Equal(motivo, p.Motivo);
+                Assert.Equal(motivo != null, p.Protegido);
+            }
+            finally { ApagarChave(n); }
+        }
+
+        [Theory]
         [InlineData("MsiExec.exe /I{12345678-1234-1234-1234-1234567890AB}", true, "msiexec.exe", "/x {12345678-1234-1234-1234-1234567890AB}")]
         [InlineData("\"C:\\Program Files\\Exemplo\\uninst.exe\" /S --x", false, @"C:\Program Files\Exemplo\uninst.exe", "/S --x")]
         [InlineData(@"C:\Program Files\Sem Aspas\unins000.exe /SILENT", false, @"C:\Program Files\Sem Aspas\unins000.exe", "/SILENT")]
