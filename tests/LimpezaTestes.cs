@@ -328,6 +328,40 @@ namespace CydaZo.Testes
                 "ok     a quarentena REAL do senhor ficou idêntica antes e depois do teste");
         }
 
+        // A quarentena da tela de sobras: manda, recusa o que já está lá e devolve.
+        [Fact]
+        public void QuarentenaDasSobrasMandaContaEDevolve()
+        {
+            string b = PastaTemp();
+            string pasta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZzTesteQS" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            // A quarentena e o histórico do teste ficam na pasta temporária.
+            Quarentena.PastaDeTeste = Path.Combine(b, "quarentena");
+            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", Path.Combine(b, "dados"));
+            try
+            {
+                Directory.CreateDirectory(pasta);
+                File.WriteAllBytes(Path.Combine(pasta, "app.exe"), new byte[102400]);
+                File.SetLastWriteTime(Path.Combine(pasta, "app.exe"), DateTime.Now.AddDays(-90));
+                Sobra s = Sobras.Listar(null, null).Single(x => x.Caminho == pasta);
+
+                Assert.Equal((1, 0, 0), QuarentenaSobras.Mandar(new List<Sobra> { s }));
+                Assert.False(Directory.Exists(pasta));
+                Assert.Equal((0, 0, 1), QuarentenaSobras.Mandar(new List<Sobra> { s }));
+                ItemQuarentena item = QuarentenaSobras.Carregar().Single();
+                Assert.Equal(pasta, item.Origem);
+                Assert.Contains("voltou para " + pasta, QuarentenaSobras.Restaurar(item));
+                Assert.True(File.Exists(Path.Combine(pasta, "app.exe")));
+                Assert.Empty(QuarentenaSobras.Carregar());
+            }
+            finally
+            {
+                Quarentena.PastaDeTeste = null;
+                Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", null);
+                Apagar(pasta);
+                Apagar(b);
+            }
+        }
+
         // --teste-vigia: o vigia de desinstalação com o registro e as pastas de verdade (no Mono, em arquivos)
         [Fact]
         public void VigiaDeDesinstalacaoPassaNoProprioTeste()
