@@ -1,5 +1,0 @@
-// Shell: no file of the first commit holds Eventos; issue 3 writes it from its callers.
-namespace CydaZo
-{
-    public class Eventos { }
-}
