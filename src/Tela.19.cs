@@ -46,7 +46,7 @@ public partial class Tela {
   /// </summary>
   public async Task<bool> Trabalhar(string titulo, Action<Contexto> trabalho, Func<Task> depois = null, int minimoMs = 800) {
     if (ocupado) return false;
-    Contexto c = new Contexto();
+    Contexto c = new Contexto(Passo, Log);
     c.Simulacao = ChkSimulacao.IsChecked == true;
     c.Saida = Log;
     if (!c.Simulacao) {
