@@ -24,24 +24,20 @@ namespace CydaZo
             get { return File.Exists(CaminhoFixo) ? CaminhoFixo : ExeAtual; }
         }
 
-        private static bool? teste;
-
         public static bool Teste
         {
             get
             {
-                if (teste == null)
-                    teste = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS"))
-                        || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MAGO_TESTE_SUFIXO"));
-                return teste.Value;
+                return !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS"))
+                    || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MAGO_TESTE_SUFIXO"));
             }
         }
 
-        // Ao abrir, antes de olhar os argumentos: se esta execução é um teste é lido do ambiente
-        // que ela herdou de quem a abriu, e vale daí em diante. Os argumentos seguem como vieram.
+        // Ao abrir, antes de olhar os argumentos. O modo de teste chega pelo ambiente herdado de
+        // quem abriu o programa (MAGO_PASTA_DADOS, MAGO_TESTE_SUFIXO), que as cópias abertas por
+        // ele herdam também; os argumentos seguem como vieram.
         public static string[] HerdarTeste(string[] args)
         {
-            teste = null;
             return args;
         }
 
