@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -24,11 +23,6 @@ namespace CydaZo.Testes
             return new Contexto { Simulacao = simulacao, SemHistorico = true, Saida = l => { if (log != null) log.Add(l); } };
         }
 
-        // Os métodos privados do Programa que o Main chama para os modos que moram nele.
-        static int NoPrograma(string metodo, params object[] args)
-        {
-            return (int)typeof(Programa).GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-        }
 
         // As chaves de cada caminho que ainda não existem: o teste as apaga no fim, se ficarem vazias.
         static List<KeyValuePair<string, string>> Faltam(IEnumerable<string> caminhos)
@@ -86,7 +80,7 @@ namespace CydaZo.Testes
         public void TesteSimulacaoPassa()
         {
             string rel = Relatorios.Novo();
-            int falhas = NoPrograma("TesteSimulacao", rel);
+            int falhas = (int)Relatorios.Programa("TesteSimulacao", rel);
             string texto = Relatorios.Ler(rel);
             // aqui só a limpeza (Lixeira, cleanmgr) cai no próprio caminho de erro; os ajustes não
             Assert.True(!texto.Contains("FALHA") && !texto.Contains("    ERRO:"), texto);
@@ -103,7 +97,7 @@ namespace CydaZo.Testes
             var faltavam = Faltam(regs.Select(r => r.Caminho));
             try
             {
-                Assert.True(NoPrograma("TesteReal", rel, ids) == 0, Relatorios.Ler(rel));
+                Assert.True((int)Relatorios.Programa("TesteReal", rel, ids) == 0, Relatorios.Ler(rel));
                 // desfazer apaga as anotações do que voltou
                 Backup.Recarregar();
                 Assert.DoesNotContain(Backup.Chaves(), k => regs.Any(r => k == "REG|" + r.Caminho + "|" + r.Nome));
@@ -165,7 +159,7 @@ namespace CydaZo.Testes
         public void TesteModoJogoPassa()
         {
             string rel = Relatorios.Novo();
-            Assert.True(NoPrograma("TesteModoJogo", rel, null) == 0, Relatorios.Ler(rel));
+            Assert.True((int)Relatorios.Programa("TesteModoJogo", rel, null) == 0, Relatorios.Ler(rel));
         }
 
         // Modo Jogo de verdade: cala as notificações, anota o estado, e desativar volta como estava.
@@ -217,7 +211,7 @@ namespace CydaZo.Testes
         public void JogoOpQualAchaOJogo()
         {
             string rel = Relatorios.Novo();
-            Assert.Equal(0, NoPrograma("JogoOp", rel, "qual", "explorer.exe,gta5.exe"));
+            Assert.Equal(0, (int)Relatorios.Programa("JogoOp", rel, "qual", "explorer.exe,gta5.exe"));
             Assert.Contains("JOGO=gta5.exe", Relatorios.Ler(rel));
         }
 

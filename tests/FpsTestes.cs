@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Xunit;
 
 namespace CydaZo.Testes
@@ -207,10 +206,9 @@ namespace CydaZo.Testes
         [Fact]
         public void MonitorParaNaLeituraDoWindows()
         {
-            MethodInfo teste = typeof(Programa).GetMethod("TesteMonitor", BindingFlags.NonPublic | BindingFlags.Static);
             string rel = Relatorios.Novo();
-            var e = Assert.Throws<TargetInvocationException>(() => teste.Invoke(null, new object[] { rel, null }));
-            Assert.True(e.InnerException is EntryPointNotFoundException || e.InnerException is DllNotFoundException, e.InnerException.ToString());
+            var e = Assert.ThrowsAny<Exception>(() => Relatorios.Programa("TesteMonitor", rel, null));
+            Assert.True(e is EntryPointNotFoundException || e is DllNotFoundException, e.ToString());
         }
     }
 }

@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using Xunit;
 
@@ -30,14 +28,6 @@ namespace CydaZo.Testes
             try { Directory.Delete(dados, true); } catch { }
         }
 
-        // Programa's job methods are private: called as Main calls them.
-        static object Programa(string metodo, params object[] args)
-        {
-            MethodInfo m = typeof(Assinatura).Assembly.GetType("CydaZo.Programa", true)
-                .GetMethod(metodo, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-            try { return m.Invoke(null, args); }
-            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-        }
 
         static string Raiz()
         {

@@ -26,9 +26,9 @@ namespace CydaZo.Testes
             {
                 ApiUrl(s);
                 string rel = Relatorios.Novo();
-                Programa("LicencaOp", rel, "ativar", "MAGO-AAAA-BBBB-CCCC");
-                Programa("LicencaOp", rel, "atual", "");
-                Programa("LicencaOp", rel, "renovar", "");
+                Relatorios.Programa("LicencaOp", rel, "ativar", "MAGO-AAAA-BBBB-CCCC");
+                Relatorios.Programa("LicencaOp", rel, "atual", "");
+                Relatorios.Programa("LicencaOp", rel, "renovar", "");
                 string[] linhas = File.ReadAllLines(rel);
                 File.Delete(rel);
                 // no signed answer: the program's own "can't reach the server" state, nothing paid
@@ -46,7 +46,7 @@ namespace CydaZo.Testes
             using (var s = Servidor.Licencas())
             {
                 string r;
-                int falhas = Rodar(rl => (int)Programa("TesteLicenca", rl, s.Url("api/chaves"), "MAGO-AAAA-BBBB-CCCC", "MAGO-OUTR-OPCX-XXXX", "MAGO-BLOQ-XXXX-XXXX"), out r);
+                int falhas = Rodar(rl => (int)Relatorios.Programa("TesteLicenca", rl, s.Url("api/chaves"), "MAGO-AAAA-BBBB-CCCC", "MAGO-OUTR-OPCX-XXXX", "MAGO-BLOQ-XXXX-XXXX"), out r);
                 Assert.True(falhas > 0, r);
                 Assert.Contains("ok     sem arquivo = sem chave", r);
                 Assert.Contains("FALHA  ativar chave livre = Ativa, pode pagar (SemInternet)", r);
@@ -91,8 +91,8 @@ namespace CydaZo.Testes
             using (var s = SiteComVersaoNova(out n))
             {
                 string rel = Relatorios.Novo();
-                Assert.Equal(0, (int)Programa("AtualizacaoOp", rel, "procurar", new string[0]));
-                Assert.Equal(0, (int)Programa("AtualizacaoOp", rel, "baixar", new string[0]));
+                Assert.Equal(0, (int)Relatorios.Programa("AtualizacaoOp", rel, "procurar", new string[0]));
+                Assert.Equal(0, (int)Relatorios.Programa("AtualizacaoOp", rel, "baixar", new string[0]));
                 string[] linhas = File.ReadAllLines(rel);
                 File.Delete(rel);
                 Assert.Equal("procurar VERSAO=0 MOTIVO=assinatura nao confere", linhas[0]);
@@ -207,7 +207,7 @@ namespace CydaZo.Testes
         public void TesteAtualizacaoPassaNoProprioTeste()
         {
             string r;
-            int falhas = Rodar(rl => (int)Programa("TesteAtualizacao", rl, false), out r);
+            int falhas = Rodar(rl => (int)Relatorios.Programa("TesteAtualizacao", rl, false), out r);
             Assert.True(falhas == 0, r);
             Assert.Contains("ok     LanteRix protegido: impressora LanteRix", r);
         }
@@ -264,7 +264,7 @@ namespace CydaZo.Testes
         public void TesteRelatorioParaNaMedicaoDoWindows()
         {
             string r;
-            int falhas = Rodar(rl => (int)Programa("TesteRelatorio", rl, dados), out r);
+            int falhas = Rodar(rl => (int)Relatorios.Programa("TesteRelatorio", rl, dados), out r);
             Assert.True(falhas == 1 && r.StartsWith("ERRO: System.EntryPointNotFoundException: GlobalMemoryStatusEx"), r);
         }
     }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using Microsoft.Win32;
 using Xunit;
 
@@ -172,13 +170,6 @@ namespace CydaZo.Testes
             Assert.Equal(new[] { "  letra de unidade invalida", "  defrag D: /A /V" }, log.ToArray());
         }
 
-        static object NoPrograma(string metodo, params object[] args)
-        {
-            MethodInfo m = typeof(Analisador).Assembly.GetType("CydaZo.Programa", true)
-                .GetMethod(metodo, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-            try { return m.Invoke(null, args); }
-            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-        }
 
         // A lista do desinstalador, lida do registro (no Mono, o registro em arquivos)
         [Fact]
@@ -420,7 +411,7 @@ namespace CydaZo.Testes
         [Fact]
         public void TesteAnalisadorDoPrograma()
         {
-            Autoteste(r => (int)NoPrograma("TesteAnalisador", r, false),
+            Autoteste(r => (int)Relatorios.Programa("TesteAnalisador", r, false),
                 new[] { "junction de armadilha", "pasta A soma", "pastas em ordem", "lixeira protege Windows", "not of a legal form" },
                 "ok     total exato: 6301696 bytes", "ok     13 arquivos, maior primeiro", "ok     simulação não apaga",
                 "ok     em outros discos também protege Program Files, ProgramData e Windows",
@@ -432,7 +423,7 @@ namespace CydaZo.Testes
         [Fact]
         public void TesteDesinstalarDoPrograma()
         {
-            Autoteste(r => (int)NoPrograma("TesteDesinstalar", r, null), new[] { "programas listados: 0", "powershell.exe", "Sequence contains no matching element" },
+            Autoteste(r => (int)Relatorios.Programa("TesteDesinstalar", r, null), new[] { "programas listados: 0", "powershell.exe", "Sequence contains no matching element" },
                 "programas listados: ");
         }
 
@@ -440,7 +431,7 @@ namespace CydaZo.Testes
         [Fact]
         public void TesteDiscoDoProgramaCaiNoErroDoWmi()
         {
-            Autoteste(r => (int)NoPrograma("TesteDisco", r), new[] { "NotImplementedException" }, "administrador: ", "ERRO: ");
+            Autoteste(r => (int)Relatorios.Programa("TesteDisco", r), new[] { "NotImplementedException" }, "administrador: ", "ERRO: ");
         }
     }
 }
