@@ -36,6 +36,15 @@ namespace CydaZo.Testes
             Assert.True(falhas == 0, Relatorios.Ler(rel));
         }
 
+        // --teste-mapa-registro (Main passes "todos" when no level is given)
+        [Fact]
+        public void MapaDeLuzRegistradoPassaNoProprioTeste()
+        {
+            string rel = Relatorios.Novo();
+            int falhas = TesteMapaRegistro.Rodar(rel, "todos");
+            Assert.True(falhas == 0, Relatorios.Ler(rel));
+        }
+
         // --teste-conflito-luzes: the pure checks pass; the heavy part copies Windows' PING.EXE,
         // which is not here, and ends in its own exception
         [Fact]
