@@ -186,7 +186,7 @@ namespace CydaZo
                 new[] { "Desligada", "Desligadas" }
             };
             // With no controller or parts not yet counted, only the three basic modes are offered.
-            if (c == null || HudAjustes.FaltaContar(c)) return lista;
+            if (c == null || c.FaltaContar) return lista;
             if (!c.UsaModosDoChip) lista.Add(new[] { "PontoQueCorre", "Ponto que corre" });
             lista.Add(new[] { "ArcoIrisCasado", "Arco-íris" });
             lista.Add(new[] { "PulsoCasado", "Pulso" });
@@ -774,7 +774,7 @@ namespace CydaZo
         /// </summary>
         public static List<PecaLuz> PecasDaTela(ControleLuzes c)
         {
-            if (c == null || HudAjustes.FaltaContar(c)) return new List<PecaLuz>();
+            if (c == null || c.FaltaContar) return new List<PecaLuz>();
             List<PecaLuz> comLeds = c.Pecas().Where(p => p.Leds > 0 || p.Inteira).ToList();
             List<PecaLuz> semLeds = c.Pecas().Where(p => p.Leds <= 0 && !p.Inteira).ToList();
             if (comLeds.Count > 1 || semLeds.Count != 0) return comLeds;

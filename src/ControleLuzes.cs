@@ -334,6 +334,9 @@ namespace CydaZo
             return new FaixaCor { Primeiro = PrimeiroLed(a, p), Quantos = Math.Max(1, p.LedsDoChip), R = r, G = g, B = b };
         }
 
+        // As animações ficam travadas até a varredura ser feita, mas só quando há peças para perguntar
+        public bool FaltaContar { get { return !Config.VarreduraFeita && PecasParaPerguntar().Count > 0; } }
+
         // As peças que não ficam sempre acesas
         public List<PecaLuz> PecasParaPerguntar()
         {

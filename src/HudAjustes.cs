@@ -888,7 +888,7 @@ public class HudAjustes
     /// </summary>
     public static bool FaltaContar(ControleLuzes c)
     {
-        return !c.Config.VarreduraFeita && c.PecasParaPerguntar().Count > 0;
+        return c.FaltaContar;
     }
 
     private FrameworkElement Bloqueio(string oQue, string explicacao)

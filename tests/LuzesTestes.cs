@@ -6,16 +6,22 @@ using Xunit;
 namespace CydaZo.Testes
 {
     // The lights jobs, through the classes Programa.Main calls for them, with Main's arguments.
-    public class LuzesTestes
+    public class LuzesTestes : IDisposable
     {
         // Several lights self-checks refuse to run (or would write into the user's data folder)
         // without MAGO_PASTA_DADOS pointing at a folder of their own.
-        static readonly string Dados = Path.Combine(Path.GetTempPath(), "cydazo-luzes-dados");
+        readonly string dados = Path.Combine(Path.GetTempPath(), "cydazo-luzes-" + Guid.NewGuid().ToString("N"));
 
-        static void ComPastaDeDados()
+        public LuzesTestes()
         {
-            Directory.CreateDirectory(Dados);
-            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", Dados);
+            Directory.CreateDirectory(dados);
+            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", dados);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", null);
+            try { Directory.Delete(dados, true); } catch { }
         }
 
         // A module file for the --luzes-* and --efeito-real modes, which read it before opening PawnIO.
@@ -26,13 +32,58 @@ namespace CydaZo.Testes
             return arq;
         }
 
+        // --teste-luzes
+        [Fact]
+        public void ControleDasLuzesPassaNoProprioTeste()
+        {
+            string rel = Relatorios.Novo();
+            int falhas = TesteControleLuzes.Rodar(rel, false);
+            Assert.True(falhas == 0, Relatorios.Ler(rel));
+        }
+
+        // --teste-luzes REL real: no PawnIO module nor OpenRGB here, so it stops at "não achei luzes"
+        [Fact]
+        public void ControleDasLuzesDeVerdadeSemDriverParaSemMexer()
+        {
+            string rel = Relatorios.Novo();
+            int falhas = TesteControleLuzes.Rodar(rel, true);
+            string texto = Relatorios.Ler(rel);
+            Assert.True(falhas == 1 && texto.Contains("FALHA  não achei luzes"), texto);
+        }
+
+        // --teste-efeitos
+        [Fact]
+        public void EfeitosPassamNoProprioTeste()
+        {
+            string rel = Relatorios.Novo();
+            int falhas = TesteEfeitos.Rodar(rel);
+            Assert.True(falhas == 0, Relatorios.Ler(rel));
+        }
+
         // --teste-animacoes
         [Fact]
         public void AnimacoesPassamNoProprioTeste()
         {
-            ComPastaDeDados();
             string rel = Relatorios.Novo();
             int falhas = TesteAnimacoes.Rodar(rel);
+            Assert.True(falhas == 0, Relatorios.Ler(rel));
+        }
+
+        // --teste-openrgb (its own fake OpenRGB server on loopback)
+        [Fact]
+        public void OpenRgbPassaNoProprioTeste()
+        {
+            string rel = Relatorios.Novo();
+            int falhas = TesteOpenRgb.Rodar(rel);
+            Assert.True(falhas == 0, Relatorios.Ler(rel));
+        }
+
+        // --teste-bancada
+        [Fact]
+        public void BancadaPassaNoProprioTeste()
+        {
+            string rel = Relatorios.Novo();
+            int falhas = TesteBancada.Rodar(rel);
             Assert.True(falhas == 0, Relatorios.Ler(rel));
         }
 
@@ -55,6 +106,34 @@ namespace CydaZo.Testes
             string texto = Relatorios.Ler(rel);
             var falhas = texto.Split('\n').Where(l => l.StartsWith("FALHA")).ToList();
             Assert.True(r == 1 && falhas.Count == 1 && falhas[0].StartsWith("FALHA  excecao") && texto.Contains("checagens: 11"), texto);
+        }
+
+        // --relatorio-luzes
+        [Fact]
+        public void RelatorioDasLuzesSaiMesmoSemLuz()
+        {
+            string texto = RelatorioLuzes.Montar("(linha de comando)", null);
+            Assert.True(texto.StartsWith("RELATÓRIO DAS LUZES DO MAGO BOOSTER") && texto.Contains("== Programa ==") && texto.Contains("(linha de comando)"), texto);
+        }
+
+        // --efeito-real: no lights here, so it stops before touching anything; an unknown effect
+        // stops even before looking for lights
+        [Fact]
+        public void EfeitoRealSemLuzesOuComEfeitoDesconhecidoNaoMexe()
+        {
+            string mod = Modulo();
+            try
+            {
+                string rel = Relatorios.Novo();
+                int r = EfeitoReal.Rodar(rel, mod, "ArcoIrisCasado", 20, 50);
+                string texto = Relatorios.Ler(rel);
+                Assert.True(r == 1 && texto.Contains("FALHA  nao achei luzes"), texto);
+                rel = Relatorios.Novo();
+                r = EfeitoReal.Rodar(rel, mod, "Meteoro", 20, 50);
+                texto = Relatorios.Ler(rel);
+                Assert.True(r == 1 && texto.Contains("efeito desconhecido: Meteoro"), texto);
+            }
+            finally { File.Delete(mod); }
         }
 
         // --luzes-*: each opens PawnIO first, which is not here (no Windows, no driver)
