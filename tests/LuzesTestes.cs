@@ -71,14 +71,25 @@ namespace CydaZo.Testes
 
         // --teste-openrgb (its own fake OpenRGB server on loopback). The fake server applies each
         // write on its own thread, and the peripherals checks read it right after Aplicar returns
-        // without waiting: under load the read can come first, so a failed run is tried again.
+        // without waiting. After other lights jobs have run in this process those reads come first,
+        // so the job runs in a fresh AppDomain, as it does in its own process.
         [Fact]
         public void OpenRgbPassaNoProprioTeste()
         {
             string rel = Relatorios.Novo();
-            int falhas = 1;
-            for (int vez = 0; vez < 3 && falhas != 0; vez++) falhas = TesteOpenRgb.Rodar(rel);
-            Assert.True(falhas == 0, Relatorios.Ler(rel));
+            AppDomain dominio = AppDomain.CreateDomain("openrgb", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                dominio.SetData("rel", rel);
+                dominio.DoCallBack(RodarOpenRgb);
+                Assert.True((int)dominio.GetData("falhas") == 0, Relatorios.Ler(rel));
+            }
+            finally { AppDomain.Unload(dominio); }
+        }
+
+        static void RodarOpenRgb()
+        {
+            AppDomain.CurrentDomain.SetData("falhas", TesteOpenRgb.Rodar((string)AppDomain.CurrentDomain.GetData("rel")));
         }
 
         // --teste-bancada
