@@ -241,6 +241,8 @@ namespace CydaZo
                         };
                         checar(todoVermelho(fita) && todoVermelho(teclado) && todoVermelho(mouse), "cor vermelha nos três");
                         controle.Aplicar(new LuzesConfig { Modo = "Fixa", Cor = "#FF0000", PerifericosDesligados = true });
+                        // The paint has no reply: the fake server applies it on its own thread, so wait for it as the animation check does.
+                        Thread.Sleep(300);
                         checar(todoVermelho(fita), "com os periféricos desligados, a FITA continua vermelha");
                         checar(todoApagado(teclado) && todoApagado(mouse), "e o teclado e o mouse apagaram");
                         int antes = sv.Pinturas;
@@ -253,6 +255,7 @@ namespace CydaZo
                         checar(todoApagado(teclado) && todoApagado(mouse), "na animação também: mesa apagada");
                         lock (fita) checar(Enumerable.Range(0, fita.Total).Any(i => fita.Cores[3 * i + 1] > 0), "e a fita animando");
                         controle.Aplicar(new LuzesConfig { Modo = "Fixa", Cor = "#FF0000" });
+                        Thread.Sleep(300);
                         checar(todoVermelho(teclado) && todoVermelho(mouse), "desmarcando, a mesa volta a acender");
                         controle.Aplicar(new LuzesConfig { Modo = "Original" });
                         controle.Dispose();
