@@ -148,8 +148,10 @@ namespace CydaZo.Testes
             string[] nomes = { "MAGO_PONTE_SIMULAR", "MAGO_PONTE_URL", "MAGO_PASTA_DADOS" };
             string[] antes = nomes.Select(Environment.GetEnvironmentVariable).ToArray();
             string rel = Relatorios.Novo();
+            // Each command waits on a pool thread for the send before it: 200 at once need more than the
+            // pool starts with. Mono's pool allows 200 I/O threads, so asking for more would change nothing.
             ThreadPool.GetMinThreads(out int trabalho, out int es);
-            ThreadPool.SetMinThreads(Math.Max(trabalho, 256), Math.Max(es, 256));
+            Assert.True(ThreadPool.SetMinThreads(Math.Max(trabalho, 256), es), "SetMinThreads");
             using (var ponte = new PonteLocal(0))
             {
                 ponte.Iniciar();
