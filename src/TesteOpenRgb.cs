@@ -239,9 +239,10 @@ namespace CydaZo
                         {
                             lock (x) return Enumerable.Range(0, x.Total).All(i => x.Cores[3 * i] == 0 && x.Cores[3 * i + 1] == 0 && x.Cores[3 * i + 2] == 0);
                         };
+                        // The paints get no reply: the fake server applies them on its own thread, so each check waits for them as the animation check does.
+                        Thread.Sleep(300);
                         checar(todoVermelho(fita) && todoVermelho(teclado) && todoVermelho(mouse), "cor vermelha nos três");
                         controle.Aplicar(new LuzesConfig { Modo = "Fixa", Cor = "#FF0000", PerifericosDesligados = true });
-                        // The paint has no reply: the fake server applies it on its own thread, so wait for it as the animation check does.
                         Thread.Sleep(300);
                         checar(todoVermelho(fita), "com os periféricos desligados, a FITA continua vermelha");
                         checar(todoApagado(teclado) && todoApagado(mouse), "e o teclado e o mouse apagaram");
