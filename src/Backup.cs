@@ -14,6 +14,7 @@ namespace CydaZo
     //   DRS|perfil|id           chave dos perfis da NVIDIA
     //   DNS                     DNS de cada placa de rede
     //   NETPM, USBPM (e "|2")   economia de energia das placas de rede e das portas USB
+    //   SVC|serviço, HIBER      modo de início do serviço ("Start|atrasado") e hibernação ("on"/"off")
     public static class Backup
     {
         private static readonly object trava = new object();
@@ -142,6 +143,8 @@ namespace CydaZo
                 case "USBPM": RedeEnergiaPasso.Restaurar(foto, c); break;
                 case "BCD": BcdPasso.Restaurar(p[1], foto, c); break;
                 case "PLANO": PlanoEnergiaPasso.Restaurar(foto, c); break;
+                case "SVC": ServicoPasso.Restaurar(p[1], foto, c); break;
+                case "HIBER": HibernacaoPasso.Restaurar(foto, c); break;
                 default: throw new InvalidOperationException("não sei desfazer a anotação " + chave);
             }
             if (!c.Simulacao) Remover(chave);

@@ -11,29 +11,11 @@ namespace CydaZo
     /// </summary>
     public static class Catalogo
     {
-        const string Servicos = @"HKLM\SYSTEM\CurrentControlSet\Services\";
         const string Ifeo = @"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\";
 
         static Ajuste A(string id, string categoria, string nome, string explicacao, Risco risco, bool reinicio, params IPasso[] passos)
         {
             return new Ajuste { Id = id, Categoria = categoria, Nome = nome, Explicacao = explicacao, Risco = risco, PedeReinicio = reinicio, Passos = passos.ToList() };
-        }
-
-        /// <summary>Um serviço do Windows pelo sc: desligado é Start = 4. Sem o serviço no PC, o estado é desconhecido.</summary>
-        static ComandoPasso Servico(string nome, string modoDeVolta)
-        {
-            return new ComandoPasso
-            {
-                Rotulo = "serviço " + nome,
-                Checar = () =>
-                {
-                    object v = Reg.Ler(Servicos + nome, "Start");
-                    return v == null ? (bool?)null : System.Convert.ToInt32(v) == 4;
-                },
-                Exe = "sc.exe",
-                ArgsAplicar = "config " + nome + " start= disabled",
-                ArgsReverter = "config " + nome + " start= " + modoDeVolta
-            };
         }
 
         public static List<Ajuste> Todos()
@@ -58,7 +40,7 @@ namespace CydaZo
             l.Add(A("p.telemetria", "Privacidade", "Desligar a telemetria do Windows",
                 "O Windows para de mandar dados de uso para a Microsoft em segundo plano.", Risco.Seguro, false,
                 RegPasso.Dword(@"HKLM\SOFTWARE\Policies\Microsoft\Windows\DataCollection", "AllowTelemetry", 0),
-                Servico("DiagTrack", "auto")));
+                new ServicoPasso("DiagTrack", "auto")));
             l.Add(A("p.anuncios", "Privacidade", "Desligar o ID de anúncios",
                 "Os apps param de usar um código seu para mostrar propaganda.", Risco.Seguro, false,
                 RegPasso.Dword(@"HKCU\Software\Microsoft\Windows\CurrentVersion\AdvertisingInfo", "Enabled", 0)));
@@ -92,7 +74,7 @@ namespace CydaZo
                 new UltimoAcessoPasso()));
             l.Add(A("d.sysmain", "Desempenho", "Desligar o SysMain",
                 "O serviço que pré-carrega programas na memória para de usar o disco em segundo plano. Programas podem abrir um pouco mais devagar.", Risco.Moderado, false,
-                Servico("SysMain", "auto")));
+                new ServicoPasso("SysMain", "auto")));
 
             // ---- Placa de vídeo
             l.Add(A("g.agendamento", "Placa de vídeo", "Agendamento de GPU acelerado por hardware",
@@ -100,7 +82,7 @@ namespace CydaZo
                 RegPasso.Dword(@"HKLM\SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode", 2)));
             l.Add(A("g.nvidia.telemetria", "Placa de vídeo", "Desligar a telemetria da NVIDIA",
                 "O serviço da NVIDIA que manda dados de uso para de rodar. Sem placa NVIDIA, não se aplica.", Risco.Seguro, false,
-                Servico("NvTelemetryContainer", "auto")));
+                new ServicoPasso("NvTelemetryContainer", "auto")));
 
             // ---- Jogos: prioridade alta automática quando o jogo abre
             l.Add(A("j.prioridade", "Jogos", "Prioridade alta nos jogos conhecidos",
@@ -118,21 +100,10 @@ namespace CydaZo
             // ---- Avançado: tudo tem efeito colateral
             l.Add(A("a.windowsupdate", "Avançado", "Desligar Windows Update",
                 "O Windows para de baixar atualizações, inclusive as de segurança. Lembre de desfazer de vez em quando.", Risco.Arriscado, false,
-                Servico("wuauserv", "demand")));
+                new ServicoPasso("wuauserv", "demand")));
             l.Add(A("a.hibernacao", "Avançado", "Desligar a hibernação",
                 "Libera no disco o espaço do arquivo de hibernação. O PC deixa de hibernar e a inicialização rápida some.", Risco.Moderado, false,
-                new ComandoPasso
-                {
-                    Rotulo = "hibernação",
-                    Checar = () =>
-                    {
-                        object v = Reg.Ler(@"HKLM\SYSTEM\CurrentControlSet\Control\Power", "HibernateEnabled");
-                        return v == null ? (bool?)null : System.Convert.ToInt32(v) == 0;
-                    },
-                    Exe = "powercfg.exe",
-                    ArgsAplicar = "/hibernate off",
-                    ArgsReverter = "/hibernate on"
-                }));
+                new HibernacaoPasso()));
             l.Add(A("a.tickdinamico", "Avançado", "Desligar o tick dinâmico",
                 "O relógio do processador não economiza entre um tique e outro: menos atraso, mais consumo. Só vale depois de reiniciar.", Risco.Arriscado, true,
                 new BcdPasso("disabledynamictick", "Yes")));

@@ -154,6 +154,39 @@ namespace CydaZo.Testes
             Assert.Equal(anotadas, Backup.Chaves().Count);
         }
 
+        // Serviço e hibernação desligados de verdade anotam o que eram (a simulação, nada), a tarefa do
+        // teste grátis sabe voltar o serviço, e desfazer volta pelo sc/powercfg e apaga a anotação.
+        [Fact]
+        public void ServicoEHibernacaoAnotamOQueEram()
+        {
+            string[,] valores = { { @"HKLM\SYSTEM\CurrentControlSet\Services\SysMain", "Start" },
+                { @"HKLM\SYSTEM\CurrentControlSet\Services\SysMain", "DelayedAutostart" }, { @"HKLM\SYSTEM\CurrentControlSet\Control\Power", "HibernateEnabled" } };
+            var faltavam = Faltam(new[] { valores[0, 0], valores[2, 0] });
+            var antes = Enumerable.Range(0, 3).Select(i => Reg.Fotografar(valores[i, 0], valores[i, 1])).ToList();
+            var log = new List<string>();
+            try
+            {
+                for (int i = 0; i < 3; i++) using (RegistryKey k = Reg.Abrir(valores[i, 0], true, true)) k.SetValue(valores[i, 1], i == 0 ? 2 : 1);
+                var passos = Catalogo.Todos().Where(a => a.Id == "d.sysmain" || a.Id == "a.hibernacao").SelectMany(a => a.Passos).ToList();
+                foreach (IPasso p in passos) p.Aplicar(Ctx(true, log));
+                Assert.False(Backup.Tem("SVC|SysMain") || Backup.Tem("HIBER"));
+                foreach (IPasso p in passos) p.Aplicar(Ctx(false, log));
+                Assert.Equal("2|1", Backup.Pegar("SVC|SysMain"));
+                Assert.Equal("on", Backup.Pegar("HIBER"));
+                Assert.Contains("sc.exe config 'SysMain' start= delayed-auto", TarefaDoTeste.LinhaDeVolta("SVC|SysMain", "2|1"));
+                foreach (string chave in new[] { "SVC|SysMain", "HIBER" }) Backup.Restaurar(chave, Ctx(false, log));
+                Assert.Contains("  volta: sc.exe config SysMain start= delayed-auto", log);
+                Assert.Contains("  volta: powercfg.exe /hibernate on", log);
+                Assert.False(Backup.Tem("SVC|SysMain") || Backup.Tem("HIBER"));
+            }
+            finally
+            {
+                foreach (string chave in new[] { "SVC|SysMain", "HIBER" }) if (Backup.Tem(chave)) Backup.Remover(chave);
+                for (int i = 0; i < 3; i++) Reg.Restaurar(valores[i, 0], valores[i, 1], antes[i], Ctx(false));
+                ApagarVazias(faltavam);
+            }
+        }
+
         // --teste-modojogo REL
         [Fact]
         public void TesteModoJogoPassa()
