@@ -47,8 +47,7 @@ namespace CydaZo
             bool ponto = aplicar && !simular && ChkPonto.IsChecked == true;
 
             var res = new Resultado();
-            await Trabalhar(aplicar ? "APLICANDO AJUSTES" : "REVERTENDO AJUSTES",
-                ctx => RodarAjustes(ctx, sel, aplicar, ponto ? 1 : 0, sel.Count + (ponto ? 1 : 0), res));
+            await RodarAjustes(sel, aplicar, ponto, res);
             if (res.Cancelado) return;
 
             // In a simulation the ticks stay set, so the user can run the same selection for real
