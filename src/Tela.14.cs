@@ -47,6 +47,8 @@ namespace CydaZo
             if (ocupado || Relatorio.AtendimentoAtual() == null) return;
             bool sim = await Perguntar("Cancelar atendimento?", "A medição do antes será descartada e nenhum relatório será gerado.", "CANCELAR ATENDIMENTO", "Voltar", true);
             if (!sim) return;
+            // Only a paid key cancels; everyone else keeps the open visit.
+            if (!Licenciamento.PodePagar()) { await Avisar("Relatório", "O Mago Grátis deixa a medição tirar o PC de novo, mas o relatório não apaga depois: a medição antiga é que comprova o que você entregou. O fabricante e quem tem a chave paga apagam.", false); return; }
             Relatorio.EncerrarAtendimento();
             AtualizarRelatorioUi();
         }
