@@ -223,7 +223,7 @@ namespace CydaZo {
 
         private DesinstVM NovoDesinstVM(ProgramaInstalado p)
         {
-            return new DesinstVM(p, vm => DesinstalarPrograma(vm));
+            return new DesinstVM(p, vm => DesinstalarAsync(vm));
         }
 
         private SobraVM NovaSobraVM(Sobra x)
@@ -233,7 +233,7 @@ namespace CydaZo {
 
         private QuarentenaVM NovaQuarentenaVM(ItemQuarentena i)
         {
-            return new QuarentenaVM(i, vm => RestaurarDaQuarentena(vm));
+            return new QuarentenaVM(i, vm => AcaoQuarentena(vm, "restaurar"));
         }
 
         private bool SobraParaRemover(SobraVM v)

@@ -35,7 +35,7 @@ namespace CydaZo
         }
 
         // Pasta em outro disco é copiada para a quarentena: precisa de espaço livre lá.
-        static bool Cabe(Sobra s)
+        public static bool Cabe(Sobra s)
         {
             try
             {

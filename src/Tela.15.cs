@@ -45,6 +45,8 @@ namespace CydaZo
                 "DESINSTALAR", "Cancelar");
             if (!ok) return;
 
+            // Free space on C before and after: the final notice tells what the uninstall freed.
+            long livreAntes = Maquina.PEspacoLivre("C");
             // These are written inside the work callback and read only after Trabalhar is awaited;
             // they keep their defaults if the work does not finish.
             var saiu = false;
@@ -112,7 +114,8 @@ namespace CydaZo
                     aviso += "\n\nAs pastas que sobraram foram para a lixeira.";
                 }
             }
-            await Avisar("Desinstalado", aviso);
+            long ganho = Maquina.PEspacoLivre("C") - livreAntes;
+            await Avisar("Desinstalado", aviso + (ganho > 2097152 ? "\n\nLiberou " + Maquina.Bytes(ganho) + " agora." : ""));
             await CarregarProgramas();
         }
 
@@ -184,7 +187,7 @@ namespace CydaZo
                 foreach (var s in marcadas)
                 {
                     Passo(s.Nome, i++, marcadas.Count);
-                    var r = Quarentena.Mover(s, c);
+                    var r = s.Tipo != "pasta" || QuarentenaSobras.Cabe(s) ? Quarentena.Mover(s, c) : ResultadoQ.Falha("não coube: falta de espaço na quarentena");
                     if (r.Ok) certos++;
                     resultado.Add((r.Ok ? "✓  " : "✗  ") + s.Nome + (r.Ok ? "" : ": " + r.Mensagem));
                 }

@@ -35,7 +35,7 @@ namespace CydaZo
             // the comparison ignores case as Windows paths do.
             string prefixo = no.Caminho + "\\";
             ListaMaiores.ItemsSource = analise.Maiores.Where(a => a.Caminho.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase))
-                .Take(40).Select(a => new ArquivoVM(a, x => AbrirNoExplorador(x.Caminho, true), x => ArquivoParaLixeira(x))).ToList();
+                .Take(40).Select(a => new ArquivoVM(a, x => AbrirNoExplorador(x.Caminho, true), x => ApagarArquivoGrande(x))).ToList();
             // Only the root has no parent, so there the list covers the whole disk.
             RotuloMaiores.Text = no.Mae == null ? "MAIORES ARQUIVOS DO DISCO" : "MAIORES ARQUIVOS NESTA PASTA";
         }

@@ -22,7 +22,7 @@ namespace CydaZo
 
         private async void finalizarAtendimento()
         {
-            await FinalizarAtendimento();
+            await GerarRelatorio();
         }
 
         private async void tb_chave_KeyDown(object sender, KeyEventArgs e)
@@ -107,7 +107,7 @@ namespace CydaZo
 
         private async void QuarentenarMarcados(object sender, RoutedEventArgs e)
         {
-            await MandarMarcadosParaQuarentena();
+            await MoverSobras();
         }
 
         private async void BO_Recomendacao_Click(object sender, RoutedEventArgs e)

@@ -117,7 +117,7 @@ namespace CydaZo
 
         async void AoInstalarDrivers()
         {
-            await InstalarDrivers();
+            await DriversPuxar();
         }
 
         async void AoDesfazerTudo()

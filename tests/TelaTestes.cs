@@ -190,6 +190,21 @@ namespace CydaZo.Testes
             Assert.True(faltas.Count == 0, string.Join("\n", faltas));
         }
 
+        // Each action of the window reaches the fullest copy, the one with the licence, admin and
+        // simulation checks (issue 14); the other copies stay in src/, called by nothing.
+        [Fact]
+        public void CadaBotaoChegaNaCopiaMaisCompleta()
+        {
+            string codigo = Regex.Replace(Codigo(), @"\s+", " ");
+            foreach (string ligacao in new[] {
+                "E<Button>(\"BtInstalarDrivers\").Click += (s, e) => AoInstalarDrivers();", "void AoInstalarDrivers() { await DriversPuxar(); }",
+                "E<Button>(\"BtSobrasAplicar\").Click += QuarentenarMarcados;", "QuarentenarMarcados(object sender, RoutedEventArgs e) { await MoverSobras(); }",
+                "new QuarentenaVM(i, vm => AcaoQuarentena(vm, \"restaurar\"))", "x => ApagarArquivoGrande(x)", "new DesinstVM(p, vm => DesinstalarAsync(vm))",
+                "BtFinalizarAtendimento.Click += (s, e) => finalizarAtendimento();", "void finalizarAtendimento() { await GerarRelatorio(); }",
+                "await RodarAjustes(sel, aplicar, ponto, res);" })
+                Assert.Contains(ligacao, codigo);
+        }
+
         // The window's jobs as Programa.Main starts them: --teste-janela (TesteJanela.Rodar) and
         // new Tela(capturas, foraDaTela, ativar, celular) for --capturas, --fora-da-tela and
         // --ativar. Tela holds WPF fields, so here each stops where WPF is loaded.
