@@ -180,7 +180,7 @@ namespace CydaZo
                 Thread.Sleep(EsperaPorVolta);
                 saiu = !Reg.ChaveExiste(p.Chave);
             }
-            c.Log(saiu ? "  " + p.Nome + " saiu da lista do Windows" : "  " + p.Nome + " continua na lista do Windows");
+            c.Log(saiu ? "  " + p.Nome + " saiu do registro do Windows: desinstalado" : "  " + p.Nome + " continua na lista do Windows");
             return saiu;
         }
 

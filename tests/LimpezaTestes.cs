@@ -253,6 +253,22 @@ namespace CydaZo.Testes
             Assert.Contains("desinstalador: /nao/existe/unins.exe /S", log[0]);
         }
 
+        // O programa que saiu da lista chega ao relatório do cliente, que lê o histórico.
+        [Fact]
+        public void DesinstalacaoChegaAoRelatorioDoCliente()
+        {
+            string b = PastaTemp(), antes = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
+            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", b);
+            try
+            {
+                DateTime de = DateTime.Now.AddSeconds(-1);
+                var r = Desinstalador.Desinstalar(new ProgramaInstalado { Nome = "Programa Chato", Chave = Lista + "CydaZoNaoExiste", ComandoDesinstalar = "/bin/true" });
+                Assert.True(r.ok, r.msg);
+                Assert.Contains("Programa desinstalado: Programa Chato", Relatorio.AcoesDoHistorico(de, DateTime.Now.AddSeconds(1)));
+            }
+            finally { Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", antes); Apagar(b); }
+        }
+
         [Fact]
         public void RestosAchaAPastaQueFicouENuncaUmaPastaDoSistema()
         {
