@@ -20,11 +20,12 @@ namespace CydaZo
             Saida = saida;
         }
 
-        // A linha vai para a saída e, salvo SemHistorico, para o histórico.
+        // A linha vai para a saída e, salvo SemHistorico, para o histórico; a simulada vai
+        // marcada "[simulacao]", que o relatório do cliente pula.
         public void Log(string texto)
         {
             if (Saida != null) Saida(texto);
-            if (!SemHistorico) Sistema.Historico(texto);
+            if (!SemHistorico) Sistema.Historico((Simulacao ? "[simulacao] " : "") + texto);
         }
 
         // Só o texto: a barra fica onde estava.

@@ -261,6 +261,15 @@ namespace CydaZo.Testes
             Assert.StartsWith(pasta, Sistema.PastaAntiga);
         }
 
+        // O passo simulado vai para o histórico sem chegar ao relatório do cliente como feito.
+        [Fact]
+        public void PassoSimuladoNaoChegaAoRelatorio()
+        {
+            Ferramentas.BackupDoRegistro(new Contexto { Simulacao = true });
+            Assert.Single(File.ReadAllLines(Path.Combine(Sistema.PastaDados, "historico.log")));
+            Assert.Empty(Relatorio.AcoesDoHistorico(DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1)));
+        }
+
         // O passo sem números deixa a barra onde ela estava.
         [Fact]
         public void PassoSoComTextoMantemABarra()
