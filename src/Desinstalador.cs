@@ -246,6 +246,9 @@ namespace CydaZo
         public static List<Tuple<string, long>> Restos(ProgramaInstalado p)
         {
             var intocaveis = PastasIntocaveis();
+            // Nem a pasta de outro programa da lista, nem uma que guarde uma (a regra das Sobras).
+            intocaveis.AddRange(Listar().Where(o => !string.IsNullOrEmpty(o.Local) && !o.Chave.Equals(p.Chave, StringComparison.OrdinalIgnoreCase))
+                .Select(o => o.Local.TrimEnd('\\', '/')));
             var candidatas = new List<string>();
             if (!string.IsNullOrEmpty(p.Local)) candidatas.Add(p.Local.TrimEnd('\\', '/'));
             var nomes = new[] { p.Nome, Sobras.SemVersao(p.Nome) }.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();

@@ -295,6 +295,22 @@ namespace CydaZo.Testes
             finally { Apagar(b); }
         }
 
+        // A remoção forçada nunca leva a pasta que guarda outro programa da lista.
+        [Fact]
+        public void ForcarNaoLevaAPastaDeOutroPrograma()
+        {
+            string n = "CydaZoTesteJogoB" + Guid.NewGuid().ToString("N").Substring(0, 8), b = PastaTemp();
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(b, "Jogo B"));
+                Registrar(n, new Dictionary<string, object> { { "DisplayName", n }, { "InstallLocation", Path.Combine(b, "Jogo B") }, { "UninstallString", "x.exe" } });
+                var log = new List<string>();
+                Desinstalador.Forcar(new ProgramaInstalado { Nome = n + " Jogos", Chave = Lista + n + "Jogos", Local = b }, Ctx(log, true));
+                Assert.DoesNotContain(log, l => l.Contains("lixeira: "));
+            }
+            finally { ApagarChave(n); Apagar(b); }
+        }
+
         // --teste-remocao-forcada
         [Fact]
         public void RemocaoForcadaPassaNoProprioTeste()
