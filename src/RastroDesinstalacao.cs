@@ -7,7 +7,8 @@ namespace CydaZo
 {
     /// <summary>
     /// O que um programa deixa para trás ao desinstalar: anota onde ele está antes, caça as
-    /// sobras depois (pastas e entrada, que vão para a quarentena) e diz o que ficou.
+    /// sobras depois (só as que vêm marcadas vão para a quarentena; as pastas ficam na lista
+    /// de sobras, para o usuário ver e decidir) e diz o que ficou.
     /// </summary>
     public static class RastroDesinstalacao
     {
@@ -26,7 +27,7 @@ namespace CydaZo
         }
 
         /// <summary>
-        /// Manda para a quarentena as sobras ligadas ao programa que saiu. progresso recebe
+        /// Manda para a quarentena as sobras marcadas ligadas ao programa que saiu. progresso recebe
         /// "Lixo apagado..." por pasta guardada; leitura recebe o resto do que a quarentena conta.
         /// Devolve quantas sobras foram juntadas.
         /// </summary>
@@ -35,8 +36,8 @@ namespace CydaZo
             var removidos = new[] { p };
             var c = new Contexto { Saida = leitura };
             int juntados = 0;
-            foreach (Sobra s in Sobras.Listar(null, removidos).Where(s => s.Programa == p.Nome
-                || s.Caminho.Equals(p.Chave, StringComparison.OrdinalIgnoreCase)))
+            foreach (Sobra s in Sobras.Listar(null, removidos).Where(s => s.Marcada && (s.Programa == p.Nome
+                || s.Caminho.Equals(p.Chave, StringComparison.OrdinalIgnoreCase))))
             {
                 ResultadoQ r = Quarentena.Mover(s, c, removidos);
                 if (!r.Ok) continue;

@@ -385,6 +385,24 @@ namespace CydaZo.Testes
             }
         }
 
+        // A caça aos rastros da desinstalação só leva o que vem marcado: a pasta que ficou não.
+        [Fact]
+        public void RastrosDaDesinstalacaoDeixamAPastaNaLista()
+        {
+            string b = PastaTemp(), nome = "ZzTesteRastro" + Guid.NewGuid().ToString("N").Substring(0, 8), antes = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
+            string pasta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), nome);
+            Quarentena.PastaDeTeste = b;
+            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", b);
+            try
+            {
+                Directory.CreateDirectory(pasta);
+                File.WriteAllBytes(Path.Combine(pasta, "config.dat"), new byte[102400]);
+                Assert.Equal(0, RastroDesinstalacao.CacarRastros(new ProgramaInstalado { Nome = nome }, m => { }, m => { }));
+                Assert.True(Directory.Exists(pasta));
+            }
+            finally { Quarentena.PastaDeTeste = null; Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", antes); Apagar(pasta); Apagar(b); }
+        }
+
         // --teste-vigia: o vigia de desinstalação com o registro e as pastas de verdade (no Mono, em arquivos)
         [Fact]
         public void VigiaDeDesinstalacaoPassaNoProprioTeste()
