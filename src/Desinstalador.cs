@@ -180,7 +180,7 @@ namespace CydaZo
                 Thread.Sleep(EsperaPorVolta);
                 saiu = !Reg.ChaveExiste(p.Chave);
             }
-            c.Log(saiu ? "  " + p.Nome + " saiu da lista do Windows" : "  " + p.Nome + " continua na lista do Windows");
+            c.Log(saiu ? "  " + p.Nome + " saiu do registro do Windows: desinstalado" : "  " + p.Nome + " continua na lista do Windows");
             return saiu;
         }
 
@@ -246,6 +246,9 @@ namespace CydaZo
         public static List<Tuple<string, long>> Restos(ProgramaInstalado p)
         {
             var intocaveis = PastasIntocaveis();
+            // Nem a pasta de outro programa da lista, nem uma que guarde uma (a regra das Sobras).
+            intocaveis.AddRange(Listar().Where(o => !string.IsNullOrEmpty(o.Local) && !o.Chave.Equals(p.Chave, StringComparison.OrdinalIgnoreCase))
+                .Select(o => o.Local.TrimEnd('\\', '/')));
             var candidatas = new List<string>();
             if (!string.IsNullOrEmpty(p.Local)) candidatas.Add(p.Local.TrimEnd('\\', '/'));
             var nomes = new[] { p.Nome, Sobras.SemVersao(p.Nome) }.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();

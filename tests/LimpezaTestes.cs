@@ -253,6 +253,22 @@ namespace CydaZo.Testes
             Assert.Contains("desinstalador: /nao/existe/unins.exe /S", log[0]);
         }
 
+        // O programa que saiu da lista chega ao relatório do cliente, que lê o histórico.
+        [Fact]
+        public void DesinstalacaoChegaAoRelatorioDoCliente()
+        {
+            string b = PastaTemp(), antes = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
+            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", b);
+            try
+            {
+                DateTime de = DateTime.Now.AddSeconds(-1);
+                var r = Desinstalador.Desinstalar(new ProgramaInstalado { Nome = "Programa Chato", Chave = Lista + "CydaZoNaoExiste", ComandoDesinstalar = "/bin/true" });
+                Assert.True(r.ok, r.msg);
+                Assert.Contains("Programa desinstalado: Programa Chato", Relatorio.AcoesDoHistorico(de, DateTime.Now.AddSeconds(1)));
+            }
+            finally { Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", antes); Apagar(b); }
+        }
+
         [Fact]
         public void RestosAchaAPastaQueFicouENuncaUmaPastaDoSistema()
         {
@@ -277,6 +293,22 @@ namespace CydaZo.Testes
                 Assert.DoesNotContain(log, l => l.Contains("não deu"));
             }
             finally { Apagar(b); }
+        }
+
+        // A remoção forçada nunca leva a pasta que guarda outro programa da lista.
+        [Fact]
+        public void ForcarNaoLevaAPastaDeOutroPrograma()
+        {
+            string n = "CydaZoTesteJogoB" + Guid.NewGuid().ToString("N").Substring(0, 8), b = PastaTemp();
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(b, "Jogo B"));
+                Registrar(n, new Dictionary<string, object> { { "DisplayName", n }, { "InstallLocation", Path.Combine(b, "Jogo B") }, { "UninstallString", "x.exe" } });
+                var log = new List<string>();
+                Desinstalador.Forcar(new ProgramaInstalado { Nome = n + " Jogos", Chave = Lista + n + "Jogos", Local = b }, Ctx(log, true));
+                Assert.DoesNotContain(log, l => l.Contains("lixeira: "));
+            }
+            finally { ApagarChave(n); Apagar(b); }
         }
 
         // --teste-remocao-forcada
@@ -351,6 +383,24 @@ namespace CydaZo.Testes
                 Apagar(pasta);
                 Apagar(b);
             }
+        }
+
+        // A caça aos rastros da desinstalação só leva o que vem marcado: a pasta que ficou não.
+        [Fact]
+        public void RastrosDaDesinstalacaoDeixamAPastaNaLista()
+        {
+            string b = PastaTemp(), nome = "ZzTesteRastro" + Guid.NewGuid().ToString("N").Substring(0, 8), antes = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
+            string pasta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), nome);
+            Quarentena.PastaDeTeste = b;
+            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", b);
+            try
+            {
+                Directory.CreateDirectory(pasta);
+                File.WriteAllBytes(Path.Combine(pasta, "config.dat"), new byte[102400]);
+                Assert.Equal(0, RastroDesinstalacao.CacarRastros(new ProgramaInstalado { Nome = nome }, m => { }, m => { }));
+                Assert.True(Directory.Exists(pasta));
+            }
+            finally { Quarentena.PastaDeTeste = null; Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", antes); Apagar(pasta); Apagar(b); }
         }
 
         // --teste-vigia: o vigia de desinstalação com o registro e as pastas de verdade (no Mono, em arquivos)
