@@ -55,6 +55,8 @@ namespace CydaZo
             Aviso = new AvisoNaTela();
             Otimizar = processo => Task.Run(() =>
             {
+                // Ja ligado: religar gravaria o estado ja mudado por cima do de antes.
+                if (ModoJogo.Ativo()) return;
                 ModoJogo.Ativar(ModoJogo.LerConfig(), ModoJogo.ListarApps(), new Contexto(), (t, n, total) => { });
                 // O vigia desliga sozinho quando este jogo fechar.
                 JogoVigia.MarcarLigadoPorMim(processo + ".exe");
