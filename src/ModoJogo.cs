@@ -102,7 +102,7 @@ namespace CydaZo
             var porExe = new Dictionary<string, AppAberto>(StringComparer.OrdinalIgnoreCase);
             Dictionary<int, string> comandos = Comandos();
             int sessao = Process.GetCurrentProcess().SessionId;
-            int eu = Process.GetCurrentProcess().Id;
+            string eu = Process.GetCurrentProcess().MainModule.FileName;
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             foreach (Process p in Process.GetProcesses())
             {
@@ -119,7 +119,7 @@ namespace CydaZo
                         if (comandos.TryGetValue(p.Id, out cmd)) a.Args = SoArgumentos(cmd, exe);
                         a.Reabrivel = File.Exists(exe) && exe.IndexOf(@"\WindowsApps\", StringComparison.OrdinalIgnoreCase) < 0;
                         string arquivo = Path.GetFileName(exe);
-                        if (p.Id == eu) { a.Protegido = true; a.Motivo = "é o Mago Booster"; }
+                        if (string.Equals(exe, eu, StringComparison.OrdinalIgnoreCase)) { a.Protegido = true; a.Motivo = "é o Mago Booster"; }
                         else if (windows.Length > 0 && exe.StartsWith(windows, StringComparison.OrdinalIgnoreCase)) { a.Protegido = true; a.Motivo = "é do Windows"; }
                         else if (JogoVigia.Padrao.Contains(arquivo, StringComparer.OrdinalIgnoreCase)) { a.Protegido = true; a.Motivo = "é jogo"; }
                         porExe[exe] = a;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -204,6 +205,17 @@ namespace CydaZo.Testes
             Assert.False(lida.Update || lida.AntiTravada);
             Assert.True(lida.Plano && lida.Notificacoes && lida.Fechar && lida.Memoria);
             Assert.Contains("spotify.exe", lida.Apps);
+        }
+
+        // O exe do próprio programa fica protegido mesmo com outro processo dele antes na lista (a bandeja
+        // e a janela): este processo é do mesmo exe e o filho lista os abertos como a janela.
+        [Fact]
+        public void ModoJogoNuncaSugereFecharOProprioExe()
+        {
+            string lista = "print(CydaZo.ModoJogo.ListarApps().First(a => a.Pids.Contains(System.Diagnostics.Process.GetCurrentProcess().Id)).Protegido);";
+            var info = new ProcessStartInfo("csharp", "-r:\"" + typeof(ModoJogo).Assembly.Location + "\" -e \"" + lista + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process p = Process.Start(info))
+                Assert.Equal("True", p.StandardOutput.ReadToEnd().Trim());
         }
 
         // --jogo-op REL acao processos
