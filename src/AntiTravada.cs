@@ -60,7 +60,7 @@ namespace CydaZo
                 {
                     var poupados = new HashSet<int>(nomes.Where(kv => kv.Value.Equals(jogo, StringComparison.OrdinalIgnoreCase)).Select(kv => kv.Key));
                     poupados.Add(Process.GetCurrentProcess().Id);
-                    foreach (int pid in Pesados(uso, poupados, Limite)) Rebaixar(pid);
+                    foreach (int pid in Pesados(uso, poupados, Limite)) Rebaixar(pid, uso[pid]);
                 }
             }
             tempoAntes = tempos;
@@ -74,8 +74,8 @@ namespace CydaZo
                 .OrderByDescending(kv => kv.Value).Select(kv => kv.Key).ToList();
         }
 
-        /// <summary>Põe abaixo do normal quem estava no normal ou acima, e anota como estava.</summary>
-        static bool Rebaixar(int pid)
+        /// <summary>Põe abaixo do normal quem estava no normal ou acima, anota como estava e escreve no histórico.</summary>
+        static bool Rebaixar(int pid, double uso)
         {
             lock (rebaixados)
             {
@@ -88,6 +88,7 @@ namespace CydaZo
                         if (antes == ProcessPriorityClass.Idle || antes == ProcessPriorityClass.BelowNormal) return false;
                         p.PriorityClass = ProcessPriorityClass.BelowNormal;
                         rebaixados[pid] = antes;
+                        Sistema.Historico("Anti-travada: abaixei " + p.ProcessName + ".exe (" + Math.Round(uso) + "% do processador)");
                         return true;
                     }
                 }
@@ -133,8 +134,8 @@ namespace CydaZo
                 try
                 {
                     alvo = Process.Start(new ProcessStartInfo("ping.exe", "-n 30 127.0.0.1") { UseShellExecute = false, CreateNoWindow = true });
-                    ok(Rebaixar(alvo.Id) && alvo.PriorityClass == ProcessPriorityClass.BelowNormal, "rebaixa de verdade um processo pesado");
-                    ok(Rebaixar(alvo.Id), "rebaixar de novo não muda a anotação");
+                    ok(Rebaixar(alvo.Id, 0) && alvo.PriorityClass == ProcessPriorityClass.BelowNormal, "rebaixa de verdade um processo pesado");
+                    ok(Rebaixar(alvo.Id, 0), "rebaixar de novo não muda a anotação");
                     Devolver();
                     alvo.Refresh();
                     ok(alvo.PriorityClass == ProcessPriorityClass.Normal, "desligar devolve a prioridade de antes");

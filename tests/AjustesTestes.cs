@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -247,6 +248,19 @@ namespace CydaZo.Testes
         {
             string rel = Relatorios.Novo();
             Assert.True(AntiTravada.Testar(rel, null) == 0, Relatorios.Ler(rel));
+        }
+
+        // Quem o anti-travada abaixa vai para o histórico, na linha que o status da última partida conta.
+        [Fact]
+        public void AntiTravadaAnotaQuemAbaixou()
+        {
+            DateTime de = DateTime.Now;
+            using (Process p = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
+                try { Assert.True((bool)typeof(AntiTravada).GetMethod("Rebaixar", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { p.Id, 80.0 })); }
+                finally { typeof(AntiTravada).GetMethod("Devolver", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); p.Kill(); }
+            string historico = Path.Combine(Sistema.PastaDados, "historico.log");
+            Assert.Contains("Anti-travada: abaixei sleep.exe (80% do processador)", File.ReadAllText(historico));
+            Assert.Equal(1, StatusMago.ContarRebaixados(historico, de, DateTime.Now));
         }
 
         // --teste-drivers REL: as regras passam; só a busca no Windows Update e o vídeo (WMI) falham aqui.
