@@ -49,7 +49,7 @@ namespace CydaZo
 
         private static readonly int[] Velocidades = { 1333, 1600, 1866, 2133, 2400, 2666, 2933, 3000, 3200, 3333, 3466, 3600, 3733, 3866, 4000, 4133, 4266, 4400, 4600, 4800, 5200, 5600, 6000, 6400, 6800, 7200, 8000 };
 
-        // A velocidade escrita no código do pente: 4 dígitos (CMK16GX4M2B3000C15, F4-3600C18D) ou,
+        // A velocidade escrita no código do pente: 4 dígitos da lista (CMK16GX4M2B3000C15, F4-3600C18D) ou,
         // na Kingston e na Crucial, 2 dígitos depois da geração ou da capacidade (HX424, KF436, BL8G32).
         // 0 quando o código não diz.
         public static int VelocidadeDoCodigo(string codigo)
@@ -59,7 +59,7 @@ namespace CydaZo
             foreach (Match m in Regex.Matches(c, @"\d{4,}"))
             {
                 int v = int.Parse(m.Value.Substring(0, 4));
-                if (v >= 1333 && v <= 8400) return v;
+                if (Velocidades.Contains(v)) return v;
             }
             Match curto = Regex.Match(c, @"^(?:HX|KF)\d(\d{2})C");
             if (!curto.Success) curto = Regex.Match(c, @"^BL\d+G(\d{2})C");

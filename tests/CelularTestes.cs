@@ -36,6 +36,14 @@ namespace CydaZo.Testes
             }
             finally { File.Delete(rel); }
         }
+
+        // Número de peça não é velocidade: um pente de código sem velocidade, rodando no que o Windows diz, não pede XMP.
+        [Fact]
+        public void CheckupNaoLeNumeroDePecaComoVelocidade()
+        {
+            foreach (string codigo in new[] { "M378A5244CB0-CTD", "M378B5173QH0-CK0", "99U5471-020.A00LF" })
+                Assert.Empty(CheckupJogos.Diagnosticar(new CheckupJogos.Entrada { Memorias = { new CheckupJogos.Memoria { Codigo = codigo, Nominal = 2666, Agora = 2666 } } }));
+        }
     
         // O QR do pareamento (--teste-qr e o painel do celular): cada código gerado, em cada máscara, volta
         // igual quando lido da imagem; o texto que não cabe na versão 10 é recusado, não cortado.
