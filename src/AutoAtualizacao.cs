@@ -172,8 +172,8 @@ namespace CydaZo {
               // example, 31457280 of 62914560 bytes gives 50.
               int pct = (int)(baixados * 100 / n.Tamanho);
               // The callback runs only when the percentage changes, and any exception it throws is
-              // swallowed so the UI cannot break the download.
-              if (pct != ultimo && progresso != null) { ultimo = pct; try { progresso(pct); } catch { } }
+              // swallowed so the UI cannot break the download; only a cancel stops it.
+              if (pct != ultimo && progresso != null) { ultimo = pct; try { progresso(pct); } catch (OperationCanceledException) { throw; } catch { } }
             }
             sha.TransformFinalBlock(new byte[0], 0, 0);
             hash = sha.Hash;

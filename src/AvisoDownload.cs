@@ -39,9 +39,10 @@ namespace CydaZo
             janela.Show();
         }
 
-        /// <summary>O percentual baixado (0 a 100).</summary>
+        /// <summary>O percentual baixado (0 a 100). Depois do Cancelar, para o download.</summary>
         public static void Avanco(int pct)
         {
+            if (Cancelado) throw new OperationCanceledException("download cancelado");
             Window j = janela;
             if (j == null) return;
             j.Dispatcher.BeginInvoke(new Action(() => { if (barra != null) barra.Value = Math.Max(0, Math.Min(100, pct)); if (texto != null) texto.Text = "Baixando... " + pct + "%"; }));
