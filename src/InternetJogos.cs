@@ -83,11 +83,6 @@ namespace CydaZo {
             return m;
         }
 
-        // Todos os alvos ao mesmo tempo, na ordem da lista.
-        public static List<MedidaRede> MedirAlvos(List<AlvoRede> alvos) {
-            return alvos.AsParallel().AsOrdered().Select(a => Medir(a, 20, 150, null)).ToList();
-        }
-
         // ---------- nota: matemática pura, sem rede ----------
 
         // A nota só pelo ping e pela perda, sem a oscilação.
@@ -144,8 +139,6 @@ namespace CydaZo {
             public List<IPAddress> Dns = new List<IPAddress>();
         }
 
-        public static Conexao LerConexao() { return ConexaoAtual(); }
-
         public static Conexao ConexaoAtual() {
             // The adapter chosen is the fastest one that is up, is not loopback or a tunnel, and
             // has a usable IPv4 gateway. This excludes adapters whose gateway is 0.0.0.0.
@@ -200,9 +193,6 @@ namespace CydaZo {
             return o;
         }
 
-        // As opções de DNS para a conexão de agora.
-        public static List<OpcaoDns> OpcoesDedicadas() { return OpcoesDns(ConexaoAtual()); }
-
         static readonly string[] Dominios = { "www.google.com", "store.steampowered.com", "www.epicgames.com", "playvalorant.com", "www.youtube.com" };
 
         // Pergunta no formato DNS (tipo A, classe IN), montada à mão.
@@ -244,12 +234,6 @@ namespace CydaZo {
                 }
             } catch { }
             return -1;
-        }
-
-        // Todas as opções ao mesmo tempo; a lista volta com os tempos de cada uma.
-        public static List<OpcaoDns> MedirDns(List<OpcaoDns> opcoes) {
-            System.Threading.Tasks.Parallel.ForEach(opcoes, o => MedirDns(o));
-            return opcoes;
         }
 
         public static void MedirDns(OpcaoDns o, int rodadas = 2) {
