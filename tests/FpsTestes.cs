@@ -139,6 +139,16 @@ namespace CydaZo.Testes
             }
         }
 
+        // Alt+B: o passo "otimizar" (TesteFpsFluxo guarda campos WPF, então é lido do código) não religa o
+        // Modo Jogo já ligado, como todo chamador do Ativar, senão o estado salvo é gravado por cima.
+        [Fact]
+        public void OtimizarDoAltBNaoReligaOModoJogo()
+        {
+            string codigo = File.ReadAllText(Path.Combine(TelaTestes.Fontes(), "TesteFpsFluxo.cs"));
+            int ativar = codigo.IndexOf("ModoJogo.Ativar(");
+            Assert.True(codigo.LastIndexOf("if (ModoJogo.Ativo()) return;", ativar) > codigo.IndexOf("Otimizar = processo =>"), codigo.Substring(ativar - 300, 400));
+        }
+
         // --teste-ventoinha-placa
         [Fact]
         public void VentoinhaDaPlacaPassaNoProprioTeste()

@@ -41,7 +41,7 @@ namespace CydaZo.Testes
             ["TranslateTransform"] = new[] { "Transform" },
         };
 
-        static string Fontes()
+        internal static string Fontes()
         {
             // The repository's src/ is found upwards from the test assembly.
             for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
