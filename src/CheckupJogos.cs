@@ -47,7 +47,9 @@ namespace CydaZo
 
         // ---------------- memória ----------------
 
-        private static readonly int[] Velocidades = { 1333, 1600, 1866, 2133, 2400, 2666, 2933, 3000, 3200, 3333, 3466, 3600, 3733, 3866, 4000, 4133, 4266, 4400, 4600, 4800, 5200, 5600, 6000, 6400, 6800, 7200, 8000 };
+        private static readonly int[] Velocidades = { 1333, 1600, 1866, 2133, 2400, 2666, 2933, 3000, 3200, 3333, 3466, 3600, 3733, 3866, 4000, 4133, 4266, 4400, 4600, 4800, 5200, 5600, 6000, 6400, 6800, 7200, 8000,
+            // As de kit vêm no fim: nos 2 dígitos, HX434 segue lido 3466 (e 38, 3866), não 3400 (e 3800).
+            2800, 3400, 3800, 4500, 5000, 5400, 6200, 6600, 7000, 7600, 7800, 8200, 8400 };
 
         // A velocidade escrita no código do pente: 4 dígitos da lista (CMK16GX4M2B3000C15, F4-3600C18D) ou,
         // na Kingston e na Crucial, 2 dígitos depois da geração ou da capacidade (HX424, KF436, BL8G32).

@@ -41,10 +41,11 @@ namespace CydaZo
             Drivers.ResultadoInstalacao res = null; string erro = null;
             // The install runs on a worker with a limit of 1800. When Trabalhar returns false, the
             // run was aborted and no result is shown.
-            if (!await Trabalhar("INSTALANDO DRIVERS", c => { if (!CriarPonto(c, 2)) { erro = "cancelado"; return; } Passo("Baixando e instalando " + sel.Count + " driver(s)", 1, 2); try { res = Drivers.Instalar(sel.Select(v => v.Oferta).ToList(), c.Log); } catch (Exception e) { c.Log("  ERRO: " + e.Message); } }, null, 1800)) return;
+            if (!await Trabalhar("INSTALANDO DRIVERS", c => { if (!CriarPonto(c, 2)) { erro = "cancelado"; return; } Passo("Baixando e instalando " + sel.Count + " driver(s)", 1, 2); if (c.Simulacao) { c.Log("Simulação: nada foi instalado."); erro = "simulacao"; return; } try { res = Drivers.Instalar(sel.Select(v => v.Oferta).ToList(), c.Log); } catch (Exception e) { c.Log("  ERRO: " + e.Message); } }, null, 1800)) return;
             // A cancellation comes back through the out error as "cancelado" and ends without a
             // message.
             if (erro == "cancelado") return;
+            if (erro == "simulacao") { await Avisar("Simulação concluída", "Nada foi instalado."); return; }
             // A null result with no cancellation means Windows Update refused the whole batch.
             if (res == null) { await Avisar("Não deu", "O Windows Update recusou a instalação. O motivo está no terminal.", true); return; }
             // The count is made against the number selected, not the number attempted, so any

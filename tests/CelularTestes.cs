@@ -37,10 +37,12 @@ namespace CydaZo.Testes
             finally { File.Delete(rel); }
         }
 
-        // Número de peça não é velocidade: um pente de código sem velocidade, rodando no que o Windows diz, não pede XMP.
+        // Número de peça não é velocidade: um pente de código sem velocidade, rodando no que o Windows diz, não pede XMP;
+        // a velocidade de um kit fora da lista antiga (3800) ainda é lida.
         [Fact]
         public void CheckupNaoLeNumeroDePecaComoVelocidade()
         {
+            Assert.Equal(3800, CheckupJogos.VelocidadeDoCodigo("F4-3800C14D-16GTZN"));
             foreach (string codigo in new[] { "M378A5244CB0-CTD", "M378B5173QH0-CK0", "99U5471-020.A00LF" })
                 Assert.Empty(CheckupJogos.Diagnosticar(new CheckupJogos.Entrada { Memorias = { new CheckupJogos.Memoria { Codigo = codigo, Nominal = 2666, Agora = 2666 } } }));
         }

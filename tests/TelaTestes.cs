@@ -198,6 +198,8 @@ namespace CydaZo.Testes
             string codigo = Regex.Replace(Codigo(), @"\s+", " ");
             foreach (string ligacao in new[] {
                 "E<Button>(\"BtInstalarDrivers\").Click += (s, e) => AoInstalarDrivers();", "void AoInstalarDrivers() { await DriversPuxar(); }",
+                "if (c.Simulacao) { c.Log(\"Simulação: nada foi instalado.\"); erro = \"simulacao\"; return; } try { res = Drivers.Instalar(",
+                "if (erro == \"simulacao\") { await Avisar(\"Simulação concluída\", \"Nada foi instalado.\"); return; }",
                 "E<Button>(\"BtSobrasAplicar\").Click += QuarentenarMarcados;", "QuarentenarMarcados(object sender, RoutedEventArgs e) { await MoverSobras(); }",
                 "new QuarentenaVM(i, vm => AcaoQuarentena(vm, \"restaurar\"))", "x => ApagarArquivoGrande(x)", "new DesinstVM(p, vm => DesinstalarAsync(vm))",
                 "BtFinalizarAtendimento.Click += (s, e) => finalizarAtendimento();", "void finalizarAtendimento() { await GerarRelatorio(); }",
