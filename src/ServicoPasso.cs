@@ -55,8 +55,7 @@ namespace CydaZo
             string[] m = foto.Split('|');
             int modo;
             if (!int.TryParse(m[0], out modo)) { c.Log("  aviso: modo anotado ilegível para o serviço " + nome + ": " + foto); return; }
-            string modoSc = modo == 4 ? "disabled" : modo == 3 ? "demand" : modo == 2
-                ? (m.Length > 1 && m[1] == "1" ? "delayed-auto" : "auto") : modo == 1 ? "system" : "boot";
+            string modoSc = TarefaDoTeste.ModoSc(modo, m.Length > 1 && m[1] == "1");
             c.Log("  volta: sc.exe config " + nome + " start= " + modoSc);
             if (c.Simulacao) return;
             Sc("config " + nome + " start= " + modoSc, c);

@@ -98,15 +98,19 @@ namespace CydaZo
                 string[] m = foto.Split(new char[] { '|' });
                 int modo;
                 if (!int.TryParse(m[0], out modo)) { return ""; }
-                bool atraso = m.Length > 1 && m[1] == "1";
-                // Stored modes: 4 disabled, 3 demand, 2 auto (delayed-auto when the second field
-                // is "1"), 1 system, and any other number as boot.
-                string modoSc = modo == 4 ? "disabled" : modo == 3 ? "demand" : modo == 2
-                    ? (atraso ? "delayed-auto" : "auto") : modo == 1 ? "system" : "boot";
+                string modoSc = ModoSc(modo, m.Length > 1 && m[1] == "1");
                 return "sc.exe config '" + Ps(p[1]) + "' start= " + modoSc + " | Out-Null" +
                     (modo == 2 ? "; sc.exe start '" + Ps(p[1]) + "' | Out-Null" : "");
             }
             return "";
+        }
+
+        // Stored modes: 4 disabled, 3 demand, 2 auto (delayed-auto when the second field
+        // is "1"), 1 system, and any other number as boot.
+        internal static string ModoSc(int modo, bool atraso)
+        {
+            return modo == 4 ? "disabled" : modo == 3 ? "demand" : modo == 2
+                ? (atraso ? "delayed-auto" : "auto") : modo == 1 ? "system" : "boot";
         }
 
         // O .ps1 inteiro que a tarefa roda: sai se o teste já foi desfeito ou se há chave
