@@ -49,12 +49,11 @@ public partial class Tela {
     int nponto = ponto ? 1 : 0;
     int n = sel.Count + nponto;
     await Trabalhar(aplicar ? "APLICANDO" : "DESFAZENDO", delegate(Contexto c) {
-      // If the restore point fails, no tweak runs and the result is marked cancelled, so states
-      // are not refreshed.
+      // If the restore point fails, no tweak runs and the result is marked cancelled, so the
+      // caller (Executar) does not refresh the states.
       if (ponto && !CriarPonto(c, n)) { res.Cancelado = true; return; }
       RodarAjustes(c, sel, aplicar, nponto, n, res);
     }, null, 800);
-    if (res.Cancelado == false) await AtualizarEstados();
   }
 
   async System.Threading.Tasks.Task AtualizarProtecao() {
