@@ -39,6 +39,14 @@ namespace CydaZo
             catch { return DateTime.MinValue; }
         }
 
+        /// <summary>O plano que estava ligado antes do Modo Jogo ("plano|GUID"; o teste de FPS real grava "plano=GUID"); null sem ele.</summary>
+        public static string PlanoAntes()
+        {
+            if (!File.Exists(ArqEstado)) return null;
+            string linha = File.ReadAllLines(ArqEstado).FirstOrDefault(l => l.StartsWith("plano|") || l.StartsWith("plano="));
+            return linha == null ? null : linha.Substring(6).Trim();
+        }
+
         /// <summary>Apaga o estado sem desfazer nada: o Modo Jogo passa a contar como desligado.</summary>
         public static void EsquecerEstado()
         {
@@ -207,19 +215,7 @@ namespace CydaZo
             if (cfg.Plano)
             {
                 progresso("Plano de energia Alto desempenho", n++, total);
-                string antes = PlanoEnergiaPasso.Ativo();
-                if (antes == null) c.Log("  nao consegui ler o plano de energia: pulando");
-                else if (antes == PlanoEnergiaPasso.AltoDesempenho) c.Log("  ja estava: plano Alto desempenho");
-                else
-                {
-                    c.Log("  energia: powercfg /setactive " + PlanoEnergiaPasso.AltoDesempenho);
-                    if (!c.Simulacao)
-                    {
-                        string saida;
-                        if (Sistema.Rodar("powercfg.exe", "/setactive " + PlanoEnergiaPasso.AltoDesempenho, out saida) != 0) c.Log("  aviso: " + saida.Trim());
-                        estado.Add("plano|" + antes);
-                    }
-                }
+                PlanoEnergiaPasso.Trocar(c, antes => estado.Add("plano|" + antes));
             }
 
             if (cfg.Notificacoes)

@@ -63,31 +63,14 @@ namespace CydaZo
             });
             DesfazerParaMedirAntes = () => Task.Run(() =>
             {
-                planoDoModoJogo = PlanoAtivo();
-                string antes = PlanoAntesDoModoJogo();
+                planoDoModoJogo = PlanoEnergiaPasso.Ativo();
+                string antes = ModoJogo.PlanoAntes();
                 if (antes != null) Sistema.Rodar("powercfg.exe", "/setactive " + antes, out string saida, null, null);
             });
             RefazerDepoisDoAntes = () => Task.Run(() =>
             {
                 if (planoDoModoJogo != null) Sistema.Rodar("powercfg.exe", "/setactive " + planoDoModoJogo, out string saida, null, null);
             });
-        }
-
-        static string PlanoAtivo()
-        {
-            Sistema.Rodar("powercfg.exe", "/getactivescheme", out string saida, null, null);
-            Match m = Regex.Match(saida ?? "", "[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}");
-            return m.Success ? m.Value : null;
-        }
-
-        // O plano que estava ligado antes do Modo Jogo fica no estado dele ("plano|GUID"; o teste
-        // de FPS real grava "plano=GUID").
-        static string PlanoAntesDoModoJogo()
-        {
-            string arq = Path.Combine(Sistema.PastaDados, "modo-jogo-estado.txt");
-            if (!File.Exists(arq)) return null;
-            string linha = File.ReadAllLines(arq).FirstOrDefault(l => l.StartsWith("plano|") || l.StartsWith("plano="));
-            return linha == null ? null : linha.Substring(6).Trim();
         }
 
         // Alt+B: comeca o teste ou, no meio dele, cancela.
