@@ -69,8 +69,7 @@ namespace CydaZo
             if (c.Simulacao) return;
             // Só o primeiro valor visto fica anotado, para desfazer voltar ao original.
             if (!Backup.Tem(Chave)) Backup.Guardar(Chave, atual);
-            string saida;
-            if (Sistema.Rodar("bcdedit.exe", "/set " + nome + " " + valor, out saida) != 0) c.Log("  aviso: " + saida.Trim());
+            Sistema.RodarOuAvisar("bcdedit.exe", "/set " + nome + " " + valor, c);
             Esquecer();
         }
 
@@ -86,8 +85,7 @@ namespace CydaZo
             string args = foto == "ausente" ? "/deletevalue " + nome : "/set " + nome + " " + foto;
             c.Log("  volta: bcdedit " + args);
             if (c.Simulacao) return;
-            string saida;
-            if (Sistema.Rodar("bcdedit.exe", args, out saida) != 0) c.Log("  aviso: " + saida.Trim());
+            Sistema.RodarOuAvisar("bcdedit.exe", args, c);
             Esquecer();
         }
     }

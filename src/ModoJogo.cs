@@ -242,7 +242,7 @@ namespace CydaZo
                     c.Log("  serviço wuauserv: parar" + (rodando ? "" : " (já estava parado)"));
                     if (!c.Simulacao && rodando)
                     {
-                        if (Sistema.Rodar("sc.exe", "stop wuauserv", out saida) != 0) c.Log("  aviso: " + saida.Trim());
+                        Sistema.RodarOuAvisar("sc.exe", "stop wuauserv", c);
                         estado.Add("update|1");
                     }
                 }
@@ -300,8 +300,7 @@ namespace CydaZo
                         case "update":
                             progresso("Voltando o Windows Update", i, linhas.Count);
                             c.Log("  volta: serviço wuauserv");
-                            string saida;
-                            if (!c.Simulacao && Sistema.Rodar("sc.exe", "start wuauserv", out saida) != 0) c.Log("  aviso: " + saida.Trim());
+                            if (!c.Simulacao) Sistema.RodarOuAvisar("sc.exe", "start wuauserv", c);
                             break;
                         case "app":
                             progresso("Reabrindo " + Path.GetFileName(p[1]), i, linhas.Count);

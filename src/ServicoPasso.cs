@@ -38,7 +38,7 @@ namespace CydaZo
             // Só o primeiro modo visto fica anotado, para desfazer voltar ao original.
             string foto = Foto();
             if (foto != null && !Backup.Tem(Chave)) Backup.Guardar(Chave, foto);
-            Sc("config " + nome + " start= disabled", c);
+            Sistema.RodarOuAvisar("sc.exe", "config " + nome + " start= disabled", c);
         }
 
         /// <summary>Volta ao modo anotado; sem anotação, ao modo de volta do catálogo.</summary>
@@ -46,7 +46,7 @@ namespace CydaZo
         {
             if (Backup.Tem(Chave)) { Backup.Restaurar(Chave, c); return; }
             c.Log("  volta: sc.exe config " + nome + " start= " + modoDeVolta);
-            if (!c.Simulacao) Sc("config " + nome + " start= " + modoDeVolta, c);
+            if (!c.Simulacao) Sistema.RodarOuAvisar("sc.exe", "config " + nome + " start= " + modoDeVolta, c);
         }
 
         /// <summary>Volta o serviço ao modo da foto, pelas mesmas linhas que a tarefa do teste grátis roda.</summary>
@@ -58,14 +58,8 @@ namespace CydaZo
             string modoSc = TarefaDoTeste.ModoSc(modo, m.Length > 1 && m[1] == "1");
             c.Log("  volta: sc.exe config " + nome + " start= " + modoSc);
             if (c.Simulacao) return;
-            Sc("config " + nome + " start= " + modoSc, c);
-            if (modo == 2) Sc("start " + nome, c);
-        }
-
-        static void Sc(string args, Contexto c)
-        {
-            string saida;
-            if (Sistema.Rodar("sc.exe", args, out saida) != 0) c.Log("  aviso: " + saida.Trim());
+            Sistema.RodarOuAvisar("sc.exe", "config " + nome + " start= " + modoSc, c);
+            if (modo == 2) Sistema.RodarOuAvisar("sc.exe", "start " + nome, c);
         }
     }
 
@@ -88,7 +82,7 @@ namespace CydaZo
             c.Log("  hibernação: powercfg.exe /hibernate off");
             if (c.Simulacao) return;
             if (desligada == false && !Backup.Tem(Chave)) Backup.Guardar(Chave, "on");
-            Powercfg("off", c);
+            Sistema.RodarOuAvisar("powercfg.exe", "/hibernate off", c);
         }
 
         public void Reverter(Contexto c)
@@ -101,13 +95,7 @@ namespace CydaZo
         public static void Restaurar(string foto, Contexto c)
         {
             c.Log("  volta: powercfg.exe /hibernate " + foto);
-            if (!c.Simulacao) Powercfg(foto, c);
-        }
-
-        static void Powercfg(string estado, Contexto c)
-        {
-            string saida;
-            if (Sistema.Rodar("powercfg.exe", "/hibernate " + estado, out saida) != 0) c.Log("  aviso: " + saida.Trim());
+            if (!c.Simulacao) Sistema.RodarOuAvisar("powercfg.exe", "/hibernate " + foto, c);
         }
     }
 }
