@@ -43,8 +43,8 @@ namespace CydaZo
                 {
                     List<DriverOferta> depois = null;
                     try { depois = Drivers.Procurar(null); } catch (Exception e) { L("erro: " + e.Message); }
-                    var antes = new HashSet<string>(ofertas.Select(o => o.HardwareId + "|" + o.Titulo));
-                    ok(depois != null && depois.Count(o => antes.Contains(o.HardwareId + "|" + o.Titulo)) <= r.Falhas,
+                    var antes = new HashSet<string>(ofertas.Select(ControleCelular.IdDriver));
+                    ok(depois != null && depois.Count(o => antes.Contains(ControleCelular.IdDriver(o))) <= r.Falhas,
                         "o que instalou saiu da lista (" + (depois == null ? "sem busca" : depois.Count + " ainda oferecidos") + ")");
                 }
             }
