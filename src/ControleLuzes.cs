@@ -323,7 +323,7 @@ namespace CydaZo
             return alvo != null;
         }
 
-        private static int PrimeiroLed(AparelhoLuz a, PecaLuz p)
+        internal static int PrimeiroLed(AparelhoLuz a, PecaLuz p)
         {
             LuzAsrockV2 chip = a.Chip as LuzAsrockV2;
             return chip == null ? p.Inicio : chip.Primeiro(p.Zona);

@@ -22,8 +22,6 @@ namespace CydaZo
         // A escala do calor: azul (frio), verde, laranja e vermelho (quente)
         public static readonly double[] GrausDaEscala = { 40, 55, 68, 80 };
         public static readonly double[] GrausDaEscalaCpu = { 50, 65, 78, 90 };
-        // Processador com water cooler fica mais frio: as cores mudam mais cedo, na escala da placa de vídeo
-        public static readonly double[] GrausDaEscalaCpuAgua = { 40, 55, 68, 80 };
         public static readonly string[] CoresDaEscala = { "#2F6BFF", "#22E36B", "#FF9A00", "#FF1E1E" };
 
         // Graus a mais que a temperatura precisa passar do limite da faixa para a luz gravada trocar de cor
@@ -85,7 +83,8 @@ namespace CydaZo
             }
         }
 
-        public static double[] EscalaCpu(bool agua) { return agua ? GrausDaEscalaCpuAgua : GrausDaEscalaCpu; }
+        // Processador com water cooler fica mais frio: as cores mudam mais cedo, na escala da placa de vídeo
+        public static double[] EscalaCpu(bool agua) { return agua ? GrausDaEscala : GrausDaEscalaCpu; }
 
         // A partir de quantos graus a luz do processador pisca de alerta: o vermelho da escala
         public static double AlertaCpu(bool agua) { double[] e = EscalaCpu(agua); return e[e.Length - 1]; }
@@ -169,7 +168,7 @@ namespace CydaZo
             {
                 case "ArcoIrisCasado":
                     // a cor depende do ponto da fita e anda com a volta; paleta desconhecida = arco-íris
-                    return Paletas.Cor(Paletas.Achar(paleta) != null ? paleta : "arco-iris", posicao + volta);
+                    return Paletas.Cor(paleta, posicao + volta);
                 case "PulsoCasado":
                     {
                         // o gabinete inteiro junto: escuro no começo da volta, cheio no meio
@@ -212,14 +211,6 @@ namespace CydaZo
             }
         }
 
-        // Os LEDs que acendem de verdade numa peça: nenhum, a peça inteira (1 passo que pinta
-        // todos os LEDs do chip) ou os contados, a partir do primeiro LED dela.
-        private static int PrimeiroLed(AparelhoLuz a, PecaLuz p)
-        {
-            LuzAsrockV2 chip = a.Chip as LuzAsrockV2;
-            return chip == null ? p.Inicio : chip.Primeiro(p.Zona);
-        }
-
         // Todos os LEDs do gabinete em fila, peça por peça, para o ponto que corre
         public static List<LedVirtual> EmFila(List<AparelhoLuz> aparelhos)
         {
@@ -227,7 +218,7 @@ namespace CydaZo
             foreach (AparelhoLuz a in aparelhos)
                 foreach (PecaLuz p in a.Pecas)
                 {
-                    int primeiro = PrimeiroLed(a, p);
+                    int primeiro = ControleLuzes.PrimeiroLed(a, p);
                     if (p.Inteira)
                     {
                         fila.Add(new LedVirtual { Aparelho = a, IdDaPeca = p.Id, Indice = primeiro, Quantos = Math.Max(1, p.LedsDoChip) });
@@ -259,7 +250,7 @@ namespace CydaZo
             {
                 AparelhoLuz a = par.Key;
                 PecaLuz p = par.Value;
-                int primeiro = PrimeiroLed(a, p);
+                int primeiro = ControleLuzes.PrimeiroLed(a, p);
                 if (p.Inteira)
                 {
                     segmentos.Add(new Segmento { Aparelho = a, IdDaPeca = p.Id, Posicao = (double)andou / total, Primeiro = primeiro, Quantos = Math.Max(1, p.LedsDoChip) });
