@@ -216,10 +216,9 @@ namespace CydaZo
             });
         }
 
-        // Devolve o modo e o comando de fabrica de um conector, do arquivo guardado.
-        bool Devolver(int c)
+        // Devolve o modo e o comando de fabrica de um conector, do arquivo guardado (lido uma vez por quem chama).
+        bool Devolver(Dictionary<int, int[]> orig, int c)
         {
-            var orig = LerOriginal();
             int[] b;
             if (!orig.TryGetValue(c, out b)) return false;
             return NoChip(() =>
@@ -278,11 +277,11 @@ namespace CydaZo
             Testando = true;
             try
             {
-                var r = Autoteste(Canais, PorNivel, Devolver, c => RpmCanal[c], ms => Thread.Sleep(ms));
-                Aprovados = r.Where(kv => kv.Value.StartsWith("ok")).Select(kv => kv.Key).OrderBy(c => c).ToList();
-                ResumoTeste = string.Join(" | ", r.OrderBy(kv => kv.Key).Select(kv => "conector " + (kv.Key + 1) + ": " + kv.Value).ToArray());
+                var orig = LerOriginal();
+                var r = Autoteste(Canais, PorNivel, c => Devolver(orig, c), c => RpmCanal[c], ms => Thread.Sleep(ms));
                 File.WriteAllLines(ArquivoTeste, new[] { "chip=" + nome }.Concat(r.OrderBy(kv => kv.Key).Select(kv => kv.Key + "=" + kv.Value)).ToArray());
-                Testado = true;
+                // Aprovados, o resumo e Testado saem do arquivo recém-gravado, como ao abrir.
+                LerTeste();
             }
             finally { Testando = false; }
         }
@@ -357,7 +356,7 @@ namespace CydaZo
                 {
                     if (!TemOriginalGuardado) { como = "já no automático da placa"; return true; }
                     var orig = LerOriginal();
-                    bool todos = orig.Keys.All(Devolver);
+                    bool todos = orig.Keys.All(c => Devolver(orig, c));
                     if (todos) File.Delete(arquivoOriginal);
                     como = todos ? "automático da placa devolvido (" + orig.Count + " conectores)" : "não consegui devolver o automático";
                     return todos;
