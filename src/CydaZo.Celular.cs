@@ -131,6 +131,7 @@ namespace CydaZo {
             public async void Carregou(object s, RoutedEventArgs e)
             {
                 await this.tela.Inicializar();
+                await Abertura.Terminar();
                 if (this.pastaCapturas != null)
                 {
                     await this.tela.CapturarTelas();

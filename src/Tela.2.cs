@@ -274,9 +274,10 @@ namespace CydaZo
 
             // Initialisation waits for Loaded so that the visual tree exists first. The splash
             // screen is closed only after Inicializar finishes; with a capture folder the capture
-            // tour runs next.
-            Janela.Loaded += async (s, e) => { await Inicializar(); await Abertura.Terminar(); if (pastaCapturas != null) await CapturarTelas(); };
-            Janela.Closing += new EventosJanela { tela = this, pastaCapturas = pastaCapturas }.Fechando;
+            // tour runs next (EventosJanela.Carregou).
+            var eventos = new EventosJanela { tela = this, pastaCapturas = pastaCapturas };
+            Janela.Loaded += eventos.Carregou;
+            Janela.Closing += eventos.Fechando;
         }
 
         /// <summary>
