@@ -234,13 +234,7 @@ namespace CydaZo.Testes
         [Fact]
         public void QrDoTesteParaNaBandejaWpf()
         {
-            AppDomain dominio = AppDomain.CreateDomain("qr", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                var e = Assert.ThrowsAny<Exception>(() => dominio.DoCallBack(RodarQr));
-                Assert.True((e is TypeLoadException || e is FileNotFoundException) && e.Message.Contains("Presentation"), e.ToString());
-            }
-            finally { AppDomain.Unload(dominio); }
+            LicencaTestes.SoComWpf(RodarQr);
         }
 
         static void RodarQr() { TesteQr.Rodar(Path.Combine(Path.GetTempPath(), "cydazo-qr-" + Guid.NewGuid().ToString("N"))); }

@@ -108,12 +108,6 @@ namespace CydaZo.Testes
             Assert.Equal("0%", CalculoFps.Porcento(-0.2));
         }
 
-        static string Rodar(Func<string, int> job, out int falhas)
-        {
-            string rel = Relatorios.Novo();
-            try { falhas = job(rel); return Relatorios.Ler(rel); }
-            finally { File.Delete(rel); }
-        }
 
         // --teste-fps-antes-depois: sem a pasta de dados de teste nao roda; com ela, aqui as contas
         // nao chegam a rodar porque o mesmo metodo desenha a imagem em WPF, e a falha vira uma checagem.
@@ -126,10 +120,10 @@ namespace CydaZo.Testes
             try
             {
                 Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", null);
-                string rel = Rodar(r => TesteTesteFps.Rodar(r, false), out falhas);
+                falhas = Relatorios.Rodar(r => TesteTesteFps.Rodar(r, false), out string rel);
                 Assert.True(falhas == 1 && rel.StartsWith("FALTA MAGO_PASTA_DADOS"), rel);
                 Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", pasta);
-                rel = Rodar(r => TesteTesteFps.Rodar(r, false), out falhas);
+                falhas = Relatorios.Rodar(r => TesteTesteFps.Rodar(r, false), out rel);
                 Assert.True(falhas == 1 && rel.Contains("FALHA  excecao:") && rel.Contains("checagens: 1"), rel);
             }
             finally
@@ -153,8 +147,8 @@ namespace CydaZo.Testes
         [Fact]
         public void VentoinhaDaPlacaPassaNoProprioTeste()
         {
-            int falhas;
-            string rel = Rodar(TesteVentoinhaPlacaMae.Rodar, out falhas);
+            string rel;
+            int falhas = Relatorios.Rodar(TesteVentoinhaPlacaMae.Rodar, out rel);
             Assert.True(falhas == 0, rel);
         }
 
@@ -162,8 +156,8 @@ namespace CydaZo.Testes
         [Fact]
         public void LerAPlacaSemChipContaOErroDaAbertura()
         {
-            int falhas;
-            string rel = Rodar(TesteVentoinhaPlacaMae.Ler, out falhas);
+            string rel;
+            int falhas = Relatorios.Rodar(TesteVentoinhaPlacaMae.Ler, out rel);
             Assert.True(falhas == 1 && rel.Contains("FALHA  abriu:") && (rel.Contains("PawnIO nao instalado") || rel.Contains("precisa de administrador")), rel);
         }
 
@@ -171,8 +165,8 @@ namespace CydaZo.Testes
         [Fact]
         public void MudancaRealSemChipParaAntesDeMexer()
         {
-            int falhas;
-            string rel = Rodar(TesteVentoinhaPlacaMae.Real, out falhas);
+            string rel;
+            int falhas = Relatorios.Rodar(TesteVentoinhaPlacaMae.Real, out rel);
             Assert.True(falhas == 1 && rel.Contains("FALHA  nao abriu:"), rel);
         }
 
@@ -180,8 +174,8 @@ namespace CydaZo.Testes
         [Fact]
         public void PesadoSemChipParaAntesDeMexer()
         {
-            int falhas;
-            string rel = Rodar(r => TesteVentoinhaPlacaMae.Pesado(r, Path.Combine(Path.GetTempPath(), "sem-queimador.exe")), out falhas);
+            string rel;
+            int falhas = Relatorios.Rodar(r => TesteVentoinhaPlacaMae.Pesado(r, Path.Combine(Path.GetTempPath(), "sem-queimador.exe")), out rel);
             Assert.True(falhas == 1 && rel.Contains("FALHA  nao abriu:"), rel);
         }
 
@@ -189,8 +183,8 @@ namespace CydaZo.Testes
         [Fact]
         public void VentoinhaNvidiaSemPlacaParaNaAbertura()
         {
-            int falhas;
-            string rel = Rodar(r => TesteVentoinha.Rodar(r, false), out falhas);
+            string rel;
+            int falhas = Relatorios.Rodar(r => TesteVentoinha.Rodar(r, false), out rel);
             Assert.True(falhas == 1 && rel.Contains("FALHA  NVAPI abriu: sem nvapi64.dll"), rel);
         }
 
@@ -198,8 +192,8 @@ namespace CydaZo.Testes
         [Fact]
         public void ControleDaVentoinhaPassaNoProprioTeste()
         {
-            int falhas;
-            string rel = Rodar(r => TesteControleVentoinha.Rodar(r, false), out falhas);
+            string rel;
+            int falhas = Relatorios.Rodar(r => TesteControleVentoinha.Rodar(r, false), out rel);
             Assert.True(falhas == 0, rel);
         }
 
@@ -207,8 +201,8 @@ namespace CydaZo.Testes
         [Fact]
         public void TemperaturaDoProcessadorFazAsContasEParaNaAbertura()
         {
-            int falhas;
-            string rel = Rodar(r => TempCpu.Testar(r, null), out falhas);
+            string rel;
+            int falhas = Relatorios.Rodar(r => TempCpu.Testar(r, null), out rel);
             Assert.True(falhas == 1 && rel.Contains("FALHA  abriu a leitura") && rel.Contains("processador desconhecido"), rel);
         }
 

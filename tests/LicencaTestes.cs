@@ -14,6 +14,7 @@ namespace CydaZo.Testes
     public partial class LicencaTestes : IDisposable
     {
         readonly string dados = Path.Combine(Path.GetTempPath(), "cydazo-lic-" + Guid.NewGuid().ToString("N"));
+        readonly string antes = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
 
         public LicencaTestes()
         {
@@ -23,7 +24,7 @@ namespace CydaZo.Testes
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", null);
+            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", antes);
             Environment.SetEnvironmentVariable("MAGO_ATUALIZACAO_URL", null);
             try { Directory.Delete(dados, true); } catch { }
         }
@@ -80,18 +81,9 @@ namespace CydaZo.Testes
         static void PassaNoProprioTeste(Func<string, int> teste)
         {
             string r;
-            Assert.True(Rodar(teste, out r) == 0, r);
+            Assert.True(Relatorios.Rodar(teste, out r) == 0, r);
         }
 
-        // runs a self-check on a fresh report path; gives its failures and its report
-        static int Rodar(Func<string, int> teste, out string relatorio)
-        {
-            string rel = Relatorios.Novo();
-            int falhas = teste(rel);
-            relatorio = Relatorios.Ler(rel);
-            File.Delete(rel);
-            return falhas;
-        }
 
         // --teste-grupo: the program's group-link self-check. Its "site that never answers" is a
         // fixed 10.x address: a proxy on 127.0.0.1 that never answers takes its place.

@@ -46,7 +46,7 @@ namespace CydaZo.Testes
             using (var s = Servidor.Licencas())
             {
                 string r;
-                int falhas = Rodar(rl => (int)Relatorios.Programa("TesteLicenca", rl, s.Url("api/chaves"), "MAGO-AAAA-BBBB-CCCC", "MAGO-OUTR-OPCX-XXXX", "MAGO-BLOQ-XXXX-XXXX"), out r);
+                int falhas = Relatorios.Rodar(rl => (int)Relatorios.Programa("TesteLicenca", rl, s.Url("api/chaves"), "MAGO-AAAA-BBBB-CCCC", "MAGO-OUTR-OPCX-XXXX", "MAGO-BLOQ-XXXX-XXXX"), out r);
                 Assert.True(falhas > 0, r);
                 Assert.Contains("ok     sem arquivo = sem chave", r);
                 Assert.Contains("FALHA  ativar chave livre = Ativa, pode pagar (SemInternet)", r);
@@ -207,7 +207,7 @@ namespace CydaZo.Testes
         public void TesteAtualizacaoPassaNoProprioTeste()
         {
             string r;
-            int falhas = Rodar(rl => (int)Relatorios.Programa("TesteAtualizacao", rl, false), out r);
+            int falhas = Relatorios.Rodar(rl => (int)Relatorios.Programa("TesteAtualizacao", rl, false), out r);
             Assert.True(falhas == 0, r);
             Assert.Contains("ok     LanteRix protegido: impressora LanteRix", r);
         }
@@ -243,7 +243,7 @@ namespace CydaZo.Testes
         public void TesteManutencaoSoFalhaNaLeituraDosDiscosPeloWmi()
         {
             string r;
-            int falhas = Rodar(rl => TesteManutencaoSemanal.Rodar(rl, "todos"), out r);
+            int falhas = Relatorios.Rodar(rl => TesteManutencaoSemanal.Rodar(rl, "todos"), out r);
             Assert.True(falhas == 1 && r.Contains("FALHA leitura real dos discos: The method or operation is not implemented."), r);
         }
 
@@ -253,7 +253,7 @@ namespace CydaZo.Testes
         public void TesteDiagnosticoPassaNasRegrasEParaNaMedicaoDoWindows()
         {
             string r;
-            int falhas = Rodar(rl => Diagnostico.Testar(rl, false), out r);
+            int falhas = Relatorios.Rodar(rl => Diagnostico.Testar(rl, false), out r);
             Assert.True(falhas == 1 && !r.Contains("FALHA") && r.Contains("ok     da pior para a mais leve")
                 && r.Contains("ERRO: System.EntryPointNotFoundException: GlobalMemoryStatusEx"), r);
         }
@@ -264,7 +264,7 @@ namespace CydaZo.Testes
         public void TesteRelatorioParaNaMedicaoDoWindows()
         {
             string r;
-            int falhas = Rodar(rl => (int)Relatorios.Programa("TesteRelatorio", rl, dados), out r);
+            int falhas = Relatorios.Rodar(rl => (int)Relatorios.Programa("TesteRelatorio", rl, dados), out r);
             Assert.True(falhas == 1 && r.StartsWith("ERRO: System.EntryPointNotFoundException: GlobalMemoryStatusEx"), r);
         }
     }

@@ -40,10 +40,7 @@ namespace CydaZo.Testes
         // trechos de podemFalhar (o que depende do Windows), e as linhas pedidas têm de estar lá.
         static string Autoteste(Func<string, int> rodar, string[] podemFalhar, params string[] linhas)
         {
-            string rel = Relatorios.Novo();
-            rodar(rel);
-            string texto = Relatorios.Ler(rel);
-            File.Delete(rel);
+            Relatorios.Rodar(rodar, out string texto);
             foreach (string l in texto.Split('\n').Where(l => l.StartsWith("FALHA") || l.StartsWith("ERRO")))
                 Assert.True(podemFalhar.Any(l.Contains), texto);
             foreach (string l in linhas) Assert.Contains(l, texto);
@@ -355,7 +352,7 @@ namespace CydaZo.Testes
         [Fact]
         public void QuarentenaDasSobrasMandaContaEDevolve()
         {
-            string b = PastaTemp();
+            string b = PastaTemp(), antes = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
             string pasta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZzTesteQS" + Guid.NewGuid().ToString("N").Substring(0, 8));
             // A quarentena e o histórico do teste ficam na pasta temporária.
             Quarentena.PastaDeTeste = Path.Combine(b, "quarentena");
@@ -379,7 +376,7 @@ namespace CydaZo.Testes
             finally
             {
                 Quarentena.PastaDeTeste = null;
-                Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", null);
+                Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", antes);
                 Apagar(pasta);
                 Apagar(b);
             }
@@ -447,13 +444,7 @@ namespace CydaZo.Testes
         [Fact]
         public void IconeDaLimpezaParaNoWpf()
         {
-            AppDomain dominio = AppDomain.CreateDomain("wpf", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                var e = Assert.ThrowsAny<Exception>(() => dominio.DoCallBack(Icone));
-                Assert.True((e is FileNotFoundException || e is TypeLoadException) && e.Message.Contains("Presentation"), e.ToString());
-            }
-            finally { AppDomain.Unload(dominio); }
+            LicencaTestes.SoComWpf(Icone);
         }
 
         // --teste-analisador: no Mono os caminhos com \ do autoteste viram nomes de arquivo e não há

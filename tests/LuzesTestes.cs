@@ -11,6 +11,7 @@ namespace CydaZo.Testes
         // Several lights self-checks refuse to run (or would write into the user's data folder)
         // without MAGO_PASTA_DADOS pointing at a folder of their own.
         readonly string dados = Path.Combine(Path.GetTempPath(), "cydazo-luzes-" + Guid.NewGuid().ToString("N"));
+        readonly string antes = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
 
         public LuzesTestes()
         {
@@ -20,7 +21,7 @@ namespace CydaZo.Testes
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", null);
+            Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", antes);
             try { Directory.Delete(dados, true); } catch { }
         }
 
@@ -120,14 +121,6 @@ namespace CydaZo.Testes
             string texto = Relatorios.Ler(rel);
             var falhas = texto.Split('\n').Where(l => l.StartsWith("FALHA")).ToList();
             Assert.True(r == 1 && falhas.Count == 1 && falhas[0].StartsWith("FALHA  excecao") && texto.Contains("checagens: 11"), texto);
-        }
-
-        // --relatorio-luzes
-        [Fact]
-        public void RelatorioDasLuzesSaiMesmoSemLuz()
-        {
-            string texto = RelatorioLuzes.Montar("(linha de comando)", null);
-            Assert.True(texto.StartsWith("RELATÓRIO DAS LUZES DO MAGO BOOSTER") && texto.Contains("== Programa ==") && texto.Contains("(linha de comando)"), texto);
         }
 
         // --efeito-real: no lights here, so it stops before touching anything; an unknown effect

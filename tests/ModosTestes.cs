@@ -95,27 +95,6 @@ namespace CydaZo.Testes
             File.Delete(rel);
         }
 
-        // --montar-script-teste REL CHAVE EXPIRA PASTA: o script que a tarefa roda quando o teste grátis vence,
-        // montado com as mesmas mudanças de exemplo do Main
-        [Fact]
-        public void MontarScriptTesteGravaOScriptDasMudancas()
-        {
-            string rel = Relatorios.Novo();
-            var itens = new[] {
-                new KeyValuePair<string, string>(@"REG|HKCU\Software\CydaZoTesteScript|Novo", "A|"),
-                new KeyValuePair<string, string>(@"REG|HKCU\Software\CydaZoTesteScript|Numero", "V|DWord|7"),
-                new KeyValuePair<string, string>(@"REG|HKCU\Software\CydaZoTesteScript|Texto", "V|String|" + Convert.ToBase64String(Encoding.UTF8.GetBytes("olá 'mundo'"))) };
-            File.WriteAllText(rel, TarefaDoTeste.MontarScript("MAGO-D'OR-0001", DateTime.Parse("2026-10-01T21:30:00-03:00", null, DateTimeStyles.RoundtripKind).ToUniversalTime(), pasta, "C:\r\nao\\existe\\CydaZo.exe", itens, null, null), new UTF8Encoding(true));
-            string s = Relatorios.Ler(rel);
-            File.Delete(rel);
-            Assert.Contains("$chave = 'MAGO-D''OR-0001'", s);
-            Assert.Contains("[datetime]::Parse('2026-10-02T00:30:00.0000000Z', $null, 'RoundtripKind')", s);
-            Assert.Contains("$pasta = '" + pasta + "'", s);
-            Assert.Contains("Remove-ItemProperty -LiteralPath 'Registry::HKEY_CURRENT_USER\\Software\\CydaZoTesteScript' -Name 'Novo'", s);
-            Assert.Contains("-Name 'Numero' -PropertyType DWord -Value 7", s);
-            Assert.Contains("-Name 'Texto' -PropertyType String -Value ([Text.Encoding]::UTF8.GetString([Convert]::FromBase64String('" + Convert.ToBase64String(Encoding.UTF8.GetBytes("olá 'mundo'")) + "')))", s);
-        }
-
         // --sobras REL: a lista do rastreador em texto; pasta só com dados parada há meses entra com confiança baixa,
         // a mexida há pouco (pode ser de programa instalado) fica de fora
         [Fact]
@@ -159,6 +138,7 @@ namespace CydaZo.Testes
             File.Delete(rel);
             Assert.StartsWith("RELATÓRIO DAS LUZES DO MAGO BOOSTER", s);
             Assert.Contains("Situação das luzes: (linha de comando)", s);
+            Assert.Contains("== Programa ==", s);
             Assert.Contains("== Computador ==", s);
             Assert.Contains("Placa-mãe: não li (", s);
             Assert.Contains("== O que o Mago Booster controla ==" + Environment.NewLine + "nada: as luzes não abriram", s);

@@ -46,37 +46,13 @@ namespace CydaZo.Testes
                 k.DeleteValue(NomeInicio, false);
         }
 
-        static int Rodar(Func<string, int> job, out string relatorio)
-        {
-            string rel = Relatorios.Novo();
-            int r = job(rel);
-            relatorio = Relatorios.Ler(rel);
-            File.Delete(rel);
-            return r;
-        }
 
         // --teste-historico
         [Fact]
         public void HistoricoMigradoPassaNoProprioTeste()
         {
             string rel;
-            Assert.True(Rodar(r => TesteHistoricoMigrado.Rodar(r, "todos"), out rel) == 0, rel);
-        }
-
-        // --teste-mapa-registro
-        [Fact]
-        public void MapaRegistroPassaNoProprioTeste()
-        {
-            string rel;
-            Assert.True(Rodar(r => TesteMapaRegistro.Rodar(r, "todos"), out rel) == 0, rel);
-        }
-
-        // --teste-vigia
-        [Fact]
-        public void VigiaPassaNoProprioTeste()
-        {
-            string rel;
-            Assert.True(Rodar(TesteVigia.Rodar, out rel) == 0, rel);
+            Assert.True(Relatorios.Rodar(r => TesteHistoricoMigrado.Rodar(r, "todos"), out rel) == 0, rel);
         }
 
         // --teste-gratis: tudo passa (1500 mudanças anotadas e desfeitas no registro do Mono) menos
@@ -85,7 +61,7 @@ namespace CydaZo.Testes
         public void TesteGratisSoFalhaNoProcessadorQueVemDoRegistroDoWindows()
         {
             string rel;
-            int falhas = Rodar(TesteTesteGratis.Rodar, out rel);
+            int falhas = Relatorios.Rodar(TesteTesteGratis.Rodar, out rel);
             Assert.True(falhas == 1 && rel.Contains("FALHA  neste PC o processador vem do registro ()"), rel);
             Assert.Contains("ok     1500 mudanças anotadas, 1500 desfeitas", rel);
         }
@@ -96,12 +72,12 @@ namespace CydaZo.Testes
         public void PrepararAnotaDuasMudancasEODesfazerDaTarefaDevolveORegistro()
         {
             string rel;
-            Assert.True(Rodar(PrepararTesteGratis.Rodar, out rel) == 0, rel);
+            Assert.True(Relatorios.Rodar(PrepararTesteGratis.Rodar, out rel) == 0, rel);
             Assert.EndsWith("ANOTADAS=2", rel);
             Assert.Equal(1, Reg.Ler(@"HKLM\SOFTWARE\CydaZoTesteGratis", "Otimizacao"));
             Assert.Equal(1, Reg.Ler(@"HKCU\Software\CydaZoTesteGratis", "Otimizacao"));
             // a pasta já tem anotações: preparar de novo se recusa
-            Assert.Equal(1, Rodar(PrepararTesteGratis.Rodar, out rel));
+            Assert.Equal(1, Relatorios.Rodar(PrepararTesteGratis.Rodar, out rel));
             Assert.StartsWith("PAREI", rel);
 
             Assert.Equal(0, TarefaDoTeste.DesfazerPelaTarefa("MAGO-NUCL-0001"));
@@ -113,7 +89,8 @@ namespace CydaZo.Testes
             Assert.Matches(@"^MAGO-NUCL-0001\|[^|]+\|2\|tarefa$", File.ReadAllText(Path.Combine(pasta, "teste-desfeito.txt")).Trim());
         }
 
-        // --montar-script-teste: o .ps1 que a tarefa roda, com os três itens que o Programa monta
+        // --montar-script-teste REL CHAVE EXPIRA PASTA: o .ps1 que a tarefa roda quando o teste grátis vence,
+        // com os três itens que o Programa monta
         [Fact]
         public void MontarScriptVoltaCadaItemDoBackup()
         {
@@ -121,13 +98,15 @@ namespace CydaZo.Testes
                 new KeyValuePair<string, string>(@"REG|HKCU\Software\CydaZoTesteScript|Novo", "A|"),
                 new KeyValuePair<string, string>(@"REG|HKCU\Software\CydaZoTesteScript|Numero", "V|DWord|7"),
                 new KeyValuePair<string, string>(@"REG|HKCU\Software\CydaZoTesteScript|Texto", "V|String|" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("olá 'mundo'"))) };
-            string s = TarefaDoTeste.MontarScript("MAGO-SCRI-0001", DateTime.Parse("2026-09-20T10:00:00Z", null, System.Globalization.DateTimeStyles.RoundtripKind).ToUniversalTime(),
+            string s = TarefaDoTeste.MontarScript("MAGO-D'OR-0001", DateTime.Parse("2026-10-01T21:30:00-03:00", null, System.Globalization.DateTimeStyles.RoundtripKind).ToUniversalTime(),
                 pasta, "C:\r\nao\\existe\\CydaZo.exe", itens, null, null);
             string cam = "Registry::HKEY_CURRENT_USER\\Software\\CydaZoTesteScript";
+            Assert.Contains("$chave = 'MAGO-D''OR-0001'", s);
+            Assert.Contains("$pasta = '" + pasta + "'", s);
             Assert.Contains("try { Remove-ItemProperty -LiteralPath '" + cam + "' -Name 'Novo' -ErrorAction SilentlyContinue } catch { }", s);
             Assert.Contains("New-ItemProperty -LiteralPath '" + cam + "' -Name 'Numero' -PropertyType DWord -Value 7 -Force", s);
             Assert.Contains("-Name 'Texto' -PropertyType String -Value ([Text.Encoding]::UTF8.GetString([Convert]::FromBase64String('b2zDoSAnbXVuZG8n')))", s);
-            Assert.Contains("$expira = [datetime]::Parse('2026-09-20T10:00:00.0000000Z'", s);
+            Assert.Contains("$expira = [datetime]::Parse('2026-10-02T00:30:00.0000000Z', $null, 'RoundtripKind')", s);
             Assert.Contains("a tarefa do Windows desfez 3 mudanças", s);
             Assert.Contains("$url = 'http://127.0.0.1:9/api/mago'", s);
         }
@@ -137,7 +116,7 @@ namespace CydaZo.Testes
         public void TesteAvisoSemOServidorDeMentiraParaNoComeco()
         {
             string rel;
-            Assert.Equal(1, Rodar(r => TesteAvisoDesfazer.Rodar(r, "http://127.0.0.1:9"), out rel));
+            Assert.Equal(1, Relatorios.Rodar(r => TesteAvisoDesfazer.Rodar(r, "http://127.0.0.1:9"), out rel));
             Assert.StartsWith("PAREI: o servidor de mentira não respondeu em http://127.0.0.1:9", rel);
         }
 
@@ -146,7 +125,7 @@ namespace CydaZo.Testes
         public void TesteAvisosParaSoNaJanelaWpf()
         {
             string rel;
-            int falhas = Rodar(r => TesteAvisos.Rodar(r, "todos"), out rel);
+            int falhas = Relatorios.Rodar(r => TesteAvisos.Rodar(r, "todos"), out rel);
             Assert.True(falhas == 1 && rel.Contains("FALHA exceção: System.TypeLoadException") && rel.Contains("PresentationCore"), rel);
             Assert.Contains("RESULTADO: 19 ok, 1 falha(s)", rel);
         }
@@ -157,7 +136,7 @@ namespace CydaZo.Testes
         public void TesteInicioAdminCaiNoSchtasksQueSoOWindowsTem()
         {
             string rel;
-            int falhas = Rodar(TesteInicioAdmin.Rodar, out rel);
+            int falhas = Relatorios.Rodar(TesteInicioAdmin.Rodar, out rel);
             if (Sistema.EhAdmin())
                 Assert.True(falhas == 10 && rel.Contains("ApplicationName='schtasks.exe'") && rel.Contains("ok     sem Run: nao cria tarefa"), rel);
             else

@@ -16,6 +16,16 @@ namespace CydaZo.Testes
 
         public static string Ler(string caminho) => File.Exists(caminho) ? File.ReadAllText(caminho) : "";
 
+        // Runs a self-check on a fresh report path; gives its failures and its report.
+        public static int Rodar(Func<string, int> teste, out string relatorio)
+        {
+            string rel = Novo();
+            int falhas = teste(rel);
+            relatorio = Ler(rel);
+            File.Delete(rel);
+            return falhas;
+        }
+
         // Programa's own jobs (TesteInicializacao, JogoOp, ...) are private: called by name, with the arguments Main passes.
         public static object Programa(string metodo, params object[] args)
         {
