@@ -438,7 +438,7 @@ namespace CydaZo
         struct MSG { public IntPtr h; public uint msg; public IntPtr w; public IntPtr l; public uint tempo; public int x; public int y; }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        struct SHQUERYRBINFO { public int cbSize; public long i64Size; public long i64NumItems; }
+        struct SHQUERYRBINFO { public IntPtr cbSize; public long i64Size; public long i64NumItems; }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         struct TOKEN_PRIV { public int Count; public long Luid; public int Attr; }
@@ -874,7 +874,7 @@ namespace CydaZo
         static long TamanhoLixeira()
         {
             SHQUERYRBINFO info = new SHQUERYRBINFO();
-            info.cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO));
+            info.cbSize = (IntPtr)Marshal.SizeOf(typeof(SHQUERYRBINFO));
             // A null root queries all drives. If the call fails, the size is reported as 0.
             if (SHQueryRecycleBin(null, ref info) != 0) return 0;
             return info.i64Size;
