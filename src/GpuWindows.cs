@@ -261,15 +261,15 @@ namespace CydaZo
                 if (PdhGetFormattedCounterArray(contador, FmtDouble | FmtSemLimite, ref tam, out x, buf) != 0) return lista;
                 // PDH_FMT_COUNTERVALUE_ITEM_W is a name pointer, then a status, then the double
                 // value aligned to 8 bytes. On 64-bit: pointer 8, status at 8, value at 16, item
-                // 24 bytes. On 32-bit: pointer 4, status at 4, value at 8, item 20 bytes as this
-                // code steps it.
-                int passo = IntPtr.Size == 8 ? 24 : 20;
-                int deslocValor = IntPtr.Size == 8 ? 16 : 8;
+                // 24 bytes. On 32-bit: pointer 4, padding to 8, status at 8, value at 16, item
+                // 24 bytes as well.
+                int passo = 24;
+                int deslocValor = 16;
                 for (int i = 0; i < x; i++)
                 {
                     IntPtr item = new IntPtr(buf.ToInt64() + i * passo);
                     string nome = Marshal.PtrToStringUni(Marshal.ReadIntPtr(item)) ?? "";
-                    uint status = (uint)Marshal.ReadInt32(item, IntPtr.Size);
+                    uint status = (uint)Marshal.ReadInt32(item, 8);
                     if (status == 0 || status == 1)   // valido ou novo
                         lista.Add(new KeyValuePair<string, double>(nome, BitConverter.Int64BitsToDouble(Marshal.ReadInt64(item, deslocValor))));
                 }
