@@ -245,6 +245,7 @@ namespace CydaZo
                     // Efeito que a memoria nao toca nunca confere.
                     if (!EneTem(ef.Modo)) return false;
                     byte direto, modo, velocidade; int i;
+                    byte[] corMem = ef.CorDe(a.Id + "#0");
                     if (!mem.Ler(0x8020, out direto) || !mem.Ler(0x8021, out modo)) return false;
                     if (modo != ModoEne(ef.Modo)) return false;
                     // When the mode is off, direct mode, speed and colours are not checked.
@@ -261,7 +262,7 @@ namespace CydaZo
                             if (!mem.Ler((ushort)(mem.RegCores + i * 3), out vr)
                                 || !mem.Ler((ushort)(mem.RegCores + i * 3 + 1), out vb)
                                 || !mem.Ler((ushort)(mem.RegCores + i * 3 + 2), out vg)) return false;
-                            if (vr != ef.R || vb != ef.B || vg != ef.G) return false;
+                            if (vr != corMem[0] || vb != corMem[2] || vg != corMem[1]) return false;
                         }
                     return true;
                 }
