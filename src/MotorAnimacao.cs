@@ -226,7 +226,8 @@ namespace CydaZo
             fila = EfeitosProprios.EmFila(aparelhos);
             var tempo = Stopwatch.StartNew();
             var ultimoMarco = 0L; var proximo = 0L; var contados = 0;
-            while (!parar)
+            var eu = Thread.CurrentThread;
+            while (!parar && ReferenceEquals(eu, Volatile.Read(ref linha)))
             {
                 try
                 {
