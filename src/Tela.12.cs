@@ -36,8 +36,10 @@ namespace CydaZo
             if (!confirmou)
                 return;
 
-            await Trabalhar("DESFAZENDO MUDANÇAS", ctx => DesfazerChaves(ctx, chaves), DepoisDeDesfazer, 800);
+            bool feito = await Trabalhar("DESFAZENDO MUDANÇAS", ctx => DesfazerChaves(ctx, chaves), DepoisDeDesfazer, 800);
             AtualizarHistorico();
+            if (!feito)
+                return;
             await Avisar(simulacao ? "Simulação concluída" : "Mudanças desfeitas",
                 simulacao ? "Nada foi mudado." : "Reinicie o PC para tudo voltar por completo.", false);
         }
