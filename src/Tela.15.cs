@@ -219,7 +219,7 @@ namespace CydaZo
             // Permanent removal, Windows items and uninstaller entries all touch areas that need
             // admin rights.
             bool mexeAdmin = !restaurar || vm.Item.Tipo.StartsWith("Item do Windows") || vm.Item.Tipo == "Desinstalador";
-            if (mexeAdmin && !admin) { await PedirAdmin(); }
+            if (mexeAdmin && !admin) { await PedirAdmin(); return; }
 
             bool ok = await Perguntar(restaurar ? "Restaurar " + vm.Item.Nome : "Tirar de vez " + vm.Item.Nome,
                 restaurar ? "Volta " + quem + " do lugar em que estava."
