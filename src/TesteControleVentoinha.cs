@@ -361,11 +361,12 @@ namespace CydaZo
             var drv = new VentoinhaNvidia();
             var ctl = new ControleVentoinha(drv, new VentoinhaConfig { Modo = "Auto" }, cfgArq, marca);
             if (!ctl.Iniciar(1000)) { ok(false, "nao abriu: " + ctl.Estado); return; }
+            bool alheia = false;
             try
             {
                 int cs, cc;
                 var antes = drv.Ler(out cs, out cc)[0];
-                if (antes.Manual) { ok(false, "ventoinha ja estava em manual (outro programa?): nao mexi"); return; }
+                if (antes.Manual) { alheia = true; ok(false, "ventoinha ja estava em manual (outro programa?): nao mexi"); return; }
                 // fixa em 70% e confere pelo RPM
                 Func<int, bool> seguro = seg =>
                 {
@@ -410,8 +411,9 @@ namespace CydaZo
                 int cs, cc;
                 var fim = drv.Ler(out cs, out cc)[0];
                 ok(!fim.Manual && !File.Exists(marca), "fechar devolveu o automatico: " + fim.Rpm + " rpm, modo " + (fim.Manual ? "MANUAL" : "automatico"));
-                // Last-resort reset so the real fan is never left in manual after the test.
-                if (fim.Manual) drv.AutomaticoEmTodas();
+                // Last-resort reset so the real fan is never left in manual after the test,
+                // unless another program already had it in manual before the test.
+                if (fim.Manual && !alheia) drv.AutomaticoEmTodas();
             }
         }
 
