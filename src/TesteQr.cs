@@ -64,8 +64,8 @@ namespace CydaZo
                     n++;
                 }
                 // The "V", the digits of v and ":" are taken out of n, so for v = 10 the padding
-                // is n - 5. Math.Max stops the count going negative.
-                casos.Add("V" + v + ":" + new string('x', Math.Max(0, n - 3 - v.ToString().Length)));
+                // is n - 4. Math.Max stops the count going negative.
+                casos.Add("V" + v + ":" + new string('x', Math.Max(0, n - 2 - v.ToString().Length)));
             }
 
             int ok = 0, falhas = 0;
