@@ -27,9 +27,9 @@ public partial class Tela {
       if (sim == false) return;
     }
     long total = 0;
-    await Trabalhar("LIMPANDO", delegate(Contexto c) {
+    if (!await Trabalhar("LIMPANDO", delegate(Contexto c) {
       total = RodarLimpeza(c, sel, 0, sel.Count);
-    }, null, 800);
+    }, null, 800)) return;
     // Reads the checkbox again instead of using simulacao, so the title follows the checkbox state
     // at the end of the run.
     await Avisar(ChkSimulacao.IsChecked == true ? "Simulação concluída" : "Limpeza concluída", (ChkSimulacao.IsChecked == true ? "Liberaria " : "Liberado: ") + Maquina.Bytes(total) + ".", false);

@@ -109,9 +109,9 @@ namespace CydaZo
                     "MANDAR PARA A LIXEIRA", "Deixar", false);
                 if (limpa)
                 {
-                    await Trabalhar("LIMPANDO O QUE SOBROU", c =>
-                        Desinstalador.EnviarParaLixeira(restos.Select(r => r.Item1).ToList(), c), null, 600);
-                    aviso += "\n\nAs pastas que sobraram foram para a lixeira.";
+                    if (await Trabalhar("LIMPANDO O QUE SOBROU", c =>
+                        Desinstalador.EnviarParaLixeira(restos.Select(r => r.Item1).ToList(), c), null, 600))
+                        aviso += "\n\nAs pastas que sobraram foram para a lixeira.";
                 }
             }
             long ganho = Maquina.PEspacoLivre("C") - livreAntes;
