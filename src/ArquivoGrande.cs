@@ -7,7 +7,7 @@ namespace CydaZo
     {
         public string Nome, Caminho;
         public long Tamanho;
-        // A tela do celular e a Tela.5 leem o tamanho por este nome.
+        // A tela do celular e a Tela.Listas leem o tamanho por este nome.
         public long Bytes { get { return Tamanho; } }
         // DateTime.MinValue quando não deu para ler a data.
         public DateTime Modificado = DateTime.MinValue;

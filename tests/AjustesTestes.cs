@@ -72,7 +72,7 @@ namespace CydaZo.Testes
             }).ToList();
             Assert.True(linhas.All(l => !l.Contains("| erro ")), string.Join("\n", linhas));
             Assert.Equal(todos.Count, todos.Select(a => a.Id).Distinct().Count());
-            // a volta da tela (Tela.20) aplica este; o DLSS 5 saiu do catálogo (TesteDlss5)
+            // a volta da tela (Tela.Capturas) aplica este; o DLSS 5 saiu do catálogo (TesteDlss5)
             Assert.Contains(todos, a => a.Id == "g.nvidia.telemetria");
             Assert.DoesNotContain(todos, a => a.Id == "g.nvidia.dlss5");
         }

@@ -45,7 +45,7 @@ namespace CydaZo.Testes
         {
             // The repository's src/ is found upwards from the test assembly.
             for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-                if (File.Exists(Path.Combine(d.FullName, "src", "Tela.2.cs"))) return Path.Combine(d.FullName, "src");
+                if (File.Exists(Path.Combine(d.FullName, "src", "Tela.Montagem.cs"))) return Path.Combine(d.FullName, "src");
             throw new DirectoryNotFoundException("src/ não encontrado acima de " + AppDomain.CurrentDomain.BaseDirectory);
         }
 

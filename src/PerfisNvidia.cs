@@ -10,7 +10,7 @@ namespace CydaZo
     public static class PerfisNvidia
     {
         /// <summary>
-        /// Same IDs as in the dlss5.cs header: 0x10E41E04 and 0x10E41E05.
+        /// Same IDs as in the Dlss5Passo.cs header: 0x10E41E04 and 0x10E41E05.
         /// </summary>
         public const uint Nr = 283385348u;
         public const uint NrSl = 283385349u;

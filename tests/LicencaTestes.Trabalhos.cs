@@ -6,9 +6,7 @@ using Xunit;
 
 namespace CydaZo.Testes
 {
-    // The licence, update, alert, report and support jobs: their classes build only once
-    // Programa.cs does (AutoAtualizacao reads Programa.Exe, and Licenciamento and the rest read
-    // AutoAtualizacao). tests/CydaZo.Testes.csproj leaves this file out until then.
+    // The licence, update, alert, report and support jobs.
     public partial class LicencaTestes
     {
         string ApiUrl(Servidor s)
