@@ -8,11 +8,11 @@ namespace CydaZo
     using System.IO;
 
     /// <summary>
-    /// Guarda que impede programas dos fabricantes de lutarem com o Mago pelo barramento SMBus das luzes (concordado 24/05/2026).
+    /// Guarda que impede programas dos fabricantes de lutarem com o Mago pelo barramento SMBus das luzes.
     ///
     /// Os programas de luz dos fabricantes (SignalRGB, Armoury Crate, Mystic Light...) escrevem no barramento SMBus da placa mãe ao mesmo tempo que o Mago.
     ///
-    /// O Mago NÃO abre esses programas e NÃO fecha sozinho (concordado 24/05/2026).
+    /// O Mago NÃO abre esses programas e NÃO fecha sozinho.
     /// Só avisa que tem algum deles aberto e a luz não vai funcionar, e deixa o cliente decidir: fechar e usar o Mago, ou deixar o programa do fabricante.
     ///
     /// Decidir diz à guarda quando soltar as luzes (um deles abriu) e quando religar (todos fecharam).
@@ -53,7 +53,7 @@ namespace CydaZo
                     // O OpenRGB que a gente mesmo abre fica rodando da pasta do Mago o tempo todo. Não é conflito.
                     if (par[0] == "openrgb")
                     {
-                        // Tem que ser a MESMA pasta do OpenRGB que o Mago abre (LuzesOpenRgb.CaminhoPadrao), e não só "ProgramFiles": num programa de 32 bits o ProgramFiles cai em "Program Files (x86)", então um OpenRGB de lá vinha como se fosse do cliente e a guarda achava que tinha conflito à toa.
+                        // Tem que ser a MESMA pasta do OpenRGB que o Mago abre (LuzesOpenRgb.CaminhoPadrao), e não só "ProgramFiles": num programa de 32 bits o ProgramFiles cai em "Program Files (x86)", então um OpenRGB de lá seria tomado como do cliente e a guarda acusaria conflito à toa.
                         // Se não conseguir ler o caminho, não acusa.
                         string c = "";
                         try { c = caminhoDe(p.Id) ?? ""; } catch { }
@@ -175,7 +175,7 @@ namespace CydaZo
             return mortos;
         }
 
-        /// <summary>O que a guarda deve fazer, dado quantos programas de luz estão abertos e a situação dela (concordado 24/05/2026).</summary>
+        /// <summary>O que a guarda deve fazer, dado quantos programas de luz estão abertos e a situação dela.</summary>
         public static Acao Decidir(int abertos, string situacao)
         {
             situacao = situacao ?? "";

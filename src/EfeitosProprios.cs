@@ -8,7 +8,7 @@ namespace CydaZo
     // e as regras das cores: arco-íris, pulso, varredura, água, onda e a escala da temperatura.
     public static class EfeitosProprios
     {
-        // Os 3 efeitos de 18/09/2026, as luzes de temperatura de 19/09/2026 e as 3 animações de 04/10/2026
+        // Os 3 efeitos que o Mago desenha, as 2 luzes de temperatura e as 3 animações
         public static readonly string[] Nomes =
         {
             "PontoQueCorre", "ArcoIrisCasado", "PulsoCasado",

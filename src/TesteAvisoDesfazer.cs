@@ -94,7 +94,7 @@ namespace CydaZo
             TesteGratis.GravarMarca("MAGO-AVIS-0001", "2026-09-20T10:00:00", 4, "mago", true);
             T(Enviada() && TesteGratis.JaDesfeito("MAGO-AVIS-0001"), "com o '|enviado' fica avisado, e o 'já desfeito' não muda");
 
-            // marca antiga (3 campos, de antes desta mudança) continua valendo e conta como não enviada
+            // marca de 3 campos (sem o enviado) continua valendo e conta como não enviada
             File.WriteAllText(Marca, "MAGO-VELH-0002|2026-09-19T23:00:00|9");
             T(TesteGratis.JaDesfeito("MAGO-VELH-0002") && !Enviada(), "marca antiga, de 3 campos, continua valendo e conta como pendente");
             T(!Licenciamento.AvisarDesfeito("", 3, "mago"), "chave vazia: não tenta mandar nada");

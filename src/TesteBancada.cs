@@ -84,7 +84,7 @@ namespace CydaZo {
       // every indexed check.
       var s = new TesteOpenRgb.ServidorFalso();
 
-      // === PLACA PRINCIPAL: a Asus TUF, do tipo que apagou na v38 ===
+      // === PLACA PRINCIPAL: a Asus TUF ===
       // Zona unica de 1 LED, com a cor guardada no proprio modo.
       var m = new TesteOpenRgb.AparelhoFalso { Nome = "ASUS TUF GAMING A520M-PLUS II",
         Tipo = 0, Local = "HID: \\\\?\\hid#vid_0b05", Ativo = 0 };

@@ -8,7 +8,7 @@ namespace CydaZo
     using System.Threading;
 
     /// <summary>
-    /// Aceite do aviso dos programas de luz dos fabricantes (24/05/2026).
+    /// Aceite do aviso dos programas de luz dos fabricantes.
     /// </summary>
     public static class TesteConflitoLuzes
     {

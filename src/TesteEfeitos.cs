@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace CydaZo
 {
-    // Confere os efeitos de 18/09/2026: o arco-iris de verdade - do gabinete inteiro e
+    // Confere os efeitos próprios: o arco-iris de verdade - do gabinete inteiro e
     // passando LED a LED de ponta a ponta da fila - e o pulso. Fita falsa para rodar na
     // maquina de desenvolvimento.
     public static class TesteEfeitos

@@ -90,7 +90,7 @@ namespace CydaZo
 
                 // The first read only arms the usage counters, so its result is discarded and the
                 // pause lets the next read have a real interval to measure.
-                gw.Ler();                 // a primeira só arma o medidor de uso (a correção do baseline)
+                gw.Ler();                 // a primeira só arma o medidor de uso
                 Thread.Sleep(1100);
                 List<double> usos = new List<double>();
                 GpuWindows.Leitura ultima = null;

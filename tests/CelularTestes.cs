@@ -38,7 +38,7 @@ namespace CydaZo.Testes
         }
 
         // Número de peça não é velocidade: um pente de código sem velocidade, rodando no que o Windows diz, não pede XMP;
-        // a velocidade de um kit fora da lista antiga (3800) ainda é lida.
+        // a velocidade que o código do kit diz (3800) é lida.
         [Fact]
         public void CheckupNaoLeNumeroDePecaComoVelocidade()
         {

@@ -191,7 +191,7 @@ namespace CydaZo.Testes
         }
 
         // Each action of the window reaches the fullest copy, the one with the licence, admin and
-        // simulation checks (issue 14); the other copies stay in src/, called by nothing.
+        // simulation checks; the other copies stay in src/, called by nothing.
         [Fact]
         public void CadaBotaoChegaNaCopiaMaisCompleta()
         {
