@@ -47,7 +47,7 @@ namespace CydaZo {
         // Setting MAGO_TESTE_VERSAO to a number overrides the built-in version, which changes both
         // which notice counts as newer and which cached copies are kept.
         if (int.TryParse(Environment.GetEnvironmentVariable("MAGO_TESTE_VERSAO"), out simulada)) return simulada;
-        return 72;
+        return VersaoApp.Numero;
       }
     }
     public static string Pasta { get { return Path.Combine(Sistema.PastaDados, "atualizacao"); } }
@@ -117,7 +117,7 @@ namespace CydaZo {
       // one.
       ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
       HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-      req.Timeout = 10000; req.ReadWriteTimeout = 10000; req.UserAgent = "CydaZo/" + 72;
+      req.Timeout = 10000; req.ReadWriteTimeout = 10000; req.UserAgent = "CydaZo/" + VersaoApp.Numero;
       req.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
       using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
       using (Stream s = resp.GetResponseStream())
@@ -149,7 +149,7 @@ namespace CydaZo {
         try {
           ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
           HttpWebRequest req = (HttpWebRequest)WebRequest.Create(n.Url);
-          req.Timeout = 20000; req.ReadWriteTimeout = 30000; req.UserAgent = "CydaZo/" + 72;
+          req.Timeout = 20000; req.ReadWriteTimeout = 30000; req.UserAgent = "CydaZo/" + VersaoApp.Numero;
           req.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
           byte[] hash;
           long baixados = 0;
@@ -223,7 +223,7 @@ namespace CydaZo {
         // The new process receives this PID and waits on it in EsperarVersaoAntiga.
         string args = ("--depois-de-atualizar " + Process.GetCurrentProcess().Id + " " + (argumentosExtras ?? "")).Trim();
         Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false });
-        Sistema.Historico("Mago Booster: atualizando da versao " + 72 + " para a " + n.Versao);
+        Sistema.Historico("Mago Booster: atualizando da versao " + VersaoApp.Numero + " para a " + n.Versao);
         return true;
       } catch { return false; }
     }

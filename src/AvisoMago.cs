@@ -29,7 +29,7 @@ namespace CydaZo
         public const int Espaco = 10;
         public const int VidaMs = 8000;
         // Fica na tela um tempo e some sozinho, sem o usuario fazer nada.
-        public static int Vida = 8000;
+        public static int Vida = VidaMs;
         // De quanto em quanto tempo o aviso fixo confere se deve se esconder.
         public static int VigiaJogoMs = 5000;
         // Aviso fixo: fica na tela ate o usuario clicar. Enquanto esta na

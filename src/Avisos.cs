@@ -62,7 +62,7 @@ namespace CydaZo
                     Titulo = Maquina.Bytes(s.Lixo) + " de lixo no PC",
                     Texto = "Arquivos temporários e caches que só ocupam espaço." };
             if (!JaNaSemana(anotado, "driver", agora))
-                if (s.VideoDias > 365) // mais de 1 ano
+                if (s.VideoDias > Drivers.DiasVideoVelho) // mais de 1 ano
                     return new Aviso { Tipo = "driver", Pedido = "drivers", Botao = "Ver drivers", Detalhe = s.VideoDias.ToString(),
                         Titulo = "Driver de vídeo com " + (s.VideoDias / 30) + " meses",
                         Texto = "Driver novo da " + (s.VideoNome.Length > 0 ? s.VideoNome : "placa de vídeo")
@@ -97,7 +97,7 @@ namespace CydaZo
             if (!DateTime.TryParseExact(linha.Substring(0, 10), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out dia)) return false;
             // Only the date part counts. A note made 6 days ago still blocks, one made 7 days ago
             // no longer does.
-            return (agora.Date - dia).TotalDays < 7;
+            return (agora.Date - dia).TotalDays < DiasEntreAvisosDeSaude;
         }
         static string Detalhe(Dictionary<string, string> anotado, string tipo)
         {

@@ -1323,7 +1323,7 @@ namespace CydaZo
                         }
                         List<string> ids = r.Ids;
                         AvisoMago.Mostrar("Pronto: " + Maquina.Bytes(r.Bytes) + " na quarentena",
-                            "Fica " + 7 + " dias e dá para restaurar. Se algo parar de funcionar, é só desfazer."
+                            "Fica " + Quarentena.Dias + " dias e dá para restaurar. Se algo parar de funcionar, é só desfazer."
                             + (r.Falhas.Count > 0 ? " (" + r.Falhas.Count + " pasta não saiu)" : ""),
                             "Desfazer", delegate { DesfazerSobraDeDesinstalacao(ids); }, false);
                     });

@@ -321,7 +321,7 @@ namespace CydaZo
                 int nivel = Ponte.Numero(a, "nivel");
                 // A fixed speed is limited to 30–100%. The same 30 is reported to the phone as
                 // "minimo" in EstadoVentoinha.
-                if (nivel < 30 || nivel > 100)
+                if (nivel < ControleVentoinha.Minimo || nivel > 100)
                     return RespostaPonte.Erro("A velocidade fixa vai de 30% a 100%.");
                 cfg.Nivel = nivel;
                 cfg.Modo = "Fixa";
@@ -367,9 +367,9 @@ namespace CydaZo
                 { "disponivel", true },
                 { "modo", ModoVentoinhaAtual(v.Config) },
                 { "nivel", v.Config.Nivel },
-                { "minimo", 30 },
+                { "minimo", ControleVentoinha.Minimo },
                 { "curva", v.Config.Curva.Select(p => (object)new Dictionary<string, object> { { "grau", p.Grau }, { "nivel", p.Nivel } }).ToArray() },
-                { "limite", 80 },
+                { "limite", ControleVentoinha.LimiteSeguranca },
                 { "rpm", ultima == null ? 0 : (int)ultima.Rpm },
                 { "temp", v.Temp }
             };
@@ -1079,7 +1079,7 @@ namespace CydaZo
             return ComDados("", new Dictionary<string, object>
             {
                 { "admin", Simular || Admin() },
-                { "dias", 7 },
+                { "dias", Quarentena.Dias },
                 { "avisar", VigiaDesinstalacao.Ligado() },
                 { "lista", sobras.Select(s => (object)new Dictionary<string, object>
                     {
@@ -1467,7 +1467,7 @@ namespace CydaZo
                         { "versao", v.Versao },
                         { "data", v.Dias < 0 ? "" : v.Data.ToString("dd/MM/yyyy") },
                         { "dias", v.Dias },
-                        { "velho", v.Dias > 365 },
+                        { "velho", v.Dias > Drivers.DiasVideoVelho },
                         { "site", v.Site },
                         { "marca", v.Marca }
                     }).ToArray() }

@@ -53,7 +53,7 @@ namespace CydaZo
             // Each point is copied and clamped to 30..85 degrees and 30..100 level. Nulls are
             // dropped, points are sorted by degree, and at most 4 are kept.
             var l = (pontos ?? new List<PontoCurva>()).Where(p => p != null)
-                .Select(p => new PontoCurva { Grau = Math.Max(30, Math.Min(85, p.Grau)), Nivel = Math.Max(30, Math.Min(100, p.Nivel)) })
+                .Select(p => new PontoCurva { Grau = Math.Max(30, Math.Min(85, p.Grau)), Nivel = Math.Max(ControleVentoinha.Minimo, Math.Min(100, p.Nivel)) })
                 .OrderBy(p => p.Grau).Take(4).ToList();
             // Fewer than 4 usable points falls back to the Equilibrada curve.
             if (l.Count < 4) return CurvaModelo("Equilibrada");
@@ -100,7 +100,7 @@ namespace CydaZo
                     var k = l.Substring(0, i).Trim().TrimStart('\uFEFF');
                     var v = l.Substring(i + 1).Trim();
                     if (k == "modo") { if (v == "Auto" || v == "Fixa" || v == "Curva") c.Modo = v; }
-                    if (k == "nivel") { int n; if (int.TryParse(v, out n)) c.Nivel = Math.Max(30, Math.Min(100, n)); }
+                    if (k == "nivel") { int n; if (int.TryParse(v, out n)) c.Nivel = Math.Max(ControleVentoinha.Minimo, Math.Min(100, n)); }
                     if (k == "curva") c.Curva = LerCurva(v);
                 }
             }
@@ -182,7 +182,7 @@ namespace CydaZo
             manual = true;
             // Safety always requests 100 in both manual modes, whatever the level or curve says.
             if (novaSeguranca) { alvo = 100; return; }
-            if (cfg.Modo == "Fixa") { alvo = Math.Max(Minimo, Math.Min(100, cfg.Nivel)); return; }
+            if (cfg.Modo == "Fixa") { alvo = Math.Max(ControleVentoinha.Minimo, Math.Min(100, cfg.Nivel)); return; }
 
             // Modo Curva: o nivel vem da curva, mas sem falsa rampa-descida-rampa.
             if (temp < 0) { alvo = ultimoAlvo > 0 ? ultimoAlvo : 100; return; }

@@ -160,7 +160,7 @@ namespace CydaZo
                     Texto = "O HD é a peça mais lenta do PC. Trocar por um SSD costuma deixar o PC várias vezes mais rápido para ligar e abrir programas, mais do que qualquer limpeza.",
                     Botao = "Ver saúde do disco", Acao = "discos" });
             // Age in whole months by days/30: 400 days shows 13 months.
-            if (e.VideoDias > 365)
+            if (e.VideoDias > Drivers.DiasVideoVelho)
                 causas.Add(new Causa { Id = "driver", Peso = 2, Titulo = "Driver de vídeo com " + (e.VideoDias / 30) + " meses",
                     Texto = "Driver novo da " + (e.VideoNome.Length > 0 ? e.VideoNome : "placa de vídeo") + " costuma dar mais FPS e menos travadas.",
                     Botao = "Ver drivers", Acao = "drivers" });

@@ -676,7 +676,7 @@ public class HudAjustes
 
         blocoFixa.Children.Add(Nota("VELOCIDADE", "#8B93A7", 11.5));
         // Moving the fixed speed slider also switches the mode to Fixa.
-        blocoFixa.Children.Add(Deslizar(30, 100, 5, () => vc.Nivel, v => { vc.Nivel = (int)v; vc.Modo = "Fixa"; mudou(); }, v => v.ToString("0") + "%"));
+        blocoFixa.Children.Add(Deslizar(ControleVentoinha.Minimo, 100, 5, () => vc.Nivel, v => { vc.Nivel = (int)v; vc.Modo = "Fixa"; mudou(); }, v => v.ToString("0") + "%"));
 
         blocoCurva.Children.Add(Nota("MODELOS PRONTOS, OU AJUSTE OS 4 PONTOS (grau e velocidade)", "#8B93A7", 11.5));
         var modelos = new UniformGrid { Columns = VentoinhaConfig.Modelos.Length };
@@ -704,7 +704,7 @@ public class HudAjustes
             // Each point edit sends the full pair, with the other value read from the current
             // curve, through MudarPonto.
             var grau = DeslizarVivo(30, 85, 1, () => vc.Curva[k].Grau, v => MudarPonto(vc, k, (int)v, vc.Curva[k].Nivel, mudou), v => v.ToString("0") + " °C", "Ponto " + (k + 1) + " grau");
-            var nivel = DeslizarVivo(30, 100, 5, () => vc.Curva[k].Nivel, v => MudarPonto(vc, k, vc.Curva[k].Grau, (int)v, mudou), v => v.ToString("0") + "%", "Ponto " + (k + 1) + " velocidade");
+            var nivel = DeslizarVivo(ControleVentoinha.Minimo, 100, 5, () => vc.Curva[k].Nivel, v => MudarPonto(vc, k, vc.Curva[k].Grau, (int)v, mudou), v => v.ToString("0") + "%", "Ponto " + (k + 1) + " velocidade");
             Grid.SetColumn(grau, 1);
             Grid.SetColumn(nivel, 2);
             linha.Children.Add(rotulo);

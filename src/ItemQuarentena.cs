@@ -16,7 +16,7 @@ namespace CydaZo
         /// Seven days minus whole elapsed days, never below 0. After 2.9 days it shows 5. Data must
         /// be local time.
         /// </summary>
-        public int DiasRestantes { get { return Math.Max(0, 7 - (int)(DateTime.Now - Data).TotalDays); } }
+        public int DiasRestantes { get { return Math.Max(0, Quarentena.Dias - (int)(DateTime.Now - Data).TotalDays); } }
     }
     public class ResultadoQ
     {

@@ -229,7 +229,7 @@ namespace CydaZo
         {
             // Only the apply value may go to 0x80A0. Any other value is refused before a single
             // byte reaches the bus.
-            if (reg == 0x80A0 && valor != 0x01) throw new InvalidOperationException("so e permitido aplicar (0x01) no 0x80A0; gravar no pente nao");
+            if (reg == RegAplicar && valor != AplicarVal) throw new InvalidOperationException("so e permitido aplicar (0x01) no 0x80A0; gravar no pente nao");
             return smb.EscreverWord(Endereco, 0x00, ((reg&0xFF)<<8)|((reg>>8)&0xFF)) && smb.EscreverByte(Endereco, 0x01, valor);
         }
         public bool EscreverBloco(int reg, byte[] dados)
@@ -294,22 +294,22 @@ namespace CydaZo
             // Direct mode is switched off first, then the colours and static mode are written.
             // Nothing takes effect until the apply register gets 0x01, so that write must come
             // last.
-            return Escrever(RegDireto, 0) && EscreverBloco(RegCores, cores) && Escrever(RegModo, 0x01) && Escrever(RegAplicar, 0x01);
+            return Escrever(RegDireto, 0) && EscreverBloco(RegCores, cores) && Escrever(RegModo, ModoEstatico) && Escrever(RegAplicar, AplicarVal);
         }
-        public bool Desligar() { return Escrever(RegDireto, 0) && Escrever(RegModo, 0x00) && Escrever(RegAplicar, 0x01); }
+        public bool Desligar() { return Escrever(RegDireto, 0) && Escrever(RegModo, ModoDesligado) && Escrever(RegAplicar, AplicarVal); }
 
         public bool Efeito(byte modo, byte velocidade, byte[] rgb)
         {
             if (!Escrever(RegDireto, 0)) return false;
             if (rgb!=null) { var c=new byte[Leds*3]; for(int i=0;i<Leds;i++){c[i*3]=rgb[0];c[i*3+1]=rgb[2];c[i*3+2]=rgb[1];} if(!EscreverBloco(RegCores,c)) return false; }
-            return Escrever(RegModo, modo) && Escrever(RegVelocidade, velocidade) && Escrever(RegDirecao, 0) && Escrever(RegAplicar, 0x01);
+            return Escrever(RegModo, modo) && Escrever(RegVelocidade, velocidade) && Escrever(RegDirecao, 0) && Escrever(RegAplicar, AplicarVal);
         }
 
         /// <summary>
         /// The saved direct flag is written back only after the colours and effect registers are in
         /// place. The apply write comes last, so the whole state shows at once.
         /// </summary>
-        public bool Restaurar(Estado e) { return EscreverBloco(RegCores, e.Cores) && Escrever(RegModo, e.Modo) && Escrever(RegVelocidade, e.Velocidade) && Escrever(RegDirecao, e.Direcao) && Escrever(RegDireto, e.Direto) && Escrever(RegAplicar, 0x01); }
+        public bool Restaurar(Estado e) { return EscreverBloco(RegCores, e.Cores) && Escrever(RegModo, e.Modo) && Escrever(RegVelocidade, e.Velocidade) && Escrever(RegDirecao, e.Direcao) && Escrever(RegDireto, e.Direto) && Escrever(RegAplicar, AplicarVal); }
     }
 
     // Polychrome V2: responde em 0x6A, firmware 3.x. Cada zona e uma faixa de LEDs seguidos.

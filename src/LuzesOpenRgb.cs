@@ -21,7 +21,7 @@ namespace CydaZo
         private Process meu;
         private readonly Dictionary<string, EstadoOrgb> estados = new Dictionary<string, EstadoOrgb>();
 
-        public int Porta = 6742;
+        public int Porta = OpenRgbCliente.PortaPadrao;
         public string Exe = CaminhoPadrao;
         /// <summary>
         /// How long to wait for it to answer and to find every device.

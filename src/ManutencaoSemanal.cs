@@ -257,7 +257,7 @@ namespace CydaZo
                     if (msg != null) aviso(msg);
                 }
                 catch { }
-            }, null, System.TimeSpan.FromMinutes(3), System.TimeSpan.FromMinutes(30));
+            }, null, System.TimeSpan.FromMinutes(3), System.TimeSpan.FromMinutes(MinutosEntreConferidas));
         }
 
         /// <summary>O que a Central de Limpeza mostra no cartão: se está ligada e a última passada.</summary>

@@ -300,7 +300,7 @@ namespace CydaZo
 
             // The port defaults to 6742 when none is given.
             if ((args.Length >= 2) && args[0] == "--openrgb-ler")
-                return TesteOpenRgb.Ler(args[1], args.Length >= 3 ? int.Parse(args[2]) : 6742,
+                return TesteOpenRgb.Ler(args[1], args.Length >= 3 ? int.Parse(args[2]) : OpenRgbCliente.PortaPadrao,
                     args.Length >= 4 && args[3] == "todos");
 
             if ((args.Length >= 4) && args[0] == "--efeito-real")
@@ -927,7 +927,7 @@ namespace CydaZo
                         ok(tudo.Raiz.Tamanho > 0 && tudo.Raiz.Tamanho <= usado * 1.05, "total do C: não passa do espaço usado");
                         // The analyser keeps exactly 60 largest files, and they must come in
                         // descending order: the first is at least as large as the 60th.
-                        ok(tudo.Maiores.Count == 60 && tudo.Maiores[0].Tamanho >= tudo.Maiores[59].Tamanho, "guardou os 60 maiores em ordem; o maior: " + tudo.Maiores[0].Caminho + " " + Maquina.Bytes(tudo.Maiores[0].Tamanho));
+                        ok(tudo.Maiores.Count == Analisador.QuantosMaiores && tudo.Maiores[0].Tamanho >= tudo.Maiores[Analisador.QuantosMaiores - 1].Tamanho, "guardou os 60 maiores em ordem; o maior: " + tudo.Maiores[0].Caminho + " " + Maquina.Bytes(tudo.Maiores[0].Tamanho));
                     }
                 }
                 catch (Exception e) { falhas++; sb.AppendLine("ERRO: " + e); }

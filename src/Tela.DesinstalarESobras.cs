@@ -129,7 +129,7 @@ namespace CydaZo
             List<ItemQuarentena> itens = null;
             await Trabalhar("PROCURANDO SOBRAS DE PROGRAMAS", c =>
             {
-                Passo("Apagando da quarentena o que passou de " + 7 + " dias", 0, 2);
+                Passo("Apagando da quarentena o que passou de " + Quarentena.Dias + " dias", 0, 2);
                 // Expired quarantine entries are removed before the listing, so Quarentena.Itens
                 // never returns items past the seven days.
                 Quarentena.LimparVencidas(c);
@@ -172,7 +172,7 @@ namespace CydaZo
 
             string lista = string.Join("\n", marcadas.Select(s => "•  " + s.Nome + "  —  " + s.Caminho));
             bool ok = await Perguntar("Mandar para a quarentena",
-                lista + "\n\nNada é apagado de vez: fica " + 7 + " dias na quarentena e dá para restaurar aqui mesmo. " +
+                lista + "\n\nNada é apagado de vez: fica " + Quarentena.Dias + " dias na quarentena e dá para restaurar aqui mesmo. " +
                 "Confira se são mesmo de programas que você não usa mais.",
                 "MANDAR PARA A QUARENTENA", "Cancelar");
             if (!ok) return;
@@ -197,7 +197,7 @@ namespace CydaZo
             // is shown only when at least one item was moved.
             await Avisar(certos == marcadas.Count ? "Na quarentena" : "Terminou com avisos",
                 string.Join("\n", resultado) + (certos > 0
-                    ? "\n\nFicam " + 7 + " dias aqui embaixo, em NA QUARENTENA. Se algo fizer falta, é só restaurar."
+                    ? "\n\nFicam " + Quarentena.Dias + " dias aqui embaixo, em NA QUARENTENA. Se algo fizer falta, é só restaurar."
                     : ""),
                 certos != marcadas.Count);
             // The reload refreshes both the leftovers list and the quarantine list after the move.

@@ -31,7 +31,7 @@ namespace CydaZo
             {
                 // Only drivers older than 365 days get the yellow border, the warning text and the
                 // highlighted button.
-                bool velho = video.Dias > 365;
+                bool velho = video.Dias > Drivers.DiasVideoVelho;
 
                 Border painel = new Border
                 {

@@ -236,7 +236,7 @@ namespace CydaZo
         // ------------------------------------------------------ TELA 5: INTERNET PRA JOGO
         private static Brush CorDaNota(int nota){
             // Grades 0 to 3 run from green to red; any other grade, such as 4, is grey.
-            return nota == 0 ? Cores.Pincel("#34D399") : nota == 1 ? Cores.Ciano : nota == 2 ? Cores.Amarelo : nota == 3 ? Cores.Pincel("#F87171") : Cores.Cinza;
+            return nota == 0 ? Cores.Verde : nota == 1 ? Cores.Ciano : nota == 2 ? Cores.Amarelo : nota == 3 ? Cores.Vermelho : Cores.Cinza;
         }
 
         private Border CartaoInternet(FrameworkElement conteudo, Brush borda){
@@ -326,14 +326,14 @@ namespace CydaZo
                 // the option from Recomendado.
                 bool meuDns = o == opcRecomendada;
                 linha.Children.Add(new TextBlock { Text = o.Nome + "  (" + o.Ips[0] + ")" + (o.Atual ? "  ·  o que você usa agora" : ""), FontSize = 13.5, FontWeight = meuDns ? FontWeights.SemiBold : FontWeights.Normal, Foreground = meuDns ? Brushes.White : Cores.Cinza });
-                var t = new TextBlock { Text = o.Mediana < 0 ? "não respondeu" : o.Mediana.ToString("0") + " ms" + (o.Falhas > 0 ? " (" + o.Falhas + " falhas)" : ""), FontSize = 13.5, FontWeight = FontWeights.SemiBold, Foreground = meuDns ? Cores.Pincel("#34D399") : Cores.Cinza };
+                var t = new TextBlock { Text = o.Mediana < 0 ? "não respondeu" : o.Mediana.ToString("0") + " ms" + (o.Falhas > 0 ? " (" + o.Falhas + " falhas)" : ""), FontSize = 13.5, FontWeight = FontWeights.SemiBold, Foreground = meuDns ? Cores.Verde : Cores.Cinza };
                 Grid.SetColumn(t, 1);
                 linha.Children.Add(t);
                 listagem.Children.Add(linha);
             }
             if (opcRecomendada != null) {
                 string fala = opcRecomendada.Atual ? "O seu DNS já está entre os mais rápidos. Não precisa trocar." : "O " + opcRecomendada.Nome + " respondeu mais rápido neste PC. Trocar deixa os jogos e sites acharem o servidor mais depressa.";
-                listagem.Children.Add(new TextBlock { Text = fala, FontSize = 12.5, Foreground = opcRecomendada.Atual ? Cores.Pincel("#34D399") : Cores.Ciano, Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap });
+                listagem.Children.Add(new TextBlock { Text = fala, FontSize = 12.5, Foreground = opcRecomendada.Atual ? Cores.Verde : Cores.Ciano, Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap });
                 if (!opcRecomendada.Atual) {
                     var botaoDns = new Button { Content = "USAR O " + opcRecomendada.Nome.ToUpperInvariant(), Style = (Style)Janela.FindResource("BotaoNeon"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0) };
                     AutomationProperties.SetAutomationId(botaoDns, "UsarDns");

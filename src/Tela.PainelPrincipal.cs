@@ -547,7 +547,7 @@ namespace CydaZo
                     // The ¦ in the key is turned back into |, since a plain | would break the
                     // Split.
                     case "DRS":     return new HistoricoVM { Tipo = "NVIDIA",   Texto = "DLSS 5 em " +
-                                        (p[1] == "*base*" ? "todos os jogos" : p[1].Replace('¦', '|')) };
+                                        (p[1] == PerfisNvidia.PerfilBase ? "todos os jogos" : p[1].Replace('¦', '|')) };
                     default:        return new HistoricoVM { Tipo = "OUTRO",    Texto = k };
                 }
             }).ToList();

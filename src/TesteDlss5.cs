@@ -32,7 +32,7 @@ namespace CydaZo {
     // Lê o valor do DLSS 5 gravado no perfil do jogo, ou "desligado" quando não há nenhum.
     private static string ValorNoJogo(IntPtr s, IntPtr jogo) {
       Marca m = PerfisNvidia.Levantar(s)
-        .FirstOrDefault(x => x.Perfil == JogoDeTeste && x.Id == 283385348u);
+        .FirstOrDefault(x => x.Perfil == JogoDeTeste && x.Id == PerfisNvidia.Nr);
       if (m != null) return "ligado:" + m.Valor;
       return "desligado";
     }
@@ -97,7 +97,7 @@ namespace CydaZo {
         pres.Stop();
         // The handle is closed before Foto, which opens its own.
         PerfisNvidia.Fechar(s);
-        conf(perfis.Count(m => m.Perfil == "*base*") == 2, "lê as duas chaves no perfil base");
+        conf(perfis.Count(m => m.Perfil == PerfisNvidia.PerfilBase) == 2, "lê as duas chaves no perfil base");
         conf(pres.ElapsedMilliseconds < 5000, "varre todos os perfis em " + pres.ElapsedMilliseconds + " ms");
 
         // This snapshot is the reference for the dry run, the real revert and the final cleanup.
@@ -153,7 +153,7 @@ namespace CydaZo {
 
         // Um nome de perfil com barra não pode quebrar a anotação em mais partes.
         var comBarra = new Marca { Perfil = "Jogo | Edição",
-          Id = 283385348u };
+          Id = PerfisNvidia.Nr };
         // The pipe in the profile name becomes ¦, so splitting the key on '|' always gives three
         // parts: prefix, profile, id. The id 283385348 formats with X8 as 10E41E04.
         conf(comBarra.Chave == "DRS|Jogo ¦ Edição|10E41E04"
@@ -169,7 +169,7 @@ namespace CydaZo {
           Dlss5Passo.Esquecer();
           conf(passo.Aplicado() == true, "depois de aplicar, o DLSS 5 fica desligado em todos os jogos");
           s = PerfisNvidia.Abrir(out como);
-          System.Collections.Generic.List<Marca> marcas = PerfisNvidia.Levantar(s).Where(m => m.Perfil == "*base*").ToList();
+          System.Collections.Generic.List<Marca> marcas = PerfisNvidia.Levantar(s).Where(m => m.Perfil == PerfisNvidia.PerfilBase).ToList();
           PerfisNvidia.Fechar(s);
           conf(marcas.All(m => m.Gravada && m.Valor == 0u), "as duas chaves ficam gravadas com 0 no perfil base");
           int gravado = ChavesDrs();
@@ -192,7 +192,7 @@ namespace CydaZo {
           IntPtr jogo = PerfisNvidia.Achar(s, JogoDeTeste);
           conf(jogo != IntPtr.Zero, "acha o perfil do Cyberpunk 2077");
           // 0 is treated as success for both the write and the save.
-          conf(PerfisNvidia.Gravar(s, jogo, 283385348u, 1u) == 0
+          conf(PerfisNvidia.Gravar(s, jogo, PerfisNvidia.Nr, 1u) == 0
             && PerfisNvidia.Salvar(s) == 0, "liga o DLSS 5 no jogo");
           PerfisNvidia.Fechar(s);
           // This snapshot has the game turned on and becomes the target for every revert from here
@@ -240,7 +240,7 @@ namespace CydaZo {
             // the game profile. If the game already had a value, it is left for the revert to
             // restore.
             if (j != IntPtr.Zero && antes != null && antes.Contains("jogo|desligado")) {
-              PerfisNvidia.Apagar(yo, j, 283385348u); PerfisNvidia.Salvar(yo);
+              PerfisNvidia.Apagar(yo, j, PerfisNvidia.Nr); PerfisNvidia.Salvar(yo);
             }
             PerfisNvidia.Fechar(yo);
           }

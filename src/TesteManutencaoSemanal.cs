@@ -478,7 +478,7 @@ namespace CydaZo
                     // The three checks fall at 9:00, 9:30 and 10:00 of the same day, so only the
                     // first check of a due day can run. 84 days at one run per 7 days gives
                     // exactly 12 runs.
-                    dia = comeco.AddDays(d).AddMinutes(hora * 30);   // mesmo dia: repetição anula
+                    dia = comeco.AddDays(d).AddMinutes(hora * ManutencaoSemanal.MinutosEntreConferidas);   // mesmo dia: repetição anula
                     if (ManutencaoSemanal.Rodar(Ctx(new List<string>())) != null) rodou++;
                 }
             Conferir(rodou == 12 && limpezas == 12, "84 dias com 3 conferidas por dia: exatamente 12 rodadas (" + rodou + ")");

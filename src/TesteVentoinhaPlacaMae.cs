@@ -260,7 +260,7 @@ namespace CydaZo {
                 int rpm2 = RpmEm(8);
                 if (rpm2 < 0) { paradoPorCalor = true; OK(false, "processador passou de 75 °C: parei"); return falhas; }
                 OK(rpm2 > 0 && rpm2 < rpm1 - 300, "40%: " + rpm2 + " rpm (girando e mais devagar)");
-                d.Mudar(0, true, 30, out string re3);
+                d.Mudar(0, true, ControleVentoinha.Minimo, out string re3);
                 int rpm3 = RpmEm(8);
                 if (rpm3 < 0) { paradoPorCalor = true; OK(false, "processador passou de 75 °C: parei"); return falhas; }
                 OK(rpm3 > 0, "30% (o minimo do Mago): " + rpm3 + " rpm, nao parou");

@@ -365,7 +365,7 @@ namespace CydaZo
                 GuardarOriginal();
                 if (!Testado) Testar();
                 if (Aprovados.Count == 0) { como = "a placa-mãe não obedeceu ao teste"; return false; }
-                int alvo = Math.Max(NivelMinimo, Math.Min(100, nivel));
+                int alvo = Math.Max(NivelMinimo, Math.Min(NivelMaximo, nivel));
                 bool ok = Aprovados.All(c => PorNivel(c, alvo));
                 como = (ok ? "" : "falhou: ") + "conectores " + string.Join(", ", Aprovados.Select(c => (c + 1).ToString()).ToArray()) + " a " + alvo + "%";
                 return ok;

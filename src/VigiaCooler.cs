@@ -226,7 +226,7 @@ namespace CydaZo
                     // Blocks of 37 readings rotate through: normal with rare zeros, stopped,
                     // parked below SaidaMinima, normal again.
                     int t = (i / 37) % 4;
-                    int saida = t == 2 ? g.Next(0, 25) : g.Next(30, 101);
+                    int saida = t == 2 ? g.Next(0, VigiaCooler.SaidaMinima) : g.Next(30, 101);
                     int rpm = t == 1 ? 0 : (t == 2 ? (g.Next(3) != 0 ? 600 : 0) : (g.Next(25) == 0 ? 0 : 900 + g.Next(1500)));
                     List<VigiaCooler.Evento> eventos = f.Passo(new[] { 0 }, k => rpm, k => saida, t0.AddSeconds(i * 2));
                     // Reference model built apart from the class; the checks below compare the

@@ -264,7 +264,7 @@ namespace CydaZo
             string nomes = string.Join(", ", q.Sobras.Take(2).Select(s => s.Nome));
             // Cut to 60 characters: 57 plus "...".
             if (nomes.Length > 60) nomes = nomes.Substring(0, 57) + "...";
-            return "Ficou" + (n == 1 ? " 1 pasta" : "ram " + n + " pastas") + " no PC (" + Maquina.Bytes(q.Bytes) + "): " + nomes + (n > 2 ? " e mais " + (n - 2) : "") + ". Limpar manda para a quarentena de " + 7 + " dias, com Desfazer.";
+            return "Ficou" + (n == 1 ? " 1 pasta" : "ram " + n + " pastas") + " no PC (" + Maquina.Bytes(q.Bytes) + "): " + nomes + (n > 2 ? " e mais " + (n - 2) : "") + ". Limpar manda para a quarentena de " + Quarentena.Dias + " dias, com Desfazer.";
         }
 
         public static ResultadoLimpeza Limpar(ProgramaQueSaiu q, Contexto c)
