@@ -68,8 +68,7 @@ namespace CydaZo
             int cod;
             // The exit code is ignored. Success is judged only by whether the text parses into a
             // "ligado=" line.
-            string texto = Sistema.PowerShell(LerPs, out cod);
-            return Interpretar(texto);
+            return Interpretar(Sistema.PowerShell(LerPs, out cod));
         }
 
         // Separado a parte de propósito, para o teste exercitar a conta muitas vezes com respostas já prontas.

@@ -551,8 +551,7 @@ namespace CydaZo
                     {
                         // The motherboard driver's own error takes precedence; otherwise the
                         // controller state explains the failure.
-                        string m = d.Erro != "" ? d.Erro : c.Estado;
-                        situacaoVentCpu = m;
+                        situacaoVentCpu = d.Erro != "" ? d.Erro : c.Estado;
                         return;
                     }
                     AppDomain.CurrentDomain.UnhandledException += delegate { try { c.Dispose(); } catch { } };
@@ -1083,7 +1082,7 @@ namespace CydaZo
                 TempGpu = () => { var v = ventoinha; return v != null && v.Temp >= 0 ? v.Temp : SensorGpu.Graus; },
                 TempCpu = () => SensorCpu.Graus,
                 HudVisivel = () => hud.Visivel,
-                Fps = () => { HudDados d = hud.Ultimo; return hud.Visivel && d != null ? (double?)d.Fps : null; },
+                Fps = () => { HudDados d = hud.Ultimo; return hud.Visivel && d != null ? d.Fps : null; },
                 MostrarHud = delegate(bool v) { if (hud.Visivel != v) AlternarHud(); },
                 Limpar = delegate { return LimpezaRapida.Recado(LimpezaRapida.Rodar(new Contexto())); },
                 HudCfg = () => cfg,

@@ -179,7 +179,7 @@ namespace CydaZo
             {
                 e.FaltaContar = HudAjustes.FaltaContar(controle);
                 // The board counts if the name starts with "Placa-mãe" or the Id with "asrock".
-                e.PlacaNoMago = ((IEnumerable<AparelhoLuz>)controle.Aparelhos)
+                e.PlacaNoMago = controle.Aparelhos
                     .Any(a => a.Nome.StartsWith("Placa-mãe") || a.Id.StartsWith("asrock"));
             }
             e.ControleUsb = ControleUsbAgora();

@@ -182,8 +182,7 @@ namespace CydaZo
                 for (int i = 0; i < 0x820; i++) Marshal.WriteByte(ptr, i, 0);
                 var q = new QUERY { hAdapter = h, Type = QaiRegistro, pData = ptr, Size = 0x820 };
                 if (D3DKMTQueryAdapterInfo(ref q) != 0) return "";
-                string texto = Marshal.PtrToStringUni(ptr, 260) ?? "";
-                return texto.Split('\0')[0].Trim();
+                return (Marshal.PtrToStringUni(ptr, 260) ?? "").Split('\0')[0].Trim();
             }
             finally { Marshal.FreeHGlobal(ptr); }
         }

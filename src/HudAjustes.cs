@@ -407,8 +407,7 @@ public class HudAjustes
             // This records that the user has made a choice before the autostart is switched on or
             // off.
             InicioAutomatico.MarcarDecidido();
-            string resultado = v ? InicioAutomatico.Ligar() : InicioAutomatico.Desligar();
-            aviso.Text = resultado;
+            aviso.Text = v ? InicioAutomatico.Ligar() : InicioAutomatico.Desligar();
             aviso.Foreground = B("#C0C6D4");
             Sincronizar();
         }, 0));

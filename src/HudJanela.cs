@@ -221,7 +221,7 @@ namespace CydaZo
             var rotuloCor = new SolidColorBrush(cor);
             double fonte = c.Fonte;
 
-            Panel itens = c.Layout == "Vertical" || c.Layout == "Empilhado" ? (Panel)new StackPanel() : new StackPanel { Orientation = Orientation.Horizontal };
+            Panel itens = c.Layout == "Vertical" || c.Layout == "Empilhado" ? new StackPanel() : new StackPanel { Orientation = Orientation.Horizontal };
             foreach (string id in c.Itens)
             {
                 HudItem item = HudConfig.Catalogo.FirstOrDefault(h => h.Id == id);

@@ -54,8 +54,7 @@ namespace CydaZo
                     string nome = Path.GetFileName(arq);
                     if (nome.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
                     string exe = arq.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) ? (AlvoDoAtalho(arq) ?? arq) : arq;
-                    ItemInicio it = Novo(Path.GetFileNameWithoutExtension(arq), arq, exe, origem, arq, aprovado, nome, admin);
-                    lista.Add(it);
+                    lista.Add(Novo(Path.GetFileNameWithoutExtension(arq), arq, exe, origem, arq, aprovado, nome, admin));
                 }
             }
             catch { }

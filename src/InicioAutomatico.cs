@@ -249,8 +249,7 @@ namespace CydaZo
                 string saida;
                 // /f overwrites a task with the same name, so recreating the task never makes a
                 // second one.
-                int resultado = Sistema.Rodar("schtasks.exe", "/create /tn \"" + Nome + "\" /xml \"" + arquivo + "\" /f", out saida, null, null);
-                return resultado == 0 ? null : saida;
+                return Sistema.Rodar("schtasks.exe", "/create /tn \"" + Nome + "\" /xml \"" + arquivo + "\" /f", out saida, null, null) == 0 ? null : saida;
             }
             catch (Exception erro)
             {

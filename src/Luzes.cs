@@ -97,8 +97,7 @@ namespace CydaZo
             int r = Executar("ioctl_identity", new ulong[0], s);
             var b = BitConverter.GetBytes(s[0]);
             // The first output word holds up to 8 ASCII characters with NUL padding at the end.
-            string t = System.Text.Encoding.ASCII.GetString(b).TrimEnd('\0');
-            tipo = t; baseIo = s[1]; ids = s[2];
+            tipo = System.Text.Encoding.ASCII.GetString(b).TrimEnd('\0'); baseIo = s[1]; ids = s[2];
             return r >= 0;
         }
 

@@ -223,7 +223,7 @@ namespace CydaZo
 
         public static bool EhPeriferico(OrgbAparelho a)
         {
-            return Array.IndexOf(TiposDeMesa, (int)a.Tipo) >= 0;
+            return Array.IndexOf(TiposDeMesa, a.Tipo) >= 0;
         }
 
         /// <summary>

@@ -239,8 +239,7 @@ namespace CydaZo
             // due.
             if (!c.Simulacao) Avisos.Anotar(Tipo, txt, Agora());
 
-            string balao = "Manutenção semanal feita. " + (li != null ? Maquina.Bytes(li.Disco) + " liberados no disco e " + Maquina.Bytes(li.Memoria) + " de cache da memória." : "A limpeza não terminou.") + (ssd > 0 ? " SSD otimizado (TRIM)." : "");
-            return balao;
+            return "Manutenção semanal feita. " + (li != null ? Maquina.Bytes(li.Disco) + " liberados no disco e " + Maquina.Bytes(li.Memoria) + " de cache da memória." : "A limpeza não terminou.") + (ssd > 0 ? " SSD otimizado (TRIM)." : "");
         }
 
         /// <summary>Fica no monitor em segundo plano: a primeira conferida 3 minutos depois, depois uma a cada 30 minutos (o Devida corta o resto da semana).</summary>

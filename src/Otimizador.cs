@@ -292,8 +292,7 @@ namespace CydaZo
                 // Escape turns "*" into "\*", which is then widened to ".*". For example,
                 // "Microsoft.Bing*" matches "Microsoft.BingNews". The anchors require the whole
                 // name to match, ignoring case.
-                var base_ = Regex.Escape(padrao).Replace("\\*", ".*");
-                return new Regex("^" + base_ + "$", RegexOptions.IgnoreCase);
+                return new Regex("^" + Regex.Escape(padrao).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase);
             }
         }
 

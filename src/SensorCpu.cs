@@ -100,8 +100,7 @@ namespace CydaZo
 							// A failed read is published as -1, the same value as "no reading
 							// yet". A valid reading is rounded to whole degrees, so 40.5 becomes
 							// 40 (to even) and 40.6 becomes 41.
-							int num2 = (double.IsNaN(num) ? -1 : ((int)Math.Round(num)));
-							SensorCpu.graus = num2;
+							SensorCpu.graus = double.IsNaN(num) ? -1 : (int)Math.Round(num);
 						}
 					}
 					catch (Exception ex)
@@ -569,9 +568,7 @@ namespace CydaZo
 				{
 					// StartTime can throw without access to the process. In that case the text
 					// stays "?".
-					TimeSpan span = DateTime.Now - Process.GetCurrentProcess().StartTime;
-					double totalSeconds = span.TotalSeconds;
-					text = totalSeconds.ToString("0.0") + " s";
+					text = (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds.ToString("0.0") + " s";
 				}
 				catch
 				{
@@ -626,12 +623,10 @@ namespace CydaZo
 
 		public static string Texto()
 		{
-			string result;
 			lock (trava)
 			{
-				result = string.Join(Environment.NewLine, linhas.ToArray());
+				return string.Join(Environment.NewLine, linhas.ToArray());
 			}
-			return result;
 		}
 
 		public static string ParaRelatorio()

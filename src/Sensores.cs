@@ -278,8 +278,7 @@ namespace CydaZo {
    if (s == null) {
     return;
    }
-   string[] campos = s.Split(',');
-   string[] v = campos.Select(x => x.Trim()).ToArray();
+   string[] v = s.Split(',').Select(x => x.Trim()).ToArray();
    // Fewer than 7 fields means a partial or unexpected line, which is skipped. Fields such as
    // "[N/A]" become null through Numero.
    if (v.Length < 7) {

@@ -83,7 +83,7 @@ namespace CydaZo
             // no health at all.
             int problemas = lidos.Count(d => d.Saude != "Saudável");
             DiscoResumo.Text = lidos.Count + (lidos.Count == 1 ? " disco" : " discos") + "  ·  " + (problemas == 0 ? (lidos.Count == 1 ? "saudável" : "todos saudáveis") : problemas + " precisam de atenção");
-            DiscoResumo.Foreground = (Brush)(problemas == 0 ? Cores.Verde : Cores.Amarelo);
+            DiscoResumo.Foreground = problemas == 0 ? Cores.Verde : Cores.Amarelo;
             // The notice appears only when some disk could not be read. Its wording depends on
             // admin rights, because without them those fields are unreadable on every disk.
             bool semLer = lidos.Any(d => !d.LeuConfiabilidade);

@@ -74,9 +74,9 @@ public partial class Tela {
       SolidColorBrush ambar = (SolidColorBrush)conv.ConvertFromString("#FBBF24");
       E<TextBlock>("ProtecaoTitulo").Text = ok ? "Mago Booster ativo" : "Mago Booster: falta ligar uma coisa";
       E<TextBlock>("ProtecaoIcone").Text = ok ? "\uE73E" : "\uE7BA";
-      E<TextBlock>("ProtecaoIcone").Foreground = ok ? (Brush)verde : (Brush)ambar;
-      E<Border>("ProtecaoSelo").Background = (Brush)(SolidColorBrush)conv.ConvertFromString(ok ? "#1F25D366" : "#1FFBBF24");
-      E<Border>("ProtecaoCaixa").BorderBrush = (Brush)(SolidColorBrush)conv.ConvertFromString(ok ? "#5525D366" : "#55FBBF24");
+      E<TextBlock>("ProtecaoIcone").Foreground = ok ? verde : ambar;
+      E<Border>("ProtecaoSelo").Background = (SolidColorBrush)conv.ConvertFromString(ok ? "#1F25D366" : "#1FFBBF24");
+      E<Border>("ProtecaoCaixa").BorderBrush = (SolidColorBrush)conv.ConvertFromString(ok ? "#5525D366" : "#55FBBF24");
       lista.Children.Clear();
       foreach (StatusMago.Linha linha in linhas) {
         var fila = new Grid { Margin = new Thickness(0, 3, 0, 3) };
@@ -87,7 +87,7 @@ public partial class Tela {
         fila.Children.Add(new TextBlock {
           Text = linha.Ok ? "\uE73E" : "\uE7BA",
           FontFamily = new System.Windows.Media.FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
-          FontSize = 12, Foreground = linha.Ok ? (Brush)verde : (Brush)ambar,
+          FontSize = 12, Foreground = linha.Ok ? verde : ambar,
           VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
         var txt = new TextBlock {
           Text = linha.Texto, FontSize = 12.5, TextWrapping = TextWrapping.Wrap,
@@ -123,8 +123,7 @@ public partial class Tela {
         await System.Threading.Tasks.Task.Run(() => Bandeja.GarantirRodando());
       } else if (acao == "inicio") {
         InicioAutomatico.MarcarDecidido();
-        string aviso = await System.Threading.Tasks.Task.Run(() => InicioAutomatico.Ligar());
-        Log(aviso);
+        Log(await System.Threading.Tasks.Task.Run(() => InicioAutomatico.Ligar()));
       } else if (acao == "automatico") {
         JogoVigia.Ligar(true);
       } else if (acao == "chave") {

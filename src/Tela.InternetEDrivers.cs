@@ -43,7 +43,7 @@ namespace CydaZo
                 // The tasks already run in parallel; awaiting them in list order only sets the
                 // order the rows appear, so one slow target holds back the later rows even if they
                 // have finished.
-                foreach (var t in tarefas) { var m = await t; medidas.Add(m); MontarInternet(con, medidas, null); }
+                foreach (var t in tarefas) { medidas.Add(await t); MontarInternet(con, medidas, null); }
 
                 // DNS de cada um
                 resumo.Text = "Medindo os DNS...";

@@ -195,8 +195,7 @@ namespace CydaZo
             LicCampo = E<TextBox>("LicCampo");
             BtLicenca = E<Button>("BtLicenca");
             BtAtualizar = E<Button>("BtAtualizar");
-            var txtVersao = E<TextBlock>("TxtVersao");
-            txtVersao.Text = "v" + VersaoApp.Nome;
+            E<TextBlock>("TxtVersao").Text = "v" + VersaoApp.Nome;
             LicAtivar = E<Button>("LicAtivar");
             LicFechar = E<Button>("LicFechar");
             LicComprar = E<Button>("LicComprar");
@@ -353,8 +352,7 @@ namespace CydaZo
                 var util = SystemParameters.WorkArea;
 
                 // MAGO_TELA_TESTE simula outro tamanho de tela, no formato LARGURAxALTURA.
-                var mal = System.Environment.GetEnvironmentVariable("MAGO_TELA_TESTE") ?? "";
-                var teste = mal.Split('x');
+                var teste = (System.Environment.GetEnvironmentVariable("MAGO_TELA_TESTE") ?? "").Split('x');
                 // The test size replaces only width and height and keeps the real work area
                 // origin. Non-positive or unparseable values are ignored.
                 if (teste.Length == 2

@@ -407,7 +407,7 @@ namespace CydaZo
                 double v = c.NextDouble();
                 byte[] f = C("Agua", pos, v, b);
 
-                byte maiorCanal = (byte)Math.Max(b[0], Math.Max(b[1], b[2]));
+                byte maiorCanal = Math.Max(b[0], Math.Max(b[1], b[2]));
                 if (maiorCanal > 0 && f.Max() == 0) naoApaga = false;
                 if (f.Length != 3) naoApaga = false;
 
@@ -512,9 +512,8 @@ namespace CydaZo
                 {
                     try
                     {
-                        string ef = m;
                         double pos = (c.NextDouble() * 20) - 10, v = c.NextDouble();  // posicao de -10 a +10
-                        byte[] b = C(ef, pos, v, new byte[] { (byte)c.Next(256), (byte)c.Next(256), (byte)c.Next(256) });
+                        byte[] b = C(m, pos, v, new byte[] { (byte)c.Next(256), (byte)c.Next(256), (byte)c.Next(256) });
                         // Calling twice with the same fixed input checks that the result does not
                         // depend on any hidden state or randomness.
                         byte[] outra = C(m, 0.123, 0.456, new byte[] { 12, 34, 56 });
@@ -824,8 +823,7 @@ namespace CydaZo
             foreach (string efeito in Tres)
             {
                 Banca banca = PcSemChip();
-                var a = new LuzesConfig { Modo = "Fixa", Cor = "#00E5FF", VarreduraFeita = true };
-                ControleLuzes ctrl = Controle(banca, pasta, "corpeca-" + efeito, a);
+                ControleLuzes ctrl = Controle(banca, pasta, "corpeca-" + efeito, new LuzesConfig { Modo = "Fixa", Cor = "#00E5FF", VarreduraFeita = true });
                 var cfg = new LuzesConfig { Modo = efeito, Cor = "#00E5FF", VarreduraFeita = true };
                 cfg.CorDaPeca["fita#0"] = "#FF0000";
                 ctrl.Aplicar(cfg);

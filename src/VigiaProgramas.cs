@@ -210,8 +210,7 @@ namespace CydaZo
                 vistos = novo;
                 // Programs still pending are written too, so a restart during the wait does not
                 // lose them.
-                List<ProgramaInstalado> a = atual.Concat(pendentes.Values.Select(x => x.P)).ToList();
-                GravarFoto(a);
+                GravarFoto(atual.Concat(pendentes.Values.Select(x => x.P)).ToList());
             }
             return aviso;
         }
