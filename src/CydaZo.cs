@@ -363,7 +363,7 @@ namespace CydaZo {
         }
 
         /// <summary>Espaço livre da unidade ("C" ou "C:") em bytes; 0 quando não deu para ler.</summary>
-        public static long PEspacoLivre(string letra)
+        public static long EspacoLivre(string letra)
         {
             try { return new DriveInfo(letra.TrimEnd(':', '\\') + ":\\").AvailableFreeSpace; } catch { return 0; }
         }

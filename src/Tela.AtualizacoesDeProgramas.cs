@@ -58,11 +58,11 @@ namespace CydaZo
             if (sel.Count == 0) { await Avisar("Nada marcado", listaAtual.Count == 0 ? "Está tudo atualizado." : "Marque os programas que quer atualizar (clique no cartão).", false); return; }
             // Read the simulation checkbox once. The same value shapes the confirmation text and
             // decides whether the re-check is skipped afterwards.
-            bool geq = ChkSimulacao.IsChecked == true;
+            bool simulacao = ChkSimulacao.IsChecked == true;
             string texto = "Vou atualizar:" + "\n\n" + string.Join("\n", sel.Select(delegate (AtualVM x) { return "• " + x.Nome + ". " + x.Versoes; }))
                 + "\n\nSe algum desses programas estiver aberto, feche antes."
-                + (!admin && !geq ? "\n\nSem administrador, o Windows pode pedir permissão para alguns instaladores." : "")
-                + (geq ? "\n\nModo simulação: nada será instalado." : "");
+                + (!admin && !simulacao ? "\n\nSem administrador, o Windows pode pedir permissão para alguns instaladores." : "")
+                + (simulacao ? "\n\nModo simulação: nada será instalado." : "");
             var ok = await Perguntar("Atualizar programas", texto, "ATUALIZAR", "Cancelar", false);
             if (!ok) return;
             var feito = await Trabalhar("ATUALIZANDO PROGRAMAS", delegate (Contexto c)
@@ -78,7 +78,7 @@ namespace CydaZo
             }, null, 1000);
             // If the work did not finish, show no summary, since the counts would be meaningless.
             if (!feito) return;
-            if (geq) { await Avisar("Simulação concluída", "Nada foi instalado. O terminal mostra o comando de cada programa.", false); return; }
+            if (simulacao) { await Avisar("Simulação concluída", "Nada foi instalado. O terminal mostra o comando de cada programa.", false); return; }
             // Conferir de verdade: o winget pode "ter atualizado" e ainda assim
             // nao disser a versao nova, ou o instalador pode nao ter conseguido
             // fechar o programa que esta aberto. Lista de novo e conta o que

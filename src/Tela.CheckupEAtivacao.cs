@@ -65,7 +65,7 @@ public async void ConferirCheckup()
                 // On success the whole check-up runs again so the fixed finding disappears. On
                 // failure the reason is shown under the button, together with the manual path in
                 // Windows settings.
-                b.Click += (s, e) => { string ra = CheckupJogos.TrocarHz(ach.Tela, ach.Tela.HzMax); if (ra == null) { Log("Check-up: monitor agora a " + ach.Tela.HzMax + " Hz"); ConferirCheckup(); } else { rec.Text = "Não deu para trocar: " + ra + ". Dá para mudar em Configurações > Tela > Configurações de vídeo avançadas."; rec.Foreground = Cores.Amarelo; rec.Visibility = System.Windows.Visibility.Visible; } };
+                b.Click += (s, e) => { string motivo = CheckupJogos.TrocarHz(ach.Tela, ach.Tela.HzMax); if (motivo == null) { Log("Check-up: monitor agora a " + ach.Tela.HzMax + " Hz"); ConferirCheckup(); } else { rec.Text = "Não deu para trocar: " + motivo + ". Dá para mudar em Configurações > Tela > Configurações de vídeo avançadas."; rec.Foreground = Cores.Amarelo; rec.Visibility = System.Windows.Visibility.Visible; } };
                 corpo.Children.Add(b);
                 corpo.Children.Add(rec);
             }
@@ -86,10 +86,10 @@ public async void ConferirCheckup()
         // Stored before MostrarPentes runs; after a failed read it is an empty list, never null.
         pentesLidos = pentes;
         MostrarPentes();
-        System.Windows.Controls.Button de = new System.Windows.Controls.Button { Content = "Conferir de novo", Style = estilo("BotaoVidro"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 150, Margin = new System.Windows.Thickness(0, 14, 0, 0) };
-        System.Windows.Automation.AutomationProperties.SetName(de, "Conferir o check-up de novo");
-        de.Click += ConferirCheckupClique;
-        lista.Children.Add(de);
+        System.Windows.Controls.Button botaoDeNovo = new System.Windows.Controls.Button { Content = "Conferir de novo", Style = estilo("BotaoVidro"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 150, Margin = new System.Windows.Thickness(0, 14, 0, 0) };
+        System.Windows.Automation.AutomationProperties.SetName(botaoDeNovo, "Conferir o check-up de novo");
+        botaoDeNovo.Click += ConferirCheckupClique;
+        lista.Children.Add(botaoDeNovo);
     }
 
 public async Task ConvidarParaOGrupo()

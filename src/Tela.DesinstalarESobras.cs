@@ -46,16 +46,16 @@ namespace CydaZo
             if (!ok) return;
 
             // Free space on C before and after: the final notice tells what the uninstall freed.
-            long livreAntes = Maquina.PEspacoLivre("C");
+            long livreAntes = Maquina.EspacoLivre("C");
             // These are written inside the work callback and read only after Trabalhar is awaited;
             // they keep their defaults if the work does not finish.
             var saiu = false;
             List<Tuple<string, long>> restos = null;
             bool termino = await Trabalhar("DESINSTALANDO " + vm.Programa.Nome.ToUpperInvariant(), c =>
             {
-                var b = Desinstalador.Desinstalar(vm.Programa, c);
-                saiu = b.Sucesso;
-                restos = b.Restos;
+                var resultado = Desinstalador.Desinstalar(vm.Programa, c);
+                saiu = resultado.Sucesso;
+                restos = resultado.Restos;
             }, null, 800);
             // If the work did not finish, the code stops here, before the simulation notice or any
             // removal check.
@@ -85,13 +85,13 @@ namespace CydaZo
                     await CarregarProgramas();
                     return;
                 }
-                bool ok2 = false;
+                bool forcou = false;
                 await Trabalhar("FORÇANDO REMOÇÃO",
-                    c => ok2 = Desinstalador.Forcar(vm.Programa, c).Sucesso, null, 800);
-                await Avisar(ok2 ? "Removido" : "Não terminou",
-                    ok2 ? vm.Programa.Nome + " saiu da lista do Windows. As pastas e os atalhos dele foram para a lixeira: dá para recuperar de lá."
+                    c => forcou = Desinstalador.Forcar(vm.Programa, c).Sucesso, null, 800);
+                await Avisar(forcou ? "Removido" : "Não terminou",
+                    forcou ? vm.Programa.Nome + " saiu da lista do Windows. As pastas e os atalhos dele foram para a lixeira: dá para recuperar de lá."
                         : "Não consegui tirar " + vm.Programa.Nome + " por completo. O terminal mostra o que ficou.",
-                    !ok2);
+                    !forcou);
                 await CarregarProgramas();
                 return;
             }
@@ -114,7 +114,7 @@ namespace CydaZo
                         aviso += "\n\nAs pastas que sobraram foram para a lixeira.";
                 }
             }
-            long ganho = Maquina.PEspacoLivre("C") - livreAntes;
+            long ganho = Maquina.EspacoLivre("C") - livreAntes;
             await Avisar("Desinstalado", aviso + (ganho > 2097152 ? "\n\nLiberou " + Maquina.Bytes(ganho) + " agora." : ""));
             await CarregarProgramas();
         }

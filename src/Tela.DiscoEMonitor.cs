@@ -126,11 +126,11 @@ namespace CydaZo
                 // The ring shows life left, not wear, and is clamped so wear over 100 never gives
                 // a negative arc. For example, wear 30 gives 0.7 of a circle, and no wear reading
                 // draws the full ring.
-                double cfg = d.Desgaste.HasValue ? Math.Max(0, 100 - d.Desgaste.Value) / 100.0 : 1;
+                double vidaRestante = d.Desgaste.HasValue ? Math.Max(0, 100 - d.Desgaste.Value) / 100.0 : 1;
                 relogio.Children.Add(new Path
                 {
                     Stroke = cor, StrokeThickness = 10, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,
-                    Data = ArcoEm(cfg, 65, 55),
+                    Data = ArcoEm(vidaRestante, 65, 55),
                     Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = cor.Color, BlurRadius = 16, ShadowDepth = 0, Opacity = 0.6 }
                 });
             }

@@ -110,11 +110,11 @@ namespace CydaZo
             vm.Estado = "desinstalando...";
             // Snapshot taken before the uninstaller runs, so the leftover search afterwards can
             // tell what the uninstall removed from what was already there.
-            string certezaAntes = RastroDesinstalacao.ProvaDeTerminou(RastroDesinstalacao.ColetarPos(vm.Programa));
+            string lugaresAntes = RastroDesinstalacao.ProvaDeTerminou(RastroDesinstalacao.ColetarPos(vm.Programa));
             // Free space on C is read before and after, so the final dialog can report what the
             // whole uninstall and cleanup freed; any other write to C in between also moves this
             // number.
-            long gratisAntes = Maquina.PEspacoLivre("C");
+            long livreAntes = Maquina.EspacoLivre("C");
             // The uninstaller runs off the UI thread because it waits for an external program; on
             // failure the state text is cleared and no trace hunt runs.
             var (ok, msg) = await Task.Run(() => Desinstalador.Desinstalar(vm.Programa));
@@ -124,21 +124,21 @@ namespace CydaZo
                 return;
             }
             vm.Estado = "limpando os rastros...";
-            string cert = await Task.Run(() => {
+            string mensagem = await Task.Run(() => {
                 var leituras = new List<string>();
                 // Only progress messages starting with "Lixo apagado" become a reading; every
                 // other message passed to the second callback is added to the list as is.
                 int limpos = RastroDesinstalacao.CacarRastros(vm.Programa, (m) => { if (m.StartsWith("Lixo apagado")) leituras.Add("Sobrou pasta depois do desinstalador."); }, leituras.Add);
-                long livreAgora = Maquina.PEspacoLivre("C");
-                string certeza = RastroDesinstalacao.AcharSobraParaOMesmoProgramaNalista(vm.Programa, certezaAntes);
+                long livreAgora = Maquina.EspacoLivre("C");
+                string relato = RastroDesinstalacao.AcharSobraParaOMesmoProgramaNalista(vm.Programa, lugaresAntes);
                 // The display name and trace key are stored only when something was collected, so
                 // the view model can find its leftovers later.
                 if (limpos > 0) { vm.NomeExibido = vm.Programa.Nome; vm.ChaveRastro = RastroDesinstalacao.ChaveSegura(vm.Programa); }
                 if (limpos > 0) {
-                    certeza = Maquina.Anexar(certeza, "Sobrou " + (limpos == 1 ? "1 rastro do " : limpos + " rastros do ") + vm.Programa.Nome + " e eu juntei todos: o desinstalador não deixou nada.");
+                    relato = Maquina.Anexar(relato, "Sobrou " + (limpos == 1 ? "1 rastro do " : limpos + " rastros do ") + vm.Programa.Nome + " e eu juntei todos: o desinstalador não deixou nada.");
                 }
-                if (limpos == 0) certeza = Maquina.Anexar(certeza, "O desinstalador e o Windows limparam TUDO direitinho. Nenhum rastro sobrou do " + vm.Programa.Nome + ".\nSe aparecer uma pastinha depois, é do Windows trabalhando, não sobra.");
-                return certeza;
+                if (limpos == 0) relato = Maquina.Anexar(relato, "O desinstalador e o Windows limparam TUDO direitinho. Nenhum rastro sobrou do " + vm.Programa.Nome + ".\nSe aparecer uma pastinha depois, é do Windows trabalhando, não sobra.");
+                return relato;
             });
             vm.Estado = "";
             // The program list is reloaded before the dialog, so the uninstalled entry is already
@@ -146,8 +146,8 @@ namespace CydaZo
             await CarregarProgramas();
             // A negative or tiny gain is possible when other programs write to the disk meanwhile;
             // only gains above 2 MB (2097152 bytes) are shown, so 1.5 MB freed reports nothing.
-            long ganho = Maquina.PEspacoLivre("C") - gratisAntes;
-            Avisar("O " + vm.Programa.Nome + " foi embora.", cert + (ganho > 2097152 ? "\n\nLiberou " + Maquina.Bytes(ganho) + " agora." : ""));
+            long ganho = Maquina.EspacoLivre("C") - livreAntes;
+            Avisar("O " + vm.Programa.Nome + " foi embora.", mensagem + (ganho > 2097152 ? "\n\nLiberou " + Maquina.Bytes(ganho) + " agora." : ""));
         }
 
         // ------------------------------------------------------ TELA 4b: SOBRA DAS DESINSTALAÇÕES
@@ -275,9 +275,9 @@ namespace CydaZo
                 var grade = new Grid();
                 grade.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 grade.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                var certo = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-                certo.Children.Add(new TextBlock { Text = alvo.Nome, FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White });
-                certo.Children.Add(new TextBlock { Text = alvo.Onde, FontSize = 12, Foreground = Cores.Cinza, Margin = new Thickness(0, 2, 0, 0) });
+                var textos = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+                textos.Children.Add(new TextBlock { Text = alvo.Nome, FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White });
+                textos.Children.Add(new TextBlock { Text = alvo.Onde, FontSize = 12, Foreground = Cores.Cinza, Margin = new Thickness(0, 2, 0, 0) });
                 Brush corNumero = null;
                 // "..." shows while a test runs and "--" before any test, for targets with no
                 // measurement.
@@ -291,13 +291,13 @@ namespace CydaZo
                     // A negative average means no reply at all, and the detail line below is then
                     // skipped.
                     numero = m.Media >= 0 ? m.Media.ToString("0") + " ms" : "sem resposta";
-                    certo.Children.Add(new TextBlock { Text = fala, FontSize = 12.5, Foreground = corNumero, Margin = new Thickness(0, 5, 0, 0), TextWrapping = TextWrapping.Wrap });
-                    if (m.Media >= 0) certo.Children.Add(new TextBlock {
+                    textos.Children.Add(new TextBlock { Text = fala, FontSize = 12.5, Foreground = corNumero, Margin = new Thickness(0, 5, 0, 0), TextWrapping = TextWrapping.Wrap });
+                    if (m.Media >= 0) textos.Children.Add(new TextBlock {
                         Text = "oscila " + m.Oscilacao.ToString("0.#") + " ms  ·  perda " + m.Perda.ToString("0") + "%  ·  " + m.Recebidos + " de " + m.Tempos.Count + " respostas",
                         FontSize = 11.5, Foreground = Cores.Pincel("#6B7690"), Margin = new Thickness(0, 3, 0, 0)
                     });
                 }
-                grade.Children.Add(certo);
+                grade.Children.Add(textos);
                 var n = new TextBlock { Text = numero, FontFamily = (FontFamily)Janela.FindResource("Tecnica"), FontSize = 26, FontWeight = FontWeights.SemiBold, Foreground = corNumero ?? Cores.Cinza, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0) };
                 // The automation id lets UI tests find each target's ping value by name.
                 AutomationProperties.SetAutomationId(n, "Ping:" + alvo.Nome);
@@ -324,9 +324,9 @@ namespace CydaZo
                 linha.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 // The recommended option is bold and its time green; comparison is by reference to
                 // the option from Recomendado.
-                bool meuDns = o == opcRecomendada;
-                linha.Children.Add(new TextBlock { Text = o.Nome + "  (" + o.Ips[0] + ")" + (o.Atual ? "  ·  o que você usa agora" : ""), FontSize = 13.5, FontWeight = meuDns ? FontWeights.SemiBold : FontWeights.Normal, Foreground = meuDns ? Brushes.White : Cores.Cinza });
-                var t = new TextBlock { Text = o.Mediana < 0 ? "não respondeu" : o.Mediana.ToString("0") + " ms" + (o.Falhas > 0 ? " (" + o.Falhas + " falhas)" : ""), FontSize = 13.5, FontWeight = FontWeights.SemiBold, Foreground = meuDns ? Cores.Verde : Cores.Cinza };
+                bool recomendado = o == opcRecomendada;
+                linha.Children.Add(new TextBlock { Text = o.Nome + "  (" + o.Ips[0] + ")" + (o.Atual ? "  ·  o que você usa agora" : ""), FontSize = 13.5, FontWeight = recomendado ? FontWeights.SemiBold : FontWeights.Normal, Foreground = recomendado ? Brushes.White : Cores.Cinza });
+                var t = new TextBlock { Text = o.Mediana < 0 ? "não respondeu" : o.Mediana.ToString("0") + " ms" + (o.Falhas > 0 ? " (" + o.Falhas + " falhas)" : ""), FontSize = 13.5, FontWeight = FontWeights.SemiBold, Foreground = recomendado ? Cores.Verde : Cores.Cinza };
                 Grid.SetColumn(t, 1);
                 linha.Children.Add(t);
                 listagem.Children.Add(linha);

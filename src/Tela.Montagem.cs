@@ -496,15 +496,15 @@ namespace CydaZo
             titulo("DNS");
             novoGrupo();
 
-            // Each DNS choice passes its server list. comTeste enables the extra test behaviour
-            // for these three tools only.
+            // Each DNS choice passes its server list, and releDns so the current DNS is read again
+            // after it.
             grupo.Children.Add(Ferramenta("\uE774", "Cloudflare", "1.1.1.1 e 1.0.0.1, o mais rápido na maioria das redes.", true,
-                c => Ferramentas.DefinirDns(new[] { "1.1.1.1", "1.0.0.1" }, "Cloudflare", c), comTeste: true));
+                c => Ferramentas.DefinirDns(new[] { "1.1.1.1", "1.0.0.1" }, "Cloudflare", c), releDns: true));
             grupo.Children.Add(Ferramenta("\uE774", "Google", "8.8.8.8 e 8.8.4.4.", true,
-                c => Ferramentas.DefinirDns(new[] { "8.8.8.8", "8.8.4.4" }, "Google", c), comTeste: true));
+                c => Ferramentas.DefinirDns(new[] { "8.8.8.8", "8.8.4.4" }, "Google", c), releDns: true));
             // A null server list selects the automatic DNS supplied by the router.
             grupo.Children.Add(Ferramenta("\uE774", "Automático", "Volta a usar o DNS que o roteador entrega.", true,
-                c => Ferramentas.DefinirDns(null, "automático", c), comTeste: true));
+                c => Ferramentas.DefinirDns(null, "automático", c), releDns: true));
 
             // The label is added after the DNS group and starts with a placeholder text until the
             // current DNS is read.

@@ -130,9 +130,9 @@ namespace CydaZo
         /// <summary>
         /// Um cartão-botão da aba Ferramentas. Com ação, o clique confere a chave e o
         /// administrador e roda a ação na barra de progresso; sem ação, quem chama liga o
-        /// clique. comTeste marca as que mudam o DNS: depois delas o DNS atual é lido de novo.
+        /// clique. releDns marca as que mudam o DNS: depois delas o DNS atual é lido de novo.
         /// </summary>
-        Button Ferramenta(string icone, string titulo, string texto, bool precisaAdmin, Action<Contexto> acao, bool comTeste = false)
+        Button Ferramenta(string icone, string titulo, string texto, bool precisaAdmin, Action<Contexto> acao, bool releDns = false)
         {
             var conteudo = new StackPanel();
             conteudo.Children.Add(new TextBlock { Text = icone, FontFamily = (FontFamily)Janela.FindResource("Icones"), FontSize = 22, Foreground = Cores.Ciano });
@@ -145,7 +145,7 @@ namespace CydaZo
             };
             System.Windows.Automation.AutomationProperties.SetName(bt, titulo);
             if (acao != null)
-                bt.Click += new AcaoBotao { tela = this, titulo = titulo, precisaAdmin = precisaAdmin, acao = acao, dns = comTeste }.Clicar;
+                bt.Click += new AcaoBotao { tela = this, titulo = titulo, precisaAdmin = precisaAdmin, acao = acao, dns = releDns }.Clicar;
             return bt;
         }
 
@@ -156,14 +156,14 @@ namespace CydaZo
         {
             // Ajustes: aplicar e desfazer os marcados; o Boost aplica o recomendado.
             BtAplicar.Click += (s, e) => Executar();
-            BtReverter.Click += (s, e) => executarLimpeza();   // Executar(false): reverte os marcados
+            BtReverter.Click += (s, e) => reverterMarcados();   // Executar(false): reverte os marcados
             BtOtimizar.Click += (s, e) => otimizacaoRecomendada();
             BtTerminal.Click += (s, e) => MostrarTerminal(Terminal.Visibility != Visibility.Visible);
 
             // Licença e atualização do aplicativo
             BtLicenca.Click += (s, e) => AbrirAtivacao(null);
-            LicAtivar.Click += BtAtivar_Click;
-            LicCampo.KeyDown += tb_chave_KeyDown;
+            LicAtivar.Click += LicAtivar_Click;
+            LicCampo.KeyDown += LicCampo_KeyDown;
             LicFechar.Click += (s, e) => FecharAtivacao();
             LicComprar.Click += (s, e) => RenovarAgora();
             LicRemover.Click += RemoverChaveClique;
@@ -172,12 +172,12 @@ namespace CydaZo
 
             // Limpeza, histórico
             E<Button>("BtLimpar").Click += (s, e) => _ = RodarLimpeza();
-            E<Button>("BtMedirLimpeza").Click += BO_recomendacao_Scan_Click;
+            E<Button>("BtMedirLimpeza").Click += MedirLimpezaClique;
             E<Button>("BtDesfazerTudo").Click += (s, e) => AoDesfazerTudo();
 
             // Modo Jogo, inicialização
             BtModoJogo.Click += AlternarModoJogo;
-            ListaInicio.MouseDoubleClick += BB_DoubleClick;
+            ListaInicio.MouseDoubleClick += RecarregarInicioClique;
 
             // Internet, drivers, programas
             E<Button>("BtTestarInternet").Click += (s, e) => AoTestarInternet();
@@ -196,7 +196,7 @@ namespace CydaZo
             E<Button>("BtSobrasDados").Click += (s, e) => { sobrasMostrarDados = !sobrasMostrarDados; MostrarListaSobras(); };
 
             // Analisador de disco
-            E<Button>("BtAnalisar").Click += BO_Recomendacao_Click;
+            E<Button>("BtAnalisar").Click += AnalisarDiscoClique;
             BtVoltarPasta.Click += (s, e) => { if (pastaAtual != null && pastaAtual.Mae != null) MostrarPasta(pastaAtual.Mae); };
             BtAbrirPastaAtual.Click += (s, e) => { if (pastaAtual != null) AbrirNoExplorador(pastaAtual.Caminho, false); };
 

@@ -316,9 +316,9 @@ namespace CydaZo
         private void AtualizarResumoCategoria()
         {
             if (categoriaAtual == null) return;
-            List<AjusteVM> da = DaCategoria();
-            int aplicados = da.Count(vm => vm.Estado == Estado.Aplicado);
-            ResumoCategoria.Text = aplicados + " de " + da.Count +
+            List<AjusteVM> daCategoria = DaCategoria();
+            int aplicados = daCategoria.Count(vm => vm.Estado == Estado.Aplicado);
+            ResumoCategoria.Text = aplicados + " de " + daCategoria.Count +
                 (categoriaAtual == "Remover apps" ? " removidos" : " aplicados");
         }
 

@@ -131,24 +131,24 @@ namespace CydaZo
             List<Causa> causas = null;
             string erro = null;
 
-            await Trabalhar("PROCURANDO O QUE DEIXA O PC LENTO", delegate (Contexto fc)
+            await Trabalhar("PROCURANDO O QUE DEIXA O PC LENTO", delegate (Contexto ctx)
             {
                 try
                 {
                     var entrada = CydaZo.Diagnostico.Coletar((t, n, total) => Passo(t, n, total));
                     causas = CydaZo.Diagnostico.Decidir(entrada);
-                    fc.Log("POR QUE MEU PC ESTÁ LENTO: " + CydaZo.Diagnostico.Resumo(causas));
+                    ctx.Log("POR QUE MEU PC ESTÁ LENTO: " + CydaZo.Diagnostico.Resumo(causas));
                     foreach (var c in causas)
                     {
                         // Weight 0 is logged as serious and 1 as attention; any other weight is
                         // logged as a tip.
-                        fc.Log("  " + (c.Peso == 0 ? "grave: " : c.Peso == 1 ? "atenção: " : "dica: ") + c.Titulo);
+                        ctx.Log("  " + (c.Peso == 0 ? "grave: " : c.Peso == 1 ? "atenção: " : "dica: ") + c.Titulo);
                     }
                 }
                 catch (Exception e)
                 {
                     erro = "Não consegui olhar o PC agora (" + e.Message + ").";
-                    fc.Log("  ERRO: " + e.Message);
+                    ctx.Log("  ERRO: " + e.Message);
                 }
             }, null, 800);
 
@@ -200,9 +200,9 @@ namespace CydaZo
                     if (!ok)
                         break;
                     var foi = false;
-                    await Trabalhar("AJUSTANDO A MEMÓRIA VIRTUAL", delegate (Contexto fd)
+                    await Trabalhar("AJUSTANDO A MEMÓRIA VIRTUAL", delegate (Contexto ctx)
                     {
-                        foi = Diagnostico.PaginacaoParaAutomatica(fd);
+                        foi = Diagnostico.PaginacaoParaAutomatica(ctx);
                     }, null, 800);
                     await Avisar(foi ? "Pronto" : "Não deu",
                         foi
@@ -216,9 +216,9 @@ namespace CydaZo
                     if (!fechar)
                         break;
                     int restam = 0;
-                    await Trabalhar("FECHANDO " + Diagnostico.Amigavel(c.Alvo).ToUpperInvariant(), delegate (Contexto fx)
+                    await Trabalhar("FECHANDO " + Diagnostico.Amigavel(c.Alvo).ToUpperInvariant(), delegate (Contexto ctx)
                     {
-                        restam = Diagnostico.Fechar(c.Alvo, fx);
+                        restam = Diagnostico.Fechar(c.Alvo, ctx);
                     }, null, 800);
                     // A positive count means instances of the program are still running, often
                     // because they are waiting on an unsaved-changes prompt.

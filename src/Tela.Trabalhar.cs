@@ -6,7 +6,6 @@ using WMA=System.Windows.Media.Animation;
 using WControls=System.Windows.Controls;
 using WInput=System.Windows.Input;
 using WShell=System.Windows.Shell;
-using ShapesBrushes=System.Windows.Media.Brushes;
 using Effects=System.Windows.Media.Effects;
 using WindowsForms=System.Windows.Forms;
 using System.Security.Cryptography;
@@ -75,10 +74,9 @@ public partial class Tela {
 
   // ---------------- aguardar / carregando ----------------
   private async Task EsconderCarregando(int minimoMs) {
-    // Despite its name, this holds the elapsed time since the overlay appeared, not the time
-    // remaining.
-    int faltam = (int)(DateTime.Now - carregandoDesde).TotalMilliseconds;
-    if (faltam < minimoMs) { await Task.Delay(minimoMs - faltam); }
+    // The time since the overlay appeared.
+    int passadosMs = (int)(DateTime.Now - carregandoDesde).TotalMilliseconds;
+    if (passadosMs < minimoMs) { await Task.Delay(minimoMs - passadosMs); }
     WMA.DoubleAnimation sumir = new WMA.DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(260));
     TaskCompletionSource<bool> fim = new TaskCompletionSource<bool>();
     sumir.Completed += delegate { fim.TrySetResult(true); };

@@ -25,7 +25,7 @@ namespace CydaZo
             await GerarRelatorio();
         }
 
-        private async void tb_chave_KeyDown(object sender, KeyEventArgs e)
+        private async void LicCampo_KeyDown(object sender, KeyEventArgs e)
         {
             // Only Enter activates, so typing a key does not start an activation per keystroke.
             if (e.Key != Key.Return)
@@ -34,21 +34,21 @@ namespace CydaZo
             await AtivarChave();
         }
 
-        private async void BtAtivar_Click(object sender, RoutedEventArgs e)
+        private async void LicAtivar_Click(object sender, RoutedEventArgs e)
         {
             await AtivarChave();
         }
 
         /// <summary>
         /// This shares its name with the Task overload; its flag is true here and false in
-        /// executarLimpeza.
+        /// reverterMarcados.
         /// </summary>
         private async void Executar()
         {
             await Executar(true);
         }
 
-        private async void executarLimpeza()
+        private async void reverterMarcados()
         {
             await Executar(false);
         }
@@ -58,19 +58,19 @@ namespace CydaZo
             await OtimizacaoRecomendada();
         }
 
-        private async void BO_recomendacao_Scan_Click(object sender, RoutedEventArgs e)
+        private async void MedirLimpezaClique(object sender, RoutedEventArgs e)
         {
             // A click while ocupado is true is dropped, not queued.
             if (ocupado == false)
                 await Trabalhar("ANALISANDO", RemedirLimpeza, null, 800);
         }
 
-        private async void dgProcessos_Drop(object sender, DragEventArgs e)
+        private async void RodarLimpezaAoSoltar(object sender, DragEventArgs e)
         {
             await RodarLimpeza();
         }
 
-        private async void BB_DoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private async void RecarregarInicioClique(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             await CarregarInicio();
         }
@@ -110,7 +110,7 @@ namespace CydaZo
             await MoverSobras();
         }
 
-        private async void BO_Recomendacao_Click(object sender, RoutedEventArgs e)
+        private async void AnalisarDiscoClique(object sender, RoutedEventArgs e)
         {
             await AnalisarDisco();
         }
