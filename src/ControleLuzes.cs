@@ -677,9 +677,9 @@ namespace CydaZo
             if (temp < 0) return; // leitura falhou: fica na cor que estiver
             // Cada termômetro com a sua lembrança
             string chaveInterna = a.Id + "|" + modo;
-            int cai;
-            if (!faixaDoCalor.TryGetValue(chaveInterna, out cai)) cai = -1;
-            int nova = EfeitosProprios.FaixaDoCalor(cai, temp,
+            int faixaAnterior;
+            if (!faixaDoCalor.TryGetValue(chaveInterna, out faixaAnterior)) faixaAnterior = -1;
+            int nova = EfeitosProprios.FaixaDoCalor(faixaAnterior, temp,
                 cpu ? EfeitosProprios.EscalaCpu(Config.EscalaCpuAgua) : EfeitosProprios.GrausDaEscala);
             faixaDoCalor[chaveInterna] = nova;
             byte r, g, b;

@@ -247,8 +247,8 @@ namespace CydaZo
                 if (!aberto || descartado) return;
                 try
                 {
-                    var lista = drv.Ler(out int hr, out int cz);
-                    if (hr != 0 || lista.Count == 0) { Estado = "sem leitura da ventoinha (" + hr + ")"; return; }
+                    var lista = drv.Ler(out int codStatus, out int codControle);
+                    if (codStatus != 0 || lista.Count == 0) { Estado = "sem leitura da ventoinha (" + codStatus + ")"; return; }
                     var item = lista[0];
                     Ultima = item;
                     int t = drv.Temperatura();
@@ -286,8 +286,8 @@ namespace CydaZo
                         // and Dispose use it to hand control back after a crash or on exit.
                         if (manual) Marcar(); else Desmarcar();
                         // confirma a leitura apos a mudanca
-                        var depois = drv.Ler(out hr, out cz);
-                        if (hr == 0 && depois.Count > 0) Ultima = depois[0];
+                        var depois = drv.Ler(out codStatus, out codControle);
+                        if (codStatus == 0 && depois.Count > 0) Ultima = depois[0];
                     }
                     else if (!manual && !item.Manual)
                     {
@@ -308,9 +308,9 @@ namespace CydaZo
         // volta para automatico todas as ventoinhas em manual. So troca quem esta em manual de verdade.
         private void DevolverAutomatico()
         {
-            int hr, cz;
+            int codStatus, codControle;
             bool todos = true;
-            foreach (var item in drv.Ler(out hr, out cz).Where(x => x.Manual))
+            foreach (var item in drv.Ler(out codStatus, out codControle).Where(x => x.Manual))
             {
                 string msg;
                 if (!drv.Mudar(item.Id, false, 0, out msg)) todos = false;

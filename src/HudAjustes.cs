@@ -1005,7 +1005,7 @@ public class HudAjustes
                 {
                     luzPainel.Children.Add(Nota("PALETA DO ARCO-ÍRIS (clique numa para ligar o Arco-íris com essas cores)", "#8B93A7", 11.5));
                     var paletas = new UniformGrid { Columns = 3, Margin = new Thickness(0, 2, 0, 0) };
-                    foreach (Paletas.Paleta q in Paletas.Todas) paletas.Children.Add(LuzPaleta(c, q));
+                    foreach (Paletas.Paleta paleta in Paletas.Todas) paletas.Children.Add(LuzPaleta(c, paleta));
                     luzPainel.Children.Add(paletas);
                     MontarVelocidadeFina(c);
                 }
@@ -2096,10 +2096,10 @@ public class HudAjustes
         {
             if (fonte == null) return null;
             // A negative reading or an error shows up as "lendo".
-            int graus2 = -1;
-            try { graus2 = fonte(); } catch { }
-            if (graus2 < 0) return "lendo " + nome + "...";
-            return nome + " agora: " + graus2 + " °C";
+            int lido = -1;
+            try { lido = fonte(); } catch { }
+            if (lido < 0) return "lendo " + nome + "...";
+            return nome + " agora: " + lido + " °C";
         };
         System.Action mostrar = delegate
         {

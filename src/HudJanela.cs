@@ -151,7 +151,7 @@ namespace CydaZo
                 Sensores s = sensores;
                 FpsMedidor m = medidor;
                 var d = new HudDados { FpsEstado = m == null && cfg.QuerFps ? EstadoFps : "" };
-                if (s != null) d.S = await Task.Run(() => s.Amostrar());
+                if (s != null) d.Amostra = await Task.Run(() => s.Amostrar());
                 if (m != null) LerFps(m, d);
                 if (cfg.Itens.Contains("cputemp"))
                 {
@@ -287,7 +287,7 @@ namespace CydaZo
         // O texto de um item do HUD com os dados de uma leitura.
         public static string Texto(string id, HudDados d)
         {
-            Amostra s = d.S;
+            Amostra s = d.Amostra;
             switch (id)
             {
                 case "fps":

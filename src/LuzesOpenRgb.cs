@@ -598,7 +598,7 @@ namespace CydaZo
             int n = 0;
             // The trailing separator stops a sibling folder whose name only starts like the
             // destination from passing the check below.
-            string fora = Path.GetFullPath(destino).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string raizDestino = Path.GetFullPath(destino).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (MemoryStream m = new MemoryStream(zip))
             using (System.IO.Compression.ZipArchive z = new System.IO.Compression.ZipArchive(m, System.IO.Compression.ZipArchiveMode.Read))
             {
@@ -610,7 +610,7 @@ namespace CydaZo
                     string para = Path.GetFullPath(Path.Combine(destino, nome.Substring(PastaDentro.Length)));
                     // Entries whose resolved path would fall outside the destination, for example
                     // through "..", are skipped.
-                    if (!para.StartsWith(fora, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!para.StartsWith(raizDestino, StringComparison.OrdinalIgnoreCase)) continue;
                     Directory.CreateDirectory(Path.GetDirectoryName(para));
                     using (Stream f = e.Open()) using (FileStream saida = File.Create(para)) f.CopyTo(saida);
                     n++;

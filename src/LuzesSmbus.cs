@@ -169,12 +169,12 @@ namespace CydaZo
                 var partes = new List<string>();
                 foreach (byte z in a.Zonas)
                 {
-                    var le = chip.LerZona(z);
-                    if (le == null) return (string)null;
+                    var estadoZona = chip.LerZona(z);
+                    if (estadoZona == null) return (string)null;
                     // Per zone "zone:mode:colour", plus ":speed" only when the chip reported one
                     // (speed >= 0); zones joined with ';'. Example: "5:11:FF0000;0:12:00FF00:02".
-                    partes.Add(z + ":" + le.Modo.ToString("X2") + ":" + Hex(le.Cor)
-                        + (le.Velocidade >= 0 ? ":" + le.Velocidade.ToString("X2") : ""));
+                    partes.Add(z + ":" + estadoZona.Modo.ToString("X2") + ":" + Hex(estadoZona.Cor)
+                        + (estadoZona.Velocidade >= 0 ? ":" + estadoZona.Velocidade.ToString("X2") : ""));
                 }
                 return string.Join(";", partes);
             }, null);
@@ -277,11 +277,11 @@ namespace CydaZo
                     {
                         // Confere o que o chip DISSE, nao o que foi escrito.
                         var alvoCor = ef.CorDe(a.Id + "#" + z);
-                        var certa = chip.CorLidaDaFaixa(chip.Primeiro(z));
-                        if (certa == null || certa[0] != alvoCor[0] || certa[1] != alvoCor[1] || certa[2] != alvoCor[2]) return false;
+                        var corLida = chip.CorLidaDaFaixa(chip.Primeiro(z));
+                        if (corLida == null || corLida[0] != alvoCor[0] || corLida[1] != alvoCor[1] || corLida[2] != alvoCor[2]) return false;
                     }
                     // A negative speed read counts as "unknown" and is not a mismatch.
-                    if (LuzAsrockV2.Animado(alvo)) { int cheio = chip.LerVelocidade(alvo); if (cheio >= 0 && cheio != vel) return false; }
+                    if (LuzAsrockV2.Animado(alvo)) { int velocidadeLida = chip.LerVelocidade(alvo); if (velocidadeLida >= 0 && velocidadeLida != vel) return false; }
                 }
                 return true;
             }, false);
@@ -406,8 +406,8 @@ namespace CydaZo
                     // whole restore; earlier zones may already have been written.
                     if (!a.Zonas.Contains(z) || cor == null || cor.Length != 3) return false;
                     // a velocidade entra quando veio.
-                    var le = new LuzAsrockV2.EstadoZona { Modo = Convert.ToByte(f[1], 16), Cor = cor, Velocidade = f.Length == 4 ? Convert.ToByte(f[3], 16) : -1 };
-                    if (!chip.Restaurar(z, le)) tudo = false;
+                    var estadoZona = new LuzAsrockV2.EstadoZona { Modo = Convert.ToByte(f[1], 16), Cor = cor, Velocidade = f.Length == 4 ? Convert.ToByte(f[3], 16) : -1 };
+                    if (!chip.Restaurar(z, estadoZona)) tudo = false;
                 }
                 return tudo;
             }, false);

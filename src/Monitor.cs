@@ -166,7 +166,7 @@ namespace CydaZo
 
     public class HudDados
     {
-        public Amostra S;
+        public Amostra Amostra;
         public double? Fps;
         public double? QuadroMs;
         public double? Low1;

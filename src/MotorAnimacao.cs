@@ -88,12 +88,12 @@ namespace CydaZo
 
         public void Desligar()
         {
-            Thread a;
+            Thread antiga;
             // The thread field is cleared under the lock so a concurrent Ligar can start fresh.
             // The join happens outside the lock and gives up after 3 s, so a stuck loop cannot
             // hang shutdown.
-            lock (trava) { parar = true; a = linha; linha = null; }
-            if (a != null) a.Join(3000);
+            lock (trava) { parar = true; antiga = linha; linha = null; }
+            if (antiga != null) antiga.Join(3000);
             // Each cleanup step has its own try, so a failed clear still lets settings be restored
             // on every part.
             try { LimparPonto(); } catch { }

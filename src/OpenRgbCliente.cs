@@ -309,12 +309,12 @@ namespace CydaZo
                 ap.Zonas.Add(z);
             }
 
-            int qU = lei.U16();
-            for (int i = 0; i < qU; i++) { lei.Txt(); lei.U32(); }
+            int qLeds = lei.U16();
+            for (int i = 0; i < qLeds; i++) { lei.Txt(); lei.U32(); }
 
             // TotalLeds is taken from the count of the list read just above, not from the colour
             // count that follows.
-            ap.TotalLeds = qU;
+            ap.TotalLeds = qLeds;
             int qCores = lei.U16();
             ap.Cores = new byte[3 * qCores];
             for (int i = 0; i < qCores; i++)

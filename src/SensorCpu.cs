@@ -72,35 +72,35 @@ namespace CydaZo
 			linha = new Thread(delegate()
 			{
 				TempCpu tempCpu = null;
-				DateTime minValue = DateTime.MinValue;
+				DateTime proximaTentativa = DateTime.MinValue;
 				while (true)
 				{
 					try
 					{
-						if (tempCpu == null && DateTime.Now >= minValue)
+						if (tempCpu == null && DateTime.Now >= proximaTentativa)
 						{
-							TempCpu tempCpu2 = new TempCpu();
-							if (tempCpu2.Abrir())
+							TempCpu nova = new TempCpu();
+							if (nova.Abrir())
 							{
-								tempCpu = tempCpu2;
+								tempCpu = nova;
 								SensorCpu.erro = "";
 							}
 							else
 							{
-								SensorCpu.erro = tempCpu2.Erro;
-								tempCpu2.Dispose();
+								SensorCpu.erro = nova.Erro;
+								nova.Dispose();
 								// After a failed open, no new attempt is made for 30 seconds. The
 								// last error stays visible in Erro until an open succeeds.
-								minValue = DateTime.Now.AddSeconds(30.0);
+								proximaTentativa = DateTime.Now.AddSeconds(30.0);
 							}
 						}
 						if (tempCpu != null)
 						{
-							double num = tempCpu.Ler();
+							double leitura = tempCpu.Ler();
 							// A failed read is published as -1, the same value as "no reading
 							// yet". A valid reading is rounded to whole degrees, so 40.5 becomes
 							// 40 (to even) and 40.6 becomes 41.
-							SensorCpu.graus = double.IsNaN(num) ? -1 : (int)Math.Round(num);
+							SensorCpu.graus = double.IsNaN(leitura) ? -1 : (int)Math.Round(leitura);
 						}
 					}
 					catch (Exception ex)

@@ -186,7 +186,7 @@ namespace CydaZo
                 Amostra am = sens.Amostrar();
                 A(am.GpuTemp.HasValue && am.GpuPct.HasValue && !string.IsNullOrEmpty(am.GpuNome) && sens.ProcessoGpu == null,
                     "Monitor e HUD sem nvidia-smi: " + am.GpuNome + " " + am.GpuPct + "% " + am.GpuTemp + " °C (sem abrir o nvidia-smi)");
-                HudDados dados = new HudDados { S = am };
+                HudDados dados = new HudDados { Amostra = am };
                 A(HudJanela.Texto("gputemp", dados).EndsWith("°C") && HudJanela.Texto("gpu", dados).EndsWith("%"),
                     "HUD mostra " + HudJanela.Texto("gpu", dados) + " " + HudJanela.Texto("gputemp", dados));
             }

@@ -97,7 +97,7 @@ namespace CydaZo
             // to "6,1 GB", and 1500000 down to "↓12". The decimal commas assume a culture like
             // pt-BR.
             var am = new Amostra { Cpu = 23.4, RamPct = 61.6, GpuPct = 97, GpuTemp = 71, GpuVramUsada = 6246, GpuWatts = 118.6, GpuFan = 44, RedeDown = 1500000, RedeUp = 60000 };
-            var d = new HudDados { S = am, Fps = 143.7, QuadroMs = 6.96, Low1 = 101.2, PingMs = 18 };
+            var d = new HudDados { Amostra = am, Fps = 143.7, QuadroMs = 6.96, Low1 = 101.2, PingMs = 18 };
             Func<string, string> txt = id => HudJanela.Texto(id, d);
             ok(txt("fps") == "144" && txt("quadro") == "7,0 ms" && txt("low1") == "101", "FPS, quadro e 1% low: " + txt("fps") + " / " + txt("quadro") + " / " + txt("low1"));
             ok(txt("cpu") == "23%" && txt("ram") == "62%" && txt("gpu") == "97%" && txt("gputemp") == "71°C" && txt("vram") == "6,1 GB" && txt("gpuw") == "119 W" && txt("fan") == "44%" && txt("ping") == "18 ms", "sensores: " + txt("cpu") + " " + txt("ram") + " " + txt("gpu") + " " + txt("gputemp") + " " + txt("vram") + " " + txt("gpuw") + " " + txt("fan") + " " + txt("ping"));
@@ -111,7 +111,7 @@ namespace CydaZo
                 "temperatura do processador: " + HudJanela.Texto("cputemp", dTemp) + " / " + HudJanela.Texto("cputemp", dCoolerPare) + " / " + HudJanela.Texto("cputemp", new HudDados()));
             ok(HudConfig.Catalogo.Any(i => i.Id == "cputemp") && new HudConfig().Itens.Contains("cputemp"), "item CPU TEMP no catálogo e ligado no padrão");
             ok(HudJanela.Texto("ping", new HudDados { PingMs = -1 }) == "falhou" && HudJanela.Texto("ping", new HudDados()) == "--", "ping sem resposta e sem leitura");
-            ok(HudJanela.Texto("fps", new HudDados { FpsEstado = "admin" }) == "ADM" && HudJanela.Texto("gpu", new HudDados { S = new Amostra() }) == "--", "sem administrador o FPS mostra ADM; sem leitura da placa mostra --");
+            ok(HudJanela.Texto("fps", new HudDados { FpsEstado = "admin" }) == "ADM" && HudJanela.Texto("gpu", new HudDados { Amostra = new Amostra() }) == "--", "sem administrador o FPS mostra ADM; sem leitura da placa mostra --");
             var medidor = new FpsMedidor();
             var abriu = medidor.Iniciar();
             // The meter must open only as administrator. Without it, it must refuse and set Erro
