@@ -35,8 +35,8 @@ namespace CydaZo {
     // opcional, pra teste de máquina de verdade: MAGO_ATUALIZACAO_URL manda consultar outro
     // aviso que não é o do site. Tirando isso, é sempre o de cima.
     public static string Url() {
-      string so = Environment.GetEnvironmentVariable("MAGO_ATUALIZACAO_URL");
-      return string.IsNullOrEmpty(so) ? UrlPadrao : so;
+      string url = Environment.GetEnvironmentVariable("MAGO_ATUALIZACAO_URL");
+      return string.IsNullOrEmpty(url) ? UrlPadrao : url;
     }
 
     static readonly object trava = new object();
@@ -161,13 +161,13 @@ namespace CydaZo {
             // missing (-1), the loop's byte count does the check.
             if (resp.ContentLength > 0 && resp.ContentLength != n.Tamanho)
               throw new InvalidDataException("o site mandou um arquivo de tamanho diferente do publicado");
-            byte[] b = new byte[65536]; int n2;
+            byte[] b = new byte[65536]; int lidos;
             int ultimo = -1;
-            while ((n2 = s.Read(b, 0, b.Length)) > 0) {
-              baixados += n2;
+            while ((lidos = s.Read(b, 0, b.Length)) > 0) {
+              baixados += lidos;
               if (baixados > n.Tamanho) throw new InvalidDataException("o arquivo passou do tamanho publicado");
-              sha.TransformBlock(b, 0, n2, null, 0);
-              f.Write(b, 0, n2);
+              sha.TransformBlock(b, 0, lidos, null, 0);
+              f.Write(b, 0, lidos);
               // This cannot divide by zero because Interpretar rejects a size of 0 or less. For
               // example, 31457280 of 62914560 bytes gives 50.
               int pct = (int)(baixados * 100 / n.Tamanho);

@@ -448,7 +448,7 @@ namespace CydaZo
                     sb.AppendLine("--- LEVE: 3 avisos empilhados");
                     // The foreground window before the notices, compared later to show that none
                     // took focus.
-                    IntPtr geraLeve = GetForegroundWindow();
+                    IntPtr janelaDaFrente = GetForegroundWindow();
                     for (int i = 0; i < MaximoNaTela; i++)
                         Mostrar(Exemplos[i][0], Exemplos[i][1], Exemplos[i][2], null);
                     await esperar(150);
@@ -462,7 +462,7 @@ namespace CydaZo
                     ok(pilha.All(a => a.Janela.Left + Largura <= area.Right
                        && a.Janela.Top + Altura <= area.Bottom && a.Janela.Topmost),
                        "canto de baixo, à direita, por cima de tudo, sem passar da barra de tarefas");
-                    ok(GetForegroundWindow() == geraLeve, "não rouba o foco de quem está usando o PC");
+                    ok(GetForegroundWindow() == janelaDaFrente, "não rouba o foco de quem está usando o PC");
 
                     sb.AppendLine("--- MEDIO: o de baixo sai com fade, os de cima escorregam");
                     var fundo = pilha[0];
@@ -557,20 +557,20 @@ namespace CydaZo
                     VigiaJogoMs = 150;
                     EsconderAgora = () => jogandoAgora;
                     // Calls MostrarJa directly, skipping the three-slot limit.
-                    var ajuda = MostrarJa("Fixo de jogo", "teste", "Atualizar", null, true);
+                    var fixoDeJogo = MostrarJa("Fixo de jogo", "teste", "Atualizar", null, true);
                     var limiteEsconde = DateTime.UtcNow.AddSeconds(3);
-                    while (ajuda.Janela.IsVisible && DateTime.UtcNow < limiteEsconde) await esperar(30);
-                    ok(!ajuda.Janela.IsVisible && !ajuda.saindo, "jogo aberto: o fixo se esconde, sem fechar");
-                    ok(GetForegroundWindow() != new WindowInteropHelper(ajuda.Janela).Handle, "esconder não traz o aviso para a frente");
+                    while (fixoDeJogo.Janela.IsVisible && DateTime.UtcNow < limiteEsconde) await esperar(30);
+                    ok(!fixoDeJogo.Janela.IsVisible && !fixoDeJogo.saindo, "jogo aberto: o fixo se esconde, sem fechar");
+                    ok(GetForegroundWindow() != new WindowInteropHelper(fixoDeJogo.Janela).Handle, "esconder não traz o aviso para a frente");
                     jogandoAgora = false;
                     var limiteVolta = DateTime.UtcNow.AddSeconds(3);
-                    while (!ajuda.Janela.IsVisible && DateTime.UtcNow < limiteVolta) await esperar(30);
+                    while (!fixoDeJogo.Janela.IsVisible && DateTime.UtcNow < limiteVolta) await esperar(30);
                     await esperar(SaidaMs);
-                    ok(ajuda.Janela.IsVisible && ajuda.Janela.Opacity > 0.99, "jogo fechou: o fixo volta (visível " + ajuda.Janela.IsVisible + ", opacidade " + ajuda.Janela.Opacity.ToString("0.00") + ")");
-                    ok(GetForegroundWindow() != new WindowInteropHelper(ajuda.Janela).Handle, "voltar não rouba o foco");
-                    ajuda.xFechar.RaiseEvent(clique(ajuda));
+                    ok(fixoDeJogo.Janela.IsVisible && fixoDeJogo.Janela.Opacity > 0.99, "jogo fechou: o fixo volta (visível " + fixoDeJogo.Janela.IsVisible + ", opacidade " + fixoDeJogo.Janela.Opacity.ToString("0.00") + ")");
+                    ok(GetForegroundWindow() != new WindowInteropHelper(fixoDeJogo.Janela).Handle, "voltar não rouba o foco");
+                    fixoDeJogo.xFechar.RaiseEvent(clique(fixoDeJogo));
                     await esperar(650);
-                    ok(ajuda.Fechou && !ajuda.Clicou, "o X fecha o fixo");
+                    ok(fixoDeJogo.Fechou && !fixoDeJogo.Clicou, "o X fecha o fixo");
 
                     // tira o primeiro fixo; o botão principal também fecha o fixo, e some a marca
                     bool atualizou = false;

@@ -212,8 +212,8 @@ namespace CydaZo
             if (novidade != null && novidade.Versao > AutoAtualizacao.VersaoAtual && !jaHoje("atualizacao"))
                 r.Add(new Aviso { Tipo = "atualizacao", Pedido = "atualizar", Botao = "Atualizar", Fixo = true,
                     Titulo = "Nova versão do Mago Booster: v" + novidade.Nome, Texto = PrimeiraLinha(novidade.Notas) });
-            Aviso comCalor = AvisoDeSaude(saude, anotado, agora);
-            if (comCalor != null) r.Add(comCalor);
+            Aviso daSaude = AvisoDeSaude(saude, anotado, agora);
+            if (daSaude != null) r.Add(daSaude);
             return r;
         }
 

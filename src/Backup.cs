@@ -24,7 +24,7 @@ namespace CydaZo
         private static string Pasta { get { return Path.Combine(Sistema.PastaDados, "backup"); } }
 
         // O arquivo da anotação de uma chave (o nome sai do hash: chaves têm \ e |).
-        public static string ArqFile(string chave)
+        public static string ArquivoDaChave(string chave)
         {
             using (SHA1 sha = SHA1.Create())
                 return Path.Combine(Pasta, string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(chave)).Select(b => b.ToString("x2"))) + ".txt");
@@ -95,7 +95,7 @@ namespace CydaZo
             {
                 Carregar();
                 Directory.CreateDirectory(Pasta);
-                string arq = ArqFile(chave);
+                string arq = ArquivoDaChave(chave);
                 // grava ao lado e troca: a anotação nunca fica pela metade
                 string tmp = arq + ".tmp";
                 File.WriteAllText(tmp, chave + "\n" + foto, new UTF8Encoding(false));
@@ -111,7 +111,7 @@ namespace CydaZo
             lock (trava)
             {
                 Carregar();
-                File.Delete(ArqFile(chave));
+                File.Delete(ArquivoDaChave(chave));
                 fotos.Remove(chave);
                 ordem.Remove(chave);
             }

@@ -102,11 +102,11 @@ namespace CydaZo
         {
             // "--esperar PID" lets a replacement process wait up to 8 seconds for the old one to
             // exit before competing for the mutex; a bad or missing PID is ignored.
-            int esperado = Array.IndexOf(args, "--esperar");
-            if (esperado >= 0 && esperado + 1 < args.Length)
+            int posEsperar = Array.IndexOf(args, "--esperar");
+            if (posEsperar >= 0 && posEsperar + 1 < args.Length)
             {
                 int pid;
-                if (int.TryParse(args[esperado + 1], out pid))
+                if (int.TryParse(args[posEsperar + 1], out pid))
                 {
                     try { Process.GetProcessById(pid).WaitForExit(8000); } catch { }
                 }
@@ -146,7 +146,7 @@ namespace CydaZo
             // When started with --esperar, retries the single-instance mutex for up to 10 seconds
             // so the replacement tray can wait for the previous one to release it; without the
             // flag the deadline is already past and a second copy exits after one try.
-            DateTime limite = DateTime.UtcNow.AddSeconds(esperado >= 0 ? 10 : 0);
+            DateTime limite = DateTime.UtcNow.AddSeconds(posEsperar >= 0 ? 10 : 0);
             while (true)
             {
                 try
@@ -857,11 +857,11 @@ namespace CydaZo
                 AjustarPonte();
                 RecursosPagos.Aplicar(novo, ventoinha, VentoinhaConfig.ArquivoPadrao, null, null);
                 RecursosPagos.Aplicar(novo, ventoinhaCpu, VentoinhaConfig.ArquivoCpu, null, null);
-                bool ls = false;
+                bool seguroLuzes = false;
                 // The lights are applied under travaLuzes, inside travaChave, so they don't clash
                 // with the guard or a rescan.
-                try { Monitor.Enter(travaLuzes, ref ls); RecursosPagos.Aplicar(novo, null, null, luzes, LuzesConfig.ArquivoPadrao); }
-                finally { if (ls) Monitor.Exit(travaLuzes); }
+                try { Monitor.Enter(travaLuzes, ref seguroLuzes); RecursosPagos.Aplicar(novo, null, null, luzes, LuzesConfig.ArquivoPadrao); }
+                finally { if (seguroLuzes) Monitor.Exit(travaLuzes); }
                 Sistema.Historico("Bandeja: chave " + (novo ? "ativa, ventoinha e luzes liberadas" : "inativa, ventoinha no automatico e luzes como vieram"));
                 try
                 {

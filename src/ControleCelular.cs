@@ -119,11 +119,11 @@ namespace CydaZo
                     return RespostaPonte.Erro("O controle pelo celular faz parte da versão paga. Ative a chave no Mago Booster.");
             }
             bool tratou;
-            RespostaPonte r = ExecutarEtapa1(cmd, a, quem, out tratou);
+            RespostaPonte r = ExecutarOtimizacao(cmd, a, quem, out tratou);
             if (tratou) return r;
-            r = ExecutarEtapa2(cmd, a, quem, out tratou);
+            r = ExecutarFerramentas(cmd, a, quem, out tratou);
             if (tratou) return r;
-            r = ExecutarEtapa3(cmd, a, quem, out tratou);
+            r = ExecutarPecasEProgramas(cmd, a, quem, out tratou);
             if (tratou) return r;
             r = ExecutarSom(cmd, a, out tratou);
             if (tratou) return r;
@@ -641,7 +641,7 @@ namespace CydaZo
             return DateTime.UtcNow - ultimoMonitor < TimeSpan.FromSeconds(10);
         }
 
-        RespostaPonte ExecutarEtapa3(string cmd, Dictionary<string, object> a, string quem, out bool tratou)
+        RespostaPonte ExecutarPecasEProgramas(string cmd, Dictionary<string, object> a, string quem, out bool tratou)
         {
             tratou = true;
             switch (cmd)
@@ -1198,7 +1198,7 @@ namespace CydaZo
             return RespostaPonte.Feito(r.Mensagem);
         }
 
-        RespostaPonte ExecutarEtapa2(string cmd, Dictionary<string, object> a, string quem, out bool tratou)
+        RespostaPonte ExecutarFerramentas(string cmd, Dictionary<string, object> a, string quem, out bool tratou)
         {
             tratou = true;
             switch (cmd)
@@ -1837,7 +1837,7 @@ namespace CydaZo
             return RespostaPonte.Feito("Pronto: o monitor agora está a " + achado.Tela.HzMax + " Hz.");
         }
 
-        RespostaPonte ExecutarEtapa1(string cmd, Dictionary<string, object> a, string quem, out bool tratou)
+        RespostaPonte ExecutarOtimizacao(string cmd, Dictionary<string, object> a, string quem, out bool tratou)
         {
             tratou = true;
             switch (cmd)

@@ -184,35 +184,35 @@ namespace CydaZo {
         public bool Ler(int pid, out double fps, out double quadroMs, out double low1)
         {
             fps = quadroMs = low1 = 0;
-            long[] fim;
+            long[] carimbos;
             long freq, c;
             lock (trava)
             {
                 List<long> l;
                 if (!presents.TryGetValue(pid, out l) || l.Count < 3 || !chegada.TryGetValue(pid, out c)) return false;
-                fim = l.ToArray();
+                carimbos = l.ToArray();
                 freq = freqEvento;
             }
             // This returns false when the process has shown no frame for over 3s, or when the unit
             // is still unknown.
             if (Agora() - c > 3 * freqRelogio || freq <= 0) return false;
-            long ultimo = fim[fim.Length - 1];
+            long ultimo = carimbos[carimbos.Length - 1];
             // Janela de 1s contada a partir do último quadro.
             long inicio = ultimo - freq;
             int n = 0;
             long primeiro = ultimo;
             // This counts stamps strictly newer than one second before the last one.
-            for (int i = fim.Length - 1; i >= 0 && fim[i] > inicio; i--) { n++; primeiro = fim[i]; }
+            for (int i = carimbos.Length - 1; i >= 0 && carimbos[i] > inicio; i--) { n++; primeiro = carimbos[i]; }
             if (n < 2 || ultimo == primeiro) return false;
             // The rate comes from n stamps spanning n-1 intervals. For example, 61 frames over
             // exactly 1s gives 60 fps.
             fps = (n - 1) * (double)freq / (ultimo - primeiro);
             quadroMs = 1000.0 / fps;
             // Low1%: pior 1% dos intervalos na janela de 5s.
-            long inicio2 = ultimo - 5 * freq;
-            var deltas = new List<double>(fim.Length);
-            for (int i = 1; i < fim.Length; i++)
-                if (fim[i - 1] >= inicio2) deltas.Add((fim[i] - fim[i - 1]) * 1000.0 / freq);
+            long inicioCincoSegundos = ultimo - 5 * freq;
+            var deltas = new List<double>(carimbos.Length);
+            for (int i = 1; i < carimbos.Length; i++)
+                if (carimbos[i - 1] >= inicioCincoSegundos) deltas.Add((carimbos[i] - carimbos[i - 1]) * 1000.0 / freq);
             if (deltas.Count == 0) { low1 = fps; return true; }
             deltas.Sort();
             // This picks the 99th-percentile interval. With 500 intervals, idx is 495.

@@ -248,23 +248,23 @@ namespace CydaZo
         {
             var lista = new List<KeyValuePair<string, double>>();
             if (contador == IntPtr.Zero) return lista;
-            uint tam = 0; uint x;
+            uint tam = 0; uint quantos;
             // The first call passes no buffer only to learn the size; anything other than
             // PDH_MORE_DATA, or a size of zero, means there is nothing to read.
-            if (PdhGetFormattedCounterArray(contador, FmtDouble | FmtSemLimite, ref tam, out x, IntPtr.Zero) != PdhMaisDados || tam == 0) return lista;
+            if (PdhGetFormattedCounterArray(contador, FmtDouble | FmtSemLimite, ref tam, out quantos, IntPtr.Zero) != PdhMaisDados || tam == 0) return lista;
             IntPtr buf = Marshal.AllocHGlobal((int)tam);
             try
             {
                 // The names pointed to by each item live inside this same buffer, so every string
                 // must be read before the buffer is freed below.
-                if (PdhGetFormattedCounterArray(contador, FmtDouble | FmtSemLimite, ref tam, out x, buf) != 0) return lista;
+                if (PdhGetFormattedCounterArray(contador, FmtDouble | FmtSemLimite, ref tam, out quantos, buf) != 0) return lista;
                 // PDH_FMT_COUNTERVALUE_ITEM_W is a name pointer, then a status, then the double
                 // value aligned to 8 bytes. On 64-bit: pointer 8, status at 8, value at 16, item
                 // 24 bytes. On 32-bit: pointer 4, padding to 8, status at 8, value at 16, item
                 // 24 bytes as well.
                 int passo = 24;
                 int deslocValor = 16;
-                for (int i = 0; i < x; i++)
+                for (int i = 0; i < quantos; i++)
                 {
                     IntPtr item = new IntPtr(buf.ToInt64() + i * passo);
                     string nome = Marshal.PtrToStringUni(Marshal.ReadIntPtr(item)) ?? "";

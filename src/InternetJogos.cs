@@ -246,9 +246,9 @@ namespace CydaZo {
                     o.Tempos.Add(t);
                 }
             }
-            var soForm = o.Tempos.OrderBy(x => x).ToList();
+            var ordenados = o.Tempos.OrderBy(x => x).ToList();
             // This is the upper median. With 4 times, for example 3, 5, 8 and 9, it picks 8.
-            o.Mediana = soForm.Count == 0 ? -1 : soForm[soForm.Count / 2];
+            o.Mediana = ordenados.Count == 0 ? -1 : ordenados[ordenados.Count / 2];
         }
 
         // Entre os que não falharam nada, o de menor mediana; o de agora fica

@@ -52,14 +52,14 @@ namespace CydaZo
 
             var cab = new Grid(); cab.ColumnDefinitions.Add(new ColumnDefinition()); cab.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             cab.Children.Add(new TextBlock { Text = "RENOVAR PELO PIX", FontSize = 19, FontWeight = FontWeights.Bold });
-            var feto = Botao("✕", false); feto.Width = 36;
+            var fechar = Botao("✕", false); fechar.Width = 36;
             // Marked handled so the click on the close button does not bubble up to the header and
             // start a window drag.
-            feto.MouseLeftButtonDown += (s, e) => { e.Handled = true; Fechar(); };
-            feto.ToolTip = "Fechar (Esc)";
-            System.Windows.Automation.AutomationProperties.SetName(feto, "Fechar");
-            BotaoFechar = feto;
-            Grid.SetColumn(feto, 1); cab.Children.Add(feto);
+            fechar.MouseLeftButtonDown += (s, e) => { e.Handled = true; Fechar(); };
+            fechar.ToolTip = "Fechar (Esc)";
+            System.Windows.Automation.AutomationProperties.SetName(fechar, "Fechar");
+            BotaoFechar = fechar;
+            Grid.SetColumn(fechar, 1); cab.Children.Add(fechar);
             // DragMove throws if the left button is no longer pressed when it runs; that case is
             // ignored.
             cab.MouseLeftButtonDown += (s, e) => { try { Janela.DragMove(); } catch { } };

@@ -78,13 +78,13 @@ public static partial class LimpezaRapida {
             string sEdge = cria(Path.Combine(pasta, "Microsoft\\Edge\\User Data\\ShaderCache"), "f_000001");
             // Only msedge is reported as open. Chrome in the same test root must still be cleaned.
             Ferramentas.NavegadorAberto = proc => proc == "msedge";
-            var msgm = new List<string>();
-            Ferramentas.LimparCacheNavegadores(pasta, new Contexto { SemHistorico = true, Saida = msgm.Add });
+            var logEdge = new List<string>();
+            Ferramentas.LimparCacheNavegadores(pasta, new Contexto { SemHistorico = true, Saida = logEdge.Add });
             ok(!File.Exists(gChrome), "Chrome fechado: o cache saiu");
             ok(File.Exists(gEdge) && File.Exists(sEdge), "Edge aberto: nada dele foi apagado");
             // The log must mention that Edge is open and must never list a path under
             // Microsoft\Edge. That proves its folders were not even visited.
-            ok(msgm.Any(l => l.Contains("Edge está aberto")) && !msgm.Any(l => l.Contains("Microsoft\\Edge")), "o terminal avisa que o Edge ficou de fora e não passa nas pastas dele");
+            ok(logEdge.Any(l => l.Contains("Edge está aberto")) && !logEdge.Any(l => l.Contains("Microsoft\\Edge")), "o terminal avisa que o Edge ficou de fora e não passa nas pastas dele");
             Ferramentas.NavegadorAberto = emUsoOriginal;
             // 3) pesado: Brave com 20 perfis e um arquivo preso pelo navegador aberto
             sb.AppendLine("--- PESADO: 20 perfis e um arquivo preso pelo navegador aberto");

@@ -68,13 +68,13 @@ namespace CydaZo
                 foreach (var a in luzes.Avisos) sb.AppendLine("       aviso: " + a);
                 // Devices that only accept a chip mode are left out of the frame-by-frame split
                 // and get their mode written once instead.
-                var va   = luzes.Aparelhos.Where(a => !a.SoModoDoChip).ToList();
+                var quadroAQuadro   = luzes.Aparelhos.Where(a => !a.SoModoDoChip).ToList();
                 var soChip = luzes.Aparelhos.Where(a => a.SoModoDoChip).ToList();
                 foreach (var a in soChip) sb.AppendLine("       " + a.Nome + ": grava uma vez o modo \"" + EfeitosProprios.ModoDoChipPara(efeito) + "\" do proprio chip (nao entra no quadro a quadro)");
-                var segs = EfeitosProprios.Dividir(va, 12);
+                var segs = EfeitosProprios.Dividir(quadroAQuadro, 12);
                 // An empty split only counts as a failure when at least one device does take
                 // frame-by-frame painting.
-                ok(va.Count == 0 || segs.Count > 0, segs.Count + " pedaco(s) no quadro a quadro: " + string.Join(", ", segs.Select(s => s.Aparelho.Id + "[" + s.Primeiro + "+" + s.Quantos + "]").ToArray()));
+                ok(quadroAQuadro.Count == 0 || segs.Count > 0, segs.Count + " pedaco(s) no quadro a quadro: " + string.Join(", ", segs.Select(s => s.Aparelho.Id + "[" + s.Primeiro + "+" + s.Quantos + "]").ToArray()));
                 sb.AppendLine("       efeito: " + EfeitosProprios.Titulo(efeito));
                 sb.AppendLine("       velocidade " + velocidade + " = uma volta a cada " + MotorAnimacao.SegundosDaVolta(velocidade).ToString("0.00") + " s");
                 sb.AppendLine("       >>> OLHE O GABINETE (" + segundos + " s) <<<");
@@ -92,10 +92,10 @@ namespace CydaZo
                 // The wait is clamped to 3..120 seconds, so 0 still waits 3 s and 600 waits 120 s.
                 Thread.Sleep(Math.Max(3, Math.Min(120, segundos)) * 1000);
 
-                double allMotor = luzes.QuadrosPorSegundo;
+                double quadrosPorSegundo = luzes.QuadrosPorSegundo;
                 // Any nonzero frame rate means something is still painting frame by frame instead
                 // of the chip holding the effect.
-                ok(allMotor == 0, "ninguem desenhando quadro a quadro: a escolha esta gravada no chip (" + allMotor.ToString("0.0") + " quadros/s)");
+                ok(quadrosPorSegundo == 0, "ninguem desenhando quadro a quadro: a escolha esta gravada no chip (" + quadrosPorSegundo.ToString("0.0") + " quadros/s)");
                 var rep = new List<int>();
                 for (int i = 0; i < 4; i++)
                 {

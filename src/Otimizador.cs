@@ -10,7 +10,7 @@ namespace CydaZo
     /// <summary>Muda a economia de energia das PLACAS DE REDE ou das PORTAS USB.</summary>
     public class RedeEnergiaPasso : IPasso
     {
-        const string Classe = @"Get-CimInstance -Namespace root\wmi -ClassName MSPower_DeviceEnable -ErrorAction Stop";
+        const string ComandoEnergiaWmi = @"Get-CimInstance -Namespace root\wmi -ClassName MSPower_DeviceEnable -ErrorAction Stop";
         const string ClasseRede = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}";
         const int SemEconomia = 24;
 
@@ -116,7 +116,7 @@ namespace CydaZo
             // string.
             string lista = string.Join(",", ids.Select(i => "'" + i.Replace("'", "''") + "'").ToArray());
             int codigo;
-            Sistema.PowerShell("$alvo = @(" + lista + "); " + Classe
+            Sistema.PowerShell("$alvo = @(" + lista + "); " + ComandoEnergiaWmi
                 + " | Where-Object { $alvo -contains $_.InstanceName } | ForEach-Object { Set-CimInstance -InputObject $_ -Property @{Enable=$"
                 + (marcar ? "true" : "false") + "} -ErrorAction Continue }", out codigo);
         }
@@ -233,9 +233,9 @@ namespace CydaZo
                 if (foto.StartsWith("cim:")) Marcar(d, true);
                 else foreach (string linha in d)
                 {
-                    int barra = linha.IndexOf('=');
-                    if (barra > 0 && !GravarPnp(linha.Substring(0, barra), linha.Substring(barra + 1)))
-                        c.Log("  aviso: não deu para voltar a placa " + linha.Substring(0, barra));
+                    int igual = linha.IndexOf('=');
+                    if (igual > 0 && !GravarPnp(linha.Substring(0, igual), linha.Substring(igual + 1)))
+                        c.Log("  aviso: não deu para voltar a placa " + linha.Substring(0, igual));
                 }
                 return;
             }

@@ -83,15 +83,15 @@ namespace CydaZo
                 DateTime dt;
                 if (!DateTime.TryParseExact(data, "yyyy-MM-ddTHH:mm:ss",
                         CultureInfo.InvariantCulture, DateTimeStyles.None, out dt)) return null;
-                var i2 = new ItemQuarentena { Id = id, Tipo = tipo, Origem = origem, Data = dt,
+                var item = new ItemQuarentena { Id = id, Tipo = tipo, Origem = origem, Data = dt,
                     Pasta = pastaItem };
                 string v;
-                i2.Nome = d.TryGetValue("nome", out v) ? v : "";
-                i2.Confianca = d.TryGetValue("confianca", out v) ? v : "";
-                i2.Motivo = d.TryGetValue("motivo", out v) ? v : "";
+                item.Nome = d.TryGetValue("nome", out v) ? v : "";
+                item.Confianca = d.TryGetValue("confianca", out v) ? v : "";
+                item.Motivo = d.TryGetValue("motivo", out v) ? v : "";
                 long bytes;
-                i2.Bytes = d.TryGetValue("bytes", out v) && long.TryParse(v, out bytes) ? bytes : 0L;
-                return i2;
+                item.Bytes = d.TryGetValue("bytes", out v) && long.TryParse(v, out bytes) ? bytes : 0L;
+                return item;
             }
             catch { return null; }
         }
@@ -463,7 +463,7 @@ namespace CydaZo
         {
             var sb = new StringBuilder();
             int falhas = 0;
-            Action<bool, string> A = delegate(bool passou, string t)
+            Action<bool, string> ok = delegate(bool passou, string t)
             {
                 sb.AppendLine((passou ? "ok     " : "FALHA  ") + t);
                 if (!passou) falhas++;
@@ -471,7 +471,7 @@ namespace CydaZo
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string suf = DateTime.Now.ToString("HHmmss");
             string base_ = Path.Combine(Path.GetTempPath(), "MagoQuarentenaTeste" + suf);
-            const string pasta = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\";
+            const string chaveUninstall = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\";
             var pastasDoTeste = new List<string>();
             var chavesDoTeste = new List<string>();
 
@@ -516,26 +516,26 @@ namespace CydaZo
                 string hashExe = Hash(Path.Combine(origem, "app.exe"));
                 string hashDado = Hash(Path.Combine(origem, "sub", "dados.txt"));
                 var s = achar("ZzTesteQuarA" + suf);
-                A(s != null, "pasta de teste aparece como sobra");
+                ok(s != null, "pasta de teste aparece como sobra");
                 var r = Mover(s, silencio);
-                A(r.Ok && !Directory.Exists(origem), "mover: a pasta saiu do lugar de origem");
+                ok(r.Ok && !Directory.Exists(origem), "mover: a pasta saiu do lugar de origem");
                 var itens = Itens();
-                A(itens.Count == 1 && itens[0].Tipo == "pasta" && itens[0].Origem == origem && itens[0].DiasRestantes == Dias,
+                ok(itens.Count == 1 && itens[0].Tipo == "pasta" && itens[0].Origem == origem && itens[0].DiasRestantes == Dias,
                     "mover: aparece na quarentena com " + Dias + " dias restantes");
-                A(Directory.Exists(Path.Combine(base_, r.Id, "conteudo"))
+                ok(Directory.Exists(Path.Combine(base_, r.Id, "conteudo"))
                     && Hash(Path.Combine(base_, r.Id, "conteudo", "app.exe")) == hashExe,
                     "mover: o conteúdo está inteiro na quarentena (hash igual)");
 
                 // 2) Restaurar: volta ao lugar, byte a byte.
                 var q = Restaurar(r.Id, silencio);
-                A(q.Ok && Directory.Exists(origem) && Hash(Path.Combine(origem, "app.exe")) == hashExe
+                ok(q.Ok && Directory.Exists(origem) && Hash(Path.Combine(origem, "app.exe")) == hashExe
                     && Hash(Path.Combine(origem, "sub", "dados.txt")) == hashDado,
                     "restaurar: voltou ao lugar, byte a byte (hash igual)");
-                A(Itens().Count == 0, "restaurar: saiu da quarentena");
+                ok(Itens().Count == 0, "restaurar: saiu da quarentena");
 
                 // 3) Entrada: fantasma de teste com UninstallString morto.
                 string nomeChave = "MagoTesteQuarFant" + suf;
-                string chave = pasta + nomeChave;
+                string chave = chaveUninstall + nomeChave;
                 using (RegistryKey rk = Reg.Abrir(chave, true, true))
                 {
                     rk.SetValue("DisplayName", "ZzTesteQuarFant" + suf);
@@ -544,13 +544,13 @@ namespace CydaZo
                 }
                 chavesDoTeste.Add(chave);
                 var se = achar(nomeChave);
-                A(se != null && se.Tipo == "entrada", "entrada fantasma de teste aparece");
+                ok(se != null && se.Tipo == "entrada", "entrada fantasma de teste aparece");
                 var re = Mover(se, silencio);
-                A(re.Ok && !Reg.ChaveExiste(chave), "registro: a chave saiu da lista do Windows");
-                A(File.Exists(Path.Combine(base_, re.Id ?? "x", "chave.reg")),
+                ok(re.Ok && !Reg.ChaveExiste(chave), "registro: a chave saiu da lista do Windows");
+                ok(File.Exists(Path.Combine(base_, re.Id ?? "x", "chave.reg")),
                     "registro: o .reg ficou guardado");
                 var qe = Restaurar(re.Id, silencio);
-                A(qe.Ok && Reg.ChaveExiste(chave)
+                ok(qe.Ok && Reg.ChaveExiste(chave)
                     && (Reg.Ler(chave, "DisplayName") as string) == "ZzTesteQuarFant" + suf,
                     "registro: restaurar trouxe a chave de volta com o mesmo DisplayName");
 
@@ -561,20 +561,20 @@ namespace CydaZo
                 File.WriteAllBytes(Path.Combine(prot, "velho.exe"), new byte[102400]);
                 File.SetLastWriteTime(Path.Combine(prot, "velho.exe"), DateTime.Now.AddDays(-90));
                 var r1 = Mover(new Sobra { Tipo = "pasta", Caminho = prot, Nome = "protegida" }, silencio);
-                A(!r1.Ok && Directory.Exists(prot) && Sobras.EhExcluida(Path.GetFileName(prot)),
+                ok(!r1.Ok && Directory.Exists(prot) && Sobras.EhExcluida(Path.GetFileName(prot)),
                     "recusa: pasta de nome protegido (lista de nunca-mexer) não vai");
 
                 // 5) Mexida há 2 dias: não está na lista das sobras e não vai.
                 string rec = Pasta("ZzTesteQuarRecente", 2);
                 var r2 = Mover(new Sobra { Tipo = "pasta", Caminho = rec, Nome = "recente" }, silencio);
-                A(!r2.Ok && Directory.Exists(rec),
+                ok(!r2.Ok && Directory.Exists(rec),
                     "recusa: pasta que não está na lista (mexida há 2 dias) não vai, mesmo que alguém peça");
 
                 // 6) Caminho com "..": não bate com a lista e não vai.
                 string capado = Path.Combine(rec, "..", Path.GetFileName(rec));
                 var rx = Mover(new Sobra { Tipo = "pasta", Caminho = capado, Nome = "com pontos" }, silencio);
-                A(!rx.Ok && Directory.Exists(rec), "recusa: caminho escrito com '..' não vai");
-                A(!Restaurar("..\\..\\Windows", silencio).Ok && !Restaurar("", silencio).Ok
+                ok(!rx.Ok && Directory.Exists(rec), "recusa: caminho escrito com '..' não vai");
+                ok(!Restaurar("..\\..\\Windows", silencio).Ok && !Restaurar("", silencio).Ok
                     && !Restaurar("20260101-000000-00", silencio).Ok,
                     "recusa: código de quarentena inválido ou inexistente");
 
@@ -589,23 +589,23 @@ namespace CydaZo
                 // This gives the process time to start and lock its file before the move.
                 System.Threading.Thread.Sleep(800);
                 var r3 = Mover(new Sobra { Tipo = "pasta", Caminho = emUso, Nome = "em uso" }, silencio);
-                A(!r3.Ok && Directory.Exists(emUso), "recusa: pasta com programa rodando dentro NUNCA vai");
+                ok(!r3.Ok && Directory.Exists(emUso), "recusa: pasta com programa rodando dentro NUNCA vai");
                 try { simProc.Kill(); simProc.WaitForExit(3000); } catch { }
 
                 // 8) Simulação: não mexe em nada e não cria quarentena.
                 string sim = Pasta("ZzTesteQuarSim", 90);
                 var r4 = Mover(achar("ZzTesteQuarSim" + suf), new Contexto { Simulacao = true, SemHistorico = true, Saida = l => { } });
-                A(r4.Ok && Directory.Exists(sim) && Itens().Count == 0, "simulação: não mexe em nada e não cria quarentena");
+                ok(r4.Ok && Directory.Exists(sim) && Itens().Count == 0, "simulação: não mexe em nada e não cria quarentena");
 
                 // 9) Restaurar recusa sobrescrever: a origem foi recriada.
                 string dest = Pasta("ZzTesteQuarB", 90);
                 var rb = Mover(achar("ZzTesteQuarB" + suf), silencio);
                 Directory.CreateDirectory(dest);
-                A(rb.Ok && !Restaurar(rb.Id, silencio).Ok
+                ok(rb.Ok && !Restaurar(rb.Id, silencio).Ok
                     && Directory.Exists(Path.Combine(base_, rb.Id, "conteudo")),
                     "restaurar: se a origem já existe, recusa e a quarentena continua intacta");
                 Directory.Delete(dest, true);
-                A(Restaurar(rb.Id, silencio).Ok && File.Exists(Path.Combine(dest, "app.exe")),
+                ok(Restaurar(rb.Id, silencio).Ok && File.Exists(Path.Combine(dest, "app.exe")),
                     "restaurar: com a origem livre, volta");
 
                 // 10) Disco diferente: o caminho da viagem por Mover não cabe;
@@ -614,10 +614,10 @@ namespace CydaZo
                 string copia = Pasta("ZzTesteQuarCopia", 90);
                 string hashCopia = Hash(Path.Combine(copia, "app.exe"));
                 var rcop = Mover(achar("ZzTesteQuarCopia" + suf), silencio);
-                A(rcop.Ok && !Directory.Exists(copia)
+                ok(rcop.Ok && !Directory.Exists(copia)
                     && Hash(Path.Combine(base_, rcop.Id, "conteudo", "app.exe")) == hashCopia,
                     "disco diferente: copiou, conferiu e só então apagou a origem (hash igual)");
-                A(Restaurar(rcop.Id, silencio).Ok && Hash(Path.Combine(copia, "app.exe")) == hashCopia,
+                ok(Restaurar(rcop.Id, silencio).Ok && Hash(Path.Combine(copia, "app.exe")) == hashCopia,
                     "disco diferente: restaurar também confere (hash igual)");
 
                 // Atalho de pasta dentro da pasta-alvo na viagem por cópia:
@@ -630,7 +630,7 @@ namespace CydaZo
                 string saidaJun;
                 Sistema.Rodar("cmd.exe", "/c mklink /J \"" + Path.Combine(viaJun, "atalho") + "\" \"" + alvoJun + "\"", out saidaJun);
                 var rJun = Mover(achar("ZzTesteQuarJuncao" + suf), silencio);
-                A(!rJun.Ok && Directory.Exists(viaJun) && Directory.Exists(alvoJun),
+                ok(!rJun.Ok && Directory.Exists(viaJun) && Directory.Exists(alvoJun),
                     "disco diferente + junção dentro: recusa e não mexe em nada");
                 ForcarCopia = false;
 
@@ -656,12 +656,12 @@ namespace CydaZo
                     "data=" + DateTime.Now.AddDays(-(Dias + 1)).ToString("yyyy-MM-dd")),
                     new UTF8Encoding(true));
                 int apagadas = LimparVencidas(silencio);
-                A(apagadas == 1 && !Directory.Exists(Path.Combine(base_, v1.Id)),
+                ok(apagadas == 1 && !Directory.Exists(Path.Combine(base_, v1.Id)),
                     "vencidos: só o de " + (Dias + 1) + " dias foi apagado");
-                A(Directory.Exists(Path.Combine(base_, v2.Id)), "vencidos: o novo continua na quarentena");
-                A(Directory.Exists(estranha) && Directory.Exists(semMan),
+                ok(Directory.Exists(Path.Combine(base_, v2.Id)), "vencidos: o novo continua na quarentena");
+                ok(Directory.Exists(estranha) && Directory.Exists(semMan),
                     "vencidos: pasta estranha e pasta sem manifesto NUNCA são apagadas");
-                A(!Restaurar(v1.Id, silencio).Ok, "vencidos: o apagado não restaura (e avisa)");
+                ok(!Restaurar(v1.Id, silencio).Ok, "vencidos: o apagado não restaura (e avisa)");
                 Restaurar(v2.Id, silencio);
 
                 // 12) HKLM sem administrador: recusa e não mexe na chave.
@@ -672,7 +672,7 @@ namespace CydaZo
                     if (hk != null)
                     {
                         var rku = Mover(hk, silencio);
-                        A(!rku.Ok && Reg.ChaveExiste(hk.Caminho),
+                        ok(!rku.Ok && Reg.ChaveExiste(hk.Caminho),
                             "HKLM sem administrador: recusa e a chave real continua intacta (" + hk.Nome + ")");
                     }
                     else sb.AppendLine("pulado  não há entrada fantasma em HKLM neste PC");
@@ -681,7 +681,7 @@ namespace CydaZo
             }
             catch (Exception ex)
             {
-                A(false, "exceção no teste: " + ex);
+                ok(false, "exceção no teste: " + ex);
             }
             finally
             {
@@ -699,9 +699,9 @@ namespace CydaZo
                         using (RegistryKey rk2 = Reg.Raiz(ch, out var s2)) rk2.DeleteSubKeyTree(s2, false); } catch { }
                 try { if (base_.IndexOf("MagoQuarentenaTeste", StringComparison.OrdinalIgnoreCase) >= 0 && Directory.Exists(base_)) Directory.Delete(base_, true); } catch { }
                 PastaDeTeste = null;
-                A(pastasDoTeste.All(d => !Directory.Exists(d)) && chavesDoTeste.All(ch => !Reg.ChaveExiste(ch)) && !Directory.Exists(base_),
+                ok(pastasDoTeste.All(d => !Directory.Exists(d)) && chavesDoTeste.All(ch => !Reg.ChaveExiste(ch)) && !Directory.Exists(base_),
                     "limpeza: o teste não deixou nada para trás");
-                A(estadoReal() == realAntes, "a quarentena REAL do senhor ficou idêntica antes e depois do teste");
+                ok(estadoReal() == realAntes, "a quarentena REAL do senhor ficou idêntica antes e depois do teste");
             }
 
             sb.AppendLine();
@@ -719,7 +719,7 @@ namespace CydaZo
         {
             var sb = new StringBuilder();
             int falhas = 0;
-            Action<bool, string> A = delegate(bool passou, string t)
+            Action<bool, string> ok = delegate(bool passou, string t)
             {
                 sb.AppendLine((passou ? "ok     " : "FALHA  ") + t);
                 if (!passou) falhas++;
@@ -742,14 +742,14 @@ namespace CydaZo
             // Mexe na pasta de dados: exige ela redirecionada (tem que ser
             // MAGO_PASTA_DADOS real, não subpasta de %LOCALAPPDATA%\CydaZo
             // — senão o teste também roda em cima do histórico de verdade).
-            string envBackup = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
+            string pastaDados = Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
             // The data folder must come from MAGO_PASTA_DADOS, must be the folder
             // Sistema.PastaDados actually resolves to, and must not be %LOCALAPPDATA%\CydaZo or
             // any folder inside it. Otherwise the test returns 2 without touching anything.
-            if (string.IsNullOrEmpty(envBackup)
-                || !Path.GetFullPath(Sistema.PastaDados).Equals(Path.GetFullPath(envBackup), StringComparison.OrdinalIgnoreCase)
-                || Path.GetFullPath(envBackup).StartsWith(Path.Combine(local, "CydaZo") + "\\", StringComparison.OrdinalIgnoreCase)
-                || Path.GetFullPath(envBackup).TrimEnd('\\').Equals(Path.Combine(local, "CydaZo"), StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(pastaDados)
+                || !Path.GetFullPath(Sistema.PastaDados).Equals(Path.GetFullPath(pastaDados), StringComparison.OrdinalIgnoreCase)
+                || Path.GetFullPath(pastaDados).StartsWith(Path.Combine(local, "CydaZo") + "\\", StringComparison.OrdinalIgnoreCase)
+                || Path.GetFullPath(pastaDados).TrimEnd('\\').Equals(Path.Combine(local, "CydaZo"), StringComparison.OrdinalIgnoreCase))
             {
                 File.WriteAllText(relatorio,
                     "Recusado: rode com MAGO_PASTA_DADOS apontando para uma pasta de teste FORA de "
@@ -771,7 +771,7 @@ namespace CydaZo
                 var lista = ctrl.Executar("sobras", null, "teste");
                 object[] itens = lista.Dados != null && lista.Dados.ContainsKey("lista")
                     ? lista.Dados["lista"] as object[] : null;
-                A(lista.Ok && itens != null && lista.Dados.ContainsKey("quarentena")
+                ok(lista.Ok && itens != null && lista.Dados.ContainsKey("quarentena")
                     && (int)lista.Dados["dias"] == Dias,
                     "sobras: o PC devolve lista, quarentena e os dias (" + (itens == null ? 0 : itens.Length) + " rastros)");
                 Dictionary<string, object> isca = itens == null
@@ -779,65 +779,65 @@ namespace CydaZo
                     : itens.Cast<Dictionary<string, object>>().FirstOrDefault(x => ((string)x["caminho"]).EndsWith("ZzTesteCelA" + suf));
                 // A folder is never returned pre-marked, so the phone side must select it
                 // explicitly.
-                A(isca != null && (string)isca["tipo"] == "pasta" && !(bool)isca["marcada"],
+                ok(isca != null && (string)isca["tipo"] == "pasta" && !(bool)isca["marcada"],
                     "sobras: a isca aparece e pasta NUNCA vem marcada");
-                A(itens != null && itens.Cast<Dictionary<string, object>>().All(x => (string)x["tipo"] != "pasta" || !(bool)x["marcada"]),
+                ok(itens != null && itens.Cast<Dictionary<string, object>>().All(x => (string)x["tipo"] != "pasta" || !(bool)x["marcada"]),
                     "sobras: nenhuma pasta da lista real vem marcada");
-                A(itens != null && !itens.Cast<Dictionary<string, object>>().Any(x => ((string)x["caminho"]).EndsWith("ZzTesteCelRecente" + suf)),
+                ok(itens != null && !itens.Cast<Dictionary<string, object>>().Any(x => ((string)x["caminho"]).EndsWith("ZzTesteCelRecente" + suf)),
                     "sobras: pasta mexida há 2 dias não aparece");
 
                 // mover: validação, depois move de verdade, depois restaura.
                 var ruim = ctrl.Executar("quarentena-mover", new Dictionary<string, object>
                     { { "itens", new string[] { } } }, "teste");
-                A(!ruim.Ok, "mover: sem item marcado é recusado");
+                ok(!ruim.Ok, "mover: sem item marcado é recusado");
                 // One request mixes a malformed entry, an unknown type and a folder that is not on
                 // the list. The whole request must fail with nothing moved.
                 var tipoErrado = ctrl.Executar("quarentena-mover", new Dictionary<string, object>
                     { { "itens", new string[] { "lixo", "arquivo|" + pastaA, "pasta|" + recente } } }, "teste");
-                A(!tipoErrado.Ok && Directory.Exists(pastaA) && Directory.Exists(recente) && Itens().Count == 0,
+                ok(!tipoErrado.Ok && Directory.Exists(pastaA) && Directory.Exists(recente) && Itens().Count == 0,
                     "mover: item inválido, tipo desconhecido e pasta fora da lista são recusados sem mexer em nada");
                 var vaiTudo = ctrl.Executar("quarentena-mover", new Dictionary<string, object>
                     { { "itens", new string[] { "pasta|" + pastaA } } }, "teste");
-                A(vaiTudo.Ok && !Directory.Exists(pastaA) && Itens().Count == 1,
+                ok(vaiTudo.Ok && !Directory.Exists(pastaA) && Itens().Count == 1,
                     "mover: a isca foi para a quarentena (" + vaiTudo.Texto + ")");
                 var ql = ctrl.Executar("sobras", null, "teste");
                 var qItens = ql.Dados["quarentena"] as object[];
-                A(qItens != null && qItens.Length == 1 && (int)((Dictionary<string, object>)qItens[0])["restam"] == Dias,
+                ok(qItens != null && qItens.Length == 1 && (int)((Dictionary<string, object>)qItens[0])["restam"] == Dias,
                     "sobras: a quarentena mostra o item com " + Dias + " dias");
                 string idQ = qItens == null || qItens.Length == 0 ? "" : (string)((Dictionary<string, object>)qItens[0])["id"];
                 var ruimRestauro = ctrl.Executar("quarentena-restaurar", new Dictionary<string, object>
                     { { "id", "..\\..\\Windows" } }, "teste");
-                A(!ruimRestauro.Ok, "restaurar: código inválido é recusado");
+                ok(!ruimRestauro.Ok, "restaurar: código inválido é recusado");
                 var volta = ctrl.Executar("quarentena-restaurar", new Dictionary<string, object>
                     { { "id", idQ } }, "teste");
-                A(volta.Ok && Directory.Exists(pastaA) && File.Exists(Path.Combine(pastaA, "app.exe")) && Itens().Count == 0,
+                ok(volta.Ok && Directory.Exists(pastaA) && File.Exists(Path.Combine(pastaA, "app.exe")) && Itens().Count == 0,
                     "restaurar: voltou ao lugar e saiu da quarentena");
 
                 // avisar: liga, desliga e o estado volta certo nas duas saídas.
                 var est = ctrl.Executar("sobras", null, "teste");
-                A(est.Ok && (bool)est.Dados["avisar"], "aviso de desinstalação: vem ligado por padrão");
+                ok(est.Ok && (bool)est.Dados["avisar"], "aviso de desinstalação: vem ligado por padrão");
                 var agora = ctrl.Executar("sobras-avisar", new Dictionary<string, object>
                     { { "ligar", false } }, "teste");
                 var depois = ctrl.Executar("sobras", null, "teste");
-                A(agora.Ok && !(bool)depois.Dados["avisar"] && !VigiaDesinstalacao.Ligado(),
+                ok(agora.Ok && !(bool)depois.Dados["avisar"] && !VigiaDesinstalacao.Ligado(),
                     "aviso de desinstalação: desligar pelo celular vale na hora");
                 ControleCelular ctrlSimAviso = new ControleCelular { Pago = () => true, Simular = true, Admin = () => false };
                 var simLigar = ctrlSimAviso.Executar("sobras-avisar", new Dictionary<string, object>
                     { { "ligar", true } }, "teste");
-                A(simLigar.Ok && !VigiaDesinstalacao.Ligado()
+                ok(simLigar.Ok && !VigiaDesinstalacao.Ligado()
                     && ctrlSimAviso.Anotado.Any(x => x.StartsWith("sobras-avisar")),
                     "aviso de desinstalação: na simulação só anota, a chave real não muda");
                 try { ctrlSimAviso.Dispose(); } catch { }
                 var liga = ctrl.Executar("sobras-avisar", new Dictionary<string, object>
                     { { "ligar", true } }, "teste");
-                A(liga.Ok && VigiaDesinstalacao.Ligado(),
+                ok(liga.Ok && VigiaDesinstalacao.Ligado(),
                     "aviso de desinstalação: ligar de novo pelo celular");
 
                 // plano vencido: não vai para a quarentena, mas pode restaurar.
                 ctrlPlano = new ControleCelular { Pago = () => false, Simular = false, Admin = () => false };
                 var planoMover = ctrlPlano.Executar("quarentena-mover", new Dictionary<string, object>
                     { { "itens", new string[] { "pasta|" + pastaA } } }, "teste");
-                A(!planoMover.Ok && Directory.Exists(pastaA) && Itens().Count == 0,
+                ok(!planoMover.Ok && Directory.Exists(pastaA) && Itens().Count == 0,
                     "plano vencido: mandar para a quarentena é recusado");
                 ctrl.Executar("quarentena-mover", new Dictionary<string, object>
                     { { "itens", new string[] { "pasta|" + pastaA } } }, "teste");
@@ -846,19 +846,19 @@ namespace CydaZo
                 string idSegundo = Itens().Count == 1 ? Itens()[0].Id : "";
                 var planoRestaura = ctrlPlano.Executar("quarentena-restaurar", new Dictionary<string, object>
                     { { "id", idSegundo } }, "teste");
-                A(planoRestaura.Ok && Directory.Exists(pastaA), "plano vencido: restaurar continua liberado");
+                ok(planoRestaura.Ok && Directory.Exists(pastaA), "plano vencido: restaurar continua liberado");
 
                 // simulação: não mexe em nada e só anota.
                 ctrlSim = new ControleCelular { Pago = () => true, Simular = true, Admin = () => false };
                 var simMover = ctrlSim.Executar("quarentena-mover", new Dictionary<string, object>
                     { { "itens", new string[] { "pasta|" + pastaA } } }, "teste");
-                A(simMover.Ok && Directory.Exists(pastaA) && Itens().Count == 0
+                ok(simMover.Ok && Directory.Exists(pastaA) && Itens().Count == 0
                     && ctrlSim.Anotado.Any(x => x.StartsWith("quarentena-mover")),
                     "simulação: não mexe em nada e anota");
             }
             catch (Exception ex)
             {
-                A(false, "exceção no teste: " + ex);
+                ok(false, "exceção no teste: " + ex);
             }
             finally
             {
@@ -871,7 +871,7 @@ namespace CydaZo
                     string historicoReal = Path.Combine(local, "CydaZo", "historico.log");
                     // This compares against the real history file by the unique suffixed name, to
                     // prove nothing from this test was logged there.
-                    A(!File.Exists(historicoReal) || File.ReadAllText(historicoReal, Encoding.UTF8).IndexOf("ZzTesteCelA" + suf, StringComparison.Ordinal) < 0,
+                    ok(!File.Exists(historicoReal) || File.ReadAllText(historicoReal, Encoding.UTF8).IndexOf("ZzTesteCelA" + suf, StringComparison.Ordinal) < 0,
                         "o histórico REAL do senhor não recebeu nenhuma linha do teste");
                 }
                 catch (Exception ex) { sb.AppendLine("pulado  não consegui ler o histórico real: " + ex.Message); }
@@ -879,7 +879,7 @@ namespace CydaZo
                     try { if (Directory.Exists(d) && Path.GetFileName(d).IndexOf("ZzTeste", StringComparison.OrdinalIgnoreCase) >= 0) ApagarDoTeste(d); } catch { }
                 try { if (base_.IndexOf("MagoQuarentenaCelularTeste", StringComparison.OrdinalIgnoreCase) >= 0 && Directory.Exists(base_)) Directory.Delete(base_, true); } catch { }
                 PastaDeTeste = null;
-                A(pastasDoTeste.All(d => !Directory.Exists(d)) && !Directory.Exists(base_),
+                ok(pastasDoTeste.All(d => !Directory.Exists(d)) && !Directory.Exists(base_),
                     "limpeza: o teste não deixou nada para trás");
             }
 

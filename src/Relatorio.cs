@@ -133,7 +133,7 @@ namespace CydaZo
                 BcdPasso.Esquecer();
             }
 
-            var visuais = new[] { "Visual", "Privacidade", "Desempenho" };
+            var categoriasContadas = new[] { "Visual", "Privacidade", "Desempenho" };
             // The "Remover apps" and "Jogos" categories are left out of all three counters.
             foreach (var x in Catalogo.Todos().Where(x => x.Categoria != "Remover apps" && x.Categoria != "Jogos"))
             {
@@ -144,7 +144,7 @@ namespace CydaZo
                 if (e == Estado.Indisponivel) continue;
                 f.AjustesTotal++;
                 if (e == Estado.Aplicado) f.AjustesAplicados++;
-                else if (x.Risco == Risco.Seguro && visuais.Contains(x.Categoria)) f.AjustesSegurosFaltando++;
+                else if (x.Risco == Risco.Seguro && categoriasContadas.Contains(x.Categoria)) f.AjustesSegurosFaltando++;
             }
         }
 
@@ -237,22 +237,22 @@ namespace CydaZo
         }
 
         // Texto vai escapado, para que "=", "|" e quebras de linha não confundam a leitura.
-        static string E(object v) { return Uri.EscapeDataString(Convert.ToString(v, CultureInfo.InvariantCulture) ?? ""); }
+        static string Codificar(object v) { return Uri.EscapeDataString(Convert.ToString(v, CultureInfo.InvariantCulture) ?? ""); }
 
         public static string Serializar(Atendimento a)
         {
             var f = a.Antes;
             var linhas = new List<string>
             {
-                "cliente=" + E(a.Cliente),
-                "telefone=" + E(a.Telefone),
-                "obs=" + E(a.Observacoes),
+                "cliente=" + Codificar(a.Cliente),
+                "telefone=" + Codificar(a.Telefone),
+                "obs=" + Codificar(a.Observacoes),
                 "quando=" + f.Quando.Ticks,
-                "windows=" + E(f.Windows),
-                "processador=" + E(f.Processador),
-                "placa=" + E(f.Placa),
-                "tipo=" + E(f.Tipo),
-                "paginacao=" + E(f.Paginacao),
+                "windows=" + Codificar(f.Windows),
+                "processador=" + Codificar(f.Processador),
+                "placa=" + Codificar(f.Placa),
+                "tipo=" + Codificar(f.Tipo),
+                "paginacao=" + Codificar(f.Paginacao),
                 "paginacaoPequena=" + (f.PaginacaoPequena ? 1 : 0),
                 "ramTotal=" + f.RamTotal,
                 "ramUso=" + f.RamUsoPct,
@@ -266,9 +266,9 @@ namespace CydaZo
                 "minidumps=" + f.Minidumps,
             };
             foreach (var d in f.Discos)
-                linhas.Add("disco=" + E(d.Letra) + "|" + d.Total + "|" + d.Livre);
+                linhas.Add("disco=" + Codificar(d.Letra) + "|" + d.Total + "|" + d.Livre);
             foreach (var s in f.SaudeDiscos)
-                linhas.Add("saude=" + E(s));
+                linhas.Add("saude=" + Codificar(s));
             return string.Join("\n", linhas);
         }
 
@@ -368,11 +368,11 @@ namespace CydaZo
                 // The period is inclusive at both ends. Entries stamped exactly at the start or
                 // end of the visit are kept.
                 if (quando < de || quando > ate) continue;
-                string ep = x.Substring(21);
+                string resto = x.Substring(21);
                 // The simulation check runs on the untrimmed text after the separator, so the tag
                 // has to sit right at position 21.
-                if (ep.StartsWith("[simulacao]")) continue;
-                string msg = ep.Trim();
+                if (resto.StartsWith("[simulacao]")) continue;
+                string msg = resto.Trim();
 
                 // A etapa em curso, para poder contar o resultado. O estado vale a partir
                 // de onde a etapa aparece até a próxima; os prefixos mais longos vêm antes

@@ -192,9 +192,9 @@ namespace CydaZo
             };
             try
             {
-                using (var base_ = Reg.Abrir(@"HKLM\SYSTEM\CurrentControlSet\Services", false, false))
-                    if (base_ != null) foreach (var s in base_.GetSubKeyNames())
-                        try { using (var k = base_.OpenSubKey(s)) if (k != null) pega(k.GetValue("ImagePath") as string); } catch { }
+                using (var servicos = Reg.Abrir(@"HKLM\SYSTEM\CurrentControlSet\Services", false, false))
+                    if (servicos != null) foreach (var s in servicos.GetSubKeyNames())
+                        try { using (var k = servicos.OpenSubKey(s)) if (k != null) pega(k.GetValue("ImagePath") as string); } catch { }
             }
             catch { }
             foreach (var ch in new[] { @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Run",
@@ -282,10 +282,10 @@ namespace CydaZo
                 try
                 {
                     if (p.Local.Length > 0) donos.Add(p.Local);
-                    string exe2, resto2; Desinstalador.Separar(p, out exe2, out resto2);
+                    string exe, resto; Desinstalador.Separar(p, out exe, out resto);
                     // Only a rooted uninstaller path adds its folder. "msiexec.exe" alone adds
                     // nothing.
-                    string d = Path.IsPathRooted(exe2 ?? "") ? Path.GetDirectoryName(exe2) : null;
+                    string d = Path.IsPathRooted(exe ?? "") ? Path.GetDirectoryName(exe) : null;
                     if (!string.IsNullOrEmpty(d)) donos.Add(d);
                     string ic = Desinstalador.CaminhoDoIcone(p);
                     if (ic != null) { string di = Path.GetDirectoryName(ic); if (!string.IsNullOrEmpty(di)) donos.Add(di); }
@@ -333,14 +333,14 @@ namespace CydaZo
                         // Folders under the Windows directory are never listed, even if a root
                         // resolves there.
                         if (Dentro(dir, winDir)) continue;
-                        string nn = Norm(nome);
+                        string nomeNorm = Norm(nome);
                         // Names that normalize to fewer than 2 characters (e.g. "_" or "1") are
                         // ignored.
-                        if (nn.Length < 2) continue;
+                        if (nomeNorm.Length < 2) continue;
                         // há programa VIVO dentro: é dele, nunca toca
                         if (donos.Any(c => Dentro(c, dir))) continue;
                         // nome bate com programa vivo ("Git SCM" vs programa Git): é dele
-                        if (nomes.Any(n => n == nn || (nn.Length >= 4 && (n.Contains(nn) || nn.Contains(n))))) continue;
+                        if (nomes.Any(n => n == nomeNorm || (nomeNorm.Length >= 4 && (n.Contains(nomeNorm) || nomeNorm.Contains(n))))) continue;
                         // processo rodando AGORA dentro da pasta: em uso, não toca
                         if (usoAgora.Any(u => Dentro(u, dir))) continue;
 
@@ -356,7 +356,7 @@ namespace CydaZo
                         // This uses the same containment rule as the owner check, but against
                         // programs that left. The first match wins, and its display name is shown
                         // as the program the folder belongs to.
-                        var ligado = saidos.FirstOrDefault(f => f.Item1 == nn || (nn.Length >= 4 && (f.Item1.Contains(nn) || nn.Contains(f.Item1))));
+                        var ligado = saidos.FirstOrDefault(f => f.Item1 == nomeNorm || (nomeNorm.Length >= 4 && (f.Item1.Contains(nomeNorm) || nomeNorm.Contains(f.Item1))));
                         // Without a link to a removed program, a folder touched in the last 30
                         // days is skipped. It may belong to an installed program that declares no
                         // folder; only folders linked to a program that left bypass this age

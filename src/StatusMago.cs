@@ -232,14 +232,14 @@ namespace CydaZo
                 // are included. The neighbouring events are 75 s away, outside the one-second
                 // slack, which gives 61 expected.
                 var de = t0.AddSeconds(4500);
-                var ateJ = t0.AddSeconds(9000);
+                var ate = t0.AddSeconds(9000);
                 // Computed without the slack. It matches only because no event lies within one
                 // second outside the window.
-                int esperado = Enumerable.Range(0, 20000).Count(i => i % 50 == 0 && t0.AddSeconds(i * 1.5) >= de && t0.AddSeconds(i * 1.5) <= ateJ);
+                int esperado = Enumerable.Range(0, 20000).Count(i => i % 50 == 0 && t0.AddSeconds(i * 1.5) >= de && t0.AddSeconds(i * 1.5) <= ate);
                 var cronometro = Stopwatch.StartNew();
-                int conta = ContarRebaixados(tmp, de, ateJ);
+                int conta = ContarRebaixados(tmp, de, ate);
                 confere(conta == esperado, "contou " + conta + " de " + esperado + " em " + cronometro.ElapsedMilliseconds + " ms, num historico de 20 mil linhas");
-                confere(ContarRebaixados(tmp + ".nao-existe", de, ateJ) == 0, "historico que nao existe: zero, sem erro");
+                confere(ContarRebaixados(tmp + ".nao-existe", de, ate) == 0, "historico que nao existe: zero, sem erro");
                 // Failing to delete the temp file does not count as a test failure.
                 try { File.Delete(tmp); } catch { }
             }

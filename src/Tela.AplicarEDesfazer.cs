@@ -140,7 +140,7 @@ namespace CydaZo
             if (ocupado) return;
             // A tweak counts as undoable if either of the two saved files exists for its key.
             var chaves = ajustes
-                .Where(a => File.Exists(Backup.ArqFile(a.Chave)) || File.Exists(Guarda.PastaAjuste(a.Chave) + "\\origem.txt"))
+                .Where(a => File.Exists(Backup.ArquivoDaChave(a.Chave)) || File.Exists(Guarda.PastaAjuste(a.Chave) + "\\origem.txt"))
                 .Select(a => a.Chave).ToList();
             if (chaves.Count == 0)
             {

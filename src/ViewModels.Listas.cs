@@ -181,7 +181,7 @@ namespace CydaZo
             get
             {
                 // Empty parts are dropped, and a maker equal to the description appears once.
-                string raw = string.Join("  ·  ", new[] { Item.Fabricante, Item.Descricao }.Where(delegate(string p2) { return !string.IsNullOrEmpty(p2); }).Distinct().ToArray());
+                string raw = string.Join("  ·  ", new[] { Item.Fabricante, Item.Descricao }.Where(delegate(string parte) { return !string.IsNullOrEmpty(parte); }).Distinct().ToArray());
                 return string.IsNullOrEmpty(raw) ? "fabricante desconhecido" : raw;
             }
         }

@@ -67,7 +67,7 @@ namespace CydaZo
 
         private sealed class Pendente
         {
-            public ProgramaInstalado P;
+            public ProgramaInstalado Programa;
             public DateTime Desde;
         }
 
@@ -175,7 +175,7 @@ namespace CydaZo
                         if (p.Protegido || Existe(atual, p) || pendentes.ContainsKey(Chave(p))) continue;
                         DateTime ign;
                         if (ignorados.TryGetValue(Chave(p), out ign) && (agora - ign).TotalMinutes <= MinutosIgnorar) continue;
-                        pendentes[Chave(p)] = new Pendente { P = p, Desde = agora };
+                        pendentes[Chave(p)] = new Pendente { Programa = p, Desde = agora };
                     }
                 }
                 else
@@ -188,17 +188,17 @@ namespace CydaZo
                 {
                     // Back in the list before the wait ran out (reinstall or slow uninstaller):
                     // drop it without warning.
-                    if (Existe(atual, kv.Value.P)) { pendentes.Remove(kv.Key); continue; }
+                    if (Existe(atual, kv.Value.Programa)) { pendentes.Remove(kv.Key); continue; }
                     // The wait gives heavy programs time to release files; e.g. gone at 0 s with a
                     // 90 s wait, checked at 90 s or later.
                     if ((agora - kv.Value.Desde).TotalSeconds < esperaSegundos) continue;
                     pendentes.Remove(kv.Key);
-                    ProgramaQueSaiu q = new ProgramaQueSaiu { Programa = kv.Value.P };
+                    ProgramaQueSaiu q = new ProgramaQueSaiu { Programa = kv.Value.Programa };
                     try
                     {
                         // Only folders tied to this exact name; if the search throws, the list
                         // stays empty and nothing is warned.
-                        q.Sobras = Sobras.Listar(null, new[] { kv.Value.P }).Where(s => s.Tipo == "pasta" && s.Programa == kv.Value.P.Nome).ToList();
+                        q.Sobras = Sobras.Listar(null, new[] { kv.Value.Programa }).Where(s => s.Tipo == "pasta" && s.Programa == kv.Value.Programa.Nome).ToList();
                     }
                     catch { }
                     // A program that left nothing behind gives no warning; it has already been
@@ -210,7 +210,7 @@ namespace CydaZo
                 vistos = novo;
                 // Programs still pending are written too, so a restart during the wait does not
                 // lose them.
-                GravarFoto(atual.Concat(pendentes.Values.Select(x => x.P)).ToList());
+                GravarFoto(atual.Concat(pendentes.Values.Select(x => x.Programa)).ToList());
             }
             return aviso;
         }

@@ -301,7 +301,7 @@ namespace CydaZo.Testes
             Backup.Recarregar();
             Assert.Equal("foto", Backup.Pegar("XYZ|algo"));
             Backup.Remover("XYZ|algo");
-            Assert.False(File.Exists(Backup.ArqFile("XYZ|algo")));
+            Assert.False(File.Exists(Backup.ArquivoDaChave("XYZ|algo")));
             File.WriteAllText(Path.Combine(pasta, "arquivo"), "");
             Environment.SetEnvironmentVariable("MAGO_PASTA_DADOS", Path.Combine(pasta, "arquivo"));
             Assert.ThrowsAny<IOException>(() => Backup.VerificarGravacao());
