@@ -22,7 +22,7 @@ namespace CydaZo
         static readonly string[] Tres = { "Varredura", "Agua", "Onda" };
 
         // os modos que a placa presa ao chip reconhece
-        static readonly string[] Chip3 = { "Varredura", "Agua",
+        static readonly string[] ModosDaPlacaDeChip = { "Varredura", "Agua",
                                            "Onda", "ArcoIris",
                                            "Respirar" };
 
@@ -217,7 +217,7 @@ namespace CydaZo
             var b = new Banca();
             Disp chip = b.Novo("placa-chip", 6);
             chip.SoChip = true;
-            if (chipTemOsEfeitos) foreach (string m in Chip3) chip.ModosDoChip.Add(m);
+            if (chipTemOsEfeitos) foreach (string m in ModosDaPlacaDeChip) chip.ModosDoChip.Add(m);
             b.Novo("mem", 10); b.Novo("fita", 30);
             return b;
         }
@@ -417,17 +417,17 @@ namespace CydaZo
             ok(naoApaga, "Agua: nunca apaga uma cor acesa (em 4000 pontos, incluindo posicoes negativas e grandes)");
             ok(emenda, "Agua: o fim da volta emenda no comeco sem tranco (volta 0 e volta 1 iguais) em 4000 pontos");
 
-            bool pretoSegue = true, aviso8 = true;
+            bool pretoSegue = true, espumaEscura = true;
             for (int i = 0; i < 6000; i++)
             {
                 double pos = c.NextDouble() * 3, v = c.NextDouble();
                 if (!C("Agua", pos, v, new byte[] { 0, 0, 0 }).All(x => x == 0)) pretoSegue = false;
 
                 byte[] f = C("Agua", pos, v, new byte[] { 0, 0, 30 });
-                if (f[0] > 15 || f[1] > 15 || f[2] > 50) aviso8 = false;
+                if (f[0] > 15 || f[1] > 15 || f[2] > 50) espumaEscura = false;
             }
             ok(pretoSegue, "Agua: cor preta continua preta em 6000 pontos (a espuma segue o brilho da cor)");
-            ok(aviso8, "Agua: um azul bem escuro (0,0,30) so ganha espuma escura (no maximo 15 nos canais vazios e 50 no azul), em 6000 pontos");
+            ok(espumaEscura, "Agua: um azul bem escuro (0,0,30) so ganha espuma escura (no maximo 15 nos canais vazios e 50 no azul), em 6000 pontos");
 
             // com branco vai de no minimo 30 ate 255
             byte[] brancoAgua = { 255, 255, 255 };
@@ -505,7 +505,7 @@ namespace CydaZo
             ok(ContaInversa, "ParaMatiz e DoMatiz sao a conta inversa uma da outra (3000 cores, erro de no maximo 2)");
 
             // posicoes de -10 a 10 e cores sorteadas: nunca quebra e a mesma entrada da a mesma saida
-            bool pocoes = true;
+            bool semFalha = true;
             foreach (string m in Tres)
             {
                 for (int i = 0; i < 20000; i++)
@@ -518,12 +518,12 @@ namespace CydaZo
                         // depend on any hidden state or randomness.
                         byte[] outra = C(m, 0.123, 0.456, new byte[] { 12, 34, 56 });
                         byte[] outra2 = C(m, 0.123, 0.456, new byte[] { 12, 34, 56 });
-                        if (b.Length != 3 || !Igual(outra, outra2)) pocoes = false;
+                        if (b.Length != 3 || !Igual(outra, outra2)) semFalha = false;
                     }
-                    catch { pocoes = false; }
+                    catch { semFalha = false; }
                 }
             }
-            ok(pocoes, "60000 chamadas com posicao de -10 a 10 e cores sorteadas: nenhuma excecao, sempre 3 bytes, mesma entrada = mesma saida");
+            ok(semFalha, "60000 chamadas com posicao de -10 a 10 e cores sorteadas: nenhuma excecao, sempre 3 bytes, mesma entrada = mesma saida");
 
             // desenho para o olho humano: uma tira de 40 LEDs por quadro
             foreach (string m in Tres)
@@ -786,14 +786,14 @@ namespace CydaZo
                 ctrl.Aplicar(new LuzesConfig { Modo = "Onda", Cor = "#FF00C8", VarreduraFeita = true });
                 Thread.Sleep(500);
                 // On these benches only the chip board has SoChip, so this flag picks out the chip
-                // PCs. The name does not match what it tests.
-                bool temMesa = banca.Dispositivos.Any(d => d.SoChip);
+                // PCs.
+                bool temPlacaDeChip = banca.Dispositivos.Any(d => d.SoChip);
                 ok(chipIntocado && banca.TotalNoChip == 0, "[" + kv.Key + "] 100 trocas: nenhuma peca presa ao chip recebeu um quadro sequer");
-                if (!temMesa)
+                if (!temPlacaDeChip)
                     ok(banca.Dispositivos.All(d => Quadros(d) > 0), "[" + kv.Key + "] depois das 100 trocas, terminando na Onda, todas as pecas animam (" + string.Join("/", banca.Dispositivos.Select(d => Quadros(d).ToString()).ToArray()) + ")");
                 // Ending on Onda, the chip board takes its own Onda mode when it has one, and the
                 // fixed pink otherwise. In both cases nobody gets frames.
-                if (temMesa)
+                if (temPlacaDeChip)
                     ok(banca.TotalQuadros == 0 && banca.Dispositivos[0].Modo.StartsWith(kv.Key == "com chip" ? "chip:Onda" : "fixa:FF00C8"), "[" + kv.Key + "] terminando na Onda, a placa de chip " + (kv.Key == "com chip" ? "esta no modo Onda dela" : "(que nao tem a Onda) ficou em cor fixa") + " e ninguem leva quadro (" + banca.Dispositivos[0].Modo + ")");
 
                 ctrl.Aplicar(new LuzesConfig { Modo = "Original", VarreduraFeita = true });
@@ -938,8 +938,8 @@ namespace CydaZo
                 Thread.Sleep(1200);
                 ok(Quadros(banca.Dispositivos[1]) == 0
                    && Quadros(banca.Dispositivos[0]) >= 8, "[pecas vazias] a fita sem LED ligado nao recebe quadro e a memoria anima (" + Quadros(banca.Dispositivos[1]) + "/" + Quadros(banca.Dispositivos[0]) + ")");
-                List<byte[]> seis = Hist(banca.Dispositivos[0]);
-                bool metadeQuieta = seis.Count > 0 && seis.All(f =>
+                List<byte[]> histMem = Hist(banca.Dispositivos[0]);
+                bool metadeQuieta = histMem.Count > 0 && histMem.All(f =>
                 {
                     for (int i = 4; i < 10; i++)
                         if (f[3 * i] != 0 || f[3 * i + 1] != CorBase[1] || f[3 * i + 2] != CorBase[2]) return false;
@@ -947,8 +947,8 @@ namespace CydaZo
                 });
                 // Only LED 0 is looked at for change. At least 4 distinct colours there means the
                 // counted part is animating.
-                bool metadeAnima = seis.Select(f => f[0] + "," + f[1] + "," + f[2]).Distinct().Count() >= 4;
-                ok(metadeQuieta && metadeAnima, "[pecas vazias] a memoria contada com 4 LEDs: so os 4 primeiros animam e os outros 6 ficam como estavam (" + seis.Count + " quadros)");
+                bool metadeAnima = histMem.Select(f => f[0] + "," + f[1] + "," + f[2]).Distinct().Count() >= 4;
+                ok(metadeQuieta && metadeAnima, "[pecas vazias] a memoria contada com 4 LEDs: so os 4 primeiros animam e os outros 6 ficam como estavam (" + histMem.Count + " quadros)");
                 ctrl.Aplicar(new LuzesConfig { Modo = "Original", VarreduraFeita = true });
                 ctrl.Dispose();
             }

@@ -228,17 +228,17 @@ namespace CydaZo
             rel.AppendLine("[MEDIO] um por dia, jogo aberto, tarefa agendada e pedido ao painel");
             string arq = Path.Combine(Sistema.PastaDados, "avisos.txt");
             try { File.Delete(arq); } catch { }
-            // Noon keeps encesta + 3 hours on the same calendar day.
-            DateTime encesta = DateTime.Now.Date.AddHours(12);
+            // Noon keeps meioDia + 3 hours on the same calendar day.
+            DateTime meioDia = DateTime.Now.Date.AddHours(12);
             var plano = Plano(EstadoLicenca.Ativa, 2);
             var nova = Nova(AutoAtualizacao.VersaoAtual + 1);
             // As duas contas sao separadas: o plano e a atualizacao tem cada um a sua anotacao do dia.
-            Conferir(Avisos.Separar(plano, nova, encesta, null).Count == 2, "primeira conferida do dia: 2 avisos");
+            Conferir(Avisos.Separar(plano, nova, meioDia, null).Count == 2, "primeira conferida do dia: 2 avisos");
             // Separar writes to avisos.txt, unlike Decidir, so this second call in the same day
             // finds the note and returns nothing.
-            Conferir(Avisos.Separar(plano, nova, encesta.AddHours(3), null).Count == 0, "3 horas depois, no mesmo dia: nada repetido");
-            Conferir(Avisos.Separar(plano, null, encesta.AddDays(1), null).Count == 1, "no dia seguinte: o do plano volta");
-            Conferir(Avisos.Separar(null, nova, encesta.AddDays(1), null).Count == 1, "a atualização tem a sua própria conta (não some por causa do plano)");
+            Conferir(Avisos.Separar(plano, nova, meioDia.AddHours(3), null).Count == 0, "3 horas depois, no mesmo dia: nada repetido");
+            Conferir(Avisos.Separar(plano, null, meioDia.AddDays(1), null).Count == 1, "no dia seguinte: o do plano volta");
+            Conferir(Avisos.Separar(null, nova, meioDia.AddDays(1), null).Count == 1, "a atualização tem a sua própria conta (não some por causa do plano)");
             try { File.Delete(arq); } catch { }
 
             // O jogo aberto: o vigia sai sem avisar.
@@ -254,14 +254,14 @@ namespace CydaZo
             try { File.Delete(arq); } catch { }
 
             // O vigia e a bandeja dividem a mesma conta: o aviso da atualizacao nao dobra.
-            Avisos.Separar(null, nova, encesta, null);
-            Conferir(Avisos.Separar(null, nova, encesta, null).Count == 0,
+            Avisos.Separar(null, nova, meioDia, null);
+            Conferir(Avisos.Separar(null, nova, meioDia, null).Count == 0,
                 "vigia e bandeja dividem a anotação: não dobra o aviso da atualização");
             // Fixo de ontem ainda na tela: a atualizacao nao dobra, mas o do plano aparece normal.
             var mtxFixoOntem = new Mutex(true, @"Local\CydaZoAvisoFixo");
             try
             {
-                var l = Avisos.Separar(plano, nova, encesta.AddDays(1), null);
+                var l = Avisos.Separar(plano, nova, meioDia.AddDays(1), null);
                 Conferir(l.Count == 1 && l[0].Tipo == "plano",
                     "fixo de ontem na tela: não dobra a atualização, o do plano vem normal (" + Titulos(l) + ")");
                 mtxFixoOntem.ReleaseMutex();
@@ -269,7 +269,7 @@ namespace CydaZo
             finally { if (mtxFixoOntem != null) mtxFixoOntem.Dispose(); }
             // Once the mutex is released the update notice can show again, because the day before
             // only the plan notice was noted.
-            Conferir(Avisos.Separar(null, nova, encesta.AddDays(1), null).Count == 1,
+            Conferir(Avisos.Separar(null, nova, meioDia.AddDays(1), null).Count == 1,
                 "fixo fechado: a atualização volta a avisar no mesmo dia");
 
             // A tarefa: criada em nome de teste para nao mexer na do Mago.
@@ -314,7 +314,7 @@ namespace CydaZo
             Conferir(!Tela.PedirAoPainelAberto("renovar") || PainelDeVerdadeAberto(),
                 "sem painel aberto: o botão abre o Mago");
             // Simula o painel escutar e confere que o pedido chega (fecha o evento no fim).
-            var pedidoSemPainel = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\CydaZoPedidoAviso");
+            var painelFalso = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\CydaZoPedidoAviso");
             try
             {
                 bool mandou = Tela.PedirAoPainelAberto("atualizar");
@@ -324,9 +324,9 @@ namespace CydaZo
                 try { lido = File.ReadAllText(Path.Combine(Sistema.PastaDados, "pedido-aviso.txt")).Trim(); } catch { }
                 // Waits at most 1 second for the signal, so the test never hangs when no Set
                 // arrives.
-                Conferir(mandou && pedidoSemPainel.WaitOne(1000) && lido == "atualizar", "com o painel aberto: ele recebe o pedido (" + lido + ")");
+                Conferir(mandou && painelFalso.WaitOne(1000) && lido == "atualizar", "com o painel aberto: ele recebe o pedido (" + lido + ")");
             }
-            finally { if (pedidoSemPainel != null) pedidoSemPainel.Dispose(); }
+            finally { if (painelFalso != null) painelFalso.Dispose(); }
         }
 
         static bool PainelDeVerdadeAberto()

@@ -276,7 +276,7 @@ namespace CydaZo {
 
           // ===== PESADO: vai e volta em todos os efeitos, varias rodadas =====
           L("--- PESADO: vai e volta em todos os efeitos, várias rodadas");
-          var rel3 = System.Diagnostics.Stopwatch.StartNew();
+          var cronometro = System.Diagnostics.Stopwatch.StartNew();
           int apagoes = 0; string primeiroApagao = "";
           // The colour swaps between laps, so each Aplicar is a real change and not a repeat of
           // the last one.
@@ -296,7 +296,7 @@ namespace CydaZo {
             }
           Ok(apagoes == 0, "3 voltas em 9 efeitos nos 7 aparelhos: nenhum apagou" +
             (apagoes > 0 ? " (" + apagoes + " apagões, o primeiro: " + primeiroApagao + ")" : "") +
-            " em " + rel3.ElapsedMilliseconds + " ms");
+            " em " + cronometro.ElapsedMilliseconds + " ms");
 
           // The controller is disposed while the server is still open, so its last writes have
           // somewhere to go.
@@ -312,11 +312,11 @@ namespace CydaZo {
         // =====================================================
         L("--- BANCADA 2: PC sem a placa por SMBus, animacoes desenhadas quadro a quadro em cada tipo de aparelho");
         using (var serv2 = Montar()) {
-          var ctl2 = new LuzesOpenRgb { Porta = serv2.Porta, Exe = null,
+          var orgb2 = new LuzesOpenRgb { Porta = serv2.Porta, Exe = null,
             EsperaDaDeteccaoMs = 3000 };
           // A null SMBus driver leaves only the OpenRGB devices, so every effect is painted frame
           // by frame.
-          var mix2 = new LuzesJuntas(null, ctl2);
+          var mix2 = new LuzesJuntas(null, orgb2);
           Ok(mix2.Abrir(), "a bancada 2 abriu: so o OpenRGB de mentira");
           var todos2 = mix2.Procurar(new List<string>());
           // Six devices are expected, one fewer than in the first bench because the SMBus board is
@@ -432,11 +432,11 @@ namespace CydaZo {
           // "Desligadas" depois das animacoes: ele precisa APAGAR de verdade.
           ctl2luz.Aplicar(new LuzesConfig { Modo = "Desligada", VarreduraFeita = true });
           Thread.Sleep(500);
-          int apagadosNoDesligar = 0;
+          int aindaAcesos = 0;
           // As in the first bench, only indices 0 to 3 are counted.
           for (int i = 0; i < 4; i++)
-            if (Aceso(serv2.Aparelhos[i])) apagadosNoDesligar++;
-          Ok(apagadosNoDesligar == 0, "[bancada 2] 'Desligadas' depois das animacoes apaga de verdade (" + apagadosNoDesligar + " acesos)");
+            if (Aceso(serv2.Aparelhos[i])) aindaAcesos++;
+          Ok(aindaAcesos == 0, "[bancada 2] 'Desligadas' depois das animacoes apaga de verdade (" + aindaAcesos + " acesos)");
 
           // "Como veio" por ultimo: cada aparelho de volta no modo e nos
           // LEDs que eles tinham quando a pessoa entrou na tela.

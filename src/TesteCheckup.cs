@@ -90,7 +90,7 @@ namespace CydaZo
                 };
 
                 // o PC do cliente
-                CheckupJogos.Entrada pcdesenhista = new CheckupJogos.Entrada
+                CheckupJogos.Entrada pcDoCliente = new CheckupJogos.Entrada
                 {
                     Telas = { tela("NVIDIA GeForce GTX 1660 SUPER", 100, 100, true) },
                     PlacasDeVideo = { "NVIDIA GeForce GTX 1660 SUPER" },
@@ -99,7 +99,7 @@ namespace CydaZo
                 // The two modules report the same Nominal and Agora of 2400 although the second
                 // code reads 3000. Mixed modules run at the speed of the slowest, so 2400 is not
                 // counted as XMP being off.
-                OK(Cods(pcdesenhista) == "", "o PC do senhor (100 Hz no máximo, cabo na GTX, Kingston 2400 + XPG 3000 a 2400): nada a arrumar (pentes misturados andam no mais lento)");
+                OK(Cods(pcDoCliente) == "", "o PC do senhor (100 Hz no máximo, cabo na GTX, Kingston 2400 + XPG 3000 a 2400): nada a arrumar (pentes misturados andam no mais lento)");
 
                 // PC todo errado: cabo na placa-mae, 60 Hz, XMP desligado
                 CheckupJogos.Entrada quebrado = new CheckupJogos.Entrada

@@ -24,7 +24,7 @@ namespace CydaZo
             Func<string[], System.Collections.Generic.List<ConflitoLuzes.Processo>> Fingir = nomes =>
                 nomes.Select((n, i) => new ConflitoLuzes.Processo { Id = 1000 + i, Nome = n }).ToList();
             // Caminho vazio para os testes leves; o OpenRGB tem caminhoDe próprio nos testes de baixo.
-            Func<int, string> CaminhoSemSer = id => "";
+            Func<int, string> CaminhoVazio = id => "";
 
             try
             {
@@ -33,15 +33,15 @@ namespace CydaZo
                 // Two ArmouryCrate processes must produce one entry, and lghub must not match
                 // "icue" or anything else, which shows the substrings do not collide.
                 var p1 = Fingir(new[] { "ArmouryCrate.UserSessionHelper", "ArmouryCrate.Service", "LightingService", "chrome", "lghub", "lghub_agent", "Discord" });
-                var achados = ConflitoLuzes.Encontrar(p1, CaminhoSemSer);
+                var achados = ConflitoLuzes.Encontrar(p1, CaminhoVazio);
                 Conferir(achados.SequenceEqual(new[] { "Armoury Crate da ASUS", "Aura da ASUS" }), "Armoury Crate + LightingService da ASUS, sem repetir; Chrome, G Hub e Discord de fora (" + string.Join(", ", achados.ToArray()) + ")");
 
                 var p2 = Fingir(new[] { "iCUE", "LEDKeeper2", "RGBFusion", "SignalRgb", "NZXT CAM", "L-Connect 3", "PolychromeRGB" });
-                var achados2 = ConflitoLuzes.Encontrar(p2, CaminhoSemSer);
+                var achados2 = ConflitoLuzes.Encontrar(p2, CaminhoVazio);
                 Conferir(achados2.Count == 7 && achados2.Contains("iCUE da Corsair") && achados2.Contains("Mystic Light da MSI") && achados2.Contains("RGB Fusion da Gigabyte") && achados2.Contains("SignalRGB") && achados2.Contains("NZXT CAM") && achados2.Contains("L-Connect da Lian Li") && achados2.Contains("Polychrome da ASRock"), "os 7 de outras marcas: " + string.Join(", ", achados2.ToArray()));
 
-                Conferir(ConflitoLuzes.Encontrar(Fingir(new[] { "ICUE", "lightingSERVICE" }), CaminhoSemSer).Count == 2, "não liga para maiúscula e minúscula");
-                Conferir(ConflitoLuzes.Encontrar(Fingir(new[] { "explorer", "svchost", "CydaZo", "steam", "RazerAppEngine", "lghub" }), CaminhoSemSer).Count == 0, "PC sem app de luz de placa: nada");
+                Conferir(ConflitoLuzes.Encontrar(Fingir(new[] { "ICUE", "lightingSERVICE" }), CaminhoVazio).Count == 2, "não liga para maiúscula e minúscula");
+                Conferir(ConflitoLuzes.Encontrar(Fingir(new[] { "explorer", "svchost", "CydaZo", "steam", "RazerAppEngine", "lghub" }), CaminhoVazio).Count == 0, "PC sem app de luz de placa: nada");
 
                 // MEDIO: o OpenRGB do próprio Mago não pode contar como se fosse o do cliente, e a decisão da guarda (puro)
                 sb.AppendLine("--- MEDIO: o OpenRGB do próprio Mago não conta; a decisão da guarda");
@@ -70,8 +70,8 @@ namespace CydaZo
                 File.Copy(ping, exeLuz); File.Copy(ping, exeOutro);
                 // "-n 120" keeps ping alive for about two minutes, long enough for every heavy
                 // check to find it running.
-                Func<string, ProcessStartInfo> Sem = exe => new ProcessStartInfo(exe, "-n 120 127.0.0.1") { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden };
-                Process pLuz = Process.Start(Sem(exeLuz)), pOutro = Process.Start(Sem(exeOutro));
+                Func<string, ProcessStartInfo> PingEscondido = exe => new ProcessStartInfo(exe, "-n 120 127.0.0.1") { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden };
+                Process pLuz = Process.Start(PingEscondido(exeLuz)), pOutro = Process.Start(PingEscondido(exeOutro));
                 // The pause gives both copies time to show up in Process.GetProcesses before
                 // Abertos is called.
                 Thread.Sleep(500);

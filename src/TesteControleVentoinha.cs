@@ -130,10 +130,10 @@ namespace CydaZo
                 // A leftover marker means a previous run ended while in manual. On start, even in
                 // Auto, the controller must give the fan back to automatic and delete the marker.
                 File.WriteAllText(marca, "sobra");
-                var cicloSobra = new ControleVentoinha(drv2, new VentoinhaConfig { Modo = "Auto" }, cfgArq, marca);
-                cicloSobra.Iniciar(0);
+                var ctlSobra = new ControleVentoinha(drv2, new VentoinhaConfig { Modo = "Auto" }, cfgArq, marca);
+                ctlSobra.Iniciar(0);
                 ok(!drv2.Manual && !File.Exists(marca), "Mago Booster caiu com a ventoinha em manual: ao abrir, devolve o automatico");
-                cicloSobra.Dispose();
+                ctlSobra.Dispose();
 
                 // fechar o programa devolve o automatico
                 var drv3 = new DriverFalso();

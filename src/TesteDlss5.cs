@@ -92,13 +92,13 @@ namespace CydaZo {
         conf(s != IntPtr.Zero, "abre os perfis da NVIDIA e o driver conhece as duas chaves do DLSS 5"
           + (como != null ? " (" + como + ")" : ""));
         if (s == IntPtr.Zero) throw new Exception("sem NVIDIA");
-        var pres = System.Diagnostics.Stopwatch.StartNew();
+        var cronometro = System.Diagnostics.Stopwatch.StartNew();
         System.Collections.Generic.List<Marca> perfis = PerfisNvidia.Levantar(s);
-        pres.Stop();
+        cronometro.Stop();
         // The handle is closed before Foto, which opens its own.
         PerfisNvidia.Fechar(s);
         conf(perfis.Count(m => m.Perfil == PerfisNvidia.PerfilBase) == 2, "lê as duas chaves no perfil base");
-        conf(pres.ElapsedMilliseconds < 5000, "varre todos os perfis em " + pres.ElapsedMilliseconds + " ms");
+        conf(cronometro.ElapsedMilliseconds < 5000, "varre todos os perfis em " + cronometro.ElapsedMilliseconds + " ms");
 
         // This snapshot is the reference for the dry run, the real revert and the final cleanup.
         // It is taken after the reading checks and before anything is applied.
@@ -233,16 +233,16 @@ namespace CydaZo {
         // No pesado, tira do jogo o valor que o teste gravou, se antes não havia nenhum.
         if (nivel == "pesado") {
           string comoFim;
-          IntPtr yo = PerfisNvidia.Abrir(out comoFim);
-          if (yo != IntPtr.Zero) {
-            IntPtr j = PerfisNvidia.Achar(yo, JogoDeTeste);
+          IntPtr sessao = PerfisNvidia.Abrir(out comoFim);
+          if (sessao != IntPtr.Zero) {
+            IntPtr j = PerfisNvidia.Achar(sessao, JogoDeTeste);
             // The game value is deleted only when the before snapshot showed no DLSS 5 value in
             // the game profile. If the game already had a value, it is left for the revert to
             // restore.
             if (j != IntPtr.Zero && antes != null && antes.Contains("jogo|desligado")) {
-              PerfisNvidia.Apagar(yo, j, PerfisNvidia.Nr); PerfisNvidia.Salvar(yo);
+              PerfisNvidia.Apagar(sessao, j, PerfisNvidia.Nr); PerfisNvidia.Salvar(sessao);
             }
-            PerfisNvidia.Fechar(yo);
+            PerfisNvidia.Fechar(sessao);
           }
           // antes stays null when the exception came before the first snapshot, and then there is
           // no state to compare against.

@@ -74,12 +74,12 @@ namespace CydaZo
                && UltimoAcessoPasso.Desligado(null) == null, "último acesso: 1, 0x80000001 e 0x80000003 contam como desligado; 0, 2 e 0x80000002 não");
 
             L("--- MEDIO: Windows Update de verdade (só procura, não instala)");
-            var rel1 = Stopwatch.StartNew();
+            var cronometro = Stopwatch.StartNew();
             List<DriverOferta> oferecidos = null;
             // If the search throws, oferecidos stays null. The check below fails and the
             // Update-dependent checks are skipped.
             try { oferecidos = Drivers.Procurar(L); } catch (Exception e) { L("erro: " + e.Message); }
-            L("busca em " + rel1.Elapsed.TotalSeconds.ToString("0") + " s");
+            L("busca em " + cronometro.Elapsed.TotalSeconds.ToString("0") + " s");
             ok(oferecidos != null, "a busca no Windows Update funcionou");
 
             if (oferecidos != null)
@@ -118,7 +118,7 @@ namespace CydaZo
 
             // A fixed seed makes every run draw the same sequence, so a failure can be reproduced.
             var p = new Random(19092026);
-            int forados = 0, ofertados = 0;
+            int ofertasErradas = 0, ofertados = 0;
             for (int i = 0; i < 20000; i++)
             {
                 // About 1 in 10 cases use a null device, to check that it is never offered.
@@ -131,10 +131,10 @@ namespace CydaZo
                     ofertados++;
                     // Only offers that are older or have no device count as errors. Same-day
                     // offers are allowed by the version rule.
-                    if (x == null || dataNova.Date < x.Data.Date) forados++;
+                    if (x == null || dataNova.Date < x.Data.Date) ofertasErradas++;
                 }
             }
-            int forados_por_compativel = 0;
+            int ofertasMenosExatas = 0;
             // The list order stands for exactness: H0 is the most exact and C3 the most generic.
             var ids = new List<string> { "H0", "H1", "H2", "C0", "C1", "C2", "C3" };
             for (int i = 0; i < 20000; i++)
@@ -144,10 +144,10 @@ namespace CydaZo
                 // refused.
                 string candidato = p.Next(8) == 0 ? "OUTRO" : ids[p.Next(ids.Count)];
                 if (Drivers.ValeOferecer(new DateTime(2020, 1, 1), "2.0", candidato, x, out motivo))
-                    if (candidato == "OUTRO" || ids.IndexOf(candidato) > ids.IndexOf(x.InstaladoPor)) forados_por_compativel++;
+                    if (candidato == "OUTRO" || ids.IndexOf(candidato) > ids.IndexOf(x.InstaladoPor)) ofertasMenosExatas++;
             }
-            ok(forados_por_compativel == 0, "20.000 encaixes sorteados: nunca oferece driver de encaixe menos exato que o atual");
-            ok(forados == 0, "20.000 combinações sorteadas: nunca oferece driver mais velho nem de aparelho ausente (" + ofertados + " oferecidos)");
+            ok(ofertasMenosExatas == 0, "20.000 encaixes sorteados: nunca oferece driver de encaixe menos exato que o atual");
+            ok(ofertasErradas == 0, "20.000 combinações sorteadas: nunca oferece driver mais velho nem de aparelho ausente (" + ofertados + " oferecidos)");
 
             L("RESULTADO: " + falhas + " falhas");
             return falhas;

@@ -374,13 +374,13 @@ namespace CydaZo
                     "fita com 0 LEDs fica de fora: fila de " + fila0.Count + " LEDs, " + seg0.Count + " pedaço(s), todos na memória");
 
                 sb.AppendLine("--- TAMANHO DA FITA: verde e vermelho por metades, o cliente confere e grava");
-                var alt = Path.Combine(Path.GetTempPath(), "mago-contar-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(alt);
-                var cfgArq = Path.Combine(alt, "cfg.txt");
+                var pastaTemp = Path.Combine(Path.GetTempPath(), "mago-contar-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(pastaTemp);
+                var cfgArq = Path.Combine(pastaTemp, "cfg.txt");
                 try
                 {
                     var estadoC = new Dictionary<string, byte[]>();
-                    var controle = new ControleLuzes(new EspelhoDeLeds(estadoC), new LuzesConfig { Modo = "Fixa", Cor = "#FF0000" }, cfgArq, Path.Combine(alt, "orig.txt"));
+                    var controle = new ControleLuzes(new EspelhoDeLeds(estadoC), new LuzesConfig { Modo = "Fixa", Cor = "#FF0000" }, cfgArq, Path.Combine(pastaTemp, "orig.txt"));
                     t(controle.Iniciar(0), "controle aberto com a fita de mentira");
                     var placa = controle.Pecas().First(x => x.Id == "placa#0");
                     placa.Enderecavel = true;
@@ -438,7 +438,7 @@ namespace CydaZo
                     controle.ConcluirAssistente(new Dictionary<string, int> { { "placa#0", 12 } });
                     controle.Dispose();
 
-                    var reaberto = new ControleLuzes(new EspelhoDeLeds(new Dictionary<string, byte[]>()), LuzesConfig.Carregar(cfgArq), cfgArq, Path.Combine(alt, "orig.txt"));
+                    var reaberto = new ControleLuzes(new EspelhoDeLeds(new Dictionary<string, byte[]>()), LuzesConfig.Carregar(cfgArq), cfgArq, Path.Combine(pastaTemp, "orig.txt"));
                     reaberto.Iniciar(0);
                     t(reaberto.Pecas().First(x => x.Id == "placa#0").Leds == 12, "abrindo de novo, a contagem continua valendo");
                     reaberto.ComecarAssistente();
@@ -504,8 +504,8 @@ namespace CydaZo
 
                     sb.AppendLine("--- VARREDURA: Achar minhas luzes");
                     var estadoV = new Dictionary<string, byte[]>();
-                    var cfgV = Path.Combine(alt, "cfgV.txt");
-                    var varredura = new ControleLuzes(new EspelhoDeLeds(estadoV), new LuzesConfig { Modo = "Fixa", Cor = "#FF0000" }, cfgV, Path.Combine(alt, "origV.txt"));
+                    var cfgV = Path.Combine(pastaTemp, "cfgV.txt");
+                    var varredura = new ControleLuzes(new EspelhoDeLeds(estadoV), new LuzesConfig { Modo = "Fixa", Cor = "#FF0000" }, cfgV, Path.Combine(pastaTemp, "origV.txt"));
                     varredura.Iniciar(0);
                     varredura.Pecas().First(x => x.Id == "mem#0").SempreTemLuz = true;
                     varredura.Pecas().First(x => x.Id == "placa#0").Enderecavel = true;
@@ -569,7 +569,7 @@ namespace CydaZo
                 }
                 finally
                 {
-                    try { Directory.Delete(alt, true); } catch { }
+                    try { Directory.Delete(pastaTemp, true); } catch { }
                 }
 
                 sb.AppendLine("--- PESADO: motor ligado por 2 segundos");

@@ -145,7 +145,7 @@ namespace CydaZo
             // ---- pesado: carga e abre-fecha várias vezes (a mesma rota do Monitor e do HUD) ----
             L("--- PESADO: carga, abre e fecha, e o Monitor/HUD usando o caminho do Windows");
             // Handle count before the open/close loop is the baseline for the leak check.
-            int altas = Process.GetCurrentProcess().HandleCount;
+            int alcas = Process.GetCurrentProcess().HandleCount;
             Stopwatch cronometro = Stopwatch.StartNew();
             for (int ciclo = 0; ciclo < 200; ciclo++)
             {
@@ -157,9 +157,9 @@ namespace CydaZo
             // Forcing collection and finalizers first keeps handles awaiting finalization from
             // counting as leaked.
             GC.Collect(); GC.WaitForPendingFinalizers();
-            int altasDepois = Process.GetCurrentProcess().HandleCount;
+            int alcasDepois = Process.GetCurrentProcess().HandleCount;
             // Abrir e fechar o leitor não pode deixar alça do Windows para trás.
-            A(altasDepois - altas < 60, "200 abre-e-fecha sem vazar alça do Windows (" + altas + " -> " + altasDepois + ", " + tempo + " ms)");
+            A(alcasDepois - alcas < 60, "200 abre-e-fecha sem vazar alça do Windows (" + alcas + " -> " + alcasDepois + ", " + tempo + " ms)");
 
             // 500 leituras em sequência.
             GpuWindows sequencia = new GpuWindows();

@@ -125,7 +125,7 @@ namespace CydaZo
                 ok(rfalhas == 0, "20.000 enderecos aleatorios: a validacao acerta todos (" + rfalhas + " erros)");
 
                 // o arquivo guardado sendo regravado enquanto o app le: nunca sai um link pela metade
-                int pela = 0;
+                int pelaMetade = 0;
                 // The writer swallows its own exceptions because a write can collide with a read
                 // of the same file. Only what the reader sees is checked.
                 var t = new Thread(() => { for (int i = 0; i < 300; i++) { try { File.WriteAllText(guardado, i % 2 == 0 ? novo : "https://chat.whatsapp.com/ExemploDeConviteGrupo1"); } catch { } } });
@@ -135,10 +135,10 @@ namespace CydaZo
                     string a = Grupo.Link;
                     // Any value that is not one of the two valid links means a half-written file
                     // was read and accepted.
-                    if (a != novo && a != "https://chat.whatsapp.com/ExemploDeConviteGrupo1") pela++;
+                    if (a != novo && a != "https://chat.whatsapp.com/ExemploDeConviteGrupo1") pelaMetade++;
                 }
                 t.Join();
-                ok(pela == 0, "3.000 leituras enquanto o arquivo e regravado 300 vezes: sempre um link bom (" + pela + " ruins)");
+                ok(pelaMetade == 0, "3.000 leituras enquanto o arquivo e regravado 300 vezes: sempre um link bom (" + pelaMetade + " ruins)");
 
                 File.Delete(guardado); File.Delete(site);
             }

@@ -83,10 +83,10 @@ namespace CydaZo
             try { System.IO.File.Delete(HudConfig.Arquivo); } catch { }
             var cfg = HudConfig.Carregar();
             ok(cfg.Layout == "Horizontal" && cfg.Itens.Contains("fps") && cfg.Fonte == 15, "sem arquivo = padrao");
-            var ruim = new HudConfig { Visivel = false, Posicao = "InfDir", Layout = "Empilhado", Fonte = 21, Cor = "#25D366", Fundo = 0.3, PingHost = "8.8.4.4", Itens = new List<string> { "cpu", "ram", "hora" } };
-            ruim.Salvar();
-            var ido = HudConfig.Carregar();
-            ok(ido.Visivel == false && ido.Posicao == "InfDir" && ido.Layout == "Empilhado" && ido.Fonte == 21 && ido.Cor == "#25D366" && Math.Abs(ido.Fundo - 0.3) < 0.001 && ido.PingHost == "8.8.4.4" && string.Join(",", ido.Itens) == "cpu,ram,hora", "gravar e ler de volta igual");
+            var gravada = new HudConfig { Visivel = false, Posicao = "InfDir", Layout = "Empilhado", Fonte = 21, Cor = "#25D366", Fundo = 0.3, PingHost = "8.8.4.4", Itens = new List<string> { "cpu", "ram", "hora" } };
+            gravada.Salvar();
+            var lida = HudConfig.Carregar();
+            ok(lida.Visivel == false && lida.Posicao == "InfDir" && lida.Layout == "Empilhado" && lida.Fonte == 21 && lida.Cor == "#25D366" && Math.Abs(lida.Fundo - 0.3) < 0.001 && lida.PingHost == "8.8.4.4" && string.Join(",", lida.Itens) == "cpu,ram,hora", "gravar e ler de volta igual");
             // A broken file: bad numbers, unknown names, a background over the limit, and
             // duplicate or unknown items. The expected result keeps each default, caps the
             // background at 0.9, and turns the item list into "fps,cpu".
@@ -106,9 +106,9 @@ namespace CydaZo
             var dTemp = new HudDados { CpuTemp = 64 };
             // CpuTempPedeAdmin shows "ADM", a value shows "°C", and no reading at all shows "--".
             // These three states must stay distinct.
-            var dCoolerPare = new HudDados { CpuTempPedeAdmin = true };
-            ok(HudJanela.Texto("cputemp", dTemp) == "64°C" && HudJanela.Texto("cputemp", dCoolerPare) == "ADM" && HudJanela.Texto("cputemp", new HudDados()) == "--",
-                "temperatura do processador: " + HudJanela.Texto("cputemp", dTemp) + " / " + HudJanela.Texto("cputemp", dCoolerPare) + " / " + HudJanela.Texto("cputemp", new HudDados()));
+            var dPedeAdmin = new HudDados { CpuTempPedeAdmin = true };
+            ok(HudJanela.Texto("cputemp", dTemp) == "64°C" && HudJanela.Texto("cputemp", dPedeAdmin) == "ADM" && HudJanela.Texto("cputemp", new HudDados()) == "--",
+                "temperatura do processador: " + HudJanela.Texto("cputemp", dTemp) + " / " + HudJanela.Texto("cputemp", dPedeAdmin) + " / " + HudJanela.Texto("cputemp", new HudDados()));
             ok(HudConfig.Catalogo.Any(i => i.Id == "cputemp") && new HudConfig().Itens.Contains("cputemp"), "item CPU TEMP no catálogo e ligado no padrão");
             ok(HudJanela.Texto("ping", new HudDados { PingMs = -1 }) == "falhou" && HudJanela.Texto("ping", new HudDados()) == "--", "ping sem resposta e sem leitura");
             ok(HudJanela.Texto("fps", new HudDados { FpsEstado = "admin" }) == "ADM" && HudJanela.Texto("gpu", new HudDados { Amostra = new Amostra() }) == "--", "sem administrador o FPS mostra ADM; sem leitura da placa mostra --");
@@ -136,10 +136,10 @@ namespace CydaZo
             GetWindowRect(hud.Handle, out RECT hr);
             // Center of the window in screen pixels; for example, L=10 and R=210 give X=110.
             var meio = new POINT { X = (hr.L + hr.R) / 2, Y = (hr.T + hr.B) / 2 };
-            var na = WindowFromPoint(meio);
+            var janelaNoPonto = WindowFromPoint(meio);
             // Flag 2 asks for the root ancestor, so a child window of the overlay also counts as a
             // hit on the overlay.
-            ok(na != hud.Handle && GetAncestor(na, 2) != hud.Handle, "clique no meio do HUD cai na janela de baixo");
+            ok(janelaNoPonto != hud.Handle && GetAncestor(janelaNoPonto, 2) != hud.Handle, "clique no meio do HUD cai na janela de baixo");
             // valores vindos da medicao (CPU e RAM reais; o PC em teste pode nao ter NVIDIA)
             ok(hud.TextoNaTela("cpu").EndsWith("%") && hud.TextoNaTela("ram").EndsWith("%") && hud.TextoNaTela("hora").Contains(":"),
                 "valores chegando: CPU " + hud.TextoNaTela("cpu") + ", RAM " + hud.TextoNaTela("ram") + ", hora " + hud.TextoNaTela("hora"));

@@ -107,8 +107,8 @@ namespace CydaZo {
                 double md = rnd.Next(1, 300), osc = rnd.Next(0, 60), pr = rnd.Next(0, 10);
                 int nA = InternetJogos.Nota(md, osc, pr, out _);
                 // This checks that the grade is monotonic: adding 30 ms must never improve it.
-                int nPiorAidPassado = InternetJogos.Nota(md + 30, osc, pr, out _);
-                if (nPiorAidPassado < nA) contra++;
+                int nComMaisPing = InternetJogos.Nota(md + 30, osc, pr, out _);
+                if (nComMaisPing < nA) contra++;
                 // Any loss of 2% or more must always give grade 3 regardless of average, which
                 // holds because md is at least 1 and never triggers grade 4.
                 if (pr >= 2 && nA != 3) contra++;

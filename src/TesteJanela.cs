@@ -34,41 +34,41 @@ namespace CydaZo
             int falhas = 0;
             // The whole log is rewritten to the report file on every line, so the file still holds
             // everything up to the last check if the run stops partway.
-            Action<string> L_ = delegate (string t) { log.AppendLine(t); File.WriteAllText(rel, log.ToString()); };
-            Action<bool, string> A2 = delegate (bool cond, string t)
+            Action<string> linha = delegate (string t) { log.AppendLine(t); File.WriteAllText(rel, log.ToString()); };
+            Action<bool, string> confere = delegate (bool cond, string t)
             {
                 // falhas counts failed checks, not screens; it is the value Rodar returns.
                 if (!cond) falhas++;
-                L_((cond ? "ok     " : "FALHA  ") + t);
+                linha((cond ? "ok     " : "FALHA  ") + t);
             };
 
-            L_("--- LEVE: a regra");
+            linha("--- LEVE: a regra");
 
             // tela grande: a janela não muda
             Tela.Caixa c = Tela.Ajustar(L, A, ML, MA, Area(1920, 1040));
             // Exact equality works because an unchanged size is returned as the same constants.
-            A2(c.Largura == L && c.Altura == A, "tela grande (1920x1040): a janela continua 1280x830");
-            A2(c.Topo >= 0 && c.Esquerda >= 0, "e começa dentro da tela");
+            confere(c.Largura == L && c.Altura == A, "tela grande (1920x1040): a janela continua 1280x830");
+            confere(c.Topo >= 0 && c.Esquerda >= 0, "e começa dentro da tela");
 
             // notebook com barra de tarefas e 100%: a janela de 830 não cabe
             Tela.Caixa pq = Tela.Ajustar(L, A, ML, MA, Area(1366, 728));
             // Worked number: centring 830 in 728 gives (728-830)/2 = -51, which puts the whole
             // 44-high title bar off screen.
-            L_("  antes: altura 830, topo seria (728-830)/2 = -51 (a barra de título tem 44)");
-            A2(pq.Altura <= 728, "notebook 1366x728: a altura encolhe para caber (" + pq.Altura + ")");
-            A2(pq.Topo >= 0, "o topo NÃO fica mais negativo (" + pq.Topo + ")");
+            linha("  antes: altura 830, topo seria (728-830)/2 = -51 (a barra de título tem 44)");
+            confere(pq.Altura <= 728, "notebook 1366x728: a altura encolhe para caber (" + pq.Altura + ")");
+            confere(pq.Topo >= 0, "o topo NÃO fica mais negativo (" + pq.Topo + ")");
             // The window must start low enough that the full 44-high title bar still ends inside
             // the screen.
-            A2(pq.Topo + BarraDeTitulo <= 728, "e a barra de título inteira, com os botões, fica visível");
-            A2(pq.MinAltura <= pq.Altura, "o mínimo também encolhe: dá para diminuir a janela (" + pq.MinAltura + ")");
+            confere(pq.Topo + BarraDeTitulo <= 728, "e a barra de título inteira, com os botões, fica visível");
+            confere(pq.MinAltura <= pq.Altura, "o mínimo também encolhe: dá para diminuir a janela (" + pq.MinAltura + ")");
 
             // tela com escala de 125%: pequena nos dois lados
             Tela.Caixa m125 = Tela.Ajustar(L, A, ML, MA, Area(1092, 574));
-            A2(m125.Altura <= 574 && m125.Largura <= 1092, "tela com escala de 125% (1092x574): cabe nos dois lados");
-            A2(m125.Topo >= 0 && m125.Esquerda >= 0, "e começa dentro da tela");
-            A2(m125.MinLargura <= m125.Largura && m125.MinAltura <= m125.Altura, "os mínimos acompanham");
+            confere(m125.Altura <= 574 && m125.Largura <= 1092, "tela com escala de 125% (1092x574): cabe nos dois lados");
+            confere(m125.Topo >= 0 && m125.Esquerda >= 0, "e começa dentro da tela");
+            confere(m125.MinLargura <= m125.Largura && m125.MinAltura <= m125.Altura, "os mínimos acompanham");
 
-            L_("--- MEDIO: telas de verdade, uma por uma");
+            linha("--- MEDIO: telas de verdade, uma por uma");
 
             var casos = new[]
             {
@@ -91,26 +91,26 @@ namespace CydaZo
                             k.Esquerda >= 0 && k.Topo >= 0 &&
                             k.Esquerda + k.Largura <= p.w + 0.01 && k.Topo + k.Altura <= p.h + 0.01 &&
                             k.Topo + BarraDeTitulo <= p.h;
-                A2(cabe, p.nome + ": janela " + Math.Round(k.Largura) + "x" + Math.Round(k.Altura) +
+                confere(cabe, p.nome + ": janela " + Math.Round(k.Largura) + "x" + Math.Round(k.Altura) +
                           " em (" + Math.Round(k.Esquerda) + "," + Math.Round(k.Topo) + "), com os botões à vista");
             }
 
             // monitor secundário à esquerda: a área começa em X/Y negativos
             Tela.Caixa esq = Tela.Ajustar(L, A, ML, MA, new Rect(-1920, -95, 1920, 1040));
             // The area spans X from -1920 to 0, so the window's right edge must not pass 0.
-            A2(esq.Esquerda >= -1920 && esq.Topo >= -95 && esq.Esquerda + esq.Largura <= 0.01,
+            confere(esq.Esquerda >= -1920 && esq.Topo >= -95 && esq.Esquerda + esq.Largura <= 0.01,
                 "monitor secundário à esquerda: a janela fica dentro dele (" + Math.Round(esq.Esquerda) + "," + Math.Round(esq.Topo) + ")");
 
             // área inválida: não mexe (mesma regra de antes: só corrige se souber)
             Tela.Caixa nv = Tela.Ajustar(L, A, ML, MA, new Rect(0, 0, 0, 0));
             // A NaN top means no position was computed; the size must stay exactly as given.
-            A2(double.IsNaN(nv.Topo) && nv.Largura == L && nv.Altura == A, "tela desconhecida (0x0): não mexe em nada, deixa como estava");
+            confere(double.IsNaN(nv.Topo) && nv.Largura == L && nv.Altura == A, "tela desconhecida (0x0): não mexe em nada, deixa como estava");
 
             // nunca desce abaixo do piso
             Tela.Caixa mp = Tela.Ajustar(L, A, ML, MA, Area(800, 480));
-            A2(mp.Largura >= 600 && mp.Altura >= 400, "tela minúscula (800x480): respeita o piso de 600x400");
+            confere(mp.Largura >= 600 && mp.Altura >= 400, "tela minúscula (800x480): respeita o piso de 600x400");
 
-            L_("--- PESADO: 300 tamanhos de tela");
+            linha("--- PESADO: 300 tamanhos de tela");
 
             // A fixed seed gives the same 300 screens on every run, so a failing size can be
             // reproduced.
@@ -140,9 +140,9 @@ namespace CydaZo
             }
             // All 300 random screens count as one check, so they add at most 1 to the returned
             // failures.
-            A2(falhasA == 0, "300 telas aleatórias: em todas a janela cabe e os botões aparecem" + (falhasA > 0 ? " (falhou em " + falhasA + ", ex.: " + primeira + ")" : ""));
+            confere(falhasA == 0, "300 telas aleatórias: em todas a janela cabe e os botões aparecem" + (falhasA > 0 ? " (falhou em " + falhasA + ", ex.: " + primeira + ")" : ""));
 
-            L_("RESULTADO: " + falhas + " falhas");
+            linha("RESULTADO: " + falhas + " falhas");
             return falhas;
         }
     }

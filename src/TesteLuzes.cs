@@ -140,9 +140,9 @@ namespace CydaZo {
                             System.Threading.Thread.Sleep(esperaMs);
                             // Only the first zone in `origs` is reread. It must show mode 0x11 and
                             // a full green channel. Red and blue are not compared.
-                            LuzAsrockV2.EstadoZona nas = placa.LerZona(origs.Keys.First());
-                            evid(nas != null && nas.Modo == 0x11 && nas.Cor[1] == 0xFF,
-                                "releitura da zona " + origs.Keys.First() + ": " + (nas == null ? "?" : "modo 0x" + nas.Modo.ToString("X2") + ", cor " + BitConverter.ToString(nas.Cor)));
+                            LuzAsrockV2.EstadoZona relida = placa.LerZona(origs.Keys.First());
+                            evid(relida != null && relida.Modo == 0x11 && relida.Cor[1] == 0xFF,
+                                "releitura da zona " + origs.Keys.First() + ": " + (relida == null ? "?" : "modo 0x" + relida.Modo.ToString("X2") + ", cor " + BitConverter.ToString(relida.Cor)));
                         } finally {
                             // `volt` turns false if any single zone restore reports failure, but
                             // every zone is still attempted.
@@ -728,7 +728,7 @@ namespace CydaZo {
                     System.Threading.Thread.Sleep(200);
 
                     var recusaram = new List<int>();
-                    var ficaramApagados = new List<int>();
+                    var naoApagaram = new List<int>();
                     for (int i = 0; i < total; i++) {
                         // acende so ele (branco) e confere, depois apaga so ele e confere
                         placa.CorDaFaixa(i, 1, 0xFF, 0xFF, 0xFF);
@@ -736,12 +736,12 @@ namespace CydaZo {
                         if (aceso == null || aceso[0] != 0xFF || aceso[1] != 0xFF || aceso[2] != 0xFF) recusaram.Add(i);
                         placa.CorDaFaixa(i, 1, 0x00, 0x00, 0x00);
                         byte[] apagado = placa.CorLidaDaFaixa(i);
-                        if (apagado == null || apagado[0] != 0x00 || apagado[1] != 0x00 || apagado[2] != 0x00) ficaramApagados.Add(i);
+                        if (apagado == null || apagado[0] != 0x00 || apagado[1] != 0x00 || apagado[2] != 0x00) naoApagaram.Add(i);
                     }
                     // At most the first 20 offending LED indexes are listed, but the count shows
                     // them all.
                     evid(recusaram.Count == 0, recusaram.Count == 0 ? "todos os " + total + " LEDs aceitaram acender" : recusaram.Count + " LED(s) nao acenderam: " + string.Join(", ", recusaram.Take(20).Select(x => x.ToString()).ToArray()));
-                    evid(ficaramApagados.Count == 0, ficaramApagados.Count == 0 ? "todos os " + total + " LEDs aceitaram apagar" : ficaramApagados.Count + " LED(s) NAO APAGARAM: " + string.Join(", ", ficaramApagados.Take(20).Select(x => x.ToString()).ToArray()));
+                    evid(naoApagaram.Count == 0, naoApagaram.Count == 0 ? "todos os " + total + " LEDs aceitaram apagar" : naoApagaram.Count + " LED(s) NAO APAGARAM: " + string.Join(", ", naoApagaram.Take(20).Select(x => x.ToString()).ToArray()));
 
                     // le de novo e mostra os que ficaram acesos
                     var acesos = new List<string>();
@@ -1319,18 +1319,18 @@ namespace CydaZo {
 
                     // 2) uma faixa por peca em cada quadro
                     cron.Restart();
-                    int em5 = 0;
+                    int quadros2 = 0;
                     while (cron.ElapsedMilliseconds < 2000) {
                         // A frame here is one write per lit zone, so its cost grows with the
                         // number of zones.
                         for (byte i = 0; i < 6; i++) {
                             if (placa.Tam[i] > 0)
-                                placa.CorDaFaixa(placa.Primeiro(i), placa.Quantos(i), (byte)((em5 * 11 + i * 40) % 255), 0x1E, 0x5A);
+                                placa.CorDaFaixa(placa.Primeiro(i), placa.Quantos(i), (byte)((quadros2 * 11 + i * 40) % 255), 0x1E, 0x5A);
                         }
-                        em5++;
+                        quadros2++;
                     }
                     cron.Stop();
-                    double fpsTudo = em5 * 1000.0 / cron.ElapsedMilliseconds;
+                    double fpsTudo = quadros2 * 1000.0 / cron.ElapsedMilliseconds;
                     evid(true, "5 pecas por quadro: " + fpsTudo.ToString("0.0") + " quadros/s (" + (1000.0 / fpsTudo).ToString("0") + " ms cada)");
 
                     // 3) so o conector ARGB, em pedacos, como uma onda
@@ -1361,7 +1361,7 @@ namespace CydaZo {
                         if (mem.Identificar(out n2)) {
                             // The memory state is saved before the memory benchmark and restored
                             // in the finally if it was readable.
-                            var preta = mem.LerEstado();
+                            var originalMem = mem.LerEstado();
                             try {
                                 cron.Restart();
                                 int q = 0;
@@ -1376,7 +1376,7 @@ namespace CydaZo {
                                 double casado = 1000.0 / (1000.0 / fpsMem + 1000.0 / fpsTudo);
                                 sb.AppendLine("       memoria + placa no mesmo quadro: ~" + casado.ToString("0.0") + " quadros/s");
                                 sb.AppendLine("       veredito do efeito casado: " + (casado >= 15.0 ? "LISO" : casado >= 8.0 ? "da, em movimento lento" : "picotado, melhor animar so a placa"));
-                            } finally { if (preta != null) mem.Restaurar(preta); }
+                            } finally { if (originalMem != null) mem.Restaurar(originalMem); }
                         } else evid(true, "memoria: " + n2 + " (nao medi)");
                         // The bus returns to port 1 before the board zones are restored.
                         smb.Porta(1);

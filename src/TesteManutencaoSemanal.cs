@@ -164,7 +164,7 @@ namespace CydaZo
             Conferir(ManutencaoSemanal.Ligado(), "arquivo mínimo 'ligado=1' vale");
 
             ManutencaoSemanal.Ligar(true);
-            Zerar2Avisos();
+            ZerarAvisos();
             Conferir(ManutencaoSemanal.Devida(), "ligada e nunca rodou: devida");
             Conferir(!ManutencaoSemanal.Ultima().HasValue, "nunca rodou: sem data");
 
@@ -191,7 +191,7 @@ namespace CydaZo
             ManutencaoSemanal.Ligar(false);
             Conferir(ManutencaoSemanal.Resumo().StartsWith("Desligada"), "o resumo diz Desligada");
 
-            Zerar2Avisos();
+            ZerarAvisos();
             // A second key, so that recording the maintenance is shown to keep other notices in
             // the file.
             Avisos.Anotar("lixo", "1", dia);
@@ -204,7 +204,7 @@ namespace CydaZo
         /// <summary>
         /// Deletes only the notice file. The on/off file stays, so the switch keeps its state.
         /// </summary>
-        static void Zerar2Avisos()
+        static void ZerarAvisos()
         {
             try { File.Delete(Arq("avisos.txt")); } catch { }
         }

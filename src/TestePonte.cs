@@ -498,7 +498,7 @@ namespace CydaZo
             ctl.HudCfg = () => hud;
             ctl.AplicarHud = () => aplicou++;
             ctl.Agora = () => relogio;
-            using (var p = NovoPonte1(pasta, ctl))
+            using (var p = NovaPonteConectada(pasta, ctl))
             {
                 var par = Parear(p, "Etapa 3");
                 using (var c = new Cel(Ponte.Url + "/cel?pc=" + p.PcId + "&tok=" + Ponte.Texto(par, "token")))
@@ -827,7 +827,7 @@ namespace CydaZo
                 ctl.Luzes = () => luzCtl;
                 ctl.SituacaoLuzes = () => "ok";
                 ctl.Agora = () => relogio;
-                using (var p = NovoPonte1(pasta, ctl))
+                using (var p = NovaPonteConectada(pasta, ctl))
                 using (var c = new Cel(Ponte.Url + "/cel?pc=" + p.PcId + "&tok=" + Ponte.Texto(Parear(p, "Animacoes " + rotulo), "token")))
                 {
                     var est = c.Cmd("a0", "estado");
@@ -896,7 +896,7 @@ namespace CydaZo
         }
 
         // Ponte já conectada, que também repassa ao celular os avisos do controle.
-        static Ponte NovoPonte1(string pasta, ControleCelular ctl)
+        static Ponte NovaPonteConectada(string pasta, ControleCelular ctl)
         {
             var p = NovaPonte(pasta, ctl);
             ctl.Evento = e => p.Enviar(e);
@@ -910,7 +910,7 @@ namespace CydaZo
             rel.AppendLine("[ETAPA 1] otimizações, Otimizar agora, desfazer e limpeza completa (simulado)");
             bool pago = true;
             var ctl = new ControleCelular { Pago = () => pago };
-            using (var p = NovoPonte1(pasta, ctl))
+            using (var p = NovaPonteConectada(pasta, ctl))
             {
                 var par = Parear(p, "Etapa 1");
                 using (var c = new Cel(Ponte.Url + "/cel?pc=" + p.PcId + "&tok=" + Ponte.Texto(par, "token")))
@@ -1019,7 +1019,7 @@ namespace CydaZo
             rel.AppendLine("[ETAPA 2] manutenção: inicialização, programas, drivers, disco, internet e check-up (simulado)");
             bool pago = true;
             var ctl = new ControleCelular { Pago = () => pago, ColetarCheckup = PcDoCheckup };
-            using (var p = NovoPonte1(pasta, ctl))
+            using (var p = NovaPonteConectada(pasta, ctl))
             {
                 var par = Parear(p, "Etapa 2");
                 using (var c = new Cel(Ponte.Url + "/cel?pc=" + p.PcId + "&tok=" + Ponte.Texto(par, "token")))
@@ -1207,7 +1207,7 @@ namespace CydaZo
             rel.AppendLine("[SOM] volume, mudo e teclas de música (simulado)");
             bool pago = true;
             var ctl = new ControleCelular { Pago = () => pago };
-            using (var p = NovoPonte1(pasta, ctl))
+            using (var p = NovaPonteConectada(pasta, ctl))
             {
                 var par = Parear(p, "Som");
                 using (var c = new Cel(Ponte.Url + "/cel?pc=" + p.PcId + "&tok=" + Ponte.Texto(par, "token")))
@@ -1308,7 +1308,7 @@ namespace CydaZo
             {
                 // Only the values just read are written back. When the sound is muted, the volume
                 // write is skipped, because setting the volume would remove the mute.
-                bool tiraMudo = SomWindows.Mudo(mudoAtual), gravaVol = mudoAtual || SomWindows.Definir(volAtual);
+                bool gravaMudo = SomWindows.Mudo(mudoAtual), gravaVol = mudoAtual || SomWindows.Definir(volAtual);
                 // The values are read again so the check can show that writing the same volume and
                 // mute changed nothing on the PC.
                 bool relerOk = SomWindows.Ler(out int volAtual2, out bool mudoAtual2);
@@ -1355,8 +1355,8 @@ namespace CydaZo
                     Conferir(foi && agora == outra.Id, "real: trocou de verdade para " + outra.Nome);
                     Conferir(voltou && ficou == padrao, "real: e voltou para a saída de antes");
                 }
-                Conferir(tiraMudo && gravaVol != false && relerOk != false && volAtual2 == volAtual && mudoAtual2 == mudoAtual,
-                    "real: gravou o mesmo volume e mudo, e nada mudou no PC (mudo " + tiraMudo + ", volume " + gravaVol + ", releu " + relerOk + " " + volAtual2 + "% " + mudoAtual2 + ")");
+                Conferir(gravaMudo && gravaVol != false && relerOk != false && volAtual2 == volAtual && mudoAtual2 == mudoAtual,
+                    "real: gravou o mesmo volume e mudo, e nada mudou no PC (mudo " + gravaMudo + ", volume " + gravaVol + ", releu " + relerOk + " " + volAtual2 + "% " + mudoAtual2 + ")");
             }
         }
 
@@ -1370,7 +1370,7 @@ namespace CydaZo
             try { File.Delete(PacoteTemas.ArquivoTema); } catch { }
             bool pago = true, temas = false;
             var ctl = new ControleCelular { Pago = () => pago, Temas = () => temas };
-            using (var p = NovoPonte1(pasta, ctl))
+            using (var p = NovaPonteConectada(pasta, ctl))
             {
                 var par = Parear(p, "Temas");
                 using (var c = new Cel(Ponte.Url + "/cel?pc=" + p.PcId + "&tok=" + Ponte.Texto(par, "token")))

@@ -233,9 +233,9 @@ namespace CydaZo
                     // Runs while the fake entry is still in place. The diagnosis heading must come
                     // after position 0 and before the lights report.
                     string rel = RelatorioSuporte.Montar("ok", null);
-                    int dh = rel.IndexOf("== O que o Mago achou");
-                    int dl = rel.IndexOf("RELATÓRIO DAS LUZES");
-                    ok(dh > 0 && dh < dl && rel.Contains("⚠ O controle de luz da placa não respondeu"), "o relatório começa pelo diagnóstico, antes das 60 KB de detalhe");
+                    int posDiagnostico = rel.IndexOf("== O que o Mago achou");
+                    int posLuzes = rel.IndexOf("RELATÓRIO DAS LUZES");
+                    ok(posDiagnostico > 0 && posDiagnostico < posLuzes && rel.Contains("⚠ O controle de luz da placa não respondeu"), "o relatório começa pelo diagnóstico, antes das 60 KB de detalhe");
                     DiagnosticoSuporte.Coletar = coletarAntes;
 
                     sb.AppendLine("--- PESADO");
@@ -282,7 +282,7 @@ namespace CydaZo
                     // The file is held open with ReadWrite sharing while it is read, like a log
                     // the running OpenRGB still writes to. The read must share access to get
                     // through.
-                    using (var fecha = new System.IO.FileStream(aberto, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
+                    using (var mantidoAberto = new System.IO.FileStream(aberto, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
                     {
                         string lido = RelatorioSuporte.UltimoRegistroOpenRgb();
                         // The file has about 100,000 lines, several MB. Only the tail may come

@@ -14,20 +14,20 @@ namespace CydaZo
     {
         public static int OutraThread(string relatorio)
         {
-            var real = System.Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
+            var pastaTeste = System.Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
             var pastaReal = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "CydaZo");
             // Refuses to run unless MAGO_PASTA_DADOS names a folder other than the app's own
             // LocalApplicationData\CydaZo. This keeps the config and original-state files these
             // tests write away from real user data. The trailing backslash is trimmed so that
             // "...\CydaZo\" still counts as the real folder.
-            if (string.IsNullOrWhiteSpace(real) || System.IO.Path.GetFullPath(real).TrimEnd('\\').Equals(pastaReal, System.StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrWhiteSpace(pastaTeste) || System.IO.Path.GetFullPath(pastaTeste).TrimEnd('\\').Equals(pastaReal, System.StringComparison.OrdinalIgnoreCase))
             {
                 System.IO.File.WriteAllText(relatorio, "ABORTADO: exige MAGO_PASTA_DADOS separado do aplicativo real.", System.Text.Encoding.UTF8);
                 return 1;
             }
             // Each run gets its own GUID subfolder, so repeated or parallel runs never share
             // config.txt or original.txt.
-            var pasta = System.IO.Path.Combine(real, "thread-" + System.Guid.NewGuid().ToString("N"));
+            var pasta = System.IO.Path.Combine(pastaTeste, "thread-" + System.Guid.NewGuid().ToString("N"));
             var log = new StringBuilder();
             int falhas = 0, testes = 0;
             System.Action<bool, string> ok = (passou, nome) =>
@@ -76,11 +76,11 @@ namespace CydaZo
             log.AppendLine("LEVE: a ponte do celular toca a classe primeiro, numa thread de fundo, e depois o Alt+M abre");
             // roda em thread de fundo do mesmo jeito que a ponte do celular
             // toca as luzes antes de a pessoa apertar Alt+M
-            var largargura = Task.Run(() => HudAjustes.CoresLuz.GetLength(0)).Result;
+            var quantasCores = Task.Run(() => HudAjustes.CoresLuz.GetLength(0)).Result;
             // Reading CoresLuz first from a thread-pool thread means any static setup of
             // HudAjustes runs off the UI thread before any window exists. This is the order the
             // phone bridge produces before Alt+M.
-            ok(largargura > 0, "ponte leu as cores na thread dela: " + largargura);
+            ok(quantasCores > 0, "ponte leu as cores na thread dela: " + quantasCores);
             // OnExplicitShutdown keeps the dispatcher loop alive while test windows open and
             // close. Without it, closing the first window would end app.Run and skip the remaining
             // steps.
@@ -206,16 +206,16 @@ namespace CydaZo
 
         public static int Rodar(string relatorio)
         {
-            var real = System.Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
+            var pastaTeste = System.Environment.GetEnvironmentVariable("MAGO_PASTA_DADOS");
             var pastaReal = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "CydaZo");
             // Same guard as OutraThread. Writing ABORTADO and returning 1 makes the run count as a
             // failure rather than a silent pass.
-            if (string.IsNullOrWhiteSpace(real) || System.IO.Path.GetFullPath(real).TrimEnd('\\').Equals(pastaReal, System.StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrWhiteSpace(pastaTeste) || System.IO.Path.GetFullPath(pastaTeste).TrimEnd('\\').Equals(pastaReal, System.StringComparison.OrdinalIgnoreCase))
             {
                 System.IO.File.WriteAllText(relatorio, "ABORTADO: exige MAGO_PASTA_DADOS separado do aplicativo real.", System.Text.Encoding.UTF8);
                 return 1;
             }
-            var pasta = System.IO.Path.Combine(real, "tela-" + System.Guid.NewGuid().ToString("N"));
+            var pasta = System.IO.Path.Combine(pastaTeste, "tela-" + System.Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(pasta);
             var fotos = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(relatorio)), "fotos");
             System.IO.Directory.CreateDirectory(fotos);

@@ -137,8 +137,8 @@ namespace CydaZo {
                     // example, 128 becomes 50%.
                     for (int c = 0; c < d.Conectores; c++) { var b = d.Cru(c); sb.AppendLine("  conector " + (c + 1) + ": " + d.RpmCanal[c] + " rpm | modo 0x" + b[0].ToString("X2") + " comando " + b[1] + " saida " + b[2] + " (" + Math.Round(b[2] / 2.55) + "%)"); }
                     var cronometro = Stopwatch.StartNew();
-                    List<VentoinhaItem> itens = null; int nivel, modo;
-                    for (int i = 0; i < 200; i++) itens = d.Ler(out nivel, out modo);
+                    List<VentoinhaItem> itens = null; int codStatus, codControle;
+                    for (int i = 0; i < 200; i++) itens = d.Ler(out codStatus, out codControle);
                     OK(itens != null && itens.Count == 1 && itens[0].Rpm != 0, "200 leituras em " + cronometro.ElapsedMilliseconds + " ms; agora " + (itens.Count > 0 ? itens[0].Rpm + " rpm, " + itens[0].Nivel + "%, " + (itens[0].Manual ? "MANUAL" : "automatico") : "nada"));
                     Thread.Sleep(2500); OK(d.Temperatura() > 0, "temperatura do processador: " + d.Temperatura() + " °C");
                     OK(!File.Exists(Path.Combine(pasta, "original.txt")), "so leu: nada gravado");
@@ -160,17 +160,17 @@ namespace CydaZo {
             Action<string> L = delegate(string s) { sb.AppendLine(DateTime.Now.ToString("HH:mm:ss") + " " + s); File.WriteAllText(relatorio, sb.ToString(), Encoding.UTF8); };
             Action<bool, string> OK = delegate(bool c, string t) { L((c ? "ok     " : "FALHA  ") + t); if (!c) falhas++; };
             var pasta = Path.Combine(Path.GetTempPath(), "mago-placa-pesado-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(pasta);
-            var chaveOrig = Path.Combine(pasta, "original.txt"); var chaveCfg = Path.Combine(pasta, "cfg.txt"); var marca = Path.Combine(pasta, "marca.txt");
+            var arquivoOriginal = Path.Combine(pasta, "original.txt"); var arquivoConfig = Path.Combine(pasta, "cfg.txt"); var marca = Path.Combine(pasta, "marca.txt");
             // It waits up to 20 × 250 ms = 5 s for the CPU sensor to report a non-negative
             // reading.
             SensorCpu.Ligar(); for (int t = 0; t < 20 && SensorCpu.Graus < 0; t++) Thread.Sleep(250);
-            VentoinhaPlacaMae d = new VentoinhaPlacaMae(chaveOrig, () => SensorCpu.Graus);
+            VentoinhaPlacaMae d = new VentoinhaPlacaMae(arquivoOriginal, () => SensorCpu.Graus);
             if (!d.Abrir()) { OK(false, "nao abriu: " + d.Erro); L("falhas: " + falhas); return 1; }
             // This is the first connector's mode byte taken before the controller starts. The
             // finally block compares against it after Dispose.
             int modoOriginal = d.Cru(d.Canais[0])[0];
             var cfg = new VentoinhaConfig { Modo = "Curva", Curva = VentoinhaConfig.CurvaModelo("Gamer") };
-            var ctl = new ControleVentoinha(d, cfg, chaveCfg, marca); Process queimadorP = null;
+            var ctl = new ControleVentoinha(d, cfg, arquivoConfig, marca); Process queimadorP = null;
             var vigia = new VigiaCooler(); int leiturasVigia = 0, alarmesFalsos = 0;
             // Ticks are skipped while d.Testando is set. The self-test's deliberate speed changes
             // are then neither counted nor passed to the stalled-fan watcher. Every alarm the
@@ -178,27 +178,27 @@ namespace CydaZo {
             Timer trilha = new Timer(delegate(object a) { if (d.Testando) return; leiturasVigia++; alarmesFalsos += vigia.Passo(d.Canais.ToList(), x => d.RpmCanal[x], x => d.SaidaCanal[x], DateTime.Now).Count; }, null, 1000, 1000);
             try {
                 OK(ctl.Iniciar(1000), "curva Gamer ligada no chip (" + ctl.Estado + ")"); Thread.Sleep(3000);
-                int frio = ctl.Temp, so = ctl.Ultima == null ? 0 : (int)ctl.Ultima.Nivel, s0 = ctl.Ultima == null ? 0 : (int)ctl.Ultima.Rpm;
-                L("parado: " + frio + " °C, " + so + "%, " + s0 + " rpm");
+                int frio = ctl.Temp, nivelParado = ctl.Ultima == null ? 0 : (int)ctl.Ultima.Nivel, rpmParado = ctl.Ultima == null ? 0 : (int)ctl.Ultima.Rpm;
+                L("parado: " + frio + " °C, " + nivelParado + "%, " + rpmParado + " rpm");
                 if (queimador != null && File.Exists(queimador)) {
                     queimadorP = Process.Start(new ProcessStartInfo(queimador, Environment.ProcessorCount.ToString()) { CreateNoWindow = true, UseShellExecute = false });
-                    int quente = 0, pico = 0, sPico = 0, desacelerou = 0, leituras = 0;
+                    int quente = 0, nivelPico = 0, rpmPico = 0, desacelerou = 0, leituras = 0;
                     for (int t = 0; t < 40; t++) {
                         Thread.Sleep(1000); var u = ctl.Ultima;
                         // The tolerance is 2 points below the curve taken at 2 °C lower, which
                         // leaves room for lag between a temperature rise and the fan. The loop
                         // stops at 85 °C so the processor is not pushed further.
-                        if (u != null && ctl.Temp >= 0) { leituras++; quente = Math.Max(quente, ctl.Temp); pico = Math.Max(pico, (int)u.Nivel); sPico = Math.Max(sPico, (int)u.Rpm); if (u.Nivel + 2 < ControleVentoinha.NivelDaCurva(ctl.Config.Curva, ctl.Temp - 2)) desacelerou++; if (ctl.Temp >= 85) { L("passou de 85 °C: soltei o processador"); break; } }
+                        if (u != null && ctl.Temp >= 0) { leituras++; quente = Math.Max(quente, ctl.Temp); nivelPico = Math.Max(nivelPico, (int)u.Nivel); rpmPico = Math.Max(rpmPico, (int)u.Rpm); if (u.Nivel + 2 < ControleVentoinha.NivelDaCurva(ctl.Config.Curva, ctl.Temp - 2)) desacelerou++; if (ctl.Temp >= 85) { L("passou de 85 °C: soltei o processador"); break; } }
                     }
-                    try { queimadorP.Kill(); } catch { } L("com o processador a 100%: ate " + quente + " °C, " + pico + "%, " + sPico + " rpm");
+                    try { queimadorP.Kill(); } catch { } L("com o processador a 100%: ate " + quente + " °C, " + nivelPico + "%, " + rpmPico + " rpm");
                     OK(quente >= frio + 5, "o processador esquentou (" + frio + " -> " + quente + " °C)");
-                    OK(pico > so && sPico > s0 + 200, "a ventoinha acelerou junto (" + so + "% -> " + pico + "%, " + s0 + " -> " + sPico + " rpm)");
+                    OK(nivelPico > nivelParado && rpmPico > rpmParado + 200, "a ventoinha acelerou junto (" + nivelParado + "% -> " + nivelPico + "%, " + rpmParado + " -> " + rpmPico + " rpm)");
                     OK(leituras > 20 && desacelerou == 0, "em " + leituras + " leituras nunca ficou mais devagar que a curva (" + desacelerou + " fora)");
                     Thread.Sleep(15000);
                     L("15 s depois de soltar: " + ctl.Temp + " °C, " + ctl.Ultima.Nivel + "%, " + ctl.Ultima.Rpm + " rpm");
                     // Once the peak reaches 100%, the level may stay there while cooling, so a
                     // falling temperature is also accepted.
-                    OK(ctl.Ultima.Nivel < pico || (pico == 100 && ctl.Temp < quente), "esfriando, a ventoinha desacelera pela curva");
+                    OK(ctl.Ultima.Nivel < nivelPico || (nivelPico == 100 && ctl.Temp < quente), "esfriando, a ventoinha desacelera pela curva");
                 } else OK(false, "sem o queimador: nao deu para esquentar o processador");
                 // 50 trocas seguidas de modo e nível, com o processador quente.
                 Random sorte = new Random(3102026); Exception erroNaTroca = null;
@@ -208,7 +208,7 @@ namespace CydaZo {
                 // The run always ends at Fixa 60%. It waits 5 s so the chip settles before the ±2
                 // point check.
                 ctl.Config.Modo = "Fixa"; ctl.Config.Nivel = 60; ctl.Aplicar(ctl.Config); Thread.Sleep(5000);
-                int rS, mM; var depois = d.Ler(out rS, out mM)[0];
+                int codStatus, codControle; var depois = d.Ler(out codStatus, out codControle)[0];
                 OK(erroNaTroca == null && depois.Manual && Math.Abs((int)depois.Nivel - 60) <= 2, "50 trocas seguidas sem erro e termina em 60%: " + depois.Nivel + "%, " + depois.Rpm + " rpm (chamadas ao chip: " + ctl.Chamadas + ")");
                 trilha.Dispose();
                 OK(leiturasVigia > 50 && alarmesFalsos == 0, "aviso de cooler parado olhou o chip " + leiturasVigia + " vezes durante tudo isso e não deu alarme falso (" + alarmesFalsos + ")");
@@ -219,10 +219,10 @@ namespace CydaZo {
                 // reflects the restore.
                 ctl.Dispose(); Thread.Sleep(500);
                 int modoAgora = d.Cru(d.Canais[0])[0];
-                OK(modoAgora == modoOriginal && !File.Exists(chaveOrig) && !File.Exists(marca), "fechar devolveu o modo de fabrica (0x" + modoOriginal.ToString("X2") + " -> 0x" + modoAgora.ToString("X2") + ")");
+                OK(modoAgora == modoOriginal && !File.Exists(arquivoOriginal) && !File.Exists(marca), "fechar devolveu o modo de fabrica (0x" + modoOriginal.ToString("X2") + " -> 0x" + modoAgora.ToString("X2") + ")");
                 // The fallback restore uses a fresh instance that reads the saved factory file, in
                 // case Dispose did not put the mode back.
-                if (modoAgora != modoOriginal) { try { var garantia = new VentoinhaPlacaMae(chaveOrig, () => -1); if (garantia.Abrir()) { garantia.Mudar(0, false, 0, out string reGar); L("garantia: " + reGar); } } catch { } }
+                if (modoAgora != modoOriginal) { try { var garantia = new VentoinhaPlacaMae(arquivoOriginal, () => -1); if (garantia.Abrir()) { garantia.Mudar(0, false, 0, out string reGar); L("garantia: " + reGar); } } catch { } }
                 try { Directory.Delete(pasta, true); } catch { }
             }
             L("falhas: " + falhas); return falhas;
@@ -234,9 +234,9 @@ namespace CydaZo {
             Action<string> L = delegate(string s) { sb.AppendLine(DateTime.Now.ToString("HH:mm:ss") + " " + s); File.WriteAllText(relatorio, sb.ToString(), Encoding.UTF8); };
             Action<bool, string> OK = delegate(bool c, string t) { L((c ? "ok     " : "FALHA  ") + t); if (!c) falhas++; };
             var pasta = Path.Combine(Path.GetTempPath(), "mago-placa-real-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(pasta);
-            var chaveOrig = Path.Combine(pasta, "original.txt"); var chaveCfg = Path.Combine(pasta, "cfg.txt"); var marca = Path.Combine(pasta, "marca.txt");
+            var arquivoOriginal = Path.Combine(pasta, "original.txt"); var arquivoConfig = Path.Combine(pasta, "cfg.txt"); var marca = Path.Combine(pasta, "marca.txt");
             SensorCpu.Ligar(); for (int t = 0; t < 20 && SensorCpu.Graus < 0; t++) Thread.Sleep(250);
-            var d = new VentoinhaPlacaMae(chaveOrig, () => SensorCpu.Graus);
+            var d = new VentoinhaPlacaMae(arquivoOriginal, () => SensorCpu.Graus);
             if (!d.Abrir()) { OK(false, "nao abriu: " + d.Erro); L("falhas: " + falhas); return 1; }
             var antes = d.Canais.ToDictionary(c => c, c => d.Cru(c));
             L("antes: " + string.Join(" | ", antes.Select(kv => "conector " + (kv.Key + 1) + " modo 0x" + kv.Value[0].ToString("X2") + " comando " + kv.Value[1] + " " + d.RpmCanal[kv.Key] + " rpm").ToArray()));
@@ -249,7 +249,7 @@ namespace CydaZo {
                 var t1 = Stopwatch.StartNew();
                 // The first change is expected to write the factory-state file before touching the
                 // chip, and to run the automatic test.
-                OK(d.Mudar(0, true, 100, out string re1) && File.Exists(chaveOrig), "100%: chip aceitou e o estado de fabrica foi gravado antes (" + re1 + ")");
+                OK(d.Mudar(0, true, 100, out string re1) && File.Exists(arquivoOriginal), "100%: chip aceitou e o estado de fabrica foi gravado antes (" + re1 + ")");
                 OK(d.Testado && d.Aprovados.Contains(d.Canais[0]) && File.Exists(Path.Combine(pasta, "ventoinha-cpu-teste.txt")), "a primeira mudanca rodou o teste automatico em " + t1.Elapsed.TotalSeconds.ToString("0") + " s e aprovou o conector " + (d.Canais[0] + 1) + " | " + d.ResumoTeste);
                 int rpm1 = RpmEm(7);
                 if (rpm1 < 0) { paradoPorCalor = true; OK(false, "processador passou de 75 °C: parei"); return falhas; }
@@ -267,17 +267,17 @@ namespace CydaZo {
                 // volta para 70% antes de reabrir
                 d.Mudar(0, true, 70, out string re4); Thread.Sleep(2000);
                 // Mago reaberto: o modo de fábrica volta pelo arquivo e o resultado do teste também.
-                var d2 = new VentoinhaPlacaMae(chaveOrig, () => SensorCpu.Graus);
+                var d2 = new VentoinhaPlacaMae(arquivoOriginal, () => SensorCpu.Graus);
                 OK(d2.Abrir() && d2.TemOriginalGuardado, "Mago reaberto acha o estado de fabrica guardado");
                 OK(d2.Testado && d2.Aprovados.SequenceEqual(d.Aprovados), "e lembra do teste automatico (nao testa de novo)");
                 OK(d2.Mudar(0, false, 0, out string reF), "devolveu o automatico pelo arquivo (" + reF + ")");
                 // Only the mode byte (b[0]) of each connector is compared against the values
                 // captured before any change.
                 bool tudoOriginal = d2.Canais.All(c => { var b = d2.Cru(c); return b[0] == antes[c][0]; });
-                OK(tudoOriginal && !File.Exists(chaveOrig), "voltou para o modo de fabrica (0x" + antes[d2.Canais[0]][0].ToString("X2") + ") e o arquivo de fabrica foi apagado");
+                OK(tudoOriginal && !File.Exists(arquivoOriginal), "voltou para o modo de fabrica (0x" + antes[d2.Canais[0]][0].ToString("X2") + ") e o arquivo de fabrica foi apagado");
                 // De novo, agora com o controle completo e a curva carregada.
-                var d3 = new VentoinhaPlacaMae(chaveOrig, () => SensorCpu.Graus); d3.Abrir();
-                var ctl = new ControleVentoinha(d3, new VentoinhaConfig { Modo = "Curva", Curva = VentoinhaConfig.CurvaModelo("Gamer") }, chaveCfg, marca);
+                var d3 = new VentoinhaPlacaMae(arquivoOriginal, () => SensorCpu.Graus); d3.Abrir();
+                var ctl = new ControleVentoinha(d3, new VentoinhaConfig { Modo = "Curva", Curva = VentoinhaConfig.CurvaModelo("Gamer") }, arquivoConfig, marca);
                 bool ligou = ctl.Iniciar(0); OK(ligou, "controle completo abriu (" + ctl.Estado + ")");
                 if (!ligou) return falhas;
                 // The cycle is driven by hand here, four times at 1.5 s intervals.
@@ -287,14 +287,14 @@ namespace CydaZo {
                 ctl.Dispose();
                 Thread.Sleep(500);
                 bool tudoOriginal2 = d3.Canais.All(c => { var b = d3.Cru(c); return b[0] == antes[c][0]; });
-                OK(tudoOriginal2 && !File.Exists(marca) && !File.Exists(chaveOrig), "fechar o controle devolveu o modo de fabrica, sem marca e sem arquivo");
+                OK(tudoOriginal2 && !File.Exists(marca) && !File.Exists(arquivoOriginal), "fechar o controle devolveu o modo de fabrica, sem marca e sem arquivo");
             } catch (Exception ex) { falhas++; L("ERRO: " + ex); }
             finally {
                 // The early returns inside try still pass through here. If a factory file remains,
                 // automatic mode is restored even after a stop for heat.
-                try { var g = new VentoinhaPlacaMae(chaveOrig, () => -1); if (g.Abrir() && g.TemOriginalGuardado) { g.Mudar(0, false, 0, out string re); L("garantia final devolveu: " + re + (paradoPorCalor ? " (parada por calor)" : "")); } } catch { }
+                try { var g = new VentoinhaPlacaMae(arquivoOriginal, () => -1); if (g.Abrir() && g.TemOriginalGuardado) { g.Mudar(0, false, 0, out string re); L("garantia final devolveu: " + re + (paradoPorCalor ? " (parada por calor)" : "")); } } catch { }
                 Thread.Sleep(5000);
-                int rS, mM; var depois = d.Ler(out rS, out mM);
+                int codStatus, codControle; var depois = d.Ler(out codStatus, out codControle);
                 L("depois: " + string.Join(" | ", d.Canais.Select(c => { var b = d.Cru(c); return "conector " + (c + 1) + " modo 0x" + b[0].ToString("X2") + " comando " + b[1]; }).ToArray()) + " | " + (depois.Count > 0 ? depois[0].Rpm + " rpm" : "?"));
                 try { Directory.Delete(pasta, true); } catch { }
             }

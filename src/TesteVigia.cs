@@ -5,15 +5,15 @@ string loc=System.Environment.GetFolderPath(System.Environment.SpecialFolder.Loc
 // the test context wrote nothing there.
 string logReal=System.IO.Path.Combine(loc,"CydaZo","historico.log");int histAntes=System.IO.File.Exists(logReal)?System.IO.File.ReadAllLines(logReal,System.Text.Encoding.UTF8).Length:0;
 var pastas=new System.Collections.Generic.List<string>();
-// Despite the name, this key path is created under HKCU; the time suffix keeps each run's key
+// The uninstall key is created under HKCU; the time suffix keeps each run's key
 // unique so a leftover from an earlier run cannot collide.
-string hklm="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ZzTesteVigReal"+suf;
+string chaveUninstall="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ZzTesteVigReal"+suf;
 // Each fake folder gets a 100 KB exe dated back by the given days; every folder is recorded in
 // pastas so the finally block can remove it.
 System.Func<string,int,string> Pasta=(nome,dias)=>{string pasta=System.IO.Path.Combine(loc,nome);System.IO.Directory.CreateDirectory(pasta);string e=System.IO.Path.Combine(pasta,"app.exe");System.IO.File.WriteAllBytes(e,new byte[102400]);System.IO.File.SetLastWriteTime(e,System.DateTime.Now.AddDays(-dias));pastas.Add(pasta);return pasta;};
 // Keys carry the run suffix so two programs with the same letter from different runs never match.
-System.Func<string,string,ProgramaInstalado> P=(nome,chave)=>new ProgramaInstalado{Nome=nome,Chave="HKCU\\ZzTeste\\"+chave+suf,Versao="1.0",Editor="ZzTesteEditor",ComandoDesinstalar="C:\\Windows\\System32\\cmd.exe /c exit"};
-System.Func<System.Collections.Generic.List<ProgramaQueSaiu>,string,ProgramaQueSaiu> Q=(l,nome)=>System.Linq.Enumerable.FirstOrDefault(l,x=>x.Programa.Nome==nome);
+System.Func<string,string,ProgramaInstalado> NovoPrograma=(nome,chave)=>new ProgramaInstalado{Nome=nome,Chave="HKCU\\ZzTeste\\"+chave+suf,Versao="1.0",Editor="ZzTesteEditor",ComandoDesinstalar="C:\\Windows\\System32\\cmd.exe /c exit"};
+System.Func<System.Collections.Generic.List<ProgramaQueSaiu>,string,ProgramaQueSaiu> AcharPorNome=(l,nome)=>System.Linq.Enumerable.FirstOrDefault(l,x=>x.Programa.Nome==nome);
 var ctx=new Contexto{SemHistorico=true};
 try{
 VigiaDesinstalacao.PastaDeTeste=System.IO.Path.Combine(tmp,"vigia");Quarentena.PastaDeTeste=System.IO.Path.Combine(tmp,"quarentena");VigiaDesinstalacao.ZerarParaTeste();
@@ -21,9 +21,9 @@ string nA="ZzTesteVigA"+suf,nB="ZzTesteVigB"+suf,nC="ZzTesteVigC"+suf,nD="ZzTest
 // pOutro is old but tied to no program; it must never be offered and later serves as the forged
 // entry.
 string pA=Pasta(nA,90),pR=Pasta(nR,1);Pasta(nC,90);Pasta(nP,90);Pasta(nG,90);string pOutro=Pasta("ZzTesteVigOutro"+suf,90);
-var A=P(nA,"A");var B=P(nB,"B");
+var A=NovoPrograma(nA,"A");var B=NovoPrograma(nB,"B");
 // --- lista 1: A e R saem deixando pasta, C volta com nome novo (atualização), D sai sem pasta, P é protegido e G o Mago desinstalou
-var C1=P(nC,"C1");var D=P(nD,"D");var prot=P(nP,"P");prot.Protegido=true;var R=P(nR,"R");var G=P(nG,"G");var C2=P(nC+" 1.1","C2");
+var C1=NovoPrograma(nC,"C1");var D=NovoPrograma(nD,"D");var prot=NovoPrograma(nP,"P");prot.Protegido=true;var R=NovoPrograma(nR,"R");var G=NovoPrograma(nG,"G");var C2=NovoPrograma(nC+" 1.1","C2");
 var lista1=new System.Collections.Generic.List<ProgramaInstalado>{A,B,C1,D,prot,R,G};
 var lista2=new System.Collections.Generic.List<ProgramaInstalado>{B,C2};
 // --- Primeira passada: só grava a foto, sem aviso nenhum
@@ -39,10 +39,10 @@ var rEspera=VigiaDesinstalacao.Passo(()=>lista2,t0.AddSeconds(50),90,true);
 Check(r2.Count==0&&rEspera.Count==0,"dentro dos 90 s de espera não avisa (atualizador some e volta)");
 // At 100 s the 90 s window has passed, so exactly A and R should come back (r3.Count==2).
 var r3=VigiaDesinstalacao.Passo(()=>lista2,t0.AddSeconds(100),90,true);
-var achouA=Q(r3,nA);var achouR=Q(r3,nR);
+var achouA=AcharPorNome(r3,nA);var achouR=AcharPorNome(r3,nR);
 Check(achouA!=null&&achouA.Sobras.Count==1&&string.Equals(achouA.Sobras[0].Caminho,pA,System.StringComparison.OrdinalIgnoreCase),"programa que saiu e deixou pasta: avisa com a pasta dele");
 Check(achouR!=null&&achouR.Sobras.Count==1,"pasta mexida há 1 dia, ligada ao programa que saiu, também entra (a lista normal esconderia)");
-Check(Q(r3,nC)==null&&Q(r3,nD)==null&&Q(r3,nP)==null&&Q(r3,nG)==null&&r3.Count==2,"não avisa: atualização (mesmo nome, versão nova), programa sem sobra, programa protegido e o que o próprio Mago desinstalou");
+Check(AcharPorNome(r3,nC)==null&&AcharPorNome(r3,nD)==null&&AcharPorNome(r3,nP)==null&&AcharPorNome(r3,nG)==null&&r3.Count==2,"não avisa: atualização (mesmo nome, versão nova), programa sem sobra, programa protegido e o que o próprio Mago desinstalou");
 Check(!System.Linq.Enumerable.Any(r3,x=>System.Linq.Enumerable.Any(x.Sobras,s=>string.Equals(s.Caminho,pOutro,System.StringComparison.OrdinalIgnoreCase))),"pasta velha sem relação com o programa NÃO é oferecida");
 Check(achouA!=null&&achouA.Sobras[0].Programa==nA&&VigiaDesinstalacao.Texto(achouA).Contains("quarentena")&&VigiaDesinstalacao.Titulo(achouA).Contains(nA),"o aviso cita o programa e a quarentena");
 // --- UMA VEZ SÓ: nem na passada seguinte, nem depois de fechar e abrir o Mago
@@ -92,23 +92,23 @@ VigiaDesinstalacao.ZerarParaTeste();
 // This folder is 60 days old, so age alone does not hide it, and its name matches the registry
 // DisplayName.
 string nR2="ZzTesteVigReal"+suf;string pR2=Pasta(nR2,60);
-var k=Registry.CurrentUser.CreateSubKey(hklm);
+var k=Registry.CurrentUser.CreateSubKey(chaveUninstall);
 try{k.SetValue("DisplayName",nR2);k.SetValue("DisplayVersion","1.0");k.SetValue("Publisher","ZzTesteEditor");k.SetValue("UninstallString","C:\\Windows\\System32\\cmd.exe /c exit");}finally{if(k!=null)k.Dispose();}
 // registro real, Listar de verdade: a primeira passada só grava a foto
 var rr1=VigiaDesinstalacao.Passo(Desinstalador.Listar,System.DateTime.Now,90,true);
 Check(rr1.Count==0&&System.Linq.Enumerable.Any(Desinstalador.Listar(),x=>x.Nome==nR2),"registro real: o programa de mentira aparece na lista do Mago");
-Registry.CurrentUser.DeleteSubKeyTree(hklm,false);
+Registry.CurrentUser.DeleteSubKeyTree(chaveUninstall,false);
 // a chave sumiu mas a pasta ficou: dentro da espera não avisa, depois avisa com a pasta
 var rr2=VigiaDesinstalacao.Passo(Desinstalador.Listar,System.DateTime.Now.AddSeconds(20),90,true);
 var rr3=VigiaDesinstalacao.Passo(Desinstalador.Listar,System.DateTime.Now.AddSeconds(200),90,true);
-var achouReal=Q(rr3,nR2);
+var achouReal=AcharPorNome(rr3,nR2);
 Check(rr2.Count==0&&achouReal!=null&&achouReal.Sobras.Count==1&&string.Equals(achouReal.Sobras[0].Caminho,pR2,System.StringComparison.OrdinalIgnoreCase),"registro real: apagou a chave, esperou, e o vigia achou a pasta dele");
 // Limpar is skipped when nothing was found so the check fails instead of throwing.
 var rrMov=achouReal==null?null:VigiaDesinstalacao.Limpar(achouReal,ctx);
 Check(rrMov!=null&&rrMov.Movidas==1&&!System.IO.Directory.Exists(pR2),"registro real: Limpar levou a pasta para a quarentena");
 }catch(System.Exception e){Check(false,"exceção no teste: "+e);}finally{
 // Every cleanup step has its own try so one failure does not stop the rest or mask the report.
-try{Registry.CurrentUser.DeleteSubKeyTree(hklm,false);}catch{}
+try{Registry.CurrentUser.DeleteSubKeyTree(chaveUninstall,false);}catch{}
 // Restoring everything from quarantine puts folders back so the next loop can delete them.
 try{foreach(var it in Quarentena.Itens())Quarentena.Restaurar(it.Id,ctx);}catch{}
 // Deletion is limited to folders whose name holds the test prefix, as a guard against removing
@@ -117,7 +117,7 @@ foreach(var d in pastas){try{if(System.IO.Directory.Exists(d)&&System.IO.Path.Ge
 try{if(tmp.IndexOf("MagoVigiaTeste",System.StringComparison.OrdinalIgnoreCase)>=0&&System.IO.Directory.Exists(tmp))System.IO.Directory.Delete(tmp,true);}catch{}
 // Test paths are reset to null so later real use goes back to the normal folders.
 VigiaDesinstalacao.PastaDeTeste=null;Quarentena.PastaDeTeste=null;VigiaDesinstalacao.ZerarParaTeste();
-Check(System.Linq.Enumerable.All(pastas,d=>!System.IO.Directory.Exists(d))&&!System.IO.Directory.Exists(tmp)&&Registry.CurrentUser.OpenSubKey(hklm)==null,"limpeza: o teste não deixou pasta, quarentena nem chave de registro");
+Check(System.Linq.Enumerable.All(pastas,d=>!System.IO.Directory.Exists(d))&&!System.IO.Directory.Exists(tmp)&&Registry.CurrentUser.OpenSubKey(chaveUninstall)==null,"limpeza: o teste não deixou pasta, quarentena nem chave de registro");
 int histDepois=System.IO.File.Exists(logReal)?System.IO.File.ReadAllLines(logReal,System.Text.Encoding.UTF8).Length:0;
 Check(histAntes==histDepois,"o histórico REAL do senhor não ganhou nenhuma linha do teste ("+histAntes+" e "+histDepois+")");
 }sb.AppendLine();sb.AppendLine(falhas==0?"TUDO CERTO":falhas+" FALHA(S)");

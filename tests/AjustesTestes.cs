@@ -246,8 +246,8 @@ namespace CydaZo.Testes
         [Fact]
         public void ModoJogoNuncaSugereFecharOProprioExe()
         {
-            string lista = "print(CydaZo.ModoJogo.ListarApps().First(a => a.Pids.Contains(System.Diagnostics.Process.GetCurrentProcess().Id)).Protegido);";
-            var info = new ProcessStartInfo("csharp", "-r:\"" + typeof(ModoJogo).Assembly.Location + "\" -e \"" + lista + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            string script = "print(CydaZo.ModoJogo.ListarApps().First(a => a.Pids.Contains(System.Diagnostics.Process.GetCurrentProcess().Id)).Protegido);";
+            var info = new ProcessStartInfo("csharp", "-r:\"" + typeof(ModoJogo).Assembly.Location + "\" -e \"" + script + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process p = Process.Start(info))
                 Assert.Equal("True", p.StandardOutput.ReadToEnd().Trim());
         }

@@ -156,7 +156,7 @@ namespace CydaZo.Testes
 
         static void RenovarPix() { TesteRenovarPix.Rodar(Relatorios.Novo(), Path.GetTempPath()); }
         static void Suporte() { TesteSuporte.Rodar(Relatorios.Novo()); }
-        static void AvisoNaTela() { AvisoMago.Testar(Relatorios.Novo(), false); }
+        static void AvisoDoMago() { AvisoMago.Testar(Relatorios.Novo(), false); }
         static void Canto() { CantoDaTela.Testar(Relatorios.Novo()); }
         static void FaixaJogo() { FaixaDeJogo.Testar(Relatorios.Novo()); }
         static void JanelaTeste() { Diagnostico.JanelaTeste(); }
@@ -170,7 +170,7 @@ namespace CydaZo.Testes
         {
             SoComWpf(RenovarPix);
             SoComWpf(Suporte);
-            SoComWpf(AvisoNaTela);
+            SoComWpf(AvisoDoMago);
             SoComWpf(Canto);
             SoComWpf(FaixaJogo);
             SoComWpf(JanelaTeste);
