@@ -230,7 +230,9 @@ namespace CydaZo
             ResultadoQ r = null;
             await Trabalhar(restaurar ? "RESTAURANDO" : "TIRANDO DEFINITIVO", c =>
             {
-                r = Quarentena.Restaurar(vm.Item.Id, c);
+                if (restaurar) { r = Quarentena.Restaurar(vm.Item.Id, c); return; }
+                if (!c.Simulacao) Directory.Delete(vm.Item.Pasta, true);
+                r = new ResultadoQ { Ok = true, Id = vm.Item.Id, Mensagem = c.Simulacao ? "simulação: nada foi mexido" : vm.Item.Nome + " saiu da quarentena de vez" };
             });
             // A null r means the callback never set a result, which is reported as stopped
             // partway.
