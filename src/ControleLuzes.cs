@@ -379,7 +379,7 @@ namespace CydaZo
             if (!Disponivel || descartado) return false;
             emAssistente = true;
             Estado = "varredura";
-            Passo(_ => { PararMotor(); ApagarTudo(); }); // motor parado, para voltar aceso no fim
+            Passo(_ => { lock (trava) PararMotor(); ApagarTudo(); }); // motor parado, para voltar aceso no fim
             return true;
         }
 
@@ -753,10 +753,10 @@ namespace CydaZo
         public int Reprocurar()
         {
             // Para o motor antes de procurar; o resto volta no ciclo seguinte
-            PararMotor();
             int antes, depois;
             lock (trava)
             {
+                PararMotor();
                 if (descartado) return 0;
                 if (emAssistente) return 0; // descobre tudo de novo quando a pergunta acabar
                 antes = Aparelhos.Count;
@@ -776,9 +776,9 @@ namespace CydaZo
         {
             if (relogio != null) { relogio.Dispose(); relogio = null; }
             Timer p = adiado; adiado = null; if (p != null) p.Dispose();
-            PararMotor();
             lock (trava)
             {
+                PararMotor();
                 if (descartado) return;
                 descartado = true;
                 try { drv.Dispose(); } catch { }
